@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+
+namespace DorleRio.PlcStudio.Compiler;
+
+public sealed record StInstructionLocation(int Step, int Line, int Column);
+
+public sealed record StDiagnostic(string Message, int Line, int Column)
+{
+    public Guid? ProgramId { get; init; }
+    /// <summary>
+    /// Stays empty unless set.
+    /// </summary>
+    public string ProgramName { get; init; } = "";
+}
+
+public sealed record StCompileResult(StCompilation? Compilation, StDiagnostic? Diagnostic)
+{
+    /// <summary>
+    /// Success needs a compilation and no diagnostic, so a result carrying both counts as failed.
+    /// </summary>
+    public bool Succeeded => Compilation is not null && Diagnostic is null;
+}
+
+public sealed record StCompilation(
+    Ladder.MitsubishiCsvExportResult Csv,
+    IReadOnlyList<StInstructionLocation> Locations,
+    IReadOnlyList<string> TemporaryDevices);

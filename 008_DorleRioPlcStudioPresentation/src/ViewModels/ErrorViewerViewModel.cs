@@ -1,0 +1,1 @@
+namespace DorleRio.PlcStudio.Presentation.ViewModels;

@@ -1,0 +1,17 @@
+using DorleRio.PlcStudio.Domain;
+using DomainPlcAddress = DorleRio.PlcStudio.Domain.PlcAddress;
+
+namespace DorleRio.PlcStudio.Presentation.ViewModels;
+
+/// <summary>
+/// Pending is 0, so it is the default quality.
+/// </summary>
+public enum MonitorQuality
+{
+    Pending,
+    Good,
+    Unsupported,
+    ReadError,
+    InvalidFloat,
+    Stale
+}

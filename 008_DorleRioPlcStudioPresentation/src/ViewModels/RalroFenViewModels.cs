@@ -1,0 +1,5 @@
+using DorleRio.PlcStudio.Application;
+using DorleRio.PlcStudio.Application.Contracts;
+using DorleRio.PlcStudio.Domain;
+
+namespace DorleRio.PlcStudio.Presentation.ViewModels;

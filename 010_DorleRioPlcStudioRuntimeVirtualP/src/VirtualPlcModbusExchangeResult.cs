@@ -1,0 +1,22 @@
+using DorleRio.PlcStudio.Application.Monitoring;
+using DorleRio.PlcStudio.Application.Online;
+using DorleRio.PlcStudio.Application.Writing;
+using DorleRio.PlcStudio.Ladder.GraphicsModel;
+using DorleRio.PlcStudio.Compiler;
+using DorleRio.PlcStudio.Runtime.Modbus;
+
+namespace DorleRio.PlcStudio.Runtime.VirtualPlc;
+
+/// <summary>
+/// Equality compares Response by array reference, not byte contents.
+/// </summary>
+public readonly record struct VirtualPlcModbusExchangeResult(
+    VirtualPlcCommunicationError Error,
+    byte[]? Response,
+    string Message)
+{
+    /// <summary>
+    /// Success depends on Error alone.
+    /// </summary>
+    public bool Success => Error == VirtualPlcCommunicationError.None;
+}

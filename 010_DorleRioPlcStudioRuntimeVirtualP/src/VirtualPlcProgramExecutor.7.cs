@@ -1,0 +1,335 @@
+namespace DorleRio.PlcStudio.Runtime.VirtualPlc;
+
+internal sealed partial class VirtualPlcProgramExecutor
+{
+    private static bool TryDecodeBitShiftInstruction(
+        ushort[] words,
+        int pos,
+        out Instruction instruction,
+        out int consumed)
+    {
+        // On failure the caller sees a default instruction and a one-word consumption, so callers
+        // must check the return value before using either.
+        instruction = default;
+        consumed = 1;
+        // Only the low 12 bits select the opcode; the top four bits of the instruction word are
+        // ignored here.
+        int op = words[pos] & 0x0FFF;
+
+        switch (op)
+        {
+            case 84:
+            case 86:
+            {
+                if (!TryDecodeOperandExtension(words, pos + 1, out BitOperand bitTarget, out int targetConsumed))
+                {
+                    return false;
+                }
+
+                // Each operand may have a variable length, so the start operand's position depends
+                // on how many words the target took.
+                int startPos = pos + 1 + targetConsumed;
+                if (!TryDecodeOperandExtension(words, startPos, out BitOperand bitStart, out int startConsumed))
+                {
+                    return false;
+                }
+
+                int tailPos = startPos + startConsumed;
+                // The length and count are fixed two-word values read back to back, so count
+                // always starts two words after length.
+                if (!TryDecodeValue2(words, tailPos, out ValueOperand length)
+                    || !TryDecodeValue2(words, tailPos + 2, out ValueOperand count))
+                {
+                    return false;
+                }
+
+                // Opcode 84 maps to the pulse variant; 86 is the only other value that reaches
+                // this line.
+                RuntimeOp runtimeOp = op == 84 ? RuntimeOp.BitShiftPulse : RuntimeOp.BitShiftPeriodic;
+                instruction = new Instruction(
+                    runtimeOp,
+                    pos * 2,
+                    BitTarget: bitTarget,
+                    WordArg: 0,
+                    ValueAddress: -1,
+                    DataAddress: -1,
+                    Value: CompareKind.Unsupported,
+                    InputShortValue: length,
+                    RightShortValue: count,
+                    InputIsImmediate: false,
+                    OutputShortValue: default,
+                    BitSource: bitStart);
+                // The opcode word, both bit operands, then two 2-word values. For example,
+                // single-word target and start give 1 + 1 + 1 + 4 = 7 words.
+                consumed = 1 + targetConsumed + startConsumed + 4;
+                return true;
+            }
+
+            default:
+                return false;
+        }
+    }
+
+    private static bool TryDecodeWordShiftInstruction(
+        ushort[] words,
+        int pos,
+        out Instruction instruction,
+        out int consumed)
+    {
+        instruction = default;
+        consumed = 1;
+        int op = words[pos] & 0x0FFF;
+
+        switch (op)
+        {
+            case 88:
+            case 90:
+            {
+                // The same operand decoder reads target and start, with isStart choosing which
+                // form it accepts. The decoders short-circuit, so a later one only runs after the
+                // earlier ones succeed.
+                if (!TryDecodeWordShiftOperand(words, pos + 1, isStart: false, out WordShiftOperand targetOperand, out int targetConsumed)
+                    || !TryDecodeWordShiftOperand(words, pos + 1 + targetConsumed, isStart: true, out WordShiftOperand startOperand, out int startConsumed)
+                    || !TryDecodeValue2(words, pos + 1 + targetConsumed + startConsumed, out ValueOperand length)
+                    || !TryDecodeValue2(words, pos + 3 + targetConsumed + startConsumed, out ValueOperand count))
+                {
+                    return false;
+                }
+
+                RuntimeOp runtimeOp = op == 88
+                    ? RuntimeOp.WordShiftPulse
+                    : RuntimeOp.WordShiftPeriodic;
+                // Word-shift data is spread over general Instruction fields: length goes in
+                // OutputShortValue and count in BitIndex, so the executor must read them from
+                // those slots.
+                instruction = new Instruction(
+                    runtimeOp,
+                    pos * 2,
+                    BitTarget: targetOperand.Bit,
+                    WordArg: 0,
+                    ValueAddress: -1,
+                    DataAddress: -1,
+                    Value: CompareKind.Unsupported,
+                    InputShortValue: targetOperand.Word,
+                    RightShortValue: startOperand.Word,
+                    InputIsImmediate: false,
+                    OutputShortValue: length,
+                    BitSource: startOperand.Bit,
+                    BitIndex: count,
+                    TargetStep: targetOperand.Step,
+                    SourceStep: startOperand.Step,
+                    TargetIndexKind: targetOperand.IndexKind,
+                    TargetIndexNumber: targetOperand.IndexNumber,
+                    SourceIndexKind: startOperand.IndexKind,
+                    SourceIndexNumber: startOperand.IndexNumber);
+                // The opcode word, both variable-length operands, then length and count at two
+                // words each.
+                consumed = 1 + targetConsumed + startConsumed + 4;
+                return true;
+            }
+
+            default:
+                return false;
+        }
+    }
+
+    private static bool TryDecodeRotateInstruction(
+        ushort[] words,
+        int pos,
+        out Instruction instruction,
+        out int consumed)
+    {
+        instruction = default;
+        consumed = 1;
+        int op = words[pos] & 0x0FFF;
+
+        // Even opcodes are the 16-bit rotate forms with fixed two-word operands. The odd opcode
+        // right after each one is its 32-bit form.
+        if (op is 76 or 78 or 80 or 82)
+        {
+            if (!TryDecodeAddress2(words, pos + 1, out ValueOperand target)
+                || !TryDecodeValue2(words, pos + 3, out ValueOperand count))
+            {
+                return false;
+            }
+
+            RuntimeOp runtimeOp = DecodeRotateOp(op);
+            instruction = new Instruction(
+                runtimeOp,
+                pos * 2,
+                InputShortValue: target,
+                RightShortValue: count,
+                InputIsImmediate: false);
+            // The opcode word, a two-word target and a two-word count.
+            consumed = 5;
+            return true;
+        }
+
+        if (op is 77 or 79 or 81 or 83)
+        {
+            if (!TryDecodeAddress4(words, pos + 1, out ValueOperand target, out int targetConsumed)
+                || !TryDecodeValue4(words, pos + 1 + targetConsumed, out ValueOperand count, out int countConsumed))
+            {
+                return false;
+            }
+
+            RuntimeOp runtimeOp = DecodeRotateOp(op);
+            instruction = new Instruction(
+                runtimeOp,
+                pos * 2,
+                InputShortValue: target,
+                RightShortValue: count,
+                InputIsImmediate: true);
+            consumed = 1 + targetConsumed + countConsumed;
+            return true;
+        }
+
+        return false;
+    }
+
+    private static bool TryDecodeArithmeticInstruction(
+        ushort[] words,
+        int pos,
+        out Instruction instruction,
+        out int consumed)
+    {
+        instruction = default;
+        consumed = 1;
+        int op = words[pos] & 0x0FFF;
+
+        switch (op)
+        {
+            case 64:
+            case 66:
+            {
+                if (!TryDecodeAddress2(words, pos + 1, out ValueOperand target))
+                {
+                    return false;
+                }
+
+                // 16-bit increment and decrement share RuntimeOp values with the 32-bit forms
+                // (65/67). Only InputIsImmediate separates the widths.
+                RuntimeOp runtimeOp = op == 64 ? RuntimeOp.Inc : RuntimeOp.Dec;
+                instruction = new Instruction(runtimeOp, pos * 2, InputShortValue: target);
+                // The opcode word plus a two-word target address.
+                consumed = 3;
+                return true;
+            }
+
+            case 65:
+            case 67:
+            {
+                if (!TryDecodeAddress4(words, pos + 1, out ValueOperand target, out int targetConsumed))
+                {
+                    return false;
+                }
+
+                RuntimeOp runtimeOp = op == 65 ? RuntimeOp.Inc : RuntimeOp.Dec;
+                instruction = new Instruction(
+                    runtimeOp,
+                    pos * 2,
+                    InputShortValue: target,
+                    InputIsImmediate: true);
+                consumed = 1 + targetConsumed;
+                return true;
+            }
+
+            case 56:
+            case 58:
+            case 60:
+            case 62:
+            {
+                // Operands are laid out as two source values followed by a destination address.
+                // The destination must decode as an address, not an immediate.
+                if (!TryDecodeValue2(words, pos + 1, out ValueOperand augend)
+                    || !TryDecodeValue2(words, pos + 3, out ValueOperand addend)
+                    || !TryDecodeAddress2(words, pos + 5, out ValueOperand sum))
+                {
+                    return false;
+                }
+
+                RuntimeOp runtimeOp = DecodeArithmeticOp(op);
+                instruction = new Instruction(
+                    runtimeOp,
+                    pos * 2,
+                    InputShortValue: augend,
+                    RightShortValue: addend,
+                    InputIsImmediate: false,
+                    OutputShortValue: sum);
+                // The opcode word plus three two-word operands: 1 + 2 + 2 + 2 = 7.
+                consumed = 7;
+                return true;
+            }
+
+            case 57:
+            case 59:
+            case 61:
+            case 63:
+            {
+                // The 32-bit operands vary in length, so each offset builds on the sizes consumed
+                // so far.
+                if (!TryDecodeValue4(words, pos + 1, out ValueOperand augend, out int augendConsumed)
+                    || !TryDecodeValue4(words, pos + 1 + augendConsumed, out ValueOperand addend, out int addendConsumed)
+                    || !TryDecodeAddress4(words, pos + 1 + augendConsumed + addendConsumed, out ValueOperand sum, out int sumConsumed))
+                {
+                    return false;
+                }
+
+                RuntimeOp runtimeOp = DecodeArithmeticOp(op);
+                instruction = new Instruction(
+                    runtimeOp,
+                    pos * 2,
+                    InputShortValue: augend,
+                    RightShortValue: addend,
+                    InputIsImmediate: true,
+                    OutputShortValue: sum);
+                // Adding up the actual operand sizes keeps the next instruction's position correct
+                // whatever encoding each operand used.
+                consumed = 1 + augendConsumed + addendConsumed + sumConsumed;
+                return true;
+            }
+
+            case 112:
+            {
+                if (!TryDecodeValue2(words, pos + 1, out ValueOperand source)
+                    || !TryDecodeAddress2(words, pos + 3, out ValueOperand destination))
+                {
+                    return false;
+                }
+
+                // The Move destination is stored in RightShortValue, not OutputShortValue as
+                // arithmetic uses, so the executor must read it from there.
+                instruction = new Instruction(
+                    RuntimeOp.Move,
+                    pos * 2,
+                    InputShortValue: source,
+                    RightShortValue: destination,
+                    InputIsImmediate: false);
+                // The opcode word, a two-word source and a two-word destination.
+                consumed = 5;
+                return true;
+            }
+
+            case 113:
+            {
+                if (!TryDecodeValue4(words, pos + 1, out ValueOperand source, out int sourceConsumed)
+                    || !TryDecodeAddress4(words, pos + 1 + sourceConsumed, out ValueOperand destination, out int destinationConsumed))
+                {
+                    return false;
+                }
+
+                instruction = new Instruction(
+                    RuntimeOp.Move,
+                    pos * 2,
+                    InputShortValue: source,
+                    RightShortValue: destination,
+                    InputIsImmediate: true);
+                consumed = 1 + sourceConsumed + destinationConsumed;
+                return true;
+            }
+
+            default:
+                return false;
+        }
+    }
+}
