@@ -205,7 +205,7 @@ public static class LadderAutomation
                         throw new ArgumentException("END 不允许通过单格编辑新增或移动。");
                     }
                     effectiveRow = session.CommitMnemonic(rowId, edit.Column, parsed,
-                        sourceElementId: row.Cells[edit.Column].Element?.ElementId).Item1;
+                        preserveElementId: row.Cells[edit.Column].Element?.ElementId).Item1;
                     break;
                 case "clear_instruction":
                     session.ClearInstruction(rowId, edit.Column); break;

@@ -1,5 +1,3 @@
-using DorleRio.PlcStudio.Domain.LadderGrid;
-
 namespace DorleRio.PlcStudio.Ladder;
 
 public sealed record LadderCsvInstruction(int Step, string Mnemonic, string Operand, string Comment)

@@ -47,7 +47,7 @@ public static partial class LadderCsvImporter
         {
             var old = rows[index].Cells.ToArray();
             var expanded = Enumerable.Range(0, newColumns)
-                .Select(column => column < oldColumns ? rows[index].Cells[column] : new LadderGridCell(column, null))
+                .Select(column => column < oldColumns ? rows[index].Cells[column] : new LadderGridCell(column, null, LadderWireConnections.None))
                 .ToArray();
             // A terminal instruction in the former last column moves to the new last
             // column; the columns it crosses are bridged with wire.

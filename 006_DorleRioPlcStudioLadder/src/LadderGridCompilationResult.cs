@@ -1,8 +1,8 @@
 namespace DorleRio.PlcStudio.Ladder;
 
 public sealed record LadderGridCompilationResult(
-    LadderGridProgram Program,
-    MitsubishiCsvExportResult Csv,
+    LadderGridProgram? Program,
+    MitsubishiCsvExportResult? Csv,
     IReadOnlyList<LadderGridDiagnostic> Diagnostics)
 {
     /// <summary>

@@ -304,8 +304,8 @@ public sealed class LadderGridEditorSession
 
         LadderGridRow sourceRowValue = program.Rows[sourceRow];
         LadderElement? contact = sourceRowValue.Cells[column].Element;
-        if (contact is null || contact.Kind is not (LadderElementKind.NormallyOpen or LadderElementKind.NormallyClosed
-            or LadderElementKind.RisingEdge or LadderElementKind.FallingEdge))
+        if (contact is null || contact.Kind is not (LadderElementKind.NormallyOpenContact or LadderElementKind.NormallyClosedContact
+            or LadderElementKind.RisingEdgeContact or LadderElementKind.FallingEdgeContact))
         {
             throw new InvalidOperationException("并联指令需要同列上方有触点，或选中触点后输入。");
         }
@@ -1116,7 +1116,7 @@ public sealed class LadderGridEditorSession
         // the row's SourceStep, or 0.
         LadderPointerLabel[] replacement = names.Select(name =>
                 row.PointerLabels.FirstOrDefault(label => label.Name == name)
-                ?? new LadderPointerLabel(name, row.SourceStep ?? 0)).ToArray();
+                ?? new LadderPointerLabel(name, row.SourceStep ?? 0, string.Empty)).ToArray();
 
         if (row.PointerLabels.SequenceEqual(replacement))
         {

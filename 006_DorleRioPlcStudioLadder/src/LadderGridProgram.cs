@@ -37,7 +37,7 @@ public sealed record LadderGridProgram(
         LadderGridRow.CreateRung(
             columns,
             string.Empty,
-            new[] { (columns - 1, LadderElement.Create(LadderElementKind.End)) })
+            new[] { (columns - 1, LadderElement.Create(LadderElementKind.End, string.Empty)) })
         with
         {
             SourceStep = sourceStep,

@@ -155,8 +155,8 @@ public static class LadderValidator
         ICollection<LadderDiagnostic> diagnostics)
     {
         // Only these four kinds need a Parameter; for every other kind the value is ignored.
-        if (element.Kind is LadderElementKind.Timer or LadderElementKind.Counter
-                               or LadderElementKind.Compare or LadderElementKind.Move)
+        if (element.Kind is LadderElementKind.TimerOnDelay or LadderElementKind.CounterUp
+                               or LadderElementKind.Comparison or LadderElementKind.Move)
         {
             if (string.IsNullOrWhiteSpace(element.Parameter))
             {
@@ -195,5 +195,5 @@ public static class LadderValidator
     /// </summary>
     private static bool IsOutput(LadderElementKind kind)
         => kind is LadderElementKind.Coil or LadderElementKind.SetCoil or LadderElementKind.ResetCoil
-            or LadderElementKind.Timer or LadderElementKind.Counter or LadderElementKind.Move;
+            or LadderElementKind.TimerOnDelay or LadderElementKind.CounterUp or LadderElementKind.Move;
 }

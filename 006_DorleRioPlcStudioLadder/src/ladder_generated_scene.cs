@@ -6,11 +6,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
 using System.Text.RegularExpressions;
-using DorleRio.PlcStudio.Domain.Diagnostics;
 using DorleRio.PlcStudio.Domain.Engineering;
-using DorleRio.PlcStudio.Domain.Format;
-using DorleRio.PlcStudio.Domain.Instructions;
-using DorleRio.PlcStudio.Domain.Validation;
 using DorleRio.PlcStudio.Ladder;
 namespace DorleRio.PlcStudio.Ladder {
     /// <summary>Describes a one-dimensional ARRAY[lower..upper] OF scalar element type using an independently represented inclusive range.</summary>

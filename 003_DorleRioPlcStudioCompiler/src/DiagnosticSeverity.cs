@@ -1,0 +1,8 @@
+namespace DorleRio.PlcStudio.Compiler;
+
+public enum DiagnosticSeverity
+{
+    Info,
+    Warning,
+    Error
+}

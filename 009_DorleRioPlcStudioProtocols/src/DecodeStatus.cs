@@ -1,0 +1,8 @@
+namespace DorleRio.PlcStudio.Protocols;
+
+public enum DecodeStatus
+{
+    Complete,
+    NeedMoreData,
+    Invalid
+}
