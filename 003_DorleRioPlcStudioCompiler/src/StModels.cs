@@ -26,3 +26,8 @@ public sealed record StCompilation(
     Ladder.MitsubishiCsvExportResult Csv,
     IReadOnlyList<StInstructionLocation> Locations,
     IReadOnlyList<string> TemporaryDevices);
+
+/// <summary>
+/// 链接后程序中的一步对应的ST程序及源码行列。
+/// </summary>
+public sealed record StProgramLocation(Guid ProgramId, string ProgramName, int Step, int Line, int Column);
