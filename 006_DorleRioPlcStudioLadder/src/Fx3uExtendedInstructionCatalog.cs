@@ -34,7 +34,6 @@ public static class Fx3uExtendedInstructionCatalog
         ("外部设备 I/O", true, "TKY:3:D HKY:4:D DSW:4 SEGD:2:P SEGL:3 ARWS:4 PR:2 FROM:4:DP TO:4:DP"),
         ("外部设备通信", false, "CCD:3:P PID:4"),
         ("外部设备通信", true, "RS:4 VRRD:2:P VRSC:2:P RS2:5 IVCK:4 IVDR:4 IVRD:4 IVWR:4 IVBWR:4 IVMC:5 ADPRW:5"),
-        ("浮点数运算", false, "INT:2:P"),
         ("定位控制", true, "DSZR:4 DVIT:4:D DTBL:2 DABS:3 ZRN:4:D PLSV:3:D DRVI:4:D DRVA:4:D"),
         ("外部设备", false, "COMRD:2:P DUTY:3 CRC:3:P DHCMOV:3"),
         ("外部设备", true, "RD3A:3:P WR3A:3:P"),

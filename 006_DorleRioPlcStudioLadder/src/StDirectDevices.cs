@@ -7,8 +7,8 @@ namespace DorleRio.PlcStudio.Ladder;
 /// </summary>
 public static partial class StDirectDevices
 {
-    // 依次匹配：块注释 (* *)、行注释 //、字符串 '...' 或 "..."，以及由字母、数字、下划线和点组成的单词。
-    [GeneratedRegex(@"\(\*[\s\S]*?(?:\*\)|$)|//[^\r\n]*|'[^']*'?|""[^""]*""?|[\p{L}\p{N}_.]+", RegexOptions.CultureInvariant)]
+    // 依次匹配：块注释 (* *)、行注释 //、字符串 '...' 或 "..."（$ 转义下一字符），以及由字母、数字、下划线和点组成的单词。
+    [GeneratedRegex(@"\(\*[\s\S]*?(?:\*\)|$)|//[^\r\n]*|'(?:\$[\s\S]|[^'$])*'?|""(?:\$[\s\S]|[^""$])*""?|[\p{L}\p{N}_.]+", RegexOptions.CultureInvariant)]
     private static partial Regex TokenPattern();
 
     // X/Y 编号为八进制，其余软元件为十进制；可带 K 位数与 Z/V 变址，D 寄存器可带 .位号 (0-F)。

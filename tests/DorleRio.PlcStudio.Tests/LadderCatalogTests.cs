@@ -59,7 +59,7 @@ public class LadderCatalogTests
         const string source = """
             (* X1 Y2 *) // Y7
             IF x0 AND NOT M100 THEN D200 := D200 + K4M0; D100.F := TRUE; END_IF;
-            msg := 'Y0'; Motor1 := X8; A_D0 := T5 + C3;
+            msg := 'Y0$'Y1'; Motor1 := X8; A_D0 := T5 + C3;
             """;
         Assert.Equal(["X0", "M100", "D200", "K4M0", "D100.F", "T5", "C3"], StDirectDevices.Scan(source));
     }
