@@ -32,8 +32,8 @@ public static partial class StLadderCompiler
         }
     }
 
-    [GeneratedRegex(@"^D[0-9]+$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
-    private static partial Regex WordDevice();
+    [GeneratedRegex(@"^[DE][0-9]+$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
+    private static partial Regex DotToken();
     [GeneratedRegex(@"^K[1-8][XYMS][0-9]+$", RegexOptions.CultureInvariant)]
     private static partial Regex BitGroup();
 
@@ -92,8 +92,9 @@ public static partial class StLadderCompiler
             {
                 kind = 'i';
                 while (i < s.Length && (char.IsLetterOrDigit(s[i]) || s[i] == '_')) i++;
-                // 字软元件的位：D10.3
-                if (i + 1 < s.Length && s[i] == '.' && char.IsAsciiHexDigit(s[i + 1]) && WordDevice().IsMatch(s[start..i])) i += 2;
+                // 字软元件的位 D10.3 与实数常数 E1.5
+                if (i + 1 < s.Length && s[i] == '.' && char.IsAsciiHexDigit(s[i + 1]) && DotToken().IsMatch(s[start..i]))
+                    for (i += 2; c is 'E' or 'e' && i < s.Length && char.IsAsciiDigit(s[i]); i++) { }
             }
             else if (char.IsAsciiDigit(c))
             {
@@ -607,7 +608,10 @@ public static partial class StLadderCompiler
             var width = Bits(type) == 16 ? 1 : 2;
             switch (e.Kind)
             {
-                case "n": return (type == "REAL" ? "E" : "K") + e.Text;
+                case "n":
+                    if (Bits(type) == 16 && long.Parse(e.Text, CultureInfo.InvariantCulture) is < short.MinValue or > ushort.MaxValue)
+                        throw Error(e.At, $"常数 {e.Text} 超出 {type} 范围。");
+                    return (type == "REAL" ? "E" : "K") + e.Text;
                 case "r": return "E" + e.Text;
                 case "i":
                     NumType(e);

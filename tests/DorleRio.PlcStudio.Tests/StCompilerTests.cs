@@ -66,10 +66,25 @@ public class StCompilerTests
     }
 
     [Theory]
+    [InlineData("CASE count OF 1, 2: run := TRUE; 3..5: run := FALSE; END_CASE;",
+        "LD<> D500 K1|AND<> D500 K2|CJ P1|LD M8000|OUT M3842|LD M8000|CJ P0|P1|LD< D500 K3|OR> D500 K5|CJ P2|LD M8001|OUT M3842|LD M8000|CJ P0|P2|P0|END")]
+    [InlineData("WHILE count < 10 DO count := count + 1; END_WHILE;", "P0|LD>= D500 K10|CJ P1|LD M8000|ADD D500 K1 D500|CJ P0|P1|END")]
+    [InlineData("REPEAT count := count - 1; UNTIL count <= 0 END_REPEAT;", "P0|LD M8000|SUB D500 K1 D500|LD> D500 K0|CJ P0|P1|END")]
+    [InlineData("run := start XOR stop;", "LD M3840|ANI M3841|LDI M3840|AND M3841|ORB|OUT M3842|END")]
+    [InlineData("count := count * 3 MOD 4;", "LD M8000|MUL D500 K3 D529|DIV D529 K4 D527|MOV D528 D500|END")]
+    public void ControlFlowAndOperatorsGiveInstructionRows(string text, string expected)
+    {
+        var result = Compile(text, out _);
+        Assert.True(result.Succeeded, result.Diagnostic?.Message);
+        Assert.Equal(expected, string.Join("|", result.Compilation!.Csv.Instructions.Select(r => r.DisplayText)));
+    }
+
+    [Theory]
     [InlineData("run := TRUE;\n  count := nothing + 1;", 2, 12, "未定义标签 nothing")]
     [InlineData("IF start THEN\n    run := count;\nEND_IF;", 2, 12, "类型不匹配")]
     [InlineData("total := speed + count;", 1, 16, "类型不匹配")]
     [InlineData("maxCount := 5;", 1, 1, "不能写入")]
+    [InlineData("count := 70000 + count;", 1, 10, "超出 INT 范围")]
     [InlineData("ADD(start, count, 1, X0);", 1, 22, "不能写入")]
     [InlineData("WHILE start DO\n  run := TRUE;\n", 3, 1, "缺少 END_WHILE")]
     public void ErrorsCarryLineAndColumn(string text, int line, int column, string message)
