@@ -83,6 +83,27 @@ public class FxMachineCodeTests
     }
 
     [Theory]
+    [InlineData("FX3004", "0 LD X0", "2 END")]
+    [InlineData("FX3005", "0 END", "1 LD X0")]
+    [InlineData("FX3006", "0 LD X0")]
+    public void ProgramShapeErrorsGiveDiagnostics(string code, params string[] lines)
+    {
+        var rows = lines.Select(line => line.Split(' ', 2))
+            .Select(parts => MitsubishiSevenColumnCsvExporter.ParseEditedRow(int.Parse(parts[0]), "", parts[1])).ToList();
+        var result = Fx3uMachineCodeCompiler.Compile(rows);
+        Assert.Null(result.ProgramImage);
+        Assert.Equal(code, result.Diagnostics[0].Code);
+    }
+
+    [Fact]
+    public void ProgramOver64000BytesIsRefused()
+    {
+        var rows = Enumerable.Range(0, 32_000).Select(step => new MitsubishiCsvInstructionRow(step, "", "NOP", [], ""))
+            .Append(new MitsubishiCsvInstructionRow(32_000, "", "END", [], "")).ToList();
+        Assert.Contains(Fx3uMachineCodeCompiler.Compile(rows).Diagnostics, d => d.Code == "FX3007");
+    }
+
+    [Theory]
     [InlineData(new byte[] { 0x00, 0x24 })]
     [InlineData(new byte[] { 0x01, 0x00, 0x0F, 0x00 })]
     public void UndecodableImagesFail(byte[] image)
