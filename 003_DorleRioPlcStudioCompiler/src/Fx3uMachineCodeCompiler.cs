@@ -244,7 +244,9 @@ public static class Fx3uMachineCodeCompiler
         if (operands.Length != function.OperandCount)
             return (Operand, $"需要 {function.OperandCount} 个操作数");
         ushort opcode = (ushort)((0x10 + 2 * function.Fnc + (isDouble ? 1 : 0)) | (pulse ? 0x1000 : 0));
-        Fx3uGeneralMachineCodeRules.ByOpcode.TryGetValue((ushort)(opcode & 0x0FFF), out var rule);
+        // 32 位形式没有自己的规则时按 16 位形式的操作数种类检查。
+        if (!Fx3uGeneralMachineCodeRules.ByOpcode.TryGetValue((ushort)(opcode & 0x0FFF), out var rule))
+            Fx3uGeneralMachineCodeRules.ByOpcode.TryGetValue((ushort)(opcode & 0x0FFE), out rule);
         words.Add(opcode);
         for (int i = 0; i < operands.Length; i++)
         {
