@@ -19,7 +19,14 @@ public enum VirtualPlcSerialAcquireResult
 {
     Acquired,
     Busy,
-    NotReady
+    NotReady,
+    Success = Acquired,
+    Succeeded = Acquired,
+    InvalidChannel,
+    NotConfigured,
+    TransportUnavailable,
+    Error,
+    TransportError
 }
 
 /// <summary>
@@ -36,7 +43,15 @@ internal enum VirtualPlcPulseCommandMode
     Home,
     DualSignalHome,
     InterruptFeed,
-    Manual
+    Manual,
+    // Names the axis bank and the executor use for the modes above.
+    Position = FixedCount,
+    Relative = RelativePosition,
+    Absolute = AbsolutePosition,
+    HomeFast = Home,
+    HomeHigh = DualSignalHome,
+    Jog = DualSignalHome,
+    SequenceJog = InterruptFeed
 }
 
 internal enum VirtualPlcHighSpeedCounterMode

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Globalization;
-using DorleRio.PlcStudio.Application.Models;
 
 namespace DorleRio.PlcStudio.Runtime.VirtualPlc;
 

@@ -1,9 +1,4 @@
-using DorleRio.PlcStudio.Application.Monitoring;
-using DorleRio.PlcStudio.Application.Online;
-using DorleRio.PlcStudio.Application.Writing;
-using DorleRio.PlcStudio.Ladder.GraphicsModel;
 using DorleRio.PlcStudio.Compiler;
-using DorleRio.PlcStudio.Runtime.Modbus;
 
 namespace DorleRio.PlcStudio.Runtime.VirtualPlc;
 

@@ -450,7 +450,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 
     private static bool IsScanControlSensitiveLogic(RuntimeOp code) =>
         code is (>= RuntimeOp.Ld and <= RuntimeOp.Mps)
-            or (>= RuntimeOp.LdEqual and <= RuntimeOp.OrGreaterOrEqual);
+            or (>= RuntimeOp.CompareLd and <= RuntimeOp.CompareOr);
 
     private static void ClearActiveStlStates(
         VirtualPlcMemory memory,
@@ -488,7 +488,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 
     private static ushort ReadInt16(VirtualPlcMemory memory, ValueOperand operand)
     {
-        operand = ResolveValueOperand(memory, operand, singleWordFloatRaw: false);
+        operand = ResolveValueOperand(memory, operand, isDouble: false);
         return operand.Area switch
         {
             ValueArea.Constant => unchecked((ushort)operand.Literal),
@@ -507,7 +507,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 
     private static int ReadInt32(VirtualPlcMemory memory, ValueOperand operand)
     {
-        operand = ResolveValueOperand(memory, operand, singleWordFloatRaw: true);
+        operand = ResolveValueOperand(memory, operand, isDouble: true);
         if (operand.Area == ValueArea.Constant)
         {
             return operand.Literal;
@@ -541,7 +541,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 
     private static void WriteInt16(VirtualPlcMemory memory, ValueOperand operand, ushort value)
     {
-        operand = ResolveValueOperand(memory, operand, singleWordFloatRaw: false);
+        operand = ResolveValueOperand(memory, operand, isDouble: false);
         switch (operand.Area)
         {
             case ValueArea.BitGroup:
@@ -564,7 +564,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 
     private static void WriteInt32(VirtualPlcMemory memory, ValueOperand operand, int value)
     {
-        operand = ResolveValueOperand(memory, operand, singleWordFloatRaw: true);
+        operand = ResolveValueOperand(memory, operand, isDouble: true);
         if (operand.Area == ValueArea.BitGroup)
         {
             WriteBitGroup32(memory, operand.Bit, 0, operand.BitWidth, unchecked((uint)value));
@@ -588,7 +588,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 
     private static float ReadFloat32(VirtualPlcMemory memory, ValueOperand operand)
     {
-        operand = ResolveValueOperand(memory, operand, singleWordFloatRaw: true);
+        operand = ResolveValueOperand(memory, operand, isDouble: true);
         if (operand.Area == ValueArea.Constant)
         {
             // MOVP preserves numeric values; only raw literal kinds — including raw D data-table float bits — name bits.

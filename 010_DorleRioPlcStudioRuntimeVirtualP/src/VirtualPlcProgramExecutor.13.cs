@@ -1,7 +1,4 @@
 using System.Runtime.CompilerServices;
-using DorleRio.PlcStudio.Compiler.Interpreting;
-using DorleRio.PlcStudio.Ladder.Model;
-using DorleRio.PlcStudio.Ladder.Serialization;
 
 namespace DorleRio.PlcStudio.Runtime.VirtualPlc
 {
@@ -770,7 +767,7 @@ namespace DorleRio.PlcStudio.Runtime.VirtualPlc
             {
                 // An unsupported channel number reports its error on channel 2, so the error flags
                 // always land on a real channel.
-                SetRs2CommunicationError(memory, IsSupportedCommunicationChannel(requestedChannel) ? requestedChannel : 2, connectionFailed: false);
+                SetRs2CommunicationError(memory, IsSupportedCommunicationChannel(requestedChannel) ? requestedChannel : 2, timeout: false);
                 return;
             }
 
@@ -799,7 +796,7 @@ namespace DorleRio.PlcStudio.Runtime.VirtualPlc
 
                 if (acquire != VirtualPlcSerialAcquireResult.Succeeded)
                 {
-                    SetRs2CommunicationError(memory, requestedChannel, connectionFailed: false);
+                    SetRs2CommunicationError(memory, requestedChannel, timeout: false);
                     return;
                 }
 
@@ -829,7 +826,7 @@ namespace DorleRio.PlcStudio.Runtime.VirtualPlc
                 // after the error flags are raised.
                 if (!frame)
                 {
-                    SetRs2CommunicationError(memory, existing.Channel, connectionFailed: false);
+                    SetRs2CommunicationError(memory, existing.Channel, timeout: false);
                 }
                 else
                 {
@@ -875,7 +872,7 @@ namespace DorleRio.PlcStudio.Runtime.VirtualPlc
             {
                 if (!TryWriteRs2Payload(memory, instruction.Third, payload, byteMode))
                 {
-                    SetRs2CommunicationError(memory, existing.Channel, connectionFailed: false);
+                    SetRs2CommunicationError(memory, existing.Channel, timeout: false);
                     return;
                 }
 
@@ -893,7 +890,7 @@ namespace DorleRio.PlcStudio.Runtime.VirtualPlc
             // A timeout raises the connection-failed error and throws away the partial frame.
             if (existing.ReceiveBuffer.Count > 0 && existing.IdleElapsedMs >= timeout)
             {
-                SetRs2CommunicationError(memory, existing.Channel, connectionFailed: true);
+                SetRs2CommunicationError(memory, existing.Channel, timeout: true);
                 existing.ReceiveBuffer.Clear();
                 existing.IdleElapsedMs = 0;
             }

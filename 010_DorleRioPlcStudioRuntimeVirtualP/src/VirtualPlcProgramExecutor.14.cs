@@ -1,8 +1,5 @@
 namespace DorleRio.PlcStudio.Runtime.VirtualPlc;
 
-using DorleRio.PlcStudio.Application.Evidence;
-using DorleRio.PlcStudio.Application.Ladder;
-using DorleRio.PlcStudio.Compiler.Cli;
 using DorleRio.PlcStudio.Ladder;
 
 internal sealed partial class VirtualPlcProgramExecutor
@@ -131,7 +128,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         }
 
         var elementOperand = transfer == 0 ? operand : OffsetOperand(operand, transfer * 2);
-        resolved = ResolveValueOperand(memory, elementOperand, allowFirmwareBit: true);
+        resolved = ResolveValueOperand(memory, elementOperand, isDouble: true);
         if (resolved.Area == ValueArea.BitGroup)
         {
             // A bit group must span at least 32 bits, and X bits cannot be written.
@@ -142,7 +139,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 
         // Both words of the double must be addressable.
         return IsAddressableWordOperand(resolved) &&
-               IsAddressableWordOperand(ResolveValueOperand(memory, OffsetOperand(resolved, 1), allowFirmwareBit: false));
+               IsAddressableWordOperand(ResolveValueOperand(memory, OffsetOperand(resolved, 1), isDouble: false));
     }
 
     private void ExecuteAdprw(
@@ -747,7 +744,7 @@ internal sealed partial class VirtualPlcProgramExecutor
     /// </summary>
     private void ExecuteAlarmSet(VirtualPlcMemory memory, Instruction instruction, bool enabled, double elapsedMs)
     {
-        var timerOperand = ResolveValueOperand(memory, instruction.Left, allowFirmwareBit: false);
+        var timerOperand = ResolveValueOperand(memory, instruction.Left, isDouble: false);
         if (timerOperand.Area != ValueArea.Timer || timerOperand.Index is < 0 or > 511)
         {
             memory.SetM(8067, true);

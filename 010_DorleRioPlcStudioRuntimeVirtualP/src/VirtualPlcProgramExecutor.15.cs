@@ -225,8 +225,8 @@ internal sealed partial class VirtualPlcProgramExecutor
         }
 
         if (!(instruction.IsDouble
-            ? TryResolveDoubleTransferOperand(memory, instruction.Left, 0, allowWrite: true, out ValueOperand destination)
-            : TryResolveTransferOperand(memory, instruction.Left, 0, allowWrite: true, out destination)))
+            ? TryResolveDoubleTransferOperand(memory, instruction.Left, 0, writable: true, out ValueOperand destination)
+            : TryResolveTransferOperand(memory, instruction.Left, 0, writable: true, out destination)))
         {
             SetOperationRangeError(memory);
             return;
@@ -326,8 +326,8 @@ internal sealed partial class VirtualPlcProgramExecutor
         }
 
         if (!(instruction.IsDouble
-            ? TryResolveDoubleTransferOperand(memory, instruction.Left, 0, allowWrite: true, out ValueOperand destinationValue)
-            : TryResolveTransferOperand(memory, instruction.Left, 0, allowWrite: true, out destinationValue)))
+            ? TryResolveDoubleTransferOperand(memory, instruction.Left, 0, writable: true, out ValueOperand destinationValue)
+            : TryResolveTransferOperand(memory, instruction.Left, 0, writable: true, out destinationValue)))
         {
             SetOperationRangeError(memory);
             return;
@@ -601,7 +601,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 
     private void ExecutePid(VirtualPlcMemory memory, Instruction instruction, bool enabled, double elapsedMs)
     {
-        if (!TryResolveTransferOperand(memory, instruction.Fourth, 0, allowWrite: true, out ValueOperand output))
+        if (!TryResolveTransferOperand(memory, instruction.Fourth, 0, writable: true, out ValueOperand output))
         {
             SetOperationRangeError(memory);
             return;
@@ -620,7 +620,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         ValueOperand[] operands = new ValueOperand[30];
         for (int i = 0; i < operands.Length; i++)
         {
-            if (!TryResolveTransferOperand(memory, instruction.Third, i, allowWrite: true, out operands[i]))
+            if (!TryResolveTransferOperand(memory, instruction.Third, i, writable: true, out operands[i]))
             {
                 SetOperationRangeError(memory);
                 return;
@@ -892,7 +892,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         ValueOperand[] operands = new ValueOperand[9];
         for (int i = 0; i < operands.Length; i++)
         {
-            if (!TryResolveTransferOperand(memory, start, i, allowWrite: false, out operands[i]))
+            if (!TryResolveTransferOperand(memory, start, i, writable: false, out operands[i]))
             {
                 return false;
             }

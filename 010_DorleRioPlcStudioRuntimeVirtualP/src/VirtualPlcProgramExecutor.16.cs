@@ -15,7 +15,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         // Dropping the stored value on disable means crossing detection starts over from scratch
         // after the next enable.
         if (!enabled) { _highSpeedCompareStates.Remove(instruction.OffsetBytes); return; }
-        var source = ResolveValueOperand(memory, instruction.Third, noWrite: true);
+        var source = ResolveValueOperand(memory, instruction.Third, isDouble: true);
         // Only counters 235 to 240 are accepted; they map to bank slots 0 to 5. Any other operand
         // gives slot -1 and a range error.
         int counterIndex = source.Area == ValueArea.Counter && source.Index is >= 235 and <= 240 ? source.Index - 235 : -1;
@@ -79,7 +79,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         {
             // Every destination is resolved before any write, so a range error never leaves a
             // partly written string.
-            if (!TryResolveTransferOperand(memory, instruction.Right, index * step, noWrite: true, out destinations[index]))
+            if (!TryResolveTransferOperand(memory, instruction.Right, index * step, writable: true, out destinations[index]))
             {
                 SetOperationRangeError(memory);
                 return;
@@ -137,8 +137,8 @@ internal sealed partial class VirtualPlcProgramExecutor
             // Each step uses two consecutive table entries (limit, then next), so step i begins at
             // entry 2*i.
             int entry = index * 2;
-            if (!TryResolveTransferOperand(memory, instruction.Left, entry * limitStep, noWrite: false, out var limit) ||
-                !TryResolveTransferOperand(memory, instruction.Left, (entry + 1) * limitStep, noWrite: false, out var next))
+            if (!TryResolveTransferOperand(memory, instruction.Left, entry * limitStep, writable: false, out var limit) ||
+                !TryResolveTransferOperand(memory, instruction.Left, (entry + 1) * limitStep, writable: false, out var next))
             {
                 SetOperationRangeError(memory);
                 return;
@@ -176,8 +176,8 @@ internal sealed partial class VirtualPlcProgramExecutor
             return;
         }
         int valueStep = TransferElementStep(instruction.Right);
-        if (!TryResolveTransferOperand(memory, instruction.Right, 0, noWrite: true, out var counter) ||
-            !TryResolveTransferOperand(memory, instruction.Right, valueStep, noWrite: true, out var index))
+        if (!TryResolveTransferOperand(memory, instruction.Right, 0, writable: true, out var counter) ||
+            !TryResolveTransferOperand(memory, instruction.Right, valueStep, writable: true, out var index))
         {
             SetOperationRangeError(memory);
             return;
@@ -197,7 +197,7 @@ internal sealed partial class VirtualPlcProgramExecutor
             return;
         }
         int limitStep = TransferElementStep(instruction.Left);
-        if (!TryResolveTransferOperand(memory, instruction.Left, step * limitStep, noWrite: false, out var limit))
+        if (!TryResolveTransferOperand(memory, instruction.Left, step * limitStep, writable: false, out var limit))
         {
             SetOperationRangeError(memory);
             return;
@@ -228,8 +228,8 @@ internal sealed partial class VirtualPlcProgramExecutor
     {
         // The first element of the left operand receives the set value and the next element
         // receives the current value.
-        if (!TryResolveTransferOperand(memory, instruction.Left, 0, noWrite: true, out var setResult) ||
-            !TryResolveTransferOperand(memory, instruction.Left, TransferElementStep(instruction.Left), noWrite: true, out var currentResult))
+        if (!TryResolveTransferOperand(memory, instruction.Left, 0, writable: true, out var setResult) ||
+            !TryResolveTransferOperand(memory, instruction.Left, TransferElementStep(instruction.Left), writable: true, out var currentResult))
         {
             _ttmrStates.Remove(instruction.OffsetBytes);
             SetOperationRangeError(memory);
@@ -277,7 +277,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         bool enabled,
         double elapsedMs)
     {
-        var currentOperand = ResolveValueOperand(memory, instruction.Left, noWrite: false);
+        var currentOperand = ResolveValueOperand(memory, instruction.Left, isDouble: false);
         var firstOutput = ResolveIndexedBit(memory, instruction.Bit, instruction.Bit.IndexKind, instruction.Bit.IndexNumber);
         // Only timer indexes 0 to 511 are accepted, with four writable output bits.
         if (currentOperand.Area != ValueArea.Timer || currentOperand.Index is < 0 or > 511 ||
@@ -287,7 +287,7 @@ internal sealed partial class VirtualPlcProgramExecutor
             SetOperationRangeError(memory);
             return;
         }
-        int setTime = Math.Max(0, (short)ReadInt16(memory, instruction.Right));
+        int setTime = Math.Max(0, (int)(short)ReadInt16(memory, instruction.Right));
         int baseMs = GetTimerBaseMilliseconds(currentOperand.Index);
         // The state is created only if the instruction is enabled or one of its four outputs is
         // already on. That way, outputs retained across a restart still finish their off-delay.
@@ -380,8 +380,8 @@ internal sealed partial class VirtualPlcProgramExecutor
     private static void ExecuteRamp(VirtualPlcMemory memory, Instruction instruction, bool enabled)
     {
         int counterStep = TransferElementStep(instruction.Third);
-        if (!TryResolveTransferOperand(memory, instruction.Third, 0, noWrite: true, out var output) ||
-            !TryResolveTransferOperand(memory, instruction.Third, counterStep, noWrite: true, out var counter))
+        if (!TryResolveTransferOperand(memory, instruction.Third, 0, writable: true, out var output) ||
+            !TryResolveTransferOperand(memory, instruction.Third, counterStep, writable: true, out var counter))
         {
             SetOperationRangeError(memory);
             return;
@@ -709,7 +709,7 @@ internal sealed partial class VirtualPlcProgramExecutor
             SetOperationRangeError(memory);
             return;
         }
-        var pointer = ResolveValueOperand(memory, instruction.Right, noWrite: false);
+        var pointer = ResolveValueOperand(memory, instruction.Right, isDouble: false);
         if (!IsWritableWordOrBitGroup(pointer))
         {
             SetOperationRangeError(memory);
@@ -732,7 +732,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         // Data follows the pointer word, so entry n sits n elements after it.
         int element = currentPointer + 1;
         int step = TransferElementStep(pointer);
-        if (!TryResolveTransferOperand(memory, pointer, element * step, noWrite: true, out var destination))
+        if (!TryResolveTransferOperand(memory, pointer, element * step, writable: true, out var destination))
         {
             SetOperationRangeError(memory);
             return;
@@ -745,8 +745,8 @@ internal sealed partial class VirtualPlcProgramExecutor
     {
         memory.SetM(8020, false);
         int depth = (short)ReadInt16(memory, instruction.Third);
-        var pointer = ResolveValueOperand(memory, instruction.Left, noWrite: false);
-        var output = ResolveValueOperand(memory, instruction.Right, noWrite: false);
+        var pointer = ResolveValueOperand(memory, instruction.Left, isDouble: false);
+        var output = ResolveValueOperand(memory, instruction.Right, isDouble: false);
         if (depth is <= 1 or >= 513 || !IsWritableWordOrBitGroup(pointer) || !IsWritableWordOrBitGroup(output))
         {
             SetOperationRangeError(memory);
@@ -770,7 +770,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         // out and the rest move down by one.
         for (int index = 0; index < depth - 1; index++)
         {
-            if (!TryResolveTransferOperand(memory, pointer, (index + 1) * step, noWrite: true, out sources[index]))
+            if (!TryResolveTransferOperand(memory, pointer, (index + 1) * step, writable: true, out sources[index]))
             {
                 SetOperationRangeError(memory);
                 return;
@@ -790,8 +790,8 @@ internal sealed partial class VirtualPlcProgramExecutor
     {
         memory.SetM(8020, false);
         int depth = (short)ReadInt16(memory, instruction.Third);
-        var pointer = ResolveValueOperand(memory, instruction.Left, noWrite: false);
-        var output = ResolveValueOperand(memory, instruction.Right, noWrite: false);
+        var pointer = ResolveValueOperand(memory, instruction.Left, isDouble: false);
+        var output = ResolveValueOperand(memory, instruction.Right, isDouble: false);
         if (depth is <= 1 or >= 513 || !IsWritableWordOrBitGroup(pointer) || !IsWritableWordOrBitGroup(output))
         {
             SetOperationRangeError(memory);
@@ -812,7 +812,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         // data is moved.
         int element = currentPointer;
         int step = TransferElementStep(pointer) * element;
-        if (!TryResolveTransferOperand(memory, pointer, step, noWrite: false, out var source))
+        if (!TryResolveTransferOperand(memory, pointer, step, writable: false, out var source))
         {
             SetOperationRangeError(memory);
             return;
@@ -826,8 +826,8 @@ internal sealed partial class VirtualPlcProgramExecutor
 
     private static void ExecuteDataTableDelete(VirtualPlcMemory memory, Instruction instruction)
     {
-        var countOperand = ResolveValueOperand(memory, instruction.Right, noWrite: false);
-        var output = ResolveValueOperand(memory, instruction.Left, noWrite: false);
+        var countOperand = ResolveValueOperand(memory, instruction.Right, isDouble: false);
+        var output = ResolveValueOperand(memory, instruction.Left, isDouble: false);
         int count = IsAddressableWordOperand(countOperand)
             ? (short)ReadInt16(memory, countOperand)
             : -1;

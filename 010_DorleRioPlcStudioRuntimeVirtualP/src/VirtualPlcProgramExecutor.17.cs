@@ -4,7 +4,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 {
     private static void ExecuteDataTableInsert(VirtualPlcMemory memory, Instruction instruction)
     {
-        var counter = ResolveValueOperand(memory, instruction.Right, forWrite: false);
+        var counter = ResolveValueOperand(memory, instruction.Right, isDouble: false);
         var count = IsAddressableWordOperand(counter) ? unchecked((short)ReadInt16(memory, counter)) : -1;
         var insertedValue = unchecked((short)ReadInt16(memory, instruction.Third));
         // The insert position is 1-based and may be one past the end to append. Example: count 3
@@ -53,7 +53,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         int elementOffset,
         out ValueOperand element)
     {
-        element = ResolveValueOperand(memory, OffsetOperand(table, elementOffset), forWrite: false);
+        element = ResolveValueOperand(memory, OffsetOperand(table, elementOffset), isDouble: false);
         return IsAddressableWordOperand(element);
     }
     private static bool IsWritableWordOrBitGroup(ValueOperand operand)
@@ -70,7 +70,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         out ValueOperand resolved)
     {
         var offset = transfer == 0 ? operand : OffsetTransferOperand(operand, transfer);
-        resolved = ResolveValueOperand(memory, offset, forWrite: false);
+        resolved = ResolveValueOperand(memory, offset, isDouble: false);
         return writable ? IsWritableWordOrBitGroup(resolved) : IsAddressableWordOperand(resolved) ||
             resolved.Area == ValueArea.BitGroup && resolved.Bit.IsValid;
     }
@@ -951,7 +951,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         for (var offset = 0; offset < 50; offset++)
         {
             var address = offset == 0 ? source : OffsetOperand(source, offset);
-            var resolved = ResolveValueOperand(memory, address, forWrite: false);
+            var resolved = ResolveValueOperand(memory, address, isDouble: false);
             if (!IsAddressableWordOperand(resolved))
             {
                 bytes = Array.Empty<byte>();

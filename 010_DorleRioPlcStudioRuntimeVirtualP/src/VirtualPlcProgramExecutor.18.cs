@@ -281,7 +281,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         for (var wordIndex = 0; wordIndex < wordCount; wordIndex++)
         {
             var word = wordIndex == 0 ? source : OffsetOperand(source, wordIndex);
-            var resolved = ResolveValueOperand(memory, word, readAccess: false);
+            var resolved = ResolveValueOperand(memory, word, isDouble: false);
             if (!IsAddressableWordOperand(resolved))
             {
                 return false;
@@ -311,7 +311,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         for (var wordIndex = 0; wordIndex < wordCount; wordIndex++)
         {
             var word = wordIndex == 0 ? destination : OffsetOperand(destination, wordIndex);
-            var resolved = ResolveValueOperand(memory, word, readAccess: false);
+            var resolved = ResolveValueOperand(memory, word, isDouble: false);
             if (!IsAddressableWordOperand(resolved))
             {
                 return false;
@@ -802,7 +802,7 @@ internal sealed partial class VirtualPlcProgramExecutor
     {
         if (!TryReadNullTerminatedAscii(memory, instruction.Left, out var bytes) ||
             bytes.Length is < 1 or > 24 ||
-            !TryResolveDoubleTransferOperand(memory, instruction.Right, 0, forWrite: true, out var destination))
+            !TryResolveDoubleTransferOperand(memory, instruction.Right, 0, writable: true, out var destination))
         {
             SetOperationRangeError(memory);
             return;

@@ -992,7 +992,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         var accelerationTime = memory.GetDRegister(statusBase + 8);
         var decelerationTime = memory.GetDRegister(statusBase + 9);
         // The longer of the acceleration and deceleration times is used, with a minimum of 30 ms.
-        return Math.Max(30, Math.Max(accelerationTime, decelerationTime));
+        return Math.Max(30, (int)Math.Max(accelerationTime, decelerationTime));
     }
 
     private static bool IsPulseAxisOutput(BitOperand output)

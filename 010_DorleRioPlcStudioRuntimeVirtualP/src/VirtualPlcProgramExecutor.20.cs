@@ -208,7 +208,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 
         // The left operand is the time window in milliseconds, at least 1, so the modulo below
         // never divides by zero.
-        var targetCount = instruction.IsDouble ? Math.Max(1, ReadInt32(memory, instruction.Left)) : Math.Max(1, (short)ReadInt16(memory, instruction.Left));
+        var targetCount = instruction.IsDouble ? Math.Max(1, ReadInt32(memory, instruction.Left)) : Math.Max(1, (int)(short)ReadInt16(memory, instruction.Left));
         // Operand layout from Right: the last full count, then the running count, then the
         // remaining time, each one word or one doubleword wide.
         var countOperand = OffsetOperand(instruction.Right, instruction.IsDouble ? 2 : 1);

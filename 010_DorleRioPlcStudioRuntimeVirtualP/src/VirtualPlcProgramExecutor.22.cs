@@ -1,7 +1,4 @@
 using System.Text.RegularExpressions;
-using DorleRio.PlcStudio.Application.VirtualPlc;
-using DorleRio.PlcStudio.Compiler.LadderToPlcCode;
-using DorleRio.PlcStudio.Ladder.Document;
 
 namespace DorleRio.PlcStudio.Runtime.VirtualPlc;
 
@@ -173,32 +170,5 @@ internal sealed partial class VirtualPlcProgramExecutor
             new(default, word);
     }
 
-    private readonly partial record struct Instruction(
-        RuntimeOp Op,
-        int WordIndex,
-        BitOperand Bit,
-        int TimerIndex,
-        int CounterIndex,
-        int Setting,
-        CompareKind CompareKind,
-        ValueOperand Left,
-        ValueOperand Right,
-        bool IndirectDestination,
-        ValueOperand DestinationPointer,
-        BitOperand TargetBit,
-        ValueOperand Source,
-        ValueOperand Destination,
-        int Literal,
-        int RegisterIndex,
-        int SourceStart,
-        int DestinationStart,
-        BitIndexKind RegisterIndexKind,
-        int RegisterIndexNumber,
-        BitIndexKind RegisterValueIndexKind,
-        int RegisterValueIndexNumber,
-        bool HasRegisterLength,
-        byte[] PayloadBytes,
-        byte[] SecondaryPayload,
-        BitOperand RegisterStartBit,
-        BitOperand RegisterBitCount);
+    private readonly partial record struct Instruction;
 }

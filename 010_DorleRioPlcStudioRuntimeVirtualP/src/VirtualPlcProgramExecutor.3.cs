@@ -182,23 +182,23 @@ internal sealed partial class VirtualPlcProgramExecutor
         {
             instruction = new Instruction(
                 RuntimeOp.Nop,
-                Pc: pos * 2,
-                Position: default,
-                Multiplier: 0,
-                A: -1,
-                B: -1,
+                OffsetBytes: pos * 2,
+                Bit: default,
+                Preset: 0,
+                TimerIndex: -1,
+                CounterIndex: -1,
                 Compare: CompareKind.Unsupported,
-                LeftValue: default,
-                RightValue: default,
-                Inverted: false,
-                SetValue: default,
-                Target: default,
-                Value: default,
-                Index: default,
-                Left: -1,
-                Right: -1,
-                Start: 1,
-                Count: 1);
+                Left: default,
+                Right: default,
+                IsDouble: false,
+                Third: default,
+                EndBit: default,
+                Fourth: default,
+                Fifth: default,
+                Pointer: -1,
+                TargetIndex: -1,
+                SourceStep: 1,
+                TargetStep: 1);
             return true;
         }
 
@@ -206,23 +206,23 @@ internal sealed partial class VirtualPlcProgramExecutor
         {
             instruction = new Instruction(
                 RuntimeOp.End,
-                Pc: pos * 2,
-                Position: default,
-                Multiplier: 0,
-                A: -1,
-                B: -1,
+                OffsetBytes: pos * 2,
+                Bit: default,
+                Preset: 0,
+                TimerIndex: -1,
+                CounterIndex: -1,
                 Compare: CompareKind.Unsupported,
-                LeftValue: default,
-                RightValue: default,
-                Inverted: false,
-                SetValue: default,
-                Target: default,
-                Value: default,
-                Index: default,
-                Left: -1,
-                Right: -1,
-                Start: 1,
-                Count: 1);
+                Left: default,
+                Right: default,
+                IsDouble: false,
+                Third: default,
+                EndBit: default,
+                Fourth: default,
+                Fifth: default,
+                Pointer: -1,
+                TargetIndex: -1,
+                SourceStep: 1,
+                TargetStep: 1);
             return true;
         }
 
@@ -230,23 +230,23 @@ internal sealed partial class VirtualPlcProgramExecutor
         {
             instruction = new Instruction(
                 RuntimeOp.Fend,
-                Pc: pos * 2,
-                Position: default,
-                Multiplier: 0,
-                A: -1,
-                B: -1,
+                OffsetBytes: pos * 2,
+                Bit: default,
+                Preset: 0,
+                TimerIndex: -1,
+                CounterIndex: -1,
                 Compare: CompareKind.Unsupported,
-                LeftValue: default,
-                RightValue: default,
-                Inverted: false,
-                SetValue: default,
-                Target: default,
-                Value: default,
-                Index: default,
-                Left: -1,
-                Right: -1,
-                Start: 1,
-                Count: 1);
+                Left: default,
+                Right: default,
+                IsDouble: false,
+                Third: default,
+                EndBit: default,
+                Fourth: default,
+                Fifth: default,
+                Pointer: -1,
+                TargetIndex: -1,
+                SourceStep: 1,
+                TargetStep: 1);
             return true;
         }
 

@@ -38,7 +38,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 // The instruction address is a byte offset, two bytes per word, taken from the
                 // header position.
                 instruction = new Instruction(
-                    opcode == 8 ? RuntimeOp.Set : RuntimeOp.Reset,
+                    opcode == 8 ? RuntimeOp.Set : RuntimeOp.Rst,
                     pos * 2,
                     setResetOperand);
                 // The operand extension reports its own length, so the total is the header plus
@@ -52,7 +52,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.ResetTimerCounter,
+                    RuntimeOp.Rst,
                     pos * 2,
                     resetOperand);
                 consumed = 1 + resetConsumed;
@@ -80,7 +80,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 consumed = 3;
                 return true;
             case 15:
-                instruction = new Instruction(RuntimeOp.RisingEdge, pos * 2);
+                instruction = new Instruction(RuntimeOp.Mep, pos * 2);
                 return true;
             case 16:
             // Opcodes 16 and 18 share one layout, a two-word immediate after the header. Only the
@@ -113,7 +113,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 consumed = 3;
                 return true;
             case 17:
-                instruction = new Instruction(RuntimeOp.FallingEdge, pos * 2);
+                instruction = new Instruction(RuntimeOp.Mef, pos * 2);
                 return true;
             case 30:
                 instruction = new Instruction(RuntimeOp.EnableOutput, pos * 2);

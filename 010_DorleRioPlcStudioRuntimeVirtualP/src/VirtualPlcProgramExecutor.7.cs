@@ -43,22 +43,22 @@ internal sealed partial class VirtualPlcProgramExecutor
                     return false;
                 }
 
-                // Opcode 84 maps to the pulse variant; 86 is the only other value that reaches
+                // Opcode 84 (SFTR) shifts right; 86 (SFTL) is the only other value that reaches
                 // this line.
-                RuntimeOp runtimeOp = op == 84 ? RuntimeOp.BitShiftPulse : RuntimeOp.BitShiftPeriodic;
+                RuntimeOp runtimeOp = op == 84 ? RuntimeOp.ShiftBitRight : RuntimeOp.ShiftBitLeft;
                 instruction = new Instruction(
                     runtimeOp,
                     pos * 2,
-                    BitTarget: bitTarget,
-                    WordArg: 0,
-                    ValueAddress: -1,
-                    DataAddress: -1,
-                    Value: CompareKind.Unsupported,
-                    InputShortValue: length,
-                    RightShortValue: count,
-                    InputIsImmediate: false,
-                    OutputShortValue: default,
-                    BitSource: bitStart);
+                    Bit: bitTarget,
+                    Preset: 0,
+                    TimerIndex: -1,
+                    CounterIndex: -1,
+                    Compare: CompareKind.Unsupported,
+                    Left: length,
+                    Right: count,
+                    IsDouble: false,
+                    Third: default,
+                    SourceBit: bitStart);
                 // The opcode word, both bit operands, then two 2-word values. For example,
                 // single-word target and start give 1 + 1 + 1 + 4 = 7 words.
                 consumed = 1 + targetConsumed + startConsumed + 4;
@@ -85,11 +85,11 @@ internal sealed partial class VirtualPlcProgramExecutor
             case 88:
             case 90:
             {
-                // The same operand decoder reads target and start, with isStart choosing which
+                // The same operand decoder reads target and start, with requireWritable choosing which
                 // form it accepts. The decoders short-circuit, so a later one only runs after the
                 // earlier ones succeed.
-                if (!TryDecodeWordShiftOperand(words, pos + 1, isStart: false, out WordShiftOperand targetOperand, out int targetConsumed)
-                    || !TryDecodeWordShiftOperand(words, pos + 1 + targetConsumed, isStart: true, out WordShiftOperand startOperand, out int startConsumed)
+                if (!TryDecodeWordShiftOperand(words, pos + 1, requireWritable: true, out WordShiftOperand targetOperand, out int targetConsumed)
+                    || !TryDecodeWordShiftOperand(words, pos + 1 + targetConsumed, requireWritable: false, out WordShiftOperand startOperand, out int startConsumed)
                     || !TryDecodeValue2(words, pos + 1 + targetConsumed + startConsumed, out ValueOperand length)
                     || !TryDecodeValue2(words, pos + 3 + targetConsumed + startConsumed, out ValueOperand count))
                 {
@@ -97,25 +97,25 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 RuntimeOp runtimeOp = op == 88
-                    ? RuntimeOp.WordShiftPulse
-                    : RuntimeOp.WordShiftPeriodic;
+                    ? RuntimeOp.ShiftWordRight
+                    : RuntimeOp.ShiftWordLeft;
                 // Word-shift data is spread over general Instruction fields: length goes in
-                // OutputShortValue and count in BitIndex, so the executor must read them from
+                // Third and count in Fourth, so the executor must read them from
                 // those slots.
                 instruction = new Instruction(
                     runtimeOp,
                     pos * 2,
-                    BitTarget: targetOperand.Bit,
-                    WordArg: 0,
-                    ValueAddress: -1,
-                    DataAddress: -1,
-                    Value: CompareKind.Unsupported,
-                    InputShortValue: targetOperand.Word,
-                    RightShortValue: startOperand.Word,
-                    InputIsImmediate: false,
-                    OutputShortValue: length,
-                    BitSource: startOperand.Bit,
-                    BitIndex: count,
+                    Bit: targetOperand.Bit,
+                    Preset: 0,
+                    TimerIndex: -1,
+                    CounterIndex: -1,
+                    Compare: CompareKind.Unsupported,
+                    Left: targetOperand.Word,
+                    Right: startOperand.Word,
+                    IsDouble: false,
+                    Third: length,
+                    SourceBit: startOperand.Bit,
+                    Fourth: count,
                     TargetStep: targetOperand.Step,
                     SourceStep: startOperand.Step,
                     TargetIndexKind: targetOperand.IndexKind,
@@ -157,9 +157,9 @@ internal sealed partial class VirtualPlcProgramExecutor
             instruction = new Instruction(
                 runtimeOp,
                 pos * 2,
-                InputShortValue: target,
-                RightShortValue: count,
-                InputIsImmediate: false);
+                Left: target,
+                Right: count,
+                IsDouble: false);
             // The opcode word, a two-word target and a two-word count.
             consumed = 5;
             return true;
@@ -177,9 +177,9 @@ internal sealed partial class VirtualPlcProgramExecutor
             instruction = new Instruction(
                 runtimeOp,
                 pos * 2,
-                InputShortValue: target,
-                RightShortValue: count,
-                InputIsImmediate: true);
+                Left: target,
+                Right: count,
+                IsDouble: true);
             consumed = 1 + targetConsumed + countConsumed;
             return true;
         }
@@ -208,9 +208,9 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 // 16-bit increment and decrement share RuntimeOp values with the 32-bit forms
-                // (65/67). Only InputIsImmediate separates the widths.
+                // (65/67). Only IsDouble separates the widths.
                 RuntimeOp runtimeOp = op == 64 ? RuntimeOp.Inc : RuntimeOp.Dec;
-                instruction = new Instruction(runtimeOp, pos * 2, InputShortValue: target);
+                instruction = new Instruction(runtimeOp, pos * 2, Left: target);
                 // The opcode word plus a two-word target address.
                 consumed = 3;
                 return true;
@@ -228,8 +228,8 @@ internal sealed partial class VirtualPlcProgramExecutor
                 instruction = new Instruction(
                     runtimeOp,
                     pos * 2,
-                    InputShortValue: target,
-                    InputIsImmediate: true);
+                    Left: target,
+                    IsDouble: true);
                 consumed = 1 + targetConsumed;
                 return true;
             }
@@ -252,10 +252,10 @@ internal sealed partial class VirtualPlcProgramExecutor
                 instruction = new Instruction(
                     runtimeOp,
                     pos * 2,
-                    InputShortValue: augend,
-                    RightShortValue: addend,
-                    InputIsImmediate: false,
-                    OutputShortValue: sum);
+                    Left: augend,
+                    Right: addend,
+                    IsDouble: false,
+                    Third: sum);
                 // The opcode word plus three two-word operands: 1 + 2 + 2 + 2 = 7.
                 consumed = 7;
                 return true;
@@ -279,10 +279,10 @@ internal sealed partial class VirtualPlcProgramExecutor
                 instruction = new Instruction(
                     runtimeOp,
                     pos * 2,
-                    InputShortValue: augend,
-                    RightShortValue: addend,
-                    InputIsImmediate: true,
-                    OutputShortValue: sum);
+                    Left: augend,
+                    Right: addend,
+                    IsDouble: true,
+                    Third: sum);
                 // Adding up the actual operand sizes keeps the next instruction's position correct
                 // whatever encoding each operand used.
                 consumed = 1 + augendConsumed + addendConsumed + sumConsumed;
@@ -297,14 +297,14 @@ internal sealed partial class VirtualPlcProgramExecutor
                     return false;
                 }
 
-                // The Move destination is stored in RightShortValue, not OutputShortValue as
+                // The Move destination is stored in Right, not Third as
                 // arithmetic uses, so the executor must read it from there.
                 instruction = new Instruction(
                     RuntimeOp.Move,
                     pos * 2,
-                    InputShortValue: source,
-                    RightShortValue: destination,
-                    InputIsImmediate: false);
+                    Left: source,
+                    Right: destination,
+                    IsDouble: false);
                 // The opcode word, a two-word source and a two-word destination.
                 consumed = 5;
                 return true;
@@ -321,9 +321,9 @@ internal sealed partial class VirtualPlcProgramExecutor
                 instruction = new Instruction(
                     RuntimeOp.Move,
                     pos * 2,
-                    InputShortValue: source,
-                    RightShortValue: destination,
-                    InputIsImmediate: true);
+                    Left: source,
+                    Right: destination,
+                    IsDouble: true);
                 consumed = 1 + sourceConsumed + destinationConsumed;
                 return true;
             }

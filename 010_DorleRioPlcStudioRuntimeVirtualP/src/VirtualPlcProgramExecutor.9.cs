@@ -1,11 +1,5 @@
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
-using DorleRio.PlcStudio.Application.Compilation;
-using DorleRio.PlcStudio.Compiler.Analysis.Ast;
-using DorleRio.PlcStudio.Compiler.CodeGeneration.Gxl;
-using DorleRio.PlcStudio.Ladder.Validation;
-using DorleRio.PlcStudio.Runtime.Scan;
-using DorleRio.PlcStudio.Runtime.ScanCycle;
 
 namespace DorleRio.PlcStudio.Runtime.VirtualPlc;
 
@@ -37,7 +31,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         {
             // The offset is in bytes: word 10 gives 20.
             instruction = new Instruction(
-                RuntimeOp.BulkReset,
+                RuntimeOp.ZoneReset,
                 pos * 2,
                 default,
                 0,
@@ -75,7 +69,7 @@ internal sealed partial class VirtualPlcProgramExecutor
             bitStart.Area == bitEnd.Area)
         {
             instruction = new Instruction(
-                RuntimeOp.BulkReset,
+                RuntimeOp.ZoneReset,
                 pos * 2,
                 bitStart,
                 0,

@@ -2,7 +2,7 @@ namespace DorleRio.PlcStudio.Runtime.VirtualPlc;
 
 internal sealed partial class VirtualPlcProgramExecutor
 {
-    private enum CompareKind { Unsupported, Equal, Greater, Less, NotEqual, LessOrEqual, GreaterOrEqual }
+    private enum CompareKind { Unsupported, Equal, Greater, Less, NotEqual, LessOrEqual, GreaterOrEqual, None = Unsupported, Eq = Equal }
     private enum FloatBinaryKind { Add, Subtract, Multiply, Divide }
     private enum FloatUnaryKind { Exp, LogE, Log10, Sqrt, Negate, Sin, Cos, Tan, Asin, Acos, Atan, Rad, Deg }
     private enum RangeTransformKind { Limit, Band, Zone }
@@ -23,7 +23,7 @@ internal sealed partial class VirtualPlcProgramExecutor
     /// </summary>
     private enum RotateKind { Right = 0, Left = 1, RightCarry = 2, LeftCarry = 3 }
     private enum BitArea { None, X, Y, M, S, T, C }
-    private enum BitIndexKind { None, V, Z }
+    private enum BitIndexKind { None, V, Z, Word = V, DoubleWord = Z }
 
     private readonly partial record struct Instruction(RuntimeOp Code, int OffsetBytes, BitOperand Bit = default, int Preset = 0, int TimerIndex = -1, int CounterIndex = -1, CompareKind Compare = CompareKind.Unsupported, ValueOperand Left = default, ValueOperand Right = default, bool IsDouble = false, ValueOperand Third = default, BitOperand EndBit = default, ValueOperand Fourth = default, ValueOperand Fifth = default, int Pointer = -1, int TargetIndex = -1, int SourceStep = 1, int TargetStep = 1, BitIndexKind SourceIndexKind = BitIndexKind.None, int SourceIndexNumber = 0, BitIndexKind TargetIndexKind = BitIndexKind.None, int TargetIndexNumber = 0, bool IsPulseExecution = false, byte[]? LiteralBytes = null, byte[]? SecondLiteralBytes = null, BitOperand SourceBit = default, BitOperand SecondBit = default)
     {
@@ -64,14 +64,14 @@ internal sealed partial class VirtualPlcProgramExecutor
         /// stored in the Source index fields.
         /// </summary>
         public static Instruction Timer(int offsetBytes, int index, ValueOperand preset, BitIndexKind indexKind = BitIndexKind.None, int indexNumber = 0) =>
-            new(RuntimeOp.OutTimerCounter, offsetBytes, Preset: 0, TimerIndex: index, CounterIndex: -1, Compare: CompareKind.Unsupported, Left: preset, SourceIndexKind: indexKind, SourceIndexNumber: indexNumber);
+            new(RuntimeOp.Out, offsetBytes, Preset: 0, TimerIndex: index, CounterIndex: -1, Compare: CompareKind.Unsupported, Left: preset, SourceIndexKind: indexKind, SourceIndexNumber: indexNumber);
 
         /// <summary>
-        /// Shares RuntimeOp.OutTimerCounter with Timer; executors tell the two apart only by which
+        /// Shares RuntimeOp.Out with Timer; executors tell the two apart only by which
         /// of TimerIndex or CounterIndex is not -1, so exactly one must be set. IsDouble applies to
         /// counters only.
         /// </summary>
         public static Instruction Counter(int offsetBytes, int index, ValueOperand preset, BitIndexKind indexKind = BitIndexKind.None, int indexNumber = 0, bool isDouble = false) =>
-            new(RuntimeOp.OutTimerCounter, offsetBytes, Preset: 0, TimerIndex: -1, CounterIndex: index, Compare: CompareKind.Unsupported, Left: preset, IsDouble: isDouble, SourceIndexKind: indexKind, SourceIndexNumber: indexNumber);
+            new(RuntimeOp.Out, offsetBytes, Preset: 0, TimerIndex: -1, CounterIndex: index, Compare: CompareKind.Unsupported, Left: preset, IsDouble: isDouble, SourceIndexKind: indexKind, SourceIndexNumber: indexNumber);
     }
 }

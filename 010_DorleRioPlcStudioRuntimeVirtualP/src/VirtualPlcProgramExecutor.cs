@@ -198,7 +198,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 instruction = ApplyExecutionMode(words[i], instruction);
                 // Instructions with no runtime operation are not kept, so later targets count only
                 // the runnable steps.
-                if (instruction.Code != RuntimeOp.None)
+                if (instruction.Code != RuntimeOp.Nop)
                 {
                     instructions.Add(instruction);
                 }

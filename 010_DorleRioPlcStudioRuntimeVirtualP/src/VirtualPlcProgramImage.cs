@@ -36,6 +36,18 @@ public enum VirtualPlcChannelMode
     Rs2Master,
     Rs2Slave,
     Unsupported = 255,
+    // The channel managers' names for the same modes.
+    Disabled = Off,
+    ProgrammingPort = Programming,
+    ModbusTcpMaster = ModbusMaster,
+    ModbusTcpSlave = ModbusSlave,
+    UpperLayerProtocol = HostProtocol,
+    Rs2TcpMaster = Rs2Master,
+    Rs2TcpSlave = Rs2Slave,
+    ModbusRtuMaster = ModbusMaster,
+    ModbusRtu = ModbusSlave,
+    FreeProtocolPlc = Rs2Master,
+    FreeProtocolUser = Rs2Slave,
 }
 
 /// <summary>
@@ -47,4 +59,11 @@ public enum VirtualPlcCommunicationError
     Timeout,
     PortUnavailable,
     Cancelled,
+    Success = None,
+    InvalidState,
+    NotConfigured,
+    TransportUnavailable,
+    TransportError,
+    DeviceException,
+    DecodeFailed,
 }

@@ -772,7 +772,7 @@ internal sealed class VirtualPlcPulseAxisBank
 
     private static VirtualPlcPulseCommandState CaptureState(AxisState item, int ownerKey) =>
         new(
-            OwnerMatches: item.OwnerKey == ownerKey,
+            OwnedByCaller: item.OwnerKey == ownerKey,
             item.OwnerKey.HasValue,
             Busy: item.Busy,
             Done: item.Done,
@@ -781,7 +781,7 @@ internal sealed class VirtualPlcPulseAxisBank
             OutputHigh: item.OutputHigh,
             CurrentPosition: ClampToInt(item.CurrentPosition),
             TargetPosition: ClampToInt(item.TargetPosition),
-            CurrentFrequencyHz: item.CurrentFrequency,
+            CurrentFrequency: item.CurrentFrequency,
             Direction: item.Direction);
 
     private static void ApplySignedVelocity(AxisState item, int signedFrequencyHz)

@@ -1,4 +1,3 @@
-using DorleRio.PlcStudio.Compiler.VirtualPlc;
 using DorleRio.PlcStudio.Ladder;
 
 namespace DorleRio.PlcStudio.Runtime.VirtualPlc;

@@ -1,4 +1,3 @@
-using DorleRio.PlcStudio.Compiler.VirtualPlc;
 
 namespace DorleRio.PlcStudio.Runtime.VirtualPlc;
 

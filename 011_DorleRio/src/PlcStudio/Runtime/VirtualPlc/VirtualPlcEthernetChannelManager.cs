@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using DorleRio.PlcStudio.Communication.Proxy;
 
 namespace DorleRio.PlcStudio.Runtime.VirtualPlc;
 
