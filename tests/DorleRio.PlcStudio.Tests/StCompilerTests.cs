@@ -1,6 +1,7 @@
 using DorleRio.PlcStudio.Compiler;
 using DorleRio.PlcStudio.Domain.Engineering;
 using DorleRio.PlcStudio.Ladder;
+using DorleRio.PlcStudio.Runtime.VirtualPlc;
 
 namespace DorleRio.PlcStudio.Tests;
 
@@ -63,6 +64,16 @@ public class StCompilerTests
         Assert.Equal(rows.Select(r => r.Step), stc.Locations.Select(l => l.Step));
         var link = ProgramLinker.Link([new ProgramLinkInput(program.DocumentId, program.Name, rows)]);
         Assert.Equal(rows.Select(r => r.Step), link.Csv.Instructions.Select(r => r.Step));
+        var machine = Fx3uMachineCodeCompiler.Compile(link.Csv.Instructions);
+        Assert.True(machine.Succeeded, string.Join("; ", machine.Diagnostics.Select(d => d.Message)));
+        // One scan runs the loop body ten times through the backward jump: total = 2 * (1 + ... + 10).
+        using var engine = new VirtualPlcEngine();
+        engine.BeginProgramDownload();
+        engine.WriteProgramBlock(92, machine.ProgramImage!.Value.Span);
+        engine.CommitProgramDownload("st");
+        engine.Run();
+        engine.ScanOnce();
+        Assert.Equal((1, 11, 110), (engine.Memory.GetDRegister(500), engine.Memory.GetDRegister(501), engine.Memory.GetDRegister(502)));
     }
 
     [Theory]
