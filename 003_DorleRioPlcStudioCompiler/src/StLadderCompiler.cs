@@ -46,6 +46,10 @@ public static partial class StLadderCompiler
     /// <summary>Kind: i 标识符, n 整数, r 实数, o 运算符, e 结尾。</summary>
     private sealed record Token(string Text, char Kind, int Line, int Column);
 
+    /// <summary>
+    /// Kind: i 名称(Dev 为地址或常量), n 整数, r 实数, t TRUE/FALSE, u 一元(Text 为 - 或 NOT),
+    /// b 二元(Text 为运算符), f 函数调用。Type 由 Infer 填写。
+    /// </summary>
     private sealed class Expr(string kind, string text, Token at)
     {
         public string Kind = kind, Text = text, Type = "", Dev = "";
