@@ -1686,4 +1686,48 @@ public sealed class LadderGridEditorSession
 
         return new LadderGridFragment(width, rows.Select(row => (IReadOnlyList<LadderGridCell>)Array.AsReadOnly(row)).ToArray());
     }
+
+    /// <summary>删除选区中的完整元件及其连线（一次提交）；END 行保留，未改变时不产生撤销记录。</summary>
+    public void DeleteCells(IReadOnlyList<LadderGridPlacement> selection)
+    {
+        ArgumentNullException.ThrowIfNull(selection);
+        LadderGridCell[][] rows = [.. program.Rows.Select(row => row.Cells.ToArray())];
+        bool changed = false;
+        foreach (LadderGridPlacement p in selection.Where(p => !IsEndRow(program.Rows[p.Row])))
+        {
+            // A placement inside a block deletes the whole block from its first cell.
+            int first = rows[p.Row][p.Column].CoveredByColumn ?? p.Column;
+            int span = rows[p.Row][first].Element?.ColumnSpan ?? 1;
+            for (int column = first; column < first + span; column++)
+            {
+                changed |= rows[p.Row][column].Element is not null || rows[p.Row][column].Connections != LadderWireConnections.None;
+                if (p.Row > 0)
+                {
+                    rows[p.Row - 1][column] = rows[p.Row - 1][column] with { Connections = rows[p.Row - 1][column].Connections & ~LadderWireConnections.Down };
+                }
+
+                if (p.Row + 1 < rows.Length)
+                {
+                    rows[p.Row + 1][column] = rows[p.Row + 1][column] with { Connections = rows[p.Row + 1][column].Connections & ~LadderWireConnections.Up };
+                }
+
+                rows[p.Row][column] = new LadderGridCell(column, null, LadderWireConnections.None);
+            }
+        }
+
+        if (changed)
+        {
+            Commit(program with { Rows = rows.Select((cells, index) => program.Rows[index] with { Cells = cells }).ToArray() });
+        }
+    }
+
+    /// <summary>校验信息（例如导入时的校验结果）；只保留仍指向当前程序行或整个程序的条目。</summary>
+    public IReadOnlyList<LadderGridDiagnostic> ValidationMessages { get; private set; } = Array.Empty<LadderGridDiagnostic>();
+
+    public void RefreshValidationMessages(IReadOnlyList<LadderGridDiagnostic> diagnostics)
+    {
+        ArgumentNullException.ThrowIfNull(diagnostics);
+        HashSet<Guid> rowIds = [.. program.Rows.Select(row => row.RowId)];
+        ValidationMessages = diagnostics.Where(item => item.RowId == Guid.Empty || rowIds.Contains(item.RowId)).ToArray();
+    }
 }

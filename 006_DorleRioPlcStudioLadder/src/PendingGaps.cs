@@ -15,8 +15,3 @@ public static class StDirectDevices
 {
     public static IEnumerable<string> Scan(string text) => throw new NotImplementedException();
 }
-
-public static partial class LadderCsvImporter
-{
-    public static LadderCsvImportResult ImportText(string text, int columns = 12, bool continueOnError = false, bool autoExpand = false, IProgress<LadderImportProgress>? progress = null, CancellationToken token = default, bool trimStructuralWire = false) => throw new NotImplementedException();
-}
