@@ -8,13 +8,17 @@ namespace DorleRio.PlcStudio.Tests;
 public sealed class LadderCsvTests
 {
     // Branch program: seal-in (OR), ORB of two series blocks joined by ANB, MPS/MRD/MPP with a
-    // MOV on the last branch, a jump to a pointer label, a statement and a comment.
+    // MOV on the last branch, a jump to a pointer label, a statement and a comment, nested MPS,
+    // comparison/edge/INV/MEP contacts, timer and counter outputs, and a FOR/NEXT loop.
     private static readonly string[] BranchProgram =
     [
         "#起保停", "LD X0", "OR Y0", "ANI X1", "OUT Y0;运行",
         "LD X2", "AND X3", "LD X4", "AND X5", "ORB", "LD M0", "OR M1", "ANB",
         "MPS", "AND M2", "OUT Y1", "MRD", "AND M3", "OUT Y2", "MPP", "MOV K10 D0", "LD X7", "CJ P0",
-        "P0", "LDP X6", "SET M10", "END",
+        "P0", "LDP X6", "SET M10",
+        "LD X0", "MPS", "AND X1", "MPS", "AND X2", "OUT Y3", "MPP", "AND X3", "OUT Y4", "MPP", "AND X4", "OUT Y5",
+        "LD X0", "AND>= D0 K5", "INV", "OUT T0 K10", "LDD< D2 D4", "OR X1", "MEP", "OUT C0 K3",
+        "LD X2", "ANDP X3", "ORF M5", "RST C0", "FOR K3", "LD M0", "INC D0", "NEXT", "END",
     ];
 
     /// <summary>Writes instruction lines as the exporter does, numbering steps by step length.</summary>
