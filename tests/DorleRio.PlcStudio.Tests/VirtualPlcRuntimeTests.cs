@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using DorleRio.PlcStudio.Compiler;
 using DorleRio.PlcStudio.Ladder;
 using DorleRio.PlcStudio.Runtime.VirtualPlc;
@@ -87,5 +89,40 @@ public class VirtualPlcRuntimeTests
         Assert.True(engine.Memory.GetOutput(0));
         Scan(3, true);
         Assert.Equal(((ushort)0, false), (engine.Memory.GetCounter(0), engine.Memory.GetCounterContact(0)));
+    }
+
+    [Fact]
+    public async Task ModbusTcpSlaveServesMemory()
+    {
+        var memory = new VirtualPlcMemory();
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        using var server = new VirtualPlcModbusTcpServer(memory);
+        await server.StartAsync(IPAddress.Loopback, port, 1);
+        using var client = new TcpClient();
+        await client.ConnectAsync(IPAddress.Loopback, port).WaitAsync(TimeSpan.FromSeconds(5));
+        var stream = client.GetStream();
+        async Task<byte[]> Request(params byte[] pdu)
+        {
+            byte[] frame = [0, 7, 0, 0, 0, (byte)(pdu.Length + 1), 1, .. pdu];
+            await stream.WriteAsync(frame);
+            var header = new byte[7];
+            await stream.ReadExactlyAsync(header).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
+            var reply = new byte[header[5] - 1];
+            await stream.ReadExactlyAsync(reply);
+            return reply;
+        }
+
+        // Write D0..D1, read them back; force coil Y0 (Modbus bit 13056); an address in the gap
+        // 13248–13311 is refused with exception 2.
+        Assert.Equal([16, 0, 0, 0, 2], await Request(16, 0, 0, 0, 2, 4, 0x12, 0x34, 0xAB, 0xCD));
+        Assert.Equal(((ushort)0x1234, (ushort)0xABCD), (memory.GetDRegister(0), memory.GetDRegister(1)));
+        Assert.Equal([3, 4, 0x12, 0x34, 0xAB, 0xCD], await Request(3, 0, 0, 0, 2));
+        Assert.Equal([5, 0x33, 0x00, 0xFF, 0x00], await Request(5, 0x33, 0x00, 0xFF, 0x00));
+        Assert.True(memory.GetOutput(0));
+        Assert.Equal([0x81, 2], await Request(1, 0x33, 0xC0, 0, 1));
+        Assert.Equal((4L, 1L), (server.RxFrames, server.ErrorFrames));
     }
 }
