@@ -1,5 +1,6 @@
 using System.Text.Json;
 using DorleRio.PlcStudio.Automation;
+using DorleRio.PlcStudio.Ladder;
 
 namespace DorleRio.PlcStudio.Tests;
 
@@ -53,5 +54,37 @@ public sealed class AutomationTests
 
         await shutdown.CancelAsync();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => serving);
+    }
+
+    [Fact]
+    public void EditGrid_applies_a_batch_that_addresses_new_rows_by_key()
+    {
+        LadderGridProgram program = LadderGridProgram.CreateEmpty();
+        string end = program.Rows[0].RowId.ToString();
+        LadderGridProgram edited = LadderAutomation.EditGrid(program,
+        [
+            new GridEdit("insert_before", end, NewRowKey: "$rung"),
+            new GridEdit("set_instruction", "$rung", 0, "LD X0"),
+            new GridEdit("statement", "$rung", Text: "启动")
+        ], CancellationToken.None);
+        Assert.Single(program.Rows);
+        Assert.Equal(2, edited.Rows.Count);
+        Assert.Equal("X0", edited.Rows[0].Cells[0].Element!.Operand);
+        Assert.Equal("启动", edited.Rows[0].Statement);
+    }
+
+    [Theory]
+    [InlineData("set_instruction", "end", 0, "END", "")]
+    [InlineData("set_instruction", "missing", 0, "LD X0", "")]
+    [InlineData("set_instruction", "end", 99, "LD X0", "")]
+    [InlineData("rotate", "end", 0, "", "")]
+    [InlineData("insert_before", "end", 0, "", "rung")]
+    [InlineData("delete_row", "end", 0, "", "")]
+    public void EditGrid_refuses_the_whole_batch_on_a_bad_edit(string kind, string row, int column, string text, string newRowKey)
+    {
+        LadderGridProgram program = LadderGridProgram.CreateEmpty();
+        string rowId = row == "end" ? program.Rows[0].RowId.ToString() : Guid.NewGuid().ToString();
+        Assert.Throws<ArgumentException>(() => LadderAutomation.EditGrid(program,
+            [new GridEdit("insert_before", program.Rows[0].RowId.ToString()), new GridEdit(kind, rowId, column, text, newRowKey)], CancellationToken.None));
     }
 }
