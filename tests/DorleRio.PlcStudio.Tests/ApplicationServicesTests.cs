@@ -3,6 +3,7 @@ using System.Text.Json;
 using DorleRio.PlcStudio.Application.Contracts;
 using DorleRio.PlcStudio.Domain.Engineering;
 using DorleRio.PlcStudio.Infrastructure;
+using DorleRio.UpdateFeed.StandIn;
 
 namespace DorleRio.PlcStudio.Tests;
 
@@ -64,5 +65,28 @@ public sealed class ApplicationServicesTests : IDisposable
             await File.WriteAllTextAsync(path, original.Replace(document.RootElement.GetProperty("Content").GetString()!, Convert.ToBase64String(Encoding.UTF8.GetBytes(content))));
         }
         await Assert.ThrowsAsync<FormatException>(() => repository.LoadAsync(path, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task UpdateCheckFindsNewerVersionOnFeed()
+    {
+        string installer = Path.Combine(folder, "setup-1.3.0.exe");
+        await File.WriteAllBytesAsync(installer, Enumerable.Range(0, 200_000).Select(i => (byte)i).ToArray());
+        using var feed = new UpdateFeedStandIn("1.3.0", installer, notes: "修复");
+        Environment.SetEnvironmentVariable(AppUpdateService.FeedVariable, feed.Feed);
+        try
+        {
+            var service = new AppUpdateService();
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            Assert.Null(await service.CheckAsync("1.3.0", timeout.Token));
+            AppUpdateInfo update = Assert.IsType<AppUpdateInfo>(await service.CheckAsync("1.2.9", timeout.Token));
+            Assert.Equal("1.3.0", update.Version);
+            string downloaded = await service.DownloadAsync(update, null, timeout.Token);
+            Assert.Equal(await File.ReadAllBytesAsync(installer), await File.ReadAllBytesAsync(downloaded));
+            Directory.Delete(Path.GetDirectoryName(downloaded)!, true);
+            // A package that does not match the manifest's digest is refused.
+            await Assert.ThrowsAsync<InvalidDataException>(() => service.DownloadAsync(update with { Sha256 = new string('0', 64) }, null, timeout.Token));
+        }
+        finally { Environment.SetEnvironmentVariable(AppUpdateService.FeedVariable, null); }
     }
 }
