@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.Json;
 using DorleRio.PlcStudio.Application.Contracts;
 using DorleRio.PlcStudio.Domain.Engineering;
+using DorleRio.PlcStudio.Device;
 using DorleRio.PlcStudio.Infrastructure;
 using DorleRio.UpdateFeed.StandIn;
 
@@ -88,5 +89,21 @@ public sealed class ApplicationServicesTests : IDisposable
             await Assert.ThrowsAsync<InvalidDataException>(() => service.DownloadAsync(update with { Sha256 = new string('0', 64) }, null, timeout.Token));
         }
         finally { Environment.SetEnvironmentVariable(AppUpdateService.FeedVariable, null); }
+    }
+
+    [Fact]
+    public async Task ConnectingToClosedPortFailsWithResult()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var session = new VirtualPlcSession();
+        OperationResult result = await session.ConnectAsync(new PlcConnectionSettings { Kind = PlcLinkKind.Tcp, Host = "127.0.0.1", Port = port, TimeoutMilliseconds = 2000 }, CancellationToken.None);
+        Assert.False(result.IsSuccess);
+        Assert.Equal("ConnectFailed", result.Code);
+        Assert.Equal(PlcOnlineState.Disconnected, session.Snapshot.State);
+        PlcReadResult read = await session.ReadAsync(new PlcRegisterRequest("D0", 1, PlcValueFormat.SignedWord), CancellationToken.None);
+        Assert.Equal("NotConnected", read.Result.Code);
     }
 }
