@@ -41,7 +41,7 @@ internal sealed partial class CpuHost : IDisposable
         programming.Log += Log;
         ethernet.Log += Log;
         serial.Log += Log;
-        programming.StartAsync(instanceLease.Address).GetAwaiter().GetResult();
+        programming.StartAsync(instanceLease.Address, 0).GetAwaiter().GetResult();
         // Ethernet channels 1–7 start enabled and bound to the instance address. Serial channels
         // 0–2 follow, with channel 0 in programming mode 1 and the others closed.
         for (var channel = 1; channel <= 7; channel++)

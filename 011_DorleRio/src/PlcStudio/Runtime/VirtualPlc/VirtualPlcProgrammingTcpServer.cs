@@ -74,11 +74,10 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
                 _listener.Start();
             }
             _port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-            _port = ((IPEndPoint)_listener.LocalEndpoint).Port;
             _ = Task.Run(() => AcceptLoopAsync(_listener, _cts.Token));
         }
 
-        Log?.Invoke($"虚拟 PLC 编程口已启动：{bindAddress}:{port}");
+        Log?.Invoke($"虚拟 PLC 编程口已启动：{bindAddress}:{Port}");
         return Task.CompletedTask;
     }
 
