@@ -141,11 +141,11 @@ public static class Fx3uMachineCodeCompiler
                 return (Operand, error);
             }
 
-            if (BitRaw(device) < 0 || (device.Kind is 'D' or 'R'))
+            if (BitRaw(device) < 0 && SingleBitWord(device) < 0 || device.Kind is 'D' or 'R')
                 return (Operand, "位软元件超出范围");
             bool edge = contact >= 10;
             int raw = BitRaw(device);
-            if (contact >= 2 && !edge && !device.Indexed && raw <= 0x0FFF)
+            if (contact >= 2 && !edge && !device.Indexed && raw is >= 0 and <= 0x0FFF)
             {
                 words.Add((ushort)((contact << 12) | raw));
                 return ("", null);
@@ -157,7 +157,7 @@ public static class Fx3uMachineCodeCompiler
                 return (Operand, "输入 X 不能作为线圈");
             if (mnemonic is "PLS" or "PLF" && device.Kind is not ('M' or 'Y'))
                 return (Operand, "PLS/PLF 只能用于 Y 或 M");
-            if (coil >= 0 && device.Kind is 'Y' or 'M' && !device.Indexed && raw <= 0x0FFF)
+            if (coil >= 0 && device.Kind is 'Y' or 'M' && !device.Indexed && raw is >= 0 and <= 0x0FFF)
             {
                 words.Add((ushort)((0xC + coil) << 12 | raw));
                 return ("", null);

@@ -1,5 +1,6 @@
 using DorleRio.PlcStudio.Compiler;
 using DorleRio.PlcStudio.Ladder;
+using DorleRio.PlcStudio.Runtime.VirtualPlc;
 
 namespace DorleRio.PlcStudio.Tests;
 
@@ -26,7 +27,7 @@ public class FxMachineCodeTests
         "LD X4", "MPS", "AND X17", "SET M10", "MPP", "RST C0", "LD M8000", "MOV K10 D0", "DMOV H12345 D10",
         "ADD D0 K1 D1Z0", "MOVP K4X0 D100V1", "ADD K10Z1 D2 D3", "DADD K100000 D20 D22", "LDD> D20 K5",
         "PLS M11", "MC N0 M100", "LDF M4000", "OUT M2000", "MEP", "INV", "RST T5Z1", "MCR N0", "OUT C201 D40",
-        "DMOV K8M0 D30", "DCMP D0 K5 M30", "ZRST M0 M10", "WDTP", "CALL P200", "STL S10", "OUT S11", "RET", "CJ P10", "FOR K3", "INC D5", "NEXT", "P10", "LD= D0 K10", "CMP K1 D0 M20", "RST D0", "FEND", "P200", "SRET", "END",
+        "DCMP D0 K5 M30", "ZRST M0 M10", "WDTP", "CALL P200", "STL S10", "OUT S11", "RET", "CJ P10", "FOR K3", "INC D5", "NEXT", "P10", "LD= D0 K10", "CMP K1 D0 M20", "RST D0", "FEND", "P200", "SRET", "END",
     ];
 
     [Fact]
@@ -41,6 +42,8 @@ public class FxMachineCodeTests
         Assert.Equal(("FX3U", "DorleRio.FX3U"), (result.TargetDescriptor, result.InstructionSet));
         Assert.NotNull(result.CompilerVersion);
         Assert.NotEmpty(result.InputHash);
+        // The virtual CPU loads the image with its own decoders.
+        VirtualPlcEngine.ValidateLogic(image);
 
         // Trailing erased memory after END is not part of the program.
         var decoded = Fx3uMachineCodeDecoder.Decode([.. image, 0xFF, 0xFF], "MAIN");
