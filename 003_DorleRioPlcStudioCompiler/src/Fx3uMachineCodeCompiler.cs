@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using DorleRio.PlcStudio.Ladder;
@@ -106,7 +107,7 @@ public static class Fx3uMachineCodeCompiler
                 return ("", null);
             }
 
-            if (baseName == "WDT" && mnemonic == "WDTP")
+            if (mnemonic == "WDTP")
             {
                 words.Add(0x101E);
                 return ("", null);
@@ -114,7 +115,7 @@ public static class Fx3uMachineCodeCompiler
 
             if (mnemonic.Length is >= 2 and <= 5 && mnemonic[0] == 'P' && mnemonic[1..].All(char.IsAsciiDigit))
             {
-                int pointer = int.Parse(mnemonic[1..]);
+                int pointer = int.Parse(mnemonic[1..], CultureInfo.InvariantCulture);
                 if (pointer > 4095) return (Operand, "指针标签超出 P4095");
                 if (pointer <= 127) words.Add((ushort)(0xB000 | pointer));
                 else
@@ -219,7 +220,7 @@ public static class Fx3uMachineCodeCompiler
         if (baseName is "CJ" or "CALL" && operands.Length == 1)
         {
             if (operands[0].Length < 2 || operands[0][0] != 'P' || !operands[0][1..].All(char.IsAsciiDigit)
-                || !int.TryParse(operands[0][1..], out int pointer) || pointer > 4095)
+                || !int.TryParse(operands[0][1..], CultureInfo.InvariantCulture, out int pointer) || pointer > 4095)
                 return (Operand, "需要 P0..P4095 指针");
             words.Add((ushort)((baseName == "CJ" ? Cj : Call) | (mnemonic != baseName ? 0x1000 : 0)));
             words.Add((ushort)(0x8800 | ((pointer * 2) & 0xFF)));
