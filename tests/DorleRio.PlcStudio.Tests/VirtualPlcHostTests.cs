@@ -76,6 +76,34 @@ public class VirtualPlcHostTests
         }
     }
 
+    [Fact]
+    public async Task ConfigureStartsChannelServiceAndRefusesBadSettings()
+    {
+        var dataHome = Directory.CreateTempSubdirectory("vplc-host-").FullName;
+        try
+        {
+            await using var host = await HostSession.StartAsync(dataHome);
+            var address = (await host.SendAsync(new("hello"))).ProgrammingAddress!;
+            var probe = new TcpListener(System.Net.IPAddress.Parse(address), 0);
+            probe.Start();
+            var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            // Ethernet channel 1 as Modbus TCP slave on the slot address.
+            await host.OkAsync(new("configure") { Channel = new() { Number = 1, Mode = 3, Bound = true, BindAddress = address, LocalPort = port } });
+            var channel = (await host.SendAsync(new("snapshot"))).State!.Channels.Single(c => !c.Configuration.Serial && c.Configuration.Number == 1);
+            Assert.Equal((3, port), (channel.Configuration.Mode, channel.Configuration.LocalPort));
+            Assert.StartsWith("监听中", channel.Status);
+            using (var client = new TcpClient()) await client.ConnectAsync(address, port).WaitAsync(Timeout);
+            // A Modbus master without a target is refused; the session goes on.
+            Assert.False((await host.SendAsync(new("configure") { Channel = new() { Number = 2, Mode = 2, Bound = true } })).Success);
+            await host.ExitAsync();
+        }
+        finally
+        {
+            Directory.Delete(dataHome, true);
+        }
+    }
+
     /// <summary>
     /// Sends one FX programming frame (STX, 'E', payload, ETX, sum of command..ETX as two hex
     /// characters) and expects ACK.
