@@ -87,4 +87,78 @@ public sealed class AutomationTests
         Assert.Throws<ArgumentException>(() => LadderAutomation.EditGrid(program,
             [new GridEdit("insert_before", program.Rows[0].RowId.ToString()), new GridEdit(kind, rowId, column, text, newRowKey)], CancellationToken.None));
     }
+
+    private static LadderGridProgram Program(params string[] lines) => LadderAutomation.Replace(LadderGridProgram.CreateEmpty(),
+        [.. lines.Select(line => new AutomationInstruction(line))], CancellationToken.None);
+
+    private static string[] Lines(LadderGridProgram program) =>
+        [.. MitsubishiSevenColumnCsvExporter.ExportSource(program).Instructions.Select(i => i.DisplayText)];
+
+    [Fact]
+    public void Check_compiles_to_machine_code_and_stops_at_grid_errors()
+    {
+        AutomationCheck valid = LadderAutomation.Check(LadderGridProgram.CreateStartStop(), CancellationToken.None);
+        Assert.True(valid.Succeeded, string.Join("; ", valid.Diagnostics.Select(d => d.Message)));
+        Assert.NotNull(valid.Machine);
+
+        // A rung whose contact drives nothing fails the grid compile, so no machine code is made.
+        var session = new LadderGridEditorSession(LadderGridProgram.CreateEmpty());
+        Guid rung = session.AddRowBefore(session.Program.Rows[0].RowId).RowId;
+        session.CommitMnemonic(rung, 0, LadderMnemonicParser.Parse("LD X0"));
+        AutomationCheck refused = LadderAutomation.Check(session.Program, CancellationToken.None);
+        Assert.False(refused.Succeeded);
+        Assert.Null(refused.Machine);
+        Assert.Contains(refused.Diagnostics, d => d.Severity == "Error");
+    }
+
+    [Fact]
+    public void Replace_rebuilds_the_program_under_the_same_document()
+    {
+        LadderGridProgram original = LadderGridProgram.CreateEmpty() with { Name = "PUMP" };
+        LadderGridProgram replaced = LadderAutomation.Replace(original,
+            [new("LD X0", "启动"), new("OUT Y0"), new("END")], CancellationToken.None);
+        Assert.Equal((original.DocumentId, "PUMP"), (replaced.DocumentId, replaced.Name));
+        Assert.Equal(["LD X0", "OUT Y0", "END"], Lines(replaced));
+        Assert.True(LadderAutomation.Check(replaced, CancellationToken.None).Succeeded);
+    }
+
+    [Theory]
+    [InlineData("")]
+    [InlineData("LD X0|OUT Y0")]
+    [InlineData("LD X0|END|OUT Y0|END")]
+    [InlineData("LD X0\nOUT Y0|END")]
+    [InlineData("END K1")]
+    public void Replace_refuses_lists_without_one_final_END_or_with_bad_lines(string lines)
+    {
+        Assert.Throws<ArgumentException>(() => LadderAutomation.Replace(LadderGridProgram.CreateEmpty(),
+            [.. lines.Split('|', StringSplitOptions.RemoveEmptyEntries).Select(line => new AutomationInstruction(line))], CancellationToken.None));
+    }
+
+    [Fact]
+    public void Patch_edits_by_instruction_index()
+    {
+        LadderGridProgram original = Program("LD X0", "OUT Y0", "LD X1", "OUT Y1", "END");
+        LadderGridProgram patched = LadderAutomation.Patch(original,
+        [
+            new InstructionPatch(3, 1, [new("OUT Y2")]),
+            new InstructionPatch(0, 0, [new("LD X2"), new("OUT Y3")])
+        ], CancellationToken.None);
+        Assert.Equal(original.DocumentId, patched.DocumentId);
+        Assert.Equal(["LD X2", "OUT Y3", "LD X0", "OUT Y0", "LD X1", "OUT Y2", "END"], Lines(patched));
+    }
+
+    [Theory]
+    [InlineData(0, 2, 1, 0)]
+    [InlineData(1, 0, 1, 1)]
+    [InlineData(6, 0, 0, 0)]
+    [InlineData(4, 1, 0, 0)]
+    public void Patch_refuses_overlapping_duplicate_out_of_range_or_END_deleting_patches(int start, int delete, int secondStart, int secondDelete)
+    {
+        LadderGridProgram original = Program("LD X0", "OUT Y0", "LD X1", "OUT Y1", "END");
+        Assert.Throws<ArgumentException>(() => LadderAutomation.Patch(original,
+        [
+            new InstructionPatch(start, delete, []),
+            new InstructionPatch(secondStart, secondDelete, [])
+        ], CancellationToken.None));
+    }
 }
