@@ -41,7 +41,8 @@ public enum LadderWireConnections
     Left = 1,
     Right = 2,
     Up = 4,
-    Down = 8
+    Down = 8,
+    Vertical = Up | Down
 }
 
 public enum LadderDiagnosticSeverity

@@ -34,6 +34,20 @@ public static class BatchDeviceAddressing
     }
 
     /// <summary>
+    /// Reads a start address typed with or without its prefix ("X010", "10", "D100"); X and Y are
+    /// octal, as Format writes them.
+    /// </summary>
+    public static int ParseStart(string prefix, string text)
+    {
+        var digits = text.Trim().ToUpperInvariant();
+        if (digits.StartsWith(prefix, StringComparison.Ordinal)) digits = digits[prefix.Length..];
+        var octal = prefix is "X" or "Y";
+        if (digits.Length == 0 || digits.Length > 9 || digits.Any(ch => ch < '0' || ch > (octal ? '7' : '9')))
+            throw new FormatException($"{text} 不是有效的 {prefix} 软元件地址。");
+        return octal ? Convert.ToInt32(digits, 8) : int.Parse(digits, CultureInfo.InvariantCulture);
+    }
+
+    /// <summary>
     /// 32-bit integer and float values occupy two consecutive word addresses.
     /// </summary>
     public static int AddressStep(PlcValueFormat type) => type is PlcValueFormat.Int32 or PlcValueFormat.UInt32 or PlcValueFormat.Float32 ? 2 : 1;

@@ -1,5 +1,4 @@
 using System.Windows.Threading;
-using DorleRio.PlcStudio.Application.Ladder;
 
 namespace DorleRio.PlcStudio.Presentation.ViewModels;
 

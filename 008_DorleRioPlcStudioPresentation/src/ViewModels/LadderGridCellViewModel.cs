@@ -169,7 +169,7 @@ public sealed class LadderGridCellViewModel : ObservableObject
     public string ParameterDisplay => string.IsNullOrWhiteSpace(Parameter) ? " " : Parameter;
     public string KindName => Kind switch
     {
-        LadderElementKind.Compare => $"{BitWidth} 位比较 {ComparisonOperator}",
+        LadderElementKind.Comparison => $"{BitWidth} 位比较 {ComparisonOperator}",
         { } kind => LadderInstructionPresentation.GetName(kind),
         _ => "空单元格"
     };

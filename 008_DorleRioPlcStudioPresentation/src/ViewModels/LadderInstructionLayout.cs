@@ -21,7 +21,7 @@ public static class LadderInstructionLayout
     private static readonly Dictionary<(string Text, double Width, double Scale), double> CommentHeights = [];
     private static readonly object MeasurementLock = new();
 
-    public static bool IsBracket(LadderElementKind? kind) => kind is LadderElementKind.SetCoil or LadderElementKind.ResetCoil or LadderElementKind.Counter or LadderElementKind.Equal or LadderElementKind.Move or LadderElementKind.End or LadderElementKind.Compare or LadderElementKind.RisingEdge or LadderElementKind.FallingEdge or LadderElementKind.MasterControl or LadderElementKind.MasterReset or LadderElementKind.Nop or LadderElementKind.StepTransition or LadderElementKind.Return or LadderElementKind.ApplyInstruction;
+    public static bool IsBracket(LadderElementKind? kind) => kind is LadderElementKind.SetCoil or LadderElementKind.ResetCoil or LadderElementKind.CounterUp or LadderElementKind.CompareEqual or LadderElementKind.Move or LadderElementKind.End or LadderElementKind.Comparison or LadderElementKind.PulseRisingOutput or LadderElementKind.PulseFallingOutput or LadderElementKind.MasterControl or LadderElementKind.MasterControlReset or LadderElementKind.NoOperation or LadderElementKind.StepLadder or LadderElementKind.Return or LadderElementKind.ApplicationInstruction;
 
     public static string[] Tokens(LadderElement element) =>
         new[]
@@ -30,19 +30,19 @@ public static class LadderInstructionLayout
             {
                 LadderElementKind.SetCoil => "SET",
                 LadderElementKind.ResetCoil => "RST",
-                LadderElementKind.Timer => "OUT",
-                LadderElementKind.Counter => "OUT",
-                LadderElementKind.Equal => "=",
+                LadderElementKind.TimerOnDelay => "OUT",
+                LadderElementKind.CounterUp => "OUT",
+                LadderElementKind.CompareEqual => "=",
                 LadderElementKind.Move => "MOV",
-                LadderElementKind.Compare => (element.BitWidth == 32 ? "D" : "") + element.ComparisonOperator,
-                LadderElementKind.RisingEdge => "PLS",
-                LadderElementKind.FallingEdge => "PLF",
+                LadderElementKind.Comparison => (element.BitWidth == 32 ? "D" : "") + element.ComparisonOperator,
+                LadderElementKind.PulseRisingOutput => "PLS",
+                LadderElementKind.PulseFallingOutput => "PLF",
                 LadderElementKind.MasterControl => "MC",
-                LadderElementKind.MasterReset => "MCR",
-                LadderElementKind.StepTransition => "STL",
+                LadderElementKind.MasterControlReset => "MCR",
+                LadderElementKind.StepLadder => "STL",
                 LadderElementKind.Return => "RET",
-                LadderElementKind.Nop => "NOP",
-                LadderElementKind.ApplyInstruction => element.Mnemonic,
+                LadderElementKind.NoOperation => "NOP",
+                LadderElementKind.ApplicationInstruction => element.Mnemonic,
                 _ => "END"
             }
         }.Concat(element.AllOperands).ToArray();
@@ -101,7 +101,7 @@ public static class LadderInstructionLayout
     /// Contacts and other plain elements measure their operand at comment size, not instruction
     /// size, with 12 of padding.
     /// </summary>
-    public static double ElementWidth(LadderElement element, double textScale = 1) => IsBracket(element.Kind) ? BlockWidth(Tokens(element), textScale) : element.Kind is LadderElementKind.Coil or LadderElementKind.Timer ? CoilWidth(element.Operand, element.Parameter, textScale) : Math.Max(CellWidth, Math.Ceiling((TextWidth(element.Operand, CommentFontSize * textScale) + 12.0) / CellWidth) * CellWidth);
+    public static double ElementWidth(LadderElement element, double textScale = 1) => IsBracket(element.Kind) ? BlockWidth(Tokens(element), textScale) : element.Kind is LadderElementKind.Coil or LadderElementKind.TimerOnDelay ? CoilWidth(element.Operand, element.Parameter, textScale) : Math.Max(CellWidth, Math.Ceiling((TextWidth(element.Operand, CommentFontSize * textScale) + 12.0) / CellWidth) * CellWidth);
 
     public static double CommentHeight(string text, double width, double textScale = 1)
     {

@@ -20,7 +20,7 @@ public static partial class LadderMonitorRules
     public static IReadOnlyList<LadderMonitorOperand> Describe(LadderGridCellViewModel cell, Func<string, string>? resolve = null)
     {
         // 空单元与符号单元不监控。
-        if (cell.Kind is null or LadderElementKind.Symbol)
+        if (cell.Kind is null or LadderElementKind.LogicInvert or LadderElementKind.LogicRisingEdge or LadderElementKind.LogicFallingEdge)
         {
             return [];
         }
@@ -52,7 +52,7 @@ public static partial class LadderMonitorRules
         // other branch picks its own width.
         var integer = cell.BitWidth == 32 ? PlcValueFormat.Int32 : PlcValueFormat.Int16;
         var result = operands.Select(ToOperand).ToList();
-        if (cell.Kind is LadderElementKind.Timer or LadderElementKind.Counter)
+        if (cell.Kind is LadderElementKind.TimerOnDelay or LadderElementKind.CounterUp)
         {
             // Timers and counters get an extra entry at index -1. It reads the element's own
             // contact bit, and Condition uses that entry to decide the on state.
@@ -68,7 +68,7 @@ public static partial class LadderMonitorRules
             {
                 return PlcValueFormat.Boolean;  // D.b 位只显示状态。
             }
-            if (cell.Kind is LadderElementKind.NoContact or LadderElementKind.NcContact or LadderElementKind.Coil)
+            if (cell.Kind is LadderElementKind.NormallyOpenContact or LadderElementKind.NormallyClosedContact or LadderElementKind.Coil)
             {
                 return PlcValueFormat.Boolean;
             }
@@ -76,20 +76,15 @@ public static partial class LadderMonitorRules
             {
                 return PlcValueFormat.Boolean;
             }
-            if (cell.Kind is LadderElementKind.Comparison or LadderElementKind.DoubleComparison)
+            if (cell.Kind is LadderElementKind.Comparison or LadderElementKind.CompareEqual)
             {
                 return Native(token, integer);
             }
-            if (cell.Kind is LadderElementKind.Timer or LadderElementKind.Counter)
+            if (cell.Kind is LadderElementKind.TimerOnDelay or LadderElementKind.CounterUp)
             {
                 return Native(token, PlcValueFormat.Int16);
             }
-            if (cell.Kind is LadderElementKind.NoVerticalContact or LadderElementKind.NcVerticalContact)
-            {
-                return token.Length > 0 && "XYMS".Contains(token[0], StringComparison.Ordinal)
-                    ? PlcValueFormat.Boolean : Native(token, PlcValueFormat.Int16);
-            }
-            if (cell.Kind is LadderElementKind.StepContact || mnemonic == "STL")
+            if (cell.Kind is LadderElementKind.StepLadder || mnemonic == "STL")
             {
                 return PlcValueFormat.Boolean;
             }
@@ -305,7 +300,7 @@ public static partial class LadderMonitorRules
     /// 数据不全或质量不佳时返回 null。</summary>
     public static bool? Condition(LadderGridCellViewModel cell, IReadOnlyList<LadderMonitorValue> values)
     {
-        if (cell.Kind is LadderElementKind.Timer or LadderElementKind.Counter)
+        if (cell.Kind is LadderElementKind.TimerOnDelay or LadderElementKind.CounterUp)
         {
             // Timer/counter state depends only on the index -1 entry, so bad quality on the value
             // operands does not hide it.
@@ -317,15 +312,15 @@ public static partial class LadderMonitorRules
         {
             return null;
         }
-        if (cell.Kind is LadderElementKind.NoContact or LadderElementKind.Coil or LadderElementKind.StepContact)
+        if (cell.Kind is LadderElementKind.NormallyOpenContact or LadderElementKind.Coil or LadderElementKind.StepLadder)
         {
             return values[0].Number != 0;
         }
-        if (cell.Kind is LadderElementKind.NcContact)
+        if (cell.Kind is LadderElementKind.NormallyClosedContact)
         {
             return values[0].Number == 0;
         }
-        if (cell.Kind is not (LadderElementKind.Comparison or LadderElementKind.DoubleComparison))
+        if (cell.Kind is not (LadderElementKind.Comparison or LadderElementKind.CompareEqual))
         {
             return null;
         }

@@ -1,4 +1,3 @@
-using DorleRio.PlcStudio.Application.Ladder;
 
 namespace DorleRio.PlcStudio.Presentation.ViewModels;
 

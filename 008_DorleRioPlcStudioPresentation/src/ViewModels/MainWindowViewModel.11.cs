@@ -306,7 +306,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Comparison mnemonics carry over every operand of the old element, not just the first.
         // This fallback runs only when the plain mnemonic table gave nothing and the old element
         // is a contact or coil.
-        if (normalized.Length == 0 && previous.Kind is LadderElementKind.Contact or LadderElementKind.Coil
+        if (normalized.Length == 0 && previous.Kind is LadderElementKind.NormallyOpenContact or LadderElementKind.Coil
             && LadderOperand.TryComparisonMnemonic(raw, out _, out _, out var comparisonOperator))
         {
             normalized = raw + " " + string.Join(' ', previous.AllOperands);
@@ -411,7 +411,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var existing = FindSelectedElement();
         // Operator precedence parses this as (existing is not null && kind is Contact) or kind is
         // Coil.
-        if (existing is not null && kind is LadderElementKind.Contact or LadderElementKind.Coil)
+        if (existing is not null && kind is LadderElementKind.NormallyOpenContact or LadderElementKind.Coil)
         {
             operand = existing.Operand;
         }

@@ -13,10 +13,6 @@ using DorleRio.PlcStudio.Ladder;
 using DorleRio.PlcStudio.Compiler;
 using DorleRio.PlcStudio.Domain;
 using DorleRio.PlcStudio.Automation;
-using DorleRio.PlcStudio.Application.Abstractions;
-using DorleRio.PlcStudio.Application.Ir;
-using DorleRio.PlcStudio.Application.ImportExport;
-using DorleRio.PlcStudio.Application.ProjectModel;
 
 namespace DorleRio.PlcStudio.Presentation.ViewModels;
 
@@ -267,7 +263,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var element = FindSelectedElement();
         // For a function block, the parameter text shows every operand after the first, joined by
         // spaces.
-        SelectedParameter = element is { Kind: LadderElementKind.FunctionBlock }
+        SelectedParameter = element is { Kind: LadderElementKind.ApplicationInstruction }
             ? string.Join(' ', element.AllOperands.Skip(1))
             : cell.Parameter;
         SelectedComment = cell.Comment;

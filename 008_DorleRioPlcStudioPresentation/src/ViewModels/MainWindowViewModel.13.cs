@@ -3,17 +3,10 @@ using System.Collections.ObjectModel;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
-using DorleRio.PlcStudio.Application.Automation;
 using DorleRio.PlcStudio.Domain;
-using DorleRio.PlcStudio.Domain.Devices;
 using DorleRio.PlcStudio.Domain.Engineering;
-using DorleRio.PlcStudio.Domain.Projects;
 using DorleRio.PlcStudio.Compiler;
 using DorleRio.PlcStudio.Ladder;
-using DorleRio.PlcStudio.LDP;
-using DorleRio.PlcStudio.Ldp;
-using DorleRio.PlcStudio.Presentation.Controls;
-using DorleRio.PlcStudio.Presentation.Services.Authorization;
 
 namespace DorleRio.PlcStudio.Presentation.ViewModels;
 

@@ -4,7 +4,6 @@ using DorleRio.PlcStudio.Automation;
 using DorleRio.PlcStudio.Compiler;
 using DorleRio.PlcStudio.Domain.Engineering;
 using DorleRio.PlcStudio.Ladder;
-using DorleRio.PlcStudio.Presentation.Controls;
 
 namespace DorleRio.PlcStudio.Presentation.ViewModels;
 
@@ -28,7 +27,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (e.PropertyName == nameof(FreeWatchPanelViewModel.WatchComment)) FreeWatch.BatchMonitor.RefreshComments();
         };
 
-        CheckForUpdatesCommand = new AsyncRelayCommand(() => CheckForUpdatesAsync(true), () => !IsImporting && !IsUpdateBusy && AppUpdateService is not null);
+        CheckForUpdatesCommand = new AsyncCommand(() => CheckForUpdatesAsync(true), () => !IsImporting && !IsUpdateBusy && AppUpdateService is not null);
         CancelUpdateCommand = new RelayCommand(_ => CancelUpdate());
         CancelUpdateActionCommand = new RelayCommand(_ => CancelUpdate(), _ => IsUpdateProgressVisible && UpdateCanCancel);
         ShowAboutCommand = new RelayCommand(_ => ShowAbout());
@@ -72,11 +71,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
         ZoomInCommand = new RelayCommand(_ => ChangeZoom(10), _ => zoomScale < 1.6);
         ZoomOutCommand = new RelayCommand(_ => ChangeZoom(-10), _ => zoomScale > 0.6);
         ZoomResetCommand = new RelayCommand(_ => SetZoom(100));
-        StartSimulationCommand = new AsyncRelayCommand(() => SimulateAsync(false), () => session is not null && panel is not null && !IsImporting);
-        EndSimulationCommand = new AsyncRelayCommand(() => SimulateAsync(true), () => session is not null && panel is not null && !IsImporting);
+        StartSimulationCommand = new AsyncCommand(() => SimulateAsync(false), () => session is not null && panel is not null && !IsImporting);
+        EndSimulationCommand = new AsyncCommand(() => SimulateAsync(true), () => session is not null && panel is not null && !IsImporting);
         ConfigureConnectionCommand = new RelayCommand(_ => connection?.OpenSettings(), _ => connection is not null);
-        DownloadProgramCommand = new AsyncRelayCommand(DownloadProgramAsync, () => !IsImporting && plcConnection is not null && programTransfer is not null && programTransferDialogs is not null);
-        UploadProgramCommand = new AsyncRelayCommand(UploadProgramAsync, () => !IsImporting && plcConnection is not null && programTransfer is not null && programTransferDialogs is not null);
+        DownloadProgramCommand = new AsyncCommand(DownloadProgramAsync, () => !IsImporting && plcConnection is not null && programTransfer is not null && programTransferDialogs is not null);
+        UploadProgramCommand = new AsyncCommand(UploadProgramAsync, () => !IsImporting && plcConnection is not null && programTransfer is not null && programTransferDialogs is not null);
 
         PropertyChanged += (_, e) =>
         {

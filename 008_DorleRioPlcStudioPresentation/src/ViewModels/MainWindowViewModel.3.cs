@@ -67,7 +67,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 // Rows with vertical connections or pointer labels affect neighbouring rows, so
                 // only self-contained rows are patched here; anything else returns false for a
                 // full rebuild.
-                if (oldRow.Cells.Concat(newRow.Cells).Any(cell => ((LadderConnection)cell.Connections & LadderConnection.UpDown) != LadderConnection.None) ||
+                if (oldRow.Cells.Concat(newRow.Cells).Any(cell => (cell.Connections & LadderWireConnections.Vertical) != LadderWireConnections.None) ||
                     !oldRow.PointerLabels.SequenceEqual(newRow.PointerLabels) ||
                     !displayByLogical.TryGetValue(newRow.RowId, out var displayRows) ||
                     displayRows.Length != 1)
@@ -192,7 +192,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         LadderGridRow changed = delta > 0 ? after.Rows[index] : before.Rows[index];
         // Rows with labels or vertical links interact with other rows and are left to a full
         // rebuild.
-        if (changed.PointerLabels.Count != 0 || changed.Cells.Any(cell => ((LadderConnection)cell.Connections & LadderConnection.UpDown) != LadderConnection.None))
+        if (changed.PointerLabels.Count != 0 || changed.Cells.Any(cell => (cell.Connections & LadderWireConnections.Vertical) != LadderWireConnections.None))
         {
             return false;
         }

@@ -4,13 +4,11 @@ using System.Linq;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using DorleRio.PlcStudio.Application.Abstractions;
 using DorleRio.PlcStudio.Application.Contracts;
 using DorleRio.PlcStudio.Automation;
 using DorleRio.PlcStudio.Compiler;
 using DorleRio.PlcStudio.Domain.Engineering;
 using DorleRio.PlcStudio.Ladder;
-using DorleRio.PlcStudio.Presentation.Shell;
 using DorleRio.PlcStudio.Presentation.ViewModels;
 namespace DorleRio.PlcStudio.Presentation.ViewModels;
 public sealed partial class MainWindowViewModel:ObservableObject

@@ -11,15 +11,11 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Xml.Linq;
-using DorleRio.PlcStudio.Application.Dialogs;
-using DorleRio.PlcStudio.Application.Documents;
 using DorleRio.PlcStudio.Automation;
 using DorleRio.PlcStudio.Compiler;
 using DorleRio.PlcStudio.Domain;
 using DorleRio.PlcStudio.Domain.Engineering;
-using DorleRio.PlcStudio.Domain.IO;
 using DorleRio.PlcStudio.Ladder;
-using DorleRio.PlcStudio.Presentation.Drawing;
 
 namespace DorleRio.PlcStudio.Presentation.ViewModels;
 

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Input;
 using Microsoft.Win32;
 using DorleRio.PlcStudio.Application.Contracts;
-using DorleRio.PlcStudio.Domain.Csv.Binding;
 using DorleRio.PlcStudio.Domain.Engineering;
 using DorleRio.PlcStudio.Ladder;
 

@@ -1,5 +1,4 @@
 using DorleRio.PlcStudio.Domain;
-using DomainPlcAddress = DorleRio.PlcStudio.Domain.PlcAddress;
 
 namespace DorleRio.PlcStudio.Presentation.ViewModels;
 

@@ -1,4 +1,3 @@
-using DorleRio.PlcStudio.Application;
 using DorleRio.PlcStudio.Application.Contracts;
 using DorleRio.PlcStudio.Domain;
 
