@@ -50,7 +50,7 @@ public static class BatchDeviceAddressing
     /// <summary>
     /// 32-bit integer and float values occupy two consecutive word addresses.
     /// </summary>
-    public static int AddressStep(PlcValueFormat type) => type is PlcValueFormat.Int32 or PlcValueFormat.UInt32 or PlcValueFormat.Float32 ? 2 : 1;
+    public static int AddressStep(PlcValueFormat type) => type is PlcValueFormat.SignedDoubleWord or PlcValueFormat.UnsignedDoubleWord or PlcValueFormat.Float ? 2 : 1;
 
     public static int MaximumAddress(string prefix) => prefix switch
     {
@@ -64,7 +64,7 @@ public static class BatchDeviceAddressing
         _ => throw new ArgumentException("未知软元件类型。", nameof(prefix))
     };
 
-    public static PlcValueFormat DefaultDataType(BatchDeviceTypeOption type) => type.IsBit ? PlcValueFormat.Bit : PlcValueFormat.UInt16;
+    public static PlcValueFormat DefaultDataType(BatchDeviceTypeOption type) => type.IsBit ? PlcValueFormat.Bit : PlcValueFormat.UnsignedWord;
 
     public static IReadOnlyList<FreeWatchDataTypeOption> DataTypesFor(BatchDeviceTypeOption type)
     {
@@ -72,8 +72,8 @@ public static class BatchDeviceAddressing
         // 32-bit integers, and the rest allow only 16-bit.
         if (type.IsBit) return [FreeWatchRowViewModel.DataTypes.First(option => option.Value == PlcValueFormat.Bit)];
         if (type.Prefix is "D" or "R") return FreeWatchRowViewModel.DataTypes.Where(option => option.Value != PlcValueFormat.Bit).ToArray();
-        if (type.Prefix == "C") return FreeWatchRowViewModel.DataTypes.Where(option => option.Value is PlcValueFormat.Int16 or PlcValueFormat.UInt16 or PlcValueFormat.Int32 or PlcValueFormat.UInt32).ToArray();
-        return FreeWatchRowViewModel.DataTypes.Where(option => option.Value is PlcValueFormat.Int16 or PlcValueFormat.UInt16).ToArray();
+        if (type.Prefix == "C") return FreeWatchRowViewModel.DataTypes.Where(option => option.Value is PlcValueFormat.SignedWord or PlcValueFormat.UnsignedWord or PlcValueFormat.SignedDoubleWord or PlcValueFormat.UnsignedDoubleWord).ToArray();
+        return FreeWatchRowViewModel.DataTypes.Where(option => option.Value is PlcValueFormat.SignedWord or PlcValueFormat.UnsignedWord).ToArray();
     }
 
     public static string RangeText(BatchWatchAddRequest request)

@@ -10,7 +10,7 @@ public sealed class BatchDeviceMonitorViewModel : ObservableObject, IDisposable
 {
     private readonly IPlcConnectionService connection; private readonly Dispatcher dispatcher;
     private string selectedPrefix = "D"; private string startInput = "0";
-    private PlcValueFormat selectedDataType = PlcValueFormat.SignedDecimal;
+    private PlcValueFormat selectedDataType = PlcValueFormat.SignedWord;
     private FreeWatchRadix selectedRadix; private bool isMonitoring; private bool starting;
     private CancellationTokenSource? monitoringCancellation; private int start; private bool disposed;
     private int revision; private bool showComments = true; private int visibleRowCount = 10;
@@ -36,7 +36,7 @@ public sealed class BatchDeviceMonitorViewModel : ObservableObject, IDisposable
     /// A new device type resets the start to 0 and picks Bit or signed decimal to match, then
     /// relocates.
     /// </summary>
-    public string SelectedPrefix { get => selectedPrefix; set { if (!SetProperty(ref selectedPrefix, value)) return; StartInput = "0"; SelectedDataType = BatchDeviceAddressing.Find(value).IsBit ? PlcValueFormat.Bit : PlcValueFormat.SignedDecimal; Locate(); OnPropertyChanged(nameof(IsBitDevice)); OnPropertyChanged(nameof(DataTypeSelectionEnabled)); OnPropertyChanged(nameof(AvailableDataTypes)); } }
+    public string SelectedPrefix { get => selectedPrefix; set { if (!SetProperty(ref selectedPrefix, value)) return; StartInput = "0"; SelectedDataType = BatchDeviceAddressing.Find(value).IsBit ? PlcValueFormat.Bit : PlcValueFormat.SignedWord; Locate(); OnPropertyChanged(nameof(IsBitDevice)); OnPropertyChanged(nameof(DataTypeSelectionEnabled)); OnPropertyChanged(nameof(AvailableDataTypes)); } }
     public bool IsBitDevice => BatchDeviceAddressing.Find(SelectedPrefix).IsBit;
     public bool DataTypeSelectionEnabled => !IsBitDevice;
     public string StartInput { get => startInput; set => SetProperty(ref startInput, value); }
@@ -144,7 +144,7 @@ public sealed class BatchDeviceMonitorViewModel : ObservableObject, IDisposable
             else if (SelectedPrefix == "D")
             { target = row.Address + "." + bit.Header; format = PlcValueFormat.Bit; PlcReadResult current = await connection.ReadAsync(new PlcRegisterRequest(target, 1, format), cancellationToken).ConfigureAwait(true); if (requestedRevision != revision || !current.Result.IsSuccess || current.Values.Count != 1) { Status = current.Result.Message; return; } value = current.Values[0].Value == "1" ? "0" : "1"; }
             else
-            { target = row.Address; format = SelectedPrefix == "C" && BatchDeviceAddressing.ParseStart("C", row.Address) >= 200 ? PlcValueFormat.LongUnsignedDecimal : PlcValueFormat.UnsignedDecimal; PlcReadResult current = await connection.ReadAsync(new PlcRegisterRequest(target, 1, format), cancellationToken).ConfigureAwait(true); if (requestedRevision != revision || !current.Result.IsSuccess || current.Values.Count != 1) { Status = current.Result.Message; return; } uint word = uint.Parse(current.Values[0].Value, CultureInfo.InvariantCulture) ^ (1U << bit.Index); value = word.ToString(CultureInfo.InvariantCulture); }
+            { target = row.Address; format = SelectedPrefix == "C" && BatchDeviceAddressing.ParseStart("C", row.Address) >= 200 ? PlcValueFormat.UnsignedDoubleWord : PlcValueFormat.UnsignedWord; PlcReadResult current = await connection.ReadAsync(new PlcRegisterRequest(target, 1, format), cancellationToken).ConfigureAwait(true); if (requestedRevision != revision || !current.Result.IsSuccess || current.Values.Count != 1) { Status = current.Result.Message; return; } uint word = uint.Parse(current.Values[0].Value, CultureInfo.InvariantCulture) ^ (1U << bit.Index); value = word.ToString(CultureInfo.InvariantCulture); }
             OperationResult write = await connection.WriteAsync(new PlcRegisterRequest(target, 1, format), [value], cancellationToken).ConfigureAwait(true);
             if (requestedRevision != revision) return;
             Status = write.IsSuccess ? target + " · 已修改" : target + " · " + write.Message;
@@ -164,7 +164,7 @@ public sealed class BatchDeviceMonitorViewModel : ObservableObject, IDisposable
             // Counters from C200 up are 32-bit, so the selected format is widened to its long
             // signed or unsigned form; unsigned stays unsigned, and every other choice becomes
             // long signed.
-            PlcValueFormat format = SelectedPrefix == "C" && BatchDeviceAddressing.ParseStart("C", row.Address) >= 200 ? SelectedDataType == PlcValueFormat.UnsignedDecimal ? PlcValueFormat.LongUnsignedDecimal : PlcValueFormat.LongSignedDecimal : SelectedDataType;
+            PlcValueFormat format = SelectedPrefix == "C" && BatchDeviceAddressing.ParseStart("C", row.Address) >= 200 ? SelectedDataType == PlcValueFormat.UnsignedWord ? PlcValueFormat.UnsignedDoubleWord : PlcValueFormat.SignedDoubleWord : SelectedDataType;
             string value = FreeWatchViewModel.NormalizeWriteValue(input, format, SelectedRadix);
             OperationResult result = await connection.WriteAsync(new PlcRegisterRequest(row.Address, 1, format), [value], cancellationToken).ConfigureAwait(true);
             if (requestedRevision != revision) return;
@@ -193,7 +193,7 @@ public sealed class BatchDeviceMonitorViewModel : ObservableObject, IDisposable
             // mixes 16-bit and 32-bit counters; e.g. start 195 with 10 rows reads 5 rows here,
             // then 5 more as long counters on the next pass.
             int count = longCounter || SelectedPrefix != "C" ? rows.Length - offset : Math.Min(rows.Length - offset, 200 - rowStart);
-            PlcValueFormat format = longCounter ? SelectedDataType == PlcValueFormat.UnsignedDecimal ? PlcValueFormat.LongUnsignedDecimal : PlcValueFormat.LongSignedDecimal : SelectedDataType;
+            PlcValueFormat format = longCounter ? SelectedDataType == PlcValueFormat.UnsignedWord ? PlcValueFormat.UnsignedDoubleWord : PlcValueFormat.SignedDoubleWord : SelectedDataType;
             PlcReadResult result = await connection.ReadAsync(new PlcRegisterRequest(rows[offset].Address, count, format), token).ConfigureAwait(true);
             if (requestedRevision != revision) return;
             if (!result.Result.IsSuccess || result.Values.Count != count) { foreach (BatchDeviceMonitorRowViewModel late in rows.Skip(offset).Take(count)) late.ApplyError(result.Result.Message); return; }

@@ -20,11 +20,11 @@ public sealed class FreeWatchRowViewModel : ObservableObject
     public static IReadOnlyList<FreeWatchDataTypeOption> DataTypes { get; } = new[]
     {
         new FreeWatchDataTypeOption(PlcValueFormat.Bit, "位"),
-        new FreeWatchDataTypeOption(PlcValueFormat.Int16, "16 位有符号"),
-        new FreeWatchDataTypeOption(PlcValueFormat.UInt16, "16 位无符号"),
-        new FreeWatchDataTypeOption(PlcValueFormat.Int32, "32 位有符号"),
-        new FreeWatchDataTypeOption(PlcValueFormat.UInt32, "32 位无符号"),
-        new FreeWatchDataTypeOption(PlcValueFormat.Float32, "32 位浮点")
+        new FreeWatchDataTypeOption(PlcValueFormat.SignedWord, "16 位有符号"),
+        new FreeWatchDataTypeOption(PlcValueFormat.UnsignedWord, "16 位无符号"),
+        new FreeWatchDataTypeOption(PlcValueFormat.SignedDoubleWord, "32 位有符号"),
+        new FreeWatchDataTypeOption(PlcValueFormat.UnsignedDoubleWord, "32 位无符号"),
+        new FreeWatchDataTypeOption(PlcValueFormat.Float, "32 位浮点")
     };
 
     public static IReadOnlyList<FreeWatchRadixOption> Radices { get; } = new[]
@@ -59,7 +59,7 @@ public sealed class FreeWatchRowViewModel : ObservableObject
             {
                 CurrentValue = "—";
                 if (IsBitDevice(value)) DataType = PlcValueFormat.Bit;
-                else if (!DataType.HasValue || previousWasBit) DataType = PlcValueFormat.Int16;
+                else if (!DataType.HasValue || previousWasBit) DataType = PlcValueFormat.SignedWord;
                 Radix ??= FreeWatchRadix.Base10;
             }
             Error = null;
@@ -158,7 +158,7 @@ public sealed class FreeWatchRowViewModel : ObservableObject
     {
         // A missing type formats as Int16, and a missing radix falls back to the enum's default
         // value.
-        CurrentValue = Format(value, DataType ?? PlcValueFormat.Int16, Radix.GetValueOrDefault());
+        CurrentValue = Format(value, DataType ?? PlcValueFormat.SignedWord, Radix.GetValueOrDefault());
         Error = null;
     }
 

@@ -50,13 +50,13 @@ public static partial class LadderMonitorRules
         }
         // A 32-bit cell compares as Int32. This value only affects comparisons, because every
         // other branch picks its own width.
-        var integer = cell.BitWidth == 32 ? PlcValueFormat.Int32 : PlcValueFormat.Int16;
+        var integer = cell.BitWidth == 32 ? PlcValueFormat.SignedDoubleWord : PlcValueFormat.SignedWord;
         var result = operands.Select(ToOperand).ToList();
         if (cell.Kind is LadderElementKind.TimerOnDelay or LadderElementKind.CounterUp)
         {
             // Timers and counters get an extra entry at index -1. It reads the element's own
             // contact bit, and Condition uses that entry to decide the on state.
-            result.Add(new(-1, resolve?.Invoke(cell.Operand) ?? cell.Operand, PlcValueFormat.Boolean));
+            result.Add(new(-1, resolve?.Invoke(cell.Operand) ?? cell.Operand, PlcValueFormat.Bit));
         }
         return result;
 
@@ -66,15 +66,15 @@ public static partial class LadderMonitorRules
         {
             if (DorleRio.PlcStudio.Domain.Engineering.DRegisterBitAddress.TryParse(token, out _, out _))
             {
-                return PlcValueFormat.Boolean;  // D.b 位只显示状态。
+                return PlcValueFormat.Bit;  // D.b 位只显示状态。
             }
             if (cell.Kind is LadderElementKind.NormallyOpenContact or LadderElementKind.NormallyClosedContact or LadderElementKind.Coil)
             {
-                return PlcValueFormat.Boolean;
+                return PlcValueFormat.Bit;
             }
             if (cell.Kind is LadderElementKind.RisingEdgeContact or LadderElementKind.FallingEdgeContact)
             {
-                return PlcValueFormat.Boolean;
+                return PlcValueFormat.Bit;
             }
             if (cell.Kind is LadderElementKind.Comparison or LadderElementKind.CompareEqual)
             {
@@ -82,50 +82,50 @@ public static partial class LadderMonitorRules
             }
             if (cell.Kind is LadderElementKind.TimerOnDelay or LadderElementKind.CounterUp)
             {
-                return Native(token, PlcValueFormat.Int16);
+                return Native(token, PlcValueFormat.SignedWord);
             }
             if (cell.Kind is LadderElementKind.StepLadder || mnemonic == "STL")
             {
-                return PlcValueFormat.Boolean;
+                return PlcValueFormat.Bit;
             }
             if (mnemonic == "ZRST")
             {
                 return token.Length > 0 && "XYMSTC".Contains(token[0], StringComparison.Ordinal)
-                    ? PlcValueFormat.Boolean : PlcValueFormat.Int16;
+                    ? PlcValueFormat.Bit : PlcValueFormat.SignedWord;
             }
             if (mnemonic is "DDRVA" or "DDRVI" or "DRVA" or "DRVI")
             {
                 // The first two operands take the instruction's data width, and later operands are
                 // bit devices.
-                return index < 2 ? (mnemonic.StartsWith("DD", StringComparison.Ordinal) ? PlcValueFormat.Int32 : PlcValueFormat.Int16) : PlcValueFormat.Boolean;
+                return index < 2 ? (mnemonic.StartsWith("DD", StringComparison.Ordinal) ? PlcValueFormat.SignedDoubleWord : PlcValueFormat.SignedWord) : PlcValueFormat.Bit;
             }
             if (mnemonic == "ADPRW")
             {
                 // The first four operands are always words. After them, bit-area devices read as
                 // bits and everything else as words.
-                return index < 4 ? PlcValueFormat.Word : token.Length > 0 && "XYMSTC".Contains(token[0], StringComparison.Ordinal) ? PlcValueFormat.Boolean : PlcValueFormat.Word;
+                return index < 4 ? PlcValueFormat.SignedWord : token.Length > 0 && "XYMSTC".Contains(token[0], StringComparison.Ordinal) ? PlcValueFormat.Bit : PlcValueFormat.SignedWord;
             }
             if (mnemonic is "TRD" or "TWR" or "FOR" or "REF" or "REFF" or "VRRD" or "VRSC")
             {
-                return PlcValueFormat.Word;
+                return PlcValueFormat.SignedWord;
             }
             if (mnemonic is "DINT" or "INT")
             {
-                return index == 0 ? PlcValueFormat.Real : PlcValueFormat.Int32;  // INT/DINT 源为浮点，输出为 BIN。
+                return index == 0 ? PlcValueFormat.Float : PlcValueFormat.SignedDoubleWord;  // INT/DINT 源为浮点，输出为 BIN。
             }
             if (mnemonic is "FLT" or "DFLT")
             {
-                return index == 0 ? (mnemonic == "DFLT" ? PlcValueFormat.Int32 : PlcValueFormat.Int16) : PlcValueFormat.Real;
+                return index == 0 ? (mnemonic == "DFLT" ? PlcValueFormat.SignedDoubleWord : PlcValueFormat.SignedWord) : PlcValueFormat.Float;
             }
             if (mnemonic is "DECMP" or "DEZCP")
             {
                 // The last operand of DECMP/DEZCP is the result bit start, and all earlier
                 // operands are floats.
-                return index == operands.Length - 1 ? PlcValueFormat.Boolean : PlcValueFormat.Real;
+                return index == operands.Length - 1 ? PlcValueFormat.Bit : PlcValueFormat.Float;
             }
             if (RealFamilies.Contains(mnemonic))
             {
-                return PlcValueFormat.Real;
+                return PlcValueFormat.Float;
             }
             // A leading D marks the 32-bit form only when the whole mnemonic is not already a word
             // family. DEC and DIV start with D but stay 16-bit, while DMOV becomes MOV with
@@ -138,29 +138,29 @@ public static partial class LadderMonitorRules
                 // as a bit, not a word.
                 if (unprefixed is "CMP" or "ZCP" && index == operands.Length - 1)
                 {
-                    return PlcValueFormat.Boolean;
+                    return PlcValueFormat.Bit;
                 }
                 if (unprefixed == "MUL" && index == 2)
                 {
-                    return doubled ? null : PlcValueFormat.Int32;  // 16 位 MUL 结果为 32 位；DMUL 结果为 64 位，不监控。
+                    return doubled ? null : PlcValueFormat.SignedDoubleWord;  // 16 位 MUL 结果为 32 位；DMUL 结果为 64 位，不监控。
                 }
-                return Native(token, doubled ? PlcValueFormat.Int32 : PlcValueFormat.Int16);
+                return Native(token, doubled ? PlcValueFormat.SignedDoubleWord : PlcValueFormat.SignedWord);
             }
             if (mnemonic is "PLSY" or "DPLSY")
             {
-                return index < 2 ? (mnemonic == "DPLSY" ? PlcValueFormat.Int32 : PlcValueFormat.Int16) : PlcValueFormat.Boolean;
+                return index < 2 ? (mnemonic == "DPLSY" ? PlcValueFormat.SignedDoubleWord : PlcValueFormat.SignedWord) : PlcValueFormat.Bit;
             }
             if (mnemonic is "PLSV" or "DPLSV")
             {
-                return index == 0 ? (mnemonic == "DPLSV" ? PlcValueFormat.Int32 : PlcValueFormat.Int16) : PlcValueFormat.Boolean;
+                return index == 0 ? (mnemonic == "DPLSV" ? PlcValueFormat.SignedDoubleWord : PlcValueFormat.SignedWord) : PlcValueFormat.Bit;
             }
             if (mnemonic == "SPD")
             {
-                return index == 0 ? PlcValueFormat.Boolean : PlcValueFormat.Int16;
+                return index == 0 ? PlcValueFormat.Bit : PlcValueFormat.SignedWord;
             }
             if (mnemonic == "ANS")
             {
-                return index == 2 ? PlcValueFormat.Boolean : PlcValueFormat.Int16;
+                return index == 2 ? PlcValueFormat.Bit : PlcValueFormat.SignedWord;
             }
             if (mnemonic == "ANR")
             {
@@ -188,39 +188,39 @@ public static partial class LadderMonitorRules
     /// <summary>仅把通用辅助/应用指令的多态符号地址推断成具体读取格式。</summary>
     private static bool TryInferExtendedType(string token, out PlcValueFormat format)
     {
-        format = PlcValueFormat.Boolean;
+        format = PlcValueFormat.Bit;
         var upper = token.Trim().ToUpperInvariant();
         // Constants are checked first so that K/H/E literals report Int16 instead of falling
         // through to address parsing.
         if (IsConstant(upper))
         {
-            format = PlcValueFormat.Int16;
+            format = PlcValueFormat.SignedWord;
             return true;
         }
         if (DorleRio.PlcStudio.Domain.Engineering.DRegisterBitAddress.TryParse(upper, out _, out _))
         {
-            format = PlcValueFormat.Boolean;
+            format = PlcValueFormat.Bit;
             return true;
         }
         // Kn bit groups (K2M0) are read as a single word. Only n from 1 to 8 is accepted here.
         if (upper.Length >= 4 && upper[0] == 'K' && upper[1] is >= '1' and <= '8'
             && MonitorAddress.TryParse(upper[2..], out var kx) && kx is not null)
         {
-            format = PlcValueFormat.Int16;
+            format = PlcValueFormat.SignedWord;
             return true;
         }
         if (upper.Length >= 2 && "XYMSTCDRVZ".Contains(upper[0], StringComparison.Ordinal)
             && int.TryParse(upper[1..], NumberStyles.None, CultureInfo.InvariantCulture, out _))
         {
             // M, S, X and Y are bit areas, and all other areas read as words.
-            format = upper[0] is 'M' or 'S' or 'X' or 'Y' ? PlcValueFormat.Boolean : PlcValueFormat.Int16;
+            format = upper[0] is 'M' or 'S' or 'X' or 'Y' ? PlcValueFormat.Bit : PlcValueFormat.SignedWord;
             return true;
         }
         if (!MonitorAddress.TryParse(upper, out var address) || address is null)
         {
             return false;
         }
-        format = address.Area is 'M' or 'S' or 'X' or 'Y' ? PlcValueFormat.Boolean : PlcValueFormat.Int16;
+        format = address.Area is 'M' or 'S' or 'X' or 'Y' ? PlcValueFormat.Bit : PlcValueFormat.SignedWord;
         return true;
     }
 
@@ -228,7 +228,7 @@ public static partial class LadderMonitorRules
     /// Areas whose registers are natively 32-bit are read as Int32 whatever width was requested.
     /// </summary>
     private static PlcValueFormat Native(string token, PlcValueFormat format)
-        => MonitorAddress.TryParse(token, out var address) && address.NativeDouble ? PlcValueFormat.Int32 : format;
+        => MonitorAddress.TryParse(token, out var address) && address.NativeDouble ? PlcValueFormat.SignedDoubleWord : format;
 
     /// <summary>识别 Kn 位组操作数（KnX/KnY/KnM/KnS），n 的上限取决于读取格式的位宽。</summary>
     public static bool TryBitGroup(string token, PlcValueFormat format, out MonitorAddress? address, out int bits)
@@ -237,8 +237,8 @@ public static partial class LadderMonitorRules
         bits = 0;
         // Formats other than word widths give digits = 0, which makes the range check below reject
         // every token. Int16/Word allow K1–K4 and Int32/Dword allow K1–K8.
-        var digits = format is PlcValueFormat.Int16 or PlcValueFormat.Word ? 4
-            : format is PlcValueFormat.Int32 or PlcValueFormat.Dword ? 8 : 0;
+        var digits = format is PlcValueFormat.SignedWord or PlcValueFormat.SignedWord ? 4
+            : format is PlcValueFormat.SignedDoubleWord or PlcValueFormat.SignedDoubleWord ? 8 : 0;
         if (token.Length < 4 || token[0] != 'K' || token[1] < '1' || token[1] > '0' + digits
             || !MonitorAddress.TryParse(token[2..], out address)
             || address is null || address.Area is not ('M' or 'S' or 'X' or 'Y'))
@@ -294,7 +294,7 @@ public static partial class LadderMonitorRules
 
     /// <summary>去重缓存键：同一寄存器的位读取与字读取缓存互不覆盖。</summary>
     public static string Key(MonitorAddress address, PlcValueFormat format)
-        => (format == PlcValueFormat.Boolean ? "B:" : address.NativeDouble ? "C:" : "W:") + address.Name;
+        => (format == PlcValueFormat.Bit ? "B:" : address.NativeDouble ? "C:" : "W:") + address.Name;
 
     /// <summary>单元的显示真值：接点按位状态，比较按六种运算符；
     /// 数据不全或质量不佳时返回 null。</summary>

@@ -28,6 +28,16 @@ public sealed partial class MainWindowViewModel : ObservableObject
         return code.Trim().Equals("END", StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>One search pass: the options, the operand cache and the results found so far.</summary>
+    private struct FindScan
+    {
+        public List<LadderSearchResultViewModel> result;
+        public Dictionary<string, string> normalizedOperands;
+        public string scope, query, normalizedQuery;
+        public bool matchCase, whole;
+        public int sequence;
+    }
+
     private sealed class ProgramCompilationException(string message) : FormatException(message);
 
     private static string NormalizedOperand(string operand, ref FindScan scan)

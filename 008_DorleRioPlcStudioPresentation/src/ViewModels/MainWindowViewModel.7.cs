@@ -27,7 +27,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             new(StringComparer.OrdinalIgnoreCase);
         Dictionary<string, string> normalizedOperands = new(StringComparer.OrdinalIgnoreCase);
         string normalizedQuery = Normalize(query);
-        int sequence = 1;
+        FindScan scan = new() { result = result, normalizedOperands = normalizedOperands, scope = scope, query = query,
+            normalizedQuery = normalizedQuery, matchCase = matchCase, whole = whole, sequence = 1 };
         bool AddResult(
             LadderSearchField field,
             string container,
@@ -41,11 +42,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             string? comparisonValue = null,
             bool canReplace = true)
         {
-            if (!Includes(field)) return false;
-            result.Add(new(sequence++, field, container, context,
-                content, rowId, rowIndex, column, elementId, operandIndex,
-                comparisonValue ?? query, canReplace));
-            return true;
+            int count = scan.result.Count;
+            Add(field, container, context, content, rowId, rowIndex, column, elementId, operandIndex,
+                comparisonValue ?? query, canReplace, ref scan);
+            return scan.result.Count > count;
         }
 
         for (int rowIndex = 0; rowIndex < program.Rows.Count; rowIndex++)
@@ -54,44 +54,44 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // stops between items and not in the middle of one.
             if (cancelled()) throw new OperationCanceledException();
             LadderGridRow row = program.Rows[rowIndex];
-            if (Includes("annotation"))
+            if (WantsField("annotation", ref scan))
             {
                 if (row.Statement.Length > 0)
-                    AddResult(LadderSearchField.RowNote, "梯级声明",
-                        Context(row, rowIndex), row.Statement, row.RowId,
+                    AddResult(LadderSearchField.Statement, "梯级声明",
+                        Location(row, rowIndex), row.Statement, row.RowId,
                         rowIndex, null, null);
                 if (row.Comment.Length > 0)
                     AddResult(LadderSearchField.RowComment, "梯级注释",
-                        Context(row, rowIndex), row.Comment, row.RowId,
+                        Location(row, rowIndex), row.Comment, row.RowId,
                         rowIndex, null, null);
                 if (row.ImportError.Length > 0)
                     AddResult(LadderSearchField.ImportError, "导入错误",
-                        Context(row, rowIndex), row.ImportError, row.RowId,
+                        Location(row, rowIndex), row.ImportError, row.RowId,
                         rowIndex, null, null, canReplace: false);
                 if (row.ImportSource.Length > 0)
                     AddResult(LadderSearchField.ImportSource, "导入原文",
-                        Context(row, rowIndex), row.ImportSource, row.RowId,
+                        Location(row, rowIndex), row.ImportSource, row.RowId,
                         rowIndex, null, null, canReplace: false);
             }
-            if (Includes("label"))
+            if (WantsField("label", ref scan))
                 for (int index = 0; index < row.PointerLabels.Count; index++)
                 {
                     LadderPointerLabel label = row.PointerLabels[index];
                     AddResult(
-                        LadderSearchField.PointerLabel, "P 标签",
-                        Context(row, rowIndex, null, label.SourceStep), label.Name,
+                        LadderSearchField.PointerName, "P 标签",
+                        Location(row, rowIndex, null, label.SourceStep), label.Name,
                         row.RowId, rowIndex, null, null, index);
                     if (label.Comment.Length > 0)
-                        AddResult(LadderSearchField.PointerLabelComment,
-                            "P 标签注释", Context(row, rowIndex, null, label.SourceStep),
+                        AddResult(LadderSearchField.PointerComment,
+                            "P 标签注释", Location(row, rowIndex, null, label.SourceStep),
                             label.Comment, row.RowId, rowIndex, null, null, index);
                 }
             // Step numbers are only offered while numbering is current, since stale steps would
             // point at the wrong place. They are never replaceable.
-            if (Includes("step") && program.IsNumberingCurrent
+            if (WantsField("step", ref scan) && program.IsNumberingCurrent
                 && row.SourceStep is { } numberedStep)
                 AddResult(LadderSearchField.Step, "步号",
-                    Context(row, rowIndex, null, numberedStep),
+                    Location(row, rowIndex, null, numberedStep),
                     numberedStep.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     row.RowId, rowIndex, null, null, canReplace: false);
             foreach (LadderGridCell cell in row.Cells.Where(c => c.Element is not null))
@@ -106,9 +106,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     : mnemonicText[..separator])
                     .Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries)[0];
                 int? step = element.SourceStep ?? row.SourceStep;
-                if (Includes("instruction"))
+                if (WantsField("instruction", ref scan))
                     AddResult(LadderSearchField.Mnemonic, "指令",
-                        Context(row, rowIndex, cell.Column, step), mnemonic,
+                        Location(row, rowIndex, cell.Column, step), mnemonic,
                         row.RowId, rowIndex, cell.Column, element.ElementId);
                 IReadOnlyList<string> operands = element.AllOperands;
                 // This map is filled for every operand even when the device scope is off. TryAdd
@@ -117,46 +117,46 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 foreach (string operand in operands)
                     commentRows.TryAdd(Normalize(operand),
                         (row.RowId, rowIndex, cell.Column));
-                if (Includes("device"))
+                if (WantsField("device", ref scan))
                     for (int operandIndex = 0; operandIndex < operands.Count; operandIndex++)
                         AddResult(LadderSearchField.Operand, "软元件/参数",
-                            Context(row, rowIndex, cell.Column, step),
+                            Location(row, rowIndex, cell.Column, step),
                             operands[operandIndex], row.RowId, rowIndex,
                             cell.Column, element.ElementId, operandIndex);
-                if (Includes("annotation") && element.Comment.Length > 0)
+                if (WantsField("annotation", ref scan) && element.Comment.Length > 0)
                     AddResult(LadderSearchField.InstructionNote, "指令注解",
-                        Context(row, rowIndex, cell.Column, step), element.Comment,
+                        Location(row, rowIndex, cell.Column, step), element.Comment,
                         row.RowId, rowIndex, cell.Column, element.ElementId);
-                if (Includes("step") && program.IsNumberingCurrent
+                if (WantsField("step", ref scan) && program.IsNumberingCurrent
                     && element.SourceStep is { } elementStep)
                     AddResult(LadderSearchField.Step, "步号",
-                        Context(row, rowIndex, cell.Column, elementStep),
+                        Location(row, rowIndex, cell.Column, elementStep),
                         elementStep.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         row.RowId, rowIndex, cell.Column, element.ElementId,
                         canReplace: false);
             }
         }
-        if (Includes("annotation") || Includes("device"))
+        if (WantsField("annotation", ref scan) || WantsField("device", ref scan))
             foreach (DeviceComment comment in comments.OrderBy(c => c.Address, StringComparer.Ordinal))
             {
                 if (cancelled()) throw new OperationCanceledException();
                 // Addresses are matched by device identity or by an exact whole string, never by
                 // substring. Comment text is matched by substring whatever the whole-field setting
                 // is.
-                if ((Includes("device") && MatchOperand(comment.Address, query, matchCase))
-                    || (Includes("annotation") && Matches(comment.Text, query, matchCase, false)))
+                if ((WantsField("device", ref scan) && MatchOperand(comment.Address, query, matchCase))
+                    || (WantsField("annotation", ref scan) && Matches(comment.Text, query, matchCase, false)))
                 {
                     (Guid? rowId, int rowIndex, int? column) =
                         commentRows.GetValueOrDefault(Normalize(comment.Address), (null, -1, null));
                     string location = rowId is null
                         ? "全局软元件注释表"
                         : $"全局注释 · 行 {rowIndex + 1} · 列 {column}";
-                    if (Includes("device"))
-                        AddResult(LadderSearchField.CommentAddress,
+                    if (WantsField("device", ref scan))
+                        AddResult(LadderSearchField.DeviceCommentAddress,
                             "全局注释地址", location, comment.Address, rowId, rowIndex,
                             column, null, comparisonValue: comment.Address, canReplace: false);
-                    if (Includes("annotation"))
-                        AddResult(LadderSearchField.GlobalComment, "全局软元件注释",
+                    if (WantsField("annotation", ref scan))
+                        AddResult(LadderSearchField.DeviceCommentText, "全局软元件注释",
                             location, comment.Text, rowId, rowIndex, column, null,
                             comparisonValue: comment.Address);
                 }
@@ -249,7 +249,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         result.Content, SearchText.Trim(), ReplaceText,
                         SearchMatchCase,
                         SearchWholeField || result.Field is LadderSearchField.Operand
-                            or LadderSearchField.CommentAddress
+                            or LadderSearchField.DeviceCommentAddress
                             or LadderSearchField.Step)
                 : string.Empty;
             if (result.CanReplace && result.ReplacementPreview != result.Content)

@@ -19,7 +19,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Element-level edits are grouped by row, but every target in a group is assumed to hit
         // the same column as the first one. The element is rebuilt once per row, so several hits
         // on one instruction end up as a single reparse.
-        foreach (var group in targets.Where(target => target.Field is LadderSearchField.ElementParameter or LadderSearchField.Operand or
+        foreach (var group in targets.Where(target => target.Field is LadderSearchField.Mnemonic or LadderSearchField.Operand or
                      LadderSearchField.InstructionNote).GroupBy(target => target.RowId!.Value))
         {
             var first = group.First();
@@ -36,7 +36,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             foreach (var target in group)
             {
                 var replacement = target.ReplacementPreview;
-                if (target.Field == LadderSearchField.ElementParameter) mnemonic = replacement;
+                if (target.Field == LadderSearchField.Mnemonic) mnemonic = replacement;
                 else if (target.Field == LadderSearchField.Operand) rowStatement[target.DetailIndex] = replacement;
                 else if (target.Field == LadderSearchField.InstructionNote) comment = replacement;
             }
@@ -118,7 +118,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Device comments are keyed by exact ordinal address. If sourceComments holds the same
         // address twice, ToDictionary throws.
         var comments = sourceComments.ToDictionary(item => item.Address, item => item.Text, StringComparer.Ordinal);
-        foreach (var target in targets.Where(target => target.Field == LadderSearchField.CommentText))
+        foreach (var target in targets.Where(target => target.Field == LadderSearchField.DeviceCommentText))
         {
             var address = target.DeviceAddress ?? throw new InvalidOperationException("全局注释地址缺失。");
             // A blank or whitespace-only replacement deletes the device comment instead of storing

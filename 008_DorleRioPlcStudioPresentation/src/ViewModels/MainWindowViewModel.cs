@@ -454,10 +454,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// </summary>
     private static PlcValueFormat WatchFormat(string? type) => DorleRio.PlcStudio.Ladder.LabelResolver.NormalizeType(type) switch
     {
-        "BOOL" => PlcValueFormat.Bool,
-        "DINT" or "REAL" => PlcValueFormat.DoubleWord,
+        "BOOL" => PlcValueFormat.Bit,
+        "DINT" or "REAL" => PlcValueFormat.SignedDoubleWord,
         "DWORD" => PlcValueFormat.UnsignedDoubleWord,
-        _ => PlcValueFormat.Word
+        _ => PlcValueFormat.SignedWord
     };
 
     /// <summary>

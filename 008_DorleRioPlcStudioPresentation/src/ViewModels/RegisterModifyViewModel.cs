@@ -85,15 +85,15 @@ public sealed class RegisterModifyViewModel : ObservableObject, IDisposable
         {
             var snapshot = connection?.Snapshot;
             if (snapshot is null) return "未连接";
-            var state = snapshot.State == PlcOnlineState.Online ? "已连接" : snapshot.State == PlcOnlineState.Connecting ? "连接中" : "未连接";
+            var state = snapshot.State == PlcOnlineState.Connected ? "已连接" : snapshot.State == PlcOnlineState.Connecting ? "连接中" : "未连接";
             return state + " · " + snapshot.Target;
         }
     }
 
-    public string ValueLabel => monitor.IsRunning && connection?.Snapshot.State == PlcOnlineState.Online ? "当前值" : "上次采样";
+    public string ValueLabel => monitor.IsRunning && connection?.Snapshot.State == PlcOnlineState.Connected ? "当前值" : "上次采样";
 
     public bool CanWrite => !disposed && visible && !writing && monitor.IsRunning
-        && connection?.Snapshot.State == PlcOnlineState.Online
+        && connection?.Snapshot.State == PlcOnlineState.Connected
         && CurrentOperand is { Supported: true, Fresh: true };
 
     public RegisterOperandViewModel? CurrentOperand
@@ -274,7 +274,7 @@ public sealed class RegisterModifyViewModel : ObservableObject, IDisposable
     private async Task ReadCurrentAsync()
     {
         if (disposed || !visible || writing || !monitor.IsRunning
-            || connection is null || connection.Snapshot.State != PlcOnlineState.Online
+            || connection is null || connection.Snapshot.State != PlcOnlineState.Connected
             || CurrentOperand is not { Supported: true } row) return;
         reading = true;
         var version = selectionVersion;
@@ -311,7 +311,7 @@ public sealed class RegisterModifyViewModel : ObservableObject, IDisposable
         // Valid is checked after every await. The selection is not part of it, so a write in
         // progress finishes for its row even if the user moves on.
         bool Valid() => !disposed && monitor.IsRunning && session == Volatile.Read(ref epoch)
-            && connection.Snapshot.State == PlcOnlineState.Online;
+            && connection.Snapshot.State == PlcOnlineState.Connected;
         var format = row.Format;
         var input = row.Draft;
         // Bumping selectionVersion discards any read still in flight, so a pre-write sample cannot
@@ -329,10 +329,10 @@ public sealed class RegisterModifyViewModel : ObservableObject, IDisposable
                 {
                     // Toggle reads the bit as Unsigned16 and writes its inverse. A read value of
                     // "0" becomes a write of 1, and anything else becomes a write of 0.
-                    var read = await connection.ReadAsync(new PlcRegisterRequest(row.Address, 1, PlcValueFormat.Unsigned16), timeout.Token);
+                    var read = await connection.ReadAsync(new PlcRegisterRequest(row.Address, 1, PlcValueFormat.UnsignedWord), timeout.Token);
                     if (!Valid()) return;
                     if (!read.Result.IsSuccess || read.Values.Count != 1) { Feedback = read.Result.Message; return; }
-                    bitValue = PlcValueText.Normalize(read.Values[0].Value, PlcValueFormat.Unsigned16, 10) == "0";
+                    bitValue = PlcValueText.Normalize(read.Values[0].Value, PlcValueFormat.UnsignedWord, 10) == "0";
                 }
                 if (bitValue is null) return;
                 value = bitValue.Value ? "1" : "0";

@@ -25,7 +25,7 @@ public sealed class RegisterOperandViewModel : ObservableObject
     {
         OperandIndex = operand.Index;
         Address = operand.Token;
-        format = operand.Format ?? PlcValueFormat.Signed16;
+        format = operand.Format ?? PlcValueFormat.SignedWord;
         // Only operands with a known format and a parsable monitor address can be edited; others
         // stay read-only.
         Supported = operand.Format.HasValue && MonitorAddress.TryParse(Address, out _);
@@ -41,7 +41,7 @@ public sealed class RegisterOperandViewModel : ObservableObject
     public bool IsBit => Format == PlcValueFormat.Bit;
     public bool IsNumeric => !IsBit;
     /// <summary>浮点没有有意义的整数基数。</summary>
-    public bool HasRadix => IsNumeric && Format != PlcValueFormat.Single;
+    public bool HasRadix => IsNumeric && Format != PlcValueFormat.Float;
     public bool CanChangeFormat => Supported && !IsBit;
     public bool IsSelected { get => selected; internal set => SetProperty(ref selected, value); }
 
@@ -83,7 +83,7 @@ public sealed class RegisterOperandViewModel : ObservableObject
         long value = long.Parse(text, NumberStyles.Integer, CultureInfo.InvariantCulture);
         // 16-bit formats show four hex digits, others eight; e.g. -1 gives FFFF as Signed16 and
         // FFFFFFFF as Signed32.
-        bool temporary = type is PlcValueFormat.Signed16 or PlcValueFormat.Unsigned16;
+        bool temporary = type is PlcValueFormat.SignedWord or PlcValueFormat.UnsignedWord;
         return temporary
             ? ((ushort)value).ToString("X4", CultureInfo.InvariantCulture)
             : ((uint)value).ToString("X8", CultureInfo.InvariantCulture);
@@ -132,15 +132,15 @@ public sealed class RegisterOperandViewModel : ObservableObject
             var low = Address;
             // 32-bit and float values on single-width registers span two addresses, so the hint
             // names the pair, e.g. D10–D11.
-            if (Format is PlcValueFormat.Signed32 or PlcValueFormat.Unsigned32 or PlcValueFormat.Single
+            if (Format is PlcValueFormat.SignedDoubleWord or PlcValueFormat.UnsignedDoubleWord or PlcValueFormat.Float
                 && MonitorAddress.TryParse(Address, out var monitor) && monitor is not null && !monitor.NativeDouble)
                 low = low + "–" + monitor.Next(1).Name;
             string range = Format switch
             {
-                PlcValueFormat.Signed16 => "−32768 ～ 32767",
-                PlcValueFormat.Unsigned16 => "0 ～ 65535",
-                PlcValueFormat.Signed32 => "−2147483648 ～ 2147483647",
-                PlcValueFormat.Unsigned32 => "0 ～ 4294967295",
+                PlcValueFormat.SignedWord => "−32768 ～ 32767",
+                PlcValueFormat.UnsignedWord => "0 ～ 65535",
+                PlcValueFormat.SignedDoubleWord => "−2147483648 ～ 2147483647",
+                PlcValueFormat.UnsignedDoubleWord => "0 ～ 4294967295",
                 _ => "单精度浮点 · 支持科学计数法",
             };
             return $"{low} · {(Radix == 16 ? "十六进制位模式" : range)}";
