@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.IO;
 using System.Windows.Input;
 using System.Windows.Threading;
 using DorleRio.PlcStudio.Application.Contracts;

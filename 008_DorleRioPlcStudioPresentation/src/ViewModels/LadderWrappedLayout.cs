@@ -59,7 +59,7 @@ public static class LadderWrappedLayout
 {
     public sealed record Result(IReadOnlyList<LadderDisplayRowViewModel> Rows, double Width);
 
-    public static IReadOnlyList<int> Choices { get; } = [8, 10, 12, 16, 20, 24, 28, 32];
+    public static IReadOnlyList<int> Choices { get; } = [.. Enumerable.Range(8, 25)];
     private const double ConnectorWidth = 48;
 
     /// <summary>The narrowest choice that shows every rung's input part without wrapping (the widest when none does).</summary>

@@ -283,6 +283,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
     }
 
+    private static void AppendImportPerformanceLine(string line) => Debug.WriteLine("CSV 导入 · " + line);
+
+    /// <summary>
+    /// Confirms that an import may replace the current program; unsaved edits are never dropped
+    /// without the user's consent (no dialog service means no).
+    /// </summary>
+    private Task<bool> AskWrapMainContactsAsync(int columns)
+        => Task.FromResult(!IsDirty || engineeringDialogs?.Confirm("导入 CSV", $"导入将按 {columns} 列替换当前程序，未保存的修改会丢失。是否继续？") == true);
+
     public void EditSelectedCell() => OpenCellEditor(FindSelectedCellViewModel());
 
     public string StatusMessage { get => statusMessage; private set => SetProperty(ref statusMessage, value); }

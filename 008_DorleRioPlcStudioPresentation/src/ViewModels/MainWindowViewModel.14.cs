@@ -9,28 +9,57 @@ namespace DorleRio.PlcStudio.Presentation.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject
 {
-    public MainWindowViewModel(ConnectionViewModel? connection, IVirtualPlcSession? session, IVirtualCpuPanelService? panel)
+    /// <summary>
+    /// The composition constructor: every service the App registers. Collections and commands are
+    /// set first, then the Initialize* parts, then the blank project every session starts from.
+    /// </summary>
+    public MainWindowViewModel(ILadderCsvImportService csvImport, IEngineeringInteraction dialogs, IProjectRepository repository,
+        IAppUpdateService updates, IRecentProjectStore recent, ILastProjectStore last, IVirtualPlcSession session,
+        IVirtualCpuPanelService panel, IPlcConnectionService plcConnection, IPlcProgramTransferService programTransfer,
+        IPlcDiscoveryService plcDiscovery, IProgramTransferDialogService programTransferDialogs, ConnectionViewModel connection,
+        FreeWatchWorkspaceViewModel freeWatch)
     {
-        if (connection is not null)
+        this.csvImport = csvImport;
+        this.plcConnection = plcConnection;
+        this.programTransfer = programTransfer;
+        this.plcDiscovery = plcDiscovery;
+        this.programTransferDialogs = programTransferDialogs;
+        projectRepository = repository;
+        recentProjectStore = recent;
+        lastProjectStore = last;
+        AppUpdateService = updates;
+        Connection = connection;
+        FreeWatch = freeWatch;
+        UpdateStatus = string.Empty;
+        StLocations = [];
+        columnWidths = Enumerable.Repeat(LadderVisualMetrics.CellWidth, 32).ToArray();
+        editor = new LadderGridEditorSession(LadderGridProgram.CreateEmpty(32));
+        projectData = new ProjectSnapshot();
+        GridRows = [];
+        LadderDisplayRows = [];
+        OutputEntries = [];
+        DiagnosticEntries = [];
+        CsvInstructions = [];
+        LadderViewportSpacer = new LadderViewportSpacerViewModel();
+        InstructionItems = new(Enum.GetValues<LadderElementKind>()
+            .Where(kind => kind <= LadderElementKind.Return && kind != LadderElementKind.BinaryArithmetic)
+            .Select(kind => new LadderInstructionItemViewModel(kind)));
+        DeviceComments = new DeviceCommentsViewModel();
+        LadderMonitor = new LadderMonitorViewModel(plcConnection, () => LadderDisplayRows.OfType<LadderDisplayRowViewModel>().SelectMany(row => row.Cells));
+        RegisterModify = new RegisterModifyViewModel(plcConnection, LadderMonitor, DeviceComments);
+        connection.PropertyChanged += (_, e) =>
         {
-            connection.PropertyChanged += (_, e) =>
-            {
-                // The window's own connection status is raised again here whenever the
-                // connection's status changes, so bindings to it update.
-                if (e.PropertyName == nameof(ConnectionViewModel.Status)) OnPropertyChanged(nameof(ConnectionStatus));
-            };
-        }
-        FreeWatch.PropertyChanged += (_, e) =>
-        {
-            // Changing the watch comment reloads the comments shown by the batch monitor, so both
-            // panels show the same text.
-            if (e.PropertyName == nameof(FreeWatchPanelViewModel.WatchComment)) FreeWatch.BatchMonitor.RefreshComments();
+            // The window's own connection status is raised again here whenever the
+            // connection's status changes, so bindings to it update.
+            if (e.PropertyName == nameof(ConnectionViewModel.Status)) OnPropertyChanged(nameof(ConnectionStatus));
         };
+        // The batch monitor shows the project's device comments and follows their edits.
+        FreeWatch.BatchMonitor.CommentLookup = address => DeviceCommentCsv.Lookup(DeviceComments.Values, address);
+        DeviceComments.Changed += (_, _) => FreeWatch.BatchMonitor.RefreshComments();
 
-        CheckForUpdatesCommand = new AsyncCommand(() => CheckForUpdatesAsync(true), () => !IsImporting && !IsUpdateBusy && AppUpdateService is not null);
-        CancelUpdateCommand = new RelayCommand(_ => CancelUpdate());
-        CancelUpdateActionCommand = new RelayCommand(_ => CancelUpdate(), _ => IsUpdateProgressVisible && UpdateCanCancel);
-        ShowAboutCommand = new RelayCommand(_ => ShowAbout());
+        CheckForUpdatesCommand = new AsyncCommand(() => CheckForUpdatesAsync(true), UpdateError, () => !IsImporting && !IsUpdateBusy && AppUpdateService is not null);
+        CancelUpdateCommand = new RelayCommand(_ => CancelUpdate(), _ => IsUpdateProgressVisible && UpdateCanCancel);
+        AboutCommand = new RelayCommand(_ => ShowAbout());
         // Cancel is offered only while an import runs, a cancel hook exists and progress is below
         // 100; at 100 the import is treated as finished. The stage text changes at once, before
         // the import reacts.
@@ -46,17 +75,20 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (IsStProgram) UndoSt(true); else Redo();
         }, _ => (IsStProgram ? CanRedoSt : editor.CanRedo) && !IsCsvView && !IsImporting);
         AddRowCommand = new RelayCommand(_ => AddRow(), _ => !IsCsvView && !IsImporting);
+        AddNetworkCommand = AddRowCommand;
         DeleteRowCommand = new RelayCommand(_ => DeleteRow(), _ => !IsCsvView && !IsImporting);
-        BranchCommand = new RelayCommand(_ => ExecuteEdit(CreateBranchDown), _ => !IsCsvView && !IsImporting);
-        VerticalWireCommand = new RelayCommand(_ => ExecuteEdit(AddVerticalWire), _ => !IsCsvView && !IsImporting);
-        NewWorkspaceCommand = new RelayCommand(_ => CreateNewWorkspace(true), _ => !IsImporting);
-        AddWireCommand = new RelayCommand(_ => AddHorizontalWire(), _ => !IsCsvView && !IsImporting);
-        RemoveWireCommand = new RelayCommand(_ => RemoveHorizontalWire(), _ => !IsCsvView && !IsImporting);
-        RemoveVerticalWireCommand = new RelayCommand(_ => RemoveVerticalConnection(), _ => !IsCsvView && !IsImporting);
+        CreateBranchDownCommand = new RelayCommand(_ => ExecuteEdit(CreateBranchDown), _ => !IsCsvView && !IsImporting);
+        AddParallelBranchCommand = CreateBranchDownCommand;
+        AddVerticalWireCommand = new RelayCommand(_ => ExecuteEdit(AddVerticalWire), _ => !IsCsvView && !IsImporting);
+        LoadStartStopCommand = new RelayCommand(_ => CreateNewWorkspace(true), _ => !IsImporting);
+        AddHorizontalWireCommand = new RelayCommand(_ => AddHorizontalWire(), _ => !IsCsvView && !IsImporting);
+        RemoveHorizontalWireCommand = new RelayCommand(_ => RemoveHorizontalWire(), _ => !IsCsvView && !IsImporting);
+        RemoveVerticalConnectionCommand = new RelayCommand(_ => RemoveVerticalConnection(), _ => !IsCsvView && !IsImporting);
         DeleteSelectionCommand = new RelayCommand(_ => DeleteSelection(), _ => !IsCsvView && !IsImporting);
         InsertInstructionCommand = new RelayCommand(parameter => ExecuteEdit(() => InsertInstruction(parameter)), _ => !IsCsvView && !IsImporting);
-        CommitInstructionCommand = new RelayCommand(_ => ExecuteEdit(CommitMnemonic));
-        SelectSymbolCommand = new RelayCommand(p =>
+        CommitMnemonicCommand = new RelayCommand(_ => ExecuteEdit(CommitMnemonic));
+        OpenMnemonicEditorCommand = new RelayCommand(p => OpenCellEditor(p ?? FindSelectedCellViewModel()), _ => !IsCsvView && !IsImporting);
+        PrepareInstructionCommand = new RelayCommand(p =>
         {
             // When the symbol switch succeeds, the cell editor is left closed. Otherwise the
             // editor opens and a non-string parameter fills the mnemonic box with an empty string.
@@ -64,18 +96,29 @@ public sealed partial class MainWindowViewModel : ObservableObject
             OpenCellEditor(FindSelectedCellViewModel());
             if (IsMnemonicEditorOpen) { MnemonicInput = p as string ?? string.Empty; RequestMnemonicFocus(false); }
         });
-        CompileCommand = new RelayCommand(_ => CompileWorkspace(), _ => !IsImporting && !IsCsvView);
+        SelectGridCellCommand = new RelayCommand(SelectCell);
+        SelectDiagnosticCommand = new RelayCommand(SelectDiagnostic);
+        BuildCommand = new RelayCommand(_ => CompileWorkspace(), _ => !IsImporting && !IsCsvView);
         ClearOutputCommand = new RelayCommand(_ => ClearOutput());
         // Zoom changes in steps of 10 percent. Zoom in is offered only below a scale of 1.6 and
         // zoom out only above 0.6.
         ZoomInCommand = new RelayCommand(_ => ChangeZoom(10), _ => zoomScale < 1.6);
         ZoomOutCommand = new RelayCommand(_ => ChangeZoom(-10), _ => zoomScale > 0.6);
-        ZoomResetCommand = new RelayCommand(_ => SetZoom(100));
-        StartSimulationCommand = new AsyncCommand(() => SimulateAsync(false), () => session is not null && panel is not null && !IsImporting);
-        EndSimulationCommand = new AsyncCommand(() => SimulateAsync(true), () => session is not null && panel is not null && !IsImporting);
-        ConfigureConnectionCommand = new RelayCommand(_ => connection?.OpenSettings(), _ => connection is not null);
-        DownloadProgramCommand = new AsyncCommand(DownloadProgramAsync, () => !IsImporting && plcConnection is not null && programTransfer is not null && programTransferDialogs is not null);
-        UploadProgramCommand = new AsyncCommand(UploadProgramAsync, () => !IsImporting && plcConnection is not null && programTransfer is not null && programTransferDialogs is not null);
+        ResetZoomCommand = new RelayCommand(_ => SetZoom(100));
+        ConnectCommand = new RelayCommand(_ => connection.OpenSettings());
+        DisconnectCommand = connection.DisconnectCommand;
+        RunCommand = connection.RunCommand;
+        StopCommand = connection.StopCommand;
+        ReadProgramCommand = new AsyncCommand(OpenProgramRead, ProjectError, () => !IsImporting);
+        DownloadProgramCommand = new AsyncCommand(OpenProgramDownload, ProjectError, () => !IsImporting);
+
+        InitializeAnnotations(dialogs);
+        InitializeSimulation(session, panel);
+        InitializeProjectCommands(repository, recent);
+        InitializeLastProjectMemory(last);
+        InitializeSearch();
+        InitializeRegisterModifyCommand();
+        InitializeAdvancedEditing();
 
         PropertyChanged += (_, e) =>
         {
@@ -86,6 +129,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // monitoring never keeps running against a workspace that is being replaced or hidden.
             if ((e.PropertyName == nameof(IsImporting) && IsImporting) || (e.PropertyName == nameof(IsCsvView) && IsCsvView)) LadderMonitor.Stop("监控已停止 · 工作区切换");
         };
+        ResetToBlankProject();
     }
 }
 

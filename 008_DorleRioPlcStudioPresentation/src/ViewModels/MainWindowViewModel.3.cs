@@ -516,6 +516,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             return;
         }
-        MarkChanged("已删除高亮范围内的完整元件与连线，END 保留", refreshWholeProgram: true, oldProgram: before);
+        MarkChanged("已删除高亮范围内的完整元件与连线，END 保留");
     }
 }

@@ -47,7 +47,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var target = new LadderGridEditorSession(editor.Program);
         target.PasteRegion(selectedRowId, selectedColumn, copiedRegion);
         CommitDisplayEdit(target);
-        MarkChanged("已覆盖粘贴选区", undoable: true, changedFrom: before);
+        MarkChanged("已覆盖粘贴选区", previousProgram: before);
     }
 
     private async void RefreshClipboardDiagnostics()
@@ -96,7 +96,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             var before = editor.Program;
             editor.ApplyWireStrokes(strokes, IsWireErase);
-            if (!ReferenceEquals(before, editor.Program)) MarkChanged(IsWireErase ? "已删除拖动经过的线段" : "已写入拖动线段", undoable: true, changedFrom: before);
+            if (!ReferenceEquals(before, editor.Program)) MarkChanged(IsWireErase ? "已删除拖动经过的线段" : "已写入拖动线段", previousProgram: before);
         });
     }
 
@@ -115,7 +115,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         // An END row whose instruction was edited away is rejected before export, so the rebuilt
         // program always keeps its fixed end instruction.
-        var endRow = CsvInstructions.FirstOrDefault(row => IsEndInstruction(row.OriginalInstruction) && !IsEndInstruction(row.Instruction));
+        var endRow = CsvInstructions.FirstOrDefault(row => IsEndInstructionText(row.OriginalInstruction) && !IsEndInstructionText(row.Instruction));
         if (endRow is not null) throw new InvalidOperationException("END 是程序固定结束指令，不能修改或删除。");
         return MitsubishiSevenColumnCsvExporter.WriteRows(CsvInstructions.Select(row =>
             MitsubishiSevenColumnCsvExporter.ParseEditedRow(row.Step, row.Statement, row.Instruction)).ToArray(), editor.Program.Name);
@@ -255,7 +255,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
         ladderFontPercent = percent;
         ClearRegionSelection();
-        RefreshLadderDisplayRows(clearSelectionForModeChange: false);
+        RefreshLadderDisplayRows(false);
         OnPropertyChanged(nameof(LadderFontPercent));
         OnPropertyChanged(nameof(LadderTextScale));
         OnPropertyChanged(nameof(LadderAnnotationFontSize));
@@ -287,7 +287,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             throw new FormatException($"数组标签 {name} 的索引 {index} 超出 [{array.Lower}..{array.Upper}]。");
         // The element offset is counted in words. For bounds 1..10 with 2-word elements, index 4
         // gives (4-1)*2 = 6.
-        var offset = (index - array.Lower) * LabelResolver.Storage(array.ElementType).Words;
+        var offset = (index - array.Lower) * LabelResolver.Storage(array.ElementType).Width;
         return AddWatchWordOffset(label.AllocatedDevice, offset);
     }
     /// <summary>
@@ -333,7 +333,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var separator = input.LastIndexOfAny([' ', '\t', ',']);
         // Only the last token is replaced; earlier operands and the separator are kept.
         MnemonicInput = separator < 0 ? suggestion.Name : input[..(separator + 1)] + suggestion.Name;
-        RequestMnemonicFocus();
+        RequestMnemonicFocus(false);
     }
     public ICommand GlobalLabelsCommand => globalLabelsCommand ??= new RelayCommand(_ => LabelsRequested?.Invoke(this, null), _ => CanManagePrograms);
     public ICommand LocalLabelsCommand => localLabelsCommand ??= new RelayCommand(parameter => LabelsRequested?.Invoke(this, (parameter as ProgramTreeEntry)?.DocumentId ?? ActiveProgramId), _ => CanManagePrograms);
@@ -341,14 +341,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         if (!CanManagePrograms || !CommitPendingInstruction()) throw new InvalidOperationException("请先完成当前编辑或操作。");
         RememberActiveProgram();
-        var symbols = projectData.Symbols with { };
         var labels = new List<LabelDefinition>();
         // Labels of the edited scope are replaced wholesale; labels of every other scope are
         // carried over untouched.
         labels.AddRange(projectData.Symbols.Labels.Where(l => l.ProgramId != programId));
         labels.AddRange(definitions.Select(label => label with { ProgramId = programId }));
-        symbols.Labels = [.. labels];
-        symbols.Allocation = allocation;
+        var symbols = projectData.Symbols with { Labels = [.. labels], Allocation = allocation };
         // Resolution runs over all programs before any state is stored. A resolution error leaves
         // the project's labels as they were.
         var resolved = LabelResolver.Resolve([.. programOrder.Select(id => programSessions[id].Program)], symbols, default);

@@ -89,7 +89,7 @@ public sealed partial class MainWindowViewModel:ObservableObject
    int units=comparison?comparisonBits/16:instruction.StartsWith('D')?2:1;
    if(targetOperand&&instruction is "MUL" or "DIV" or "DMUL" or "DDIV")units*=2;
    // Only word-type labels are size-checked; constants take no storage, so they are skipped.
-   if(type is "INT" or "WORD" or "DINT" or "DWORD" or "REAL"&&!label.IsConstant&&LabelResolver.Storage(type).Size<units)throw new FormatException($"{mnemonic} 会访问 {units} 个字，标签 {label.Name} 的 {type} 空间不足。");
+   if(type is "INT" or "WORD" or "DINT" or "DWORD" or "REAL"&&!label.IsConstant&&LabelResolver.Storage(type).Width<units)throw new FormatException($"{mnemonic} 会访问 {units} 个字，标签 {label.Name} 的 {type} 空间不足。");
   }
  }
  private async Task<CompilationResult>CompileLabelProgramsAsync(System.Threading.CancellationToken token)
@@ -106,19 +106,30 @@ public sealed partial class MainWindowViewModel:ObservableObject
   var stAllocator=new StMemoryAllocator(programSessions.Values.Select(s=>s.Program),resolution.Labels,LabelAllocation);
   var stLocations=new List<StProgramLocation>();
   var stErrors=new List<StDiagnostic>();
-  var compiled=await System.Threading.Tasks.Task.Run(()=>LinkedSources
-   .Select(source=>(source.Name,Compiler:source.Language==ProgramLanguage.StructuredText
-    ?StructuredTextProgramBuilder.Compile(source.Instructions,LabelAllocation,stAllocator,stErrors)
-    :new LadderInstructionCompiler().Compile(source.Name,source.Instructions)))
-   .ToArray(),token).ConfigureAwait(true);
+  // ST programs go through the ST compiler with their label scope; ladder programs have their
+  // labels translated to devices first. Both end in the GX Works2 instruction rows the linker takes.
+  var compiled=await System.Threading.Tasks.Task.Run(()=>sources.Select(source=>
+  {
+   if(source.Language=="st")
+   {
+    var st=StLadderCompiler.Compile(source,stAllocator,LabelScope(source.DocumentId,resolution.Labels),true);
+    if(st.Diagnostic is{}error){stErrors.Add(error with{ProgramId=source.DocumentId});return(Source:source,Rows:(IReadOnlyList<MitsubishiCsvInstructionRow>)[],Locations:(IReadOnlyList<StInstructionLocation>)[]);}
+    return(Source:source,Rows:st.Compilation!.Csv.Instructions,Locations:st.Compilation.Locations);
+   }
+   var ladder=LadderGridCompiler.Compile(LabelResolver.Translate(source,resolution.Programs[source.DocumentId]),token);
+   if(!ladder.Succeeded)throw new FormatException(source.Name+"："+string.Join("；",ladder.Diagnostics.Where(d=>d.Severity==LadderDiagnosticSeverity.Error).Select(d=>d.Message)));
+   return(Source:source,Rows:ladder.Csv!.Instructions,Locations:(IReadOnlyList<StInstructionLocation>)[]);
+  }).ToArray(),token).ConfigureAwait(true);
   // Structured text errors are collected across all programs, and linking is skipped once any
   // exist.
   if(stErrors.Count>0)return ReportStDiagnostics(stErrors);
-  var linked=await System.Threading.Tasks.Task.Run(()=>ProgramLinker.Link(compiled.Select(item=>item.Compiler),LabelAllocation,Program),token).ConfigureAwait(true);
-  // Each program's debug indexes are folded into the linked image in run order, starting from the
-  // linker's result.
-  var result=await System.Threading.Tasks.Task.Run(()=>compiled.Select(item=>item.Compiler).Aggregate(linked.CompilationResult,(image,compiler)=>WithDebugIndexes(image,compiler.CompilationResult)),token).ConfigureAwait(true);
+  var linked=await System.Threading.Tasks.Task.Run(()=>ProgramLinker.Link(compiled.Select(item=>new ProgramLinkInput(item.Source.DocumentId,item.Source.Name,item.Rows)).ToArray(),token),token).ConfigureAwait(true);
+  var result=await System.Threading.Tasks.Task.Run(()=>Fx3uMachineCodeCompiler.Compile(linked.Csv.Instructions,token),token).ConfigureAwait(true);
   if(!result.Succeeded)throw new FormatException(string.Join("；",result.Diagnostics.Select(d=>d.Message)));
+  // Each linked step of an ST program points back to its source line for runtime diagnostics.
+  foreach(var step in linked.Sources)
+   if(compiled.FirstOrDefault(item=>item.Source.DocumentId==step.DocumentId).Locations?.FirstOrDefault(l=>l.Step==step.LocalStep) is{}location)
+    stLocations.Add(new StProgramLocation(step.DocumentId,step.ProgramName,step.Step,location.Line,location.Column));
   // Compilation runs on worker threads, so labels, run order or a program session may have been
   // replaced meanwhile; a changed label revision, reordered run list or swapped program object
   // means this result describes stale input and must not be stored.

@@ -283,7 +283,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         LadderSearchResultViewModel[] targets = mode switch
         {
             "current" => SelectedSearchResult is { CanReplace: true } item ? [item] : [],
-            "selected" => [.. SearchResults.Where(item => item.IsSelected)],
+            "selected" => [.. SearchResults.Where(item => item.SelectedForReplace)],
             _ => [.. SearchResults],
         };
         // Results chosen explicitly are filtered too, so read-only fields such as steps, import
@@ -312,7 +312,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // the editor untouched. The cancellation token only prevents the work from starting;
             // the compilation itself is not given the token.
             AutomationCheck check = await Task.Run(() => AutomationCheck.Run(
-                candidate, editor.LoadedPath, candidateComments), cancellation.Token)
+                candidate, projectPath, candidateComments), cancellation.Token)
                 .ConfigureAwait(true);
             if (!check.Succeeded)
                 throw new InvalidOperationException(

@@ -211,7 +211,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         searchUndoTransactions.RemoveAt(searchUndoTransactions.Count - 1);
         searchRedoTransactions.Add(transaction);
         searchHistoryRestoring = true;
-        try { MarkChanged("已撤销整批查找替换", saveHistory: true); }
+        try { MarkChanged("已撤销整批查找替换"); }
         finally { searchHistoryRestoring = false; }
         return true;
     }
@@ -233,7 +233,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         searchRedoTransactions.RemoveAt(searchRedoTransactions.Count - 1);
         searchUndoTransactions.Add(transaction);
         searchHistoryRestoring = true;
-        try { MarkChanged("已重做整批查找替换", saveHistory: true); }
+        try { MarkChanged("已重做整批查找替换"); }
         finally { searchHistoryRestoring = false; }
         return true;
     }
@@ -276,8 +276,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         virtualPanel = panel;
         if (session is not null)
         {
-            VirtualCpu = new VirtualCpuViewModel(session, () => editor.Program.SourceText, () => StRuntimeDiagnosticCatalogText());
-            VirtualCpu.ConfigurationChanged += (_, _) => CaptureEditorSessionSnapshot();
+            VirtualCpu = new VirtualCpuViewModel(session, () => CompiledProgramHash ?? string.Empty, () => ProjectName);
+            VirtualCpu.ConfigurationChanged += (_, _) => NotifyProjectConfigurationChanged();
             var dispatcher = Dispatcher.CurrentDispatcher;
             // Session events can arrive off the UI thread, so the handling is marshalled to the
             // dispatcher captured at initialization.
@@ -288,7 +288,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 if (!IsImporting)
                 {
                     ProgramProcessing = false;
-                    ProcessSpinner.IsRunning = false;
                 }
                 VirtualCpu.TriggerChanged();
                 SimulateCommand.RaiseCanExecuteChanged();

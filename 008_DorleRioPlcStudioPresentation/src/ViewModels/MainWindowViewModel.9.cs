@@ -48,7 +48,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         OnPropertyChanged(nameof(DiagnosticEntries));
         AddOutput("编译", StatusMessage, "错误");
         return new CompilationResult(stErrors.Select(e => new CompilerDiagnostic("ST1001", DiagnosticSeverity.Error,
-            $"{e.ProgramName} · 行{e.Line} 列{e.Column}：{e.Message}")).ToArray());
+            $"{e.ProgramName} · 行{e.Line} 列{e.Column}：{e.Message}")).ToArray(), null, string.Empty);
     }
 
     /// <summary>定位到最近一次ST编译错误所在的程序。</summary>

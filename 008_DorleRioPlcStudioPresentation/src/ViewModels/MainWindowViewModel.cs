@@ -95,7 +95,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private ICommand? insertStTemplateCommand;
     private readonly Dictionary<DiagnosticEntryViewModel, StDiagnostic> stDiagnosticLocations = new();
     private StDiagnostic? pendingStDiagnostic;
-    private static readonly string? CurrentProductVersion;
+    private static readonly string? CurrentProductVersion = typeof(MainWindowViewModel).Assembly.GetName().Version?.ToString(3);
     private Action? cancelUpdateDownload;
     private bool updateCancellationRequested;
     private bool isUpdateBusy;
@@ -148,7 +148,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private double zoomViewportWidth;
     private double zoomScrollBarWidth;
     private int zoomRevision;
-    private CompilationResult machineCompilation = new(Array.Empty<CompiledInstruction>(), Array.Empty<CompiledRow>(), Array.Empty<DiagnosticEntry>(), new ByteCodeObject(0, MemoryImageMetrics.WorkMemoryRequired(2048), 0), new RuntimeResourcePlan(10, 128, 512, 1024, MemoryImageMetrics.WorkMemoryRequired(512))) { ObjectCode = MachineCodeObject.CreateUnavailable() };
+    private CompilationResult? machineCompilation;
     private bool programProcessing;
     private static readonly char[] MnemonicSeparators = [' ', '\t'];
     private string? instructionSearch;
@@ -241,7 +241,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 // Distinct runs on the raw spellings, so two spellings of one address can both be
                 // offered.
                 string[] operands = editor.Program.Rows.SelectMany(r => r.Cells)
-                    .Select(c => c.Element).First(e => e?.Id == id)!.AllOperands
+                    .Select(c => c.Element).First(e => e?.ElementId == id)!.AllOperands
                     .Where(o => { try { DeviceCommentCsv.NormalizeAddress(o); return true; } catch (FormatException) { return false; } })
                     .Distinct().ToArray();
                 if (operands.Length == 0)

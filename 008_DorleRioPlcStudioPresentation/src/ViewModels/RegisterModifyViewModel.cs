@@ -134,7 +134,7 @@ public sealed class RegisterModifyViewModel : ObservableObject, IDisposable
                 // Operands with a negative index are left out of the panel.
                 foreach (var operand in LadderMonitorRules.Describe(element, OperandResolver).Where(o => o.Index >= 0))
                 {
-                    var key = (element.ElementId, operand.Index, operand.Token);
+                    var key = (element.ElementId.GetValueOrDefault(), operand.Index, operand.Token);
                     if (!drafts.TryGetValue(key, out var row))
                     {
                         row = new RegisterOperandViewModel(operand, DeviceCommentCsv.Lookup(comments.Values, operand.Token))

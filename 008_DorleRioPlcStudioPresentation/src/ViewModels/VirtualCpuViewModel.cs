@@ -322,6 +322,8 @@ public sealed class VirtualCpuViewModel : ObservableObject, IDisposable
             point.On = point.Index < values.Length && values[point.Index];
         }
     }
+    /// <summary>Raises the state properties again, e.g. after the compiled program changed.</summary>
+    public void TriggerChanged() => NotifyState();
     void NotifyPages()
     {
         foreach (string property in new[] { nameof(OverviewPage), nameof(IoPage), nameof(NetworkPage), nameof(SerialPage), nameof(DiagnosticPage), nameof(DetailPage), nameof(PageCounter) })
