@@ -56,6 +56,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // The batch monitor shows the project's device comments and follows their edits.
         FreeWatch.BatchMonitor.CommentLookup = address => DeviceCommentCsv.Lookup(DeviceComments.Values, address);
         DeviceComments.Changed += (_, _) => FreeWatch.BatchMonitor.RefreshComments();
+        // Writing from the batch monitor connects with the current settings first.
+        FreeWatch.BatchMonitor.EnsureConnectionAsync = connection.EnsureConnectedAsync;
 
         CheckForUpdatesCommand = new AsyncCommand(() => CheckForUpdatesAsync(true), UpdateError, () => !IsImporting && !IsUpdateBusy && AppUpdateService is not null);
         CancelUpdateCommand = new RelayCommand(_ => CancelUpdate(), _ => IsUpdateProgressVisible && UpdateCanCancel);

@@ -173,6 +173,8 @@ public sealed partial class MainWindowViewModel:ObservableObject
  public ICommand RenameProgramCommand=>renameProgramCommand??=new RelayCommand(p=>{if(p is ProgramTreeEntry entry)PromptRenameProgram(entry.DocumentId);},_=>CanManagePrograms);
  public ICommand ImportProgramCsvCommand=>importProgramCsvCommand??=new RelayCommand(p=>{if(p is ProgramTreeEntry entry)ImportProgramCsv(entry.DocumentId);},_=>CanManagePrograms&&csvImport is not null);
  public ICommand ExportProgramCsvCommand=>exportProgramCsvCommand??=new RelayCommand(p=>{if(p is ProgramTreeEntry entry)ExportProgramCsv(entry.DocumentId);},_=>CanManagePrograms&&csvImport is not null);
+ // The parameter is the language, "ladder" (default) or "st"; the name is asked for first.
+ public ICommand CreateProgramCommand=>createProgramCommand??=new RelayCommand(p=>{var language=p as string??"ladder";var name=engineeringDialogs?.EditText(language=="st"?"新建ST程序":"新建梯形图程序","",false);if(string.IsNullOrWhiteSpace(name))return;try{CreateProgram(name,language);}catch(Exception ex)when(ex is ArgumentException or InvalidOperationException){engineeringDialogs!.ShowError("新建程序",ex.Message);}},_=>CanManagePrograms);
  public ICommand DeleteProgramCommand=>deleteProgramCommand??=new RelayCommand(p=>{if(p is ProgramTreeEntry entry)PromptDeleteProgram(entry.DocumentId);},_=>CanManagePrograms);
  public event EventHandler<Guid>? ProgramDocumentRequested;
  public event EventHandler? ProgramCatalogChanged;

@@ -56,6 +56,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private ICommand? importProgramCsvCommand;
     private ICommand? exportProgramCsvCommand;
     private ICommand? deleteProgramCommand;
+    private ICommand? createProgramCommand;
     private readonly Dictionary<DiagnosticEntryViewModel, Guid> diagnosticPrograms = new();
     private IProjectRepository projectRepository;
     private IRecentProjectStore recentProjectStore;
@@ -67,16 +68,16 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private bool projectBusy;
     private bool restoringProject;
     private Func<WorkspaceData>? captureWorkspace;
-    private Func<WorkspaceData, string>? restoreWorkspace;
+    private Func<WorkspaceData, string?>? restoreWorkspace;
     private Action? commitWorkspaceEdits;
     private bool isSearchOpen;
     private bool isReplaceMode;
     private bool searchMatchCase;
     private bool searchWholeField;
-    private string? searchText;
-    private string? replaceText;
-    private string? searchStatus;
-    private LadderSearchScope selectedSearchScope;
+    private string searchText = string.Empty;
+    private string replaceText = string.Empty;
+    private string searchStatus = string.Empty;
+    private LadderSearchScope selectedSearchScope = LadderSearchScope.All[0];
     private LadderSearchResultViewModel? selectedSearchResult;
     private LadderGridProgram? searchProgramSnapshot;
     private string? searchCommentSnapshot;
@@ -102,9 +103,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private bool isUpdateProgressVisible;
     private bool updateCanCancel;
     private int updateProgressPercent;
-    private string? updateProgressTitle;
-    private string? updateProgressDetail;
-    private string? updateProgressSize;
+    private string updateProgressTitle = string.Empty;
+    private string updateProgressDetail = string.Empty;
+    private string updateProgressSize = string.Empty;
     private double[] columnWidths;
     private LadderGridEditorSession editor;
     private readonly ILadderCsvImportService csvImport;
@@ -151,7 +152,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private CompilationResult? machineCompilation;
     private bool programProcessing;
     private static readonly char[] MnemonicSeparators = [' ', '\t'];
-    private string? instructionSearch;
+    private string instructionSearch = string.Empty;
     private double displayContentWidth;
 
     public DeviceCommentsViewModel DeviceComments { get; }
