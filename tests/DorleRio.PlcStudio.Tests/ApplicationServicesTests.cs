@@ -1,6 +1,9 @@
 using System.Text;
 using System.Text.Json;
 using DorleRio.PlcStudio.Application.Contracts;
+using DorleRio.PlcStudio.Compiler;
+using DorleRio.PlcStudio.Ladder;
+using DorleRio.PlcStudio.Runtime.VirtualPlc;
 using DorleRio.PlcStudio.Domain.Engineering;
 using DorleRio.PlcStudio.Device;
 using DorleRio.PlcStudio.Infrastructure;
@@ -105,5 +108,51 @@ public sealed class ApplicationServicesTests : IDisposable
         Assert.Equal(PlcOnlineState.Disconnected, session.Snapshot.State);
         PlcReadResult read = await session.ReadAsync(new PlcRegisterRequest("D0", 1, PlcValueFormat.SignedWord), CancellationToken.None);
         Assert.Equal("NotConnected", read.Result.Code);
+    }
+
+    internal static byte[] CompileLadder(params string[] lines)
+    {
+        var rows = new List<MitsubishiCsvInstructionRow>();
+        int step = 0;
+        foreach (string line in lines)
+        {
+            MitsubishiCsvInstructionRow row = MitsubishiSevenColumnCsvExporter.ParseEditedRow(step, "", line);
+            rows.Add(row);
+            step += FxProgramStepRules.GetLength(row.Mnemonic, row.Operands) ?? throw new InvalidOperationException(line);
+        }
+        CompilationResult result = Fx3uMachineCodeCompiler.Compile(rows);
+        Assert.True(result.Succeeded, string.Join("\n", result.Diagnostics.Select(d => d.Message)));
+        return result.ProgramImage!.Value.ToArray();
+    }
+
+    [Fact]
+    public async Task PlcOverTcpDownloadsRunsReadsWritesAndReadsProgramBack()
+    {
+        byte[] image = CompileLadder("LD X0", "OUT Y0", "LDI X0", "OUT Y1", "END");
+        using var engine = new VirtualPlcEngine();
+        using var server = new VirtualPlcProgrammingTcpServer(engine);
+        await server.StartAsync(System.Net.IPAddress.Loopback, 0);
+        using var session = new VirtualPlcSession();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        CancellationToken token = timeout.Token;
+        Assert.True((await session.ConnectAsync(new PlcConnectionSettings { Kind = PlcLinkKind.Tcp, Host = "127.0.0.1", Port = server.Port }, token)).IsSuccess);
+        Assert.Equal((PlcOnlineState.Connected, PlcRunState.Stop), (session.Snapshot.State, session.Snapshot.RunState));
+        PlcProgramDownloadResult download = await session.DownloadProgramAsync(new PlcProgramDownloadRequest(image, null, null, null, "hash"), null, token);
+        Assert.True(download.Result.IsSuccess, download.Result.Message);
+        Assert.Equal((image.Length, image.Length), (download.WrittenBytes, download.VerifiedBytes));
+        engine.Memory.SetInput(0, true);
+        Assert.True((await session.SetRunStateAsync(true, token)).IsSuccess);
+        engine.ScanOnce();
+        Assert.Equal(["1", "0"], (await session.ReadAsync(new PlcRegisterRequest("Y0", 2, PlcValueFormat.Bit), token)).Values.Select(v => v.Value));
+        Assert.True((await session.WriteAsync(new PlcRegisterRequest("D20", 1, PlcValueFormat.SignedDoubleWord), ["-70000"], token)).IsSuccess);
+        Assert.Equal(-70000, engine.Memory.GetDRegister(20) | engine.Memory.GetDRegister(21) << 16);
+        engine.Memory.SetDRegister(11, 0xFFFF);
+        Assert.Equal(["0", "65535"], (await session.ReadAsync(new PlcRegisterRequest("D10", 2, PlcValueFormat.UnsignedWord), token)).Values.Select(v => v.Value));
+        Assert.True((await session.WriteAsync(new PlcRegisterRequest("D30.3", 1, PlcValueFormat.Bit), ["ON"], token)).IsSuccess);
+        Assert.Equal(8, engine.Memory.GetDRegister(30));
+        Assert.True((await session.SetRunStateAsync(false, token)).IsSuccess);
+        Assert.Equal(PlcRunState.Stop, session.Snapshot.RunState);
+        PlcProgramReadResult read = await session.ReadProgramAsync(null, token);
+        Assert.Equal(image, read.ProgramImage.ToArray());
     }
 }
