@@ -48,12 +48,12 @@ public sealed class LadderMonitorDrawing : FrameworkElement
         // The energised mark is drawn only when Condition is exactly true; false or null leaves
         // the cell unmarked.
         if (monitor.Condition == true)
-            if (cell.Kind is LadderElementKind.NormalContact or LadderElementKind.NegativeContact)
+            if (cell.Kind is LadderElementKind.NormallyOpenContact or LadderElementKind.NormallyClosedContact)
             {
                 // A 14×20 block centred horizontally on the element and vertically on the wire
                 // line.
                 dc.DrawRectangle(ink, null, new Rect(ActualWidth / 2 - 7, titleTop - 10, 14, 20));
-                if (cell.Kind == LadderElementKind.NegativeContact)
+                if (cell.Kind == LadderElementKind.NormallyClosedContact)
                     dc.DrawLine(new Pen(Brushes.White, 1), new Point(ActualWidth / 2 - 8, titleTop + 10), new Point(ActualWidth / 2 + 8, titleTop - 10));
             }
             else
@@ -65,7 +65,7 @@ public sealed class LadderMonitorDrawing : FrameworkElement
                 dc.DrawRectangle(ink, null, new Rect(Math.Max(0, ActualWidth - 7), titleTop - 11, 4, 22));
             }
         // The Pop must pair with PushClip on every exit path, including this early return.
-        if (cell.BlockTokens.Count == 0 && cell.Kind is not (LadderElementKind.Timer or LadderElementKind.Counter)) { dc.Pop(); return; }
+        if (cell.BlockTokens.Count == 0 && cell.Kind is not (LadderElementKind.TimerOnDelay or LadderElementKind.CounterUp)) { dc.Pop(); return; }
         var slotLeft = Math.Max(0, ActualWidth - cell.BlockWidth);
         // Token 0 is the mnemonic slot, so operand values start after it.
         if (cell.BlockTokens.Count > 0) slotLeft += LadderInstructionLayout.SlotWidth(cell.BlockTokens[0], 0, cell.TextScale);

@@ -42,19 +42,19 @@ public static class LadderRegisterHitTest
                 left += slotWidth;
             }
         }
-        else if (cell.Kind is LadderElementKind.Coil or LadderElementKind.Timer)
+        else if (cell.Kind is LadderElementKind.Coil or LadderElementKind.TimerOnDelay)
         {
             if (AddressBand(cell.Operand, centre, width - centre, titleTop - 11, 16)) return 0;
             // A timer's parameter sits on the annotation row and is reported as operand 1.
-            if (cell.Kind == LadderElementKind.Timer && AddressBand(cell.Parameter, centre, width - centre, cell.AnnotationOffset, 16)) return 1;
+            if (cell.Kind == LadderElementKind.TimerOnDelay && AddressBand(cell.Parameter, centre, width - centre, cell.AnnotationOffset, 16)) return 1;
         }
-        else if (cell.Kind is LadderElementKind.NormalContact or LadderElementKind.NegativeContact or LadderElementKind.AbbreviatedTransition or LadderElementKind.NegatedTransition
+        else if (cell.Kind is LadderElementKind.NormallyOpenContact or LadderElementKind.NormallyClosedContact or LadderElementKind.RisingEdgeContact or LadderElementKind.FallingEdgeContact
             && AddressBand(cell.Operand, 0, width, cell.AnnotationOffset + 2, 14))
             return 0;
         if (cell.Monitor is null) return null;
         // Must agree with the early-exit condition in LadderMonitorDrawing.OnRender, or clicks
         // would hit values that are never drawn.
-        var hasBlock = cell.BlockTokens.Count > 0 || cell.Kind is LadderElementKind.Timer or LadderElementKind.Counter;
+        var hasBlock = cell.BlockTokens.Count > 0 || cell.Kind is LadderElementKind.TimerOnDelay or LadderElementKind.CounterUp;
         if (!hasBlock) return null;
         var left2 = centre;
         if (cell.BlockTokens.Count > 0)
