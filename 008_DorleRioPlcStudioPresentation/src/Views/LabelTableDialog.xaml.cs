@@ -83,12 +83,12 @@ public sealed class LadderCellDrawing:FrameworkElement
 		Pen pen=new(Ink,1.2); void Line(double a,double b,double d,double f)=>drawingContext.DrawLine(pen,new(a,b),new(d,f));
 		if(!cell.DisplaySuppressVertical&&cell.HasVerticalUp&&!cell.DisplaySuppressUp)Line(0,0,0,y); if(!cell.DisplaySuppressVertical&&cell.HasVerticalDown&&!cell.DisplaySuppressDown)Line(0,y,0,h);
 		if(cell.IsEmpty){if(cell.HasLeftWire)Line(0,y,c,y); if(cell.HasRightWire)Line(c,y,w,y);return;}
-		// These range checks depend on the declared order of LadderElementKind; reordering the
-		// enum changes which kinds count as coils or contacts.
-		bool coil=cell.Kind is >=LadderElementKind.NormalCoil and <=LadderElementKind.NegativePulseCoil;
-		bool contact=cell.Kind is >=LadderElementKind.NormalContact and <=LadderElementKind.Ton;
+		// The contact range check depends on the declared order of LadderElementKind; reordering the
+		// enum changes which kinds count as contacts.
+		bool coil=cell.Kind is LadderElementKind.Coil or LadderElementKind.TimerOnDelay;
+		bool contact=cell.Kind is >=LadderElementKind.NormallyOpenContact and <=LadderElementKind.FallingEdgeContact;
 		bool block=LadderInstructionLayout.IsBracket(cell.Kind);
-		bool branch=cell.Kind is LadderElementKind.ClosingBranch or LadderElementKind.ConvergenceBranch or LadderElementKind.OpeningBranch;
+		bool branch=cell.Kind is LadderElementKind.LogicRisingEdge or LadderElementKind.LogicFallingEdge or LadderElementKind.LogicInvert;
 		// The half-width r sets where the side wires stop. A coil is 18 wide, so r is 9. Contacts
 		// and brackets use w/2-6; with w=80 that is 34, and the right wire starts at c+34=74,
 		// which is w-6. Branches use 0, so the wires meet at the centre, and plain boxes use 27.
@@ -98,9 +98,7 @@ public sealed class LadderCellDrawing:FrameworkElement
 		if(cell.HasLeftWire)Line(0,y,block||contact?blockLeft+6:c-r,y); if(cell.HasRightWire)Line(c+r,y,w,y);
 		if(coil)
 		{
-			Line(c-9,y-11,c-9,y+11);Line(c+9,y-11,c+9,y+11); if(cell.Kind==LadderElementKind.NormallyClosedCoil)Line(c-12,y+11,c+12,y-11);
-			// d flips the arrow: a positive pulse points up and a negative pulse points down.
-			if(cell.Kind is LadderElementKind.PositivePulseCoil or LadderElementKind.NegativePulseCoil){double d=cell.Kind==LadderElementKind.PositivePulseCoil?-1:1;Line(c,y-d*9,c,y+d*9);Line(c,y+d*9,c-4,y+d*3);Line(c,y+d*9,c+4,y+d*3);}
+			Line(c-9,y-11,c-9,y+11);Line(c+9,y-11,c+9,y+11);
 		}
 		else if(block)
 		{
@@ -127,23 +125,23 @@ public sealed class LadderCellDrawing:FrameworkElement
 			}
 			drawingContext.DrawGeometry(null,pen,bridge);
 			Text(drawingContext,cell.Operand,(blockLeft+w)/2,y-11,16,true);
-			if(cell.Kind==LadderElementKind.Ton)Text(drawingContext,cell.Parameter,(blockLeft+w)/2,cell.AnnotationOffset,16,true);
+			if(cell.Kind==LadderElementKind.TimerOnDelay)Text(drawingContext,cell.Parameter,(blockLeft+w)/2,cell.AnnotationOffset,16,true);
 			return;
 		}
 		else if(branch)
 		{
-			if(cell.Kind==LadderElementKind.OpeningBranch)Line(c-11,y+9,c+11,y-9);
-			else if(cell.Kind is LadderElementKind.ClosingBranch or LadderElementKind.ConvergenceBranch)
+			if(cell.Kind==LadderElementKind.LogicInvert)Line(c-11,y+9,c+11,y-9);
+			else if(cell.Kind is LadderElementKind.LogicRisingEdge or LadderElementKind.LogicFallingEdge)
 			{
-				// A closing branch arrow points up and a convergence arrow points down.
-				double d=cell.Kind==LadderElementKind.ClosingBranch?-1:1;Line(c,y-d*12,c,y+d*12);Line(c,y+d*12,c-4,y+d*5);Line(c,y+d*12,c+4,y+d*5);
+				// MEP (rising edge of the result) points up and MEF points down.
+				double d=cell.Kind==LadderElementKind.LogicRisingEdge?-1:1;Line(c,y-d*12,c,y+d*12);Line(c,y+d*12,c-4,y+d*5);Line(c,y+d*12,c+4,y+d*5);
 			}
 			return;
 		}
 		else
 		{
 			drawingContext.DrawRectangle(null,pen,new(c-r,y-11,r*2,22));
-			string id=cell.Kind switch{LadderElementKind.Ton=>"TON",LadderElementKind.Ctu=>"CTU",LadderElementKind.CreateArray=>"=",LadderElementKind.Move=>"MOV",_=>"?"};
+			string id=cell.Kind switch{LadderElementKind.TimerOnDelay=>"TON",LadderElementKind.CounterUp=>"CTU",LadderElementKind.CompareEqual=>"=",LadderElementKind.Move=>"MOV",_=>"?"};
 			Text(drawingContext,id,c,y-7,11);
 		}
 		Text(drawingContext,cell.Operand,c,cell.AnnotationOffset+2,14,true); if(!string.IsNullOrWhiteSpace(cell.Parameter))Text(drawingContext,cell.Parameter,c,h-15,11,true);
