@@ -3,17 +3,10 @@ using System.Collections.ObjectModel;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
-using DorleRio.PlcStudio.Application.Automation;
 using DorleRio.PlcStudio.Domain;
-using DorleRio.PlcStudio.Domain.Devices;
 using DorleRio.PlcStudio.Domain.Engineering;
-using DorleRio.PlcStudio.Domain.Projects;
 using DorleRio.PlcStudio.Compiler;
 using DorleRio.PlcStudio.Ladder;
-using DorleRio.PlcStudio.LDP;
-using DorleRio.PlcStudio.Ldp;
-using DorleRio.PlcStudio.Presentation.Controls;
-using DorleRio.PlcStudio.Presentation.Services.Authorization;
 
 namespace DorleRio.PlcStudio.Presentation.ViewModels;
 
@@ -33,6 +26,16 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var comment = text.IndexOf(';');
         var code = comment >= 0 ? text[..comment] : text;
         return code.Trim().Equals("END", StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>One search pass: the options, the operand cache and the results found so far.</summary>
+    private struct FindScan
+    {
+        public List<LadderSearchResultViewModel> result;
+        public Dictionary<string, string> normalizedOperands;
+        public string scope, query, normalizedQuery;
+        public bool matchCase, whole;
+        public int sequence;
     }
 
     private sealed class ProgramCompilationException(string message) : FormatException(message);

@@ -9,35 +9,17 @@ using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Input;
 using DorleRio.PlcStudio.Ladder;
-using McPlcChannel = DorleRio.PlcStudio.Automation.Communication.McPlcChannel;
-using McPlcAddress = DorleRio.PlcStudio.Automation.Communication.McPlcAddress;
-using MonitorValue = DorleRio.PlcStudio.Automation.Communication.PlcMonitorValue;
-using ReadRequest = DorleRio.PlcStudio.Automation.Communication.PlcReadRequest;
-using TargetModel = DorleRio.PlcStudio.Domain.Devices.TargetModel;
 using Fx3uMachineCodeCompiler = DorleRio.PlcStudio.Compiler.Fx3uMachineCodeCompiler;
 using CompilationResult = DorleRio.PlcStudio.Compiler.CompilationResult;
 using CompilerDiagnostic = DorleRio.PlcStudio.Compiler.CompilerDiagnostic;
 using DiagnosticSeverity = DorleRio.PlcStudio.Compiler.DiagnosticSeverity;
-using Fx3uDeviceKind = DorleRio.PlcStudio.Compiler.Fx3uDeviceKind;
-using Fx3uDeviceReference = DorleRio.PlcStudio.Compiler.Fx3uDeviceReference;
-using LabelScope = DorleRio.PlcStudio.Domain.Engineering.LabelScope;
-using PersistentTableDto = DorleRio.PlcStudio.Domain.Engineering.PersistentTableDto;
-using OpenProjectResult = DorleRio.PlcStudio.Application.Contracts.OpenProjectResult;
-using PersistentTableValidator = DorleRio.PlcStudio.Application.Contracts.PersistentTableValidator;
-using PersistentTableType = DorleRio.PlcStudio.Domain.Engineering.PersistentTableType;
 using System.Collections.Generic;
 using DorleRio.PlcStudio.Application.Contracts;
 using DorleRio.PlcStudio.Compiler;
-using DorleRio.PlcStudio.Presentation.Commands;
 using DorleRio.PlcStudio.Domain.Engineering;
-using ClipboardImage = DorleRio.PlcStudio.Ladder.ClipboardImage;
-using ClipboardSnapshot = DorleRio.PlcStudio.Ladder.ClipboardSnapshot;
-using LadderConnector = DorleRio.PlcStudio.Ladder.ConnectorEdge;
 using LadderGridCell = DorleRio.PlcStudio.Ladder.LadderGridCell;
 using LadderGridEditorSession = DorleRio.PlcStudio.Ladder.LadderGridEditorSession;
 using LadderGridProgram = DorleRio.PlcStudio.Ladder.LadderGridProgram;
-using NormalLadderImporter = DorleRio.PlcStudio.Ladder.NormalLadderImporter;
-using ProgramLanguage = DorleRio.PlcStudio.Domain.Engineering.ProgramLanguage;
 
 namespace DorleRio.PlcStudio.Presentation.ViewModels;
 
@@ -66,7 +48,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         OnPropertyChanged(nameof(DiagnosticEntries));
         AddOutput("编译", StatusMessage, "错误");
         return new CompilationResult(stErrors.Select(e => new CompilerDiagnostic("ST1001", DiagnosticSeverity.Error,
-            $"{e.ProgramName} · 行{e.Line} 列{e.Column}：{e.Message}")).ToArray());
+            $"{e.ProgramName} · 行{e.Line} 列{e.Column}：{e.Message}")).ToArray(), null, string.Empty);
     }
 
     /// <summary>定位到最近一次ST编译错误所在的程序。</summary>
