@@ -21,20 +21,20 @@ internal sealed partial class VirtualPlcProgramExecutor
             case 84:
             case 86:
             {
-                if (!TryDecodeOperandExtension(words, pos + 1, out BitOperand bitTarget, out int targetConsumed))
+                if (!TryDecodeOperandExtension(words, pos + 1, out BitOperand bitSource, out int sourceConsumed))
                 {
                     return false;
                 }
 
-                // Each operand may have a variable length, so the start operand's position depends
-                // on how many words the target took.
-                int startPos = pos + 1 + targetConsumed;
-                if (!TryDecodeOperandExtension(words, startPos, out BitOperand bitStart, out int startConsumed))
+                // FX order is source bits first, then the shift register. Each operand may have a
+                // variable length, so the target's position depends on how many words the source took.
+                int targetPos = pos + 1 + sourceConsumed;
+                if (!TryDecodeOperandExtension(words, targetPos, out BitOperand bitTarget, out int targetConsumed))
                 {
                     return false;
                 }
 
-                int tailPos = startPos + startConsumed;
+                int tailPos = targetPos + targetConsumed;
                 // The length and count are fixed two-word values read back to back, so count
                 // always starts two words after length.
                 if (!TryDecodeValue2(words, tailPos, out ValueOperand length)
@@ -58,10 +58,10 @@ internal sealed partial class VirtualPlcProgramExecutor
                     Right: count,
                     IsDouble: false,
                     Third: default,
-                    SourceBit: bitStart);
+                    SourceBit: bitSource);
                 // The opcode word, both bit operands, then two 2-word values. For example,
-                // single-word target and start give 1 + 1 + 1 + 4 = 7 words.
-                consumed = 1 + targetConsumed + startConsumed + 4;
+                // single-word source and target give 1 + 1 + 1 + 4 = 7 words.
+                consumed = 1 + sourceConsumed + targetConsumed + 4;
                 return true;
             }
 
@@ -85,13 +85,13 @@ internal sealed partial class VirtualPlcProgramExecutor
             case 88:
             case 90:
             {
-                // The same operand decoder reads target and start, with requireWritable choosing which
-                // form it accepts. The decoders short-circuit, so a later one only runs after the
-                // earlier ones succeed.
-                if (!TryDecodeWordShiftOperand(words, pos + 1, requireWritable: true, out WordShiftOperand targetOperand, out int targetConsumed)
-                    || !TryDecodeWordShiftOperand(words, pos + 1 + targetConsumed, requireWritable: false, out WordShiftOperand startOperand, out int startConsumed)
-                    || !TryDecodeValue2(words, pos + 1 + targetConsumed + startConsumed, out ValueOperand length)
-                    || !TryDecodeValue2(words, pos + 3 + targetConsumed + startConsumed, out ValueOperand count))
+                // The same operand decoder reads source and target, with requireWritable choosing
+                // which form it accepts. The decoders short-circuit, so a later one only runs after
+                // the earlier ones succeed.
+                if (!TryDecodeWordShiftOperand(words, pos + 1, requireWritable: false, out WordShiftOperand sourceOperand, out int sourceConsumed)
+                    || !TryDecodeWordShiftOperand(words, pos + 1 + sourceConsumed, requireWritable: true, out WordShiftOperand targetOperand, out int targetConsumed)
+                    || !TryDecodeValue2(words, pos + 1 + sourceConsumed + targetConsumed, out ValueOperand length)
+                    || !TryDecodeValue2(words, pos + 3 + sourceConsumed + targetConsumed, out ValueOperand count))
                 {
                     return false;
                 }
@@ -111,20 +111,20 @@ internal sealed partial class VirtualPlcProgramExecutor
                     CounterIndex: -1,
                     Compare: CompareKind.Unsupported,
                     Left: targetOperand.Word,
-                    Right: startOperand.Word,
+                    Right: sourceOperand.Word,
                     IsDouble: false,
                     Third: length,
-                    SourceBit: startOperand.Bit,
+                    SourceBit: sourceOperand.Bit,
                     Fourth: count,
                     TargetStep: targetOperand.Step,
-                    SourceStep: startOperand.Step,
+                    SourceStep: sourceOperand.Step,
                     TargetIndexKind: targetOperand.IndexKind,
                     TargetIndexNumber: targetOperand.IndexNumber,
-                    SourceIndexKind: startOperand.IndexKind,
-                    SourceIndexNumber: startOperand.IndexNumber);
+                    SourceIndexKind: sourceOperand.IndexKind,
+                    SourceIndexNumber: sourceOperand.IndexNumber);
                 // The opcode word, both variable-length operands, then length and count at two
                 // words each.
-                consumed = 1 + targetConsumed + startConsumed + 4;
+                consumed = 1 + sourceConsumed + targetConsumed + 4;
                 return true;
             }
 
