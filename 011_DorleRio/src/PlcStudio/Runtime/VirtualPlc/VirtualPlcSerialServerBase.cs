@@ -83,8 +83,6 @@ public abstract class VirtualPlcSerialServerBase : IDisposable
 
     protected void CountError() => Interlocked.Increment(ref _errorFrames);
 
-    protected void Write(string message) => Log?.Invoke(message);
-
     public virtual void Dispose()
     {
         lock (_sync)
