@@ -1,0 +1,109 @@
+using System.Text;
+using System.Text.Json;
+using DorleRio.PlcStudio.Application.Contracts;
+using DorleRio.PlcStudio.Domain.Engineering;
+using DorleRio.PlcStudio.Device;
+using DorleRio.PlcStudio.Infrastructure;
+using DorleRio.UpdateFeed.StandIn;
+
+namespace DorleRio.PlcStudio.Tests;
+
+public sealed class ApplicationServicesTests : IDisposable
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("appservices-").FullName;
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    private static ProjectSnapshot SampleProject()
+    {
+        GridProgramData main = new() { Name = "MAIN" }, sub = new() { Name = "SUB", Language = "st", SourceText = "Y0 := X0;" };
+        return new ProjectSnapshot
+        {
+            Name = "Line1",
+            Program = main,
+            Programs = [main, sub],
+            ExecutionOrder = [sub.DocumentId, main.DocumentId],
+            Symbols = new ProjectSymbolsData { Labels = [new LabelDefinition { Name = "Speed", DataType = "INT", Device = "D100" }], DeviceComments = [new("X0", "启动")] },
+            Watches = [new WatchTableData(1, 200, [new WatchRowData("D100", PlcValueFormat.SignedWord, 16, "速度")])]
+        };
+    }
+
+    [Fact]
+    public async Task RepositorySavesAndLoadsProject()
+    {
+        var repository = new SyrilinProjectRepository();
+        string path = Path.Combine(folder, "line1.xtkj");
+        ProjectSnapshot project = SampleProject();
+        string fingerprint = await repository.SaveAsync(path, project, null, CancellationToken.None);
+        ProjectLoadResult loaded = await repository.LoadAsync(path, CancellationToken.None);
+        Assert.Equal(fingerprint, loaded.Fingerprint);
+        Assert.Empty(loaded.Warnings);
+        Assert.Equal(["MAIN", "SUB"], loaded.Snapshot.Programs.Select(p => p.Name));
+        Assert.Equal("Speed", loaded.Snapshot.Symbols.Labels.Single().Name);
+        Assert.Equal(PlcValueFormat.SignedWord, loaded.Snapshot.Watches.Single().Rows.Single().DataType);
+        Assert.Equal(JsonSerializer.Serialize(project), JsonSerializer.Serialize(loaded.Snapshot));
+        // Saving back with the loaded fingerprint succeeds and leaves no temporary file behind.
+        await repository.SaveAsync(path, loaded.Snapshot with { Name = "Line2" }, loaded.Fingerprint, CancellationToken.None);
+        Assert.Equal([path], Directory.GetFiles(folder));
+    }
+
+    [Fact]
+    public async Task RepositoryRefusesChangedFileAndBadChecksum()
+    {
+        var repository = new SyrilinProjectRepository();
+        string path = Path.Combine(folder, "line1.xtkj");
+        string fingerprint = await repository.SaveAsync(path, SampleProject(), null, CancellationToken.None);
+        // Another program rewrites the file: a save with the old fingerprint, or as a new file, is refused.
+        string original = await File.ReadAllTextAsync(path);
+        await File.WriteAllTextAsync(path, original + " ");
+        await Assert.ThrowsAsync<IOException>(() => repository.SaveAsync(path, SampleProject(), fingerprint, CancellationToken.None));
+        await Assert.ThrowsAsync<IOException>(() => repository.SaveAsync(path, SampleProject(), null, CancellationToken.None));
+        Assert.Equal(original + " ", await File.ReadAllTextAsync(path));
+        // Content that no longer matches its checksum is refused on load.
+        using (JsonDocument document = JsonDocument.Parse(original))
+        {
+            string content = Encoding.UTF8.GetString(document.RootElement.GetProperty("Content").GetBytesFromBase64()).Replace("Line1", "Line9");
+            await File.WriteAllTextAsync(path, original.Replace(document.RootElement.GetProperty("Content").GetString()!, Convert.ToBase64String(Encoding.UTF8.GetBytes(content))));
+        }
+        await Assert.ThrowsAsync<FormatException>(() => repository.LoadAsync(path, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task UpdateCheckFindsNewerVersionOnFeed()
+    {
+        string installer = Path.Combine(folder, "setup-1.3.0.exe");
+        await File.WriteAllBytesAsync(installer, Enumerable.Range(0, 200_000).Select(i => (byte)i).ToArray());
+        using var feed = new UpdateFeedStandIn("1.3.0", installer, notes: "修复");
+        Environment.SetEnvironmentVariable(AppUpdateService.FeedVariable, feed.Feed);
+        try
+        {
+            var service = new AppUpdateService();
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            Assert.Null(await service.CheckAsync("1.3.0", timeout.Token));
+            AppUpdateInfo update = Assert.IsType<AppUpdateInfo>(await service.CheckAsync("1.2.9", timeout.Token));
+            Assert.Equal("1.3.0", update.Version);
+            string downloaded = await service.DownloadAsync(update, null, timeout.Token);
+            Assert.Equal(await File.ReadAllBytesAsync(installer), await File.ReadAllBytesAsync(downloaded));
+            Directory.Delete(Path.GetDirectoryName(downloaded)!, true);
+            // A package that does not match the manifest's digest is refused.
+            await Assert.ThrowsAsync<InvalidDataException>(() => service.DownloadAsync(update with { Sha256 = new string('0', 64) }, null, timeout.Token));
+        }
+        finally { Environment.SetEnvironmentVariable(AppUpdateService.FeedVariable, null); }
+    }
+
+    [Fact]
+    public async Task ConnectingToClosedPortFailsWithResult()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var session = new VirtualPlcSession();
+        OperationResult result = await session.ConnectAsync(new PlcConnectionSettings { Kind = PlcLinkKind.Tcp, Host = "127.0.0.1", Port = port, TimeoutMilliseconds = 2000 }, CancellationToken.None);
+        Assert.False(result.IsSuccess);
+        Assert.Equal("ConnectFailed", result.Code);
+        Assert.Equal(PlcOnlineState.Disconnected, session.Snapshot.State);
+        PlcReadResult read = await session.ReadAsync(new PlcRegisterRequest("D0", 1, PlcValueFormat.SignedWord), CancellationToken.None);
+        Assert.Equal("NotConnected", read.Result.Code);
+    }
+}
