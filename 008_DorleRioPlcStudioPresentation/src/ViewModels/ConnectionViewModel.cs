@@ -105,6 +105,9 @@ public sealed class ConnectionViewModel : ObservableObject, IDisposable
         dialogs.Show(this);
     }
 
+    /// <summary>Asks the user to confirm a physical target before an automation action reaches it.</summary>
+    public bool ConfirmTarget(string target, string operation) => dialogs.Confirm(target, operation);
+
     public PlcConnectionSettings CaptureSettings()
     {
         // Parses every numeric field regardless of link kind, so a non-numeric baud rate or port

@@ -374,7 +374,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // JSON string escaping is also valid in a TOML basic string, so the serialized path can be
         // pasted as the command value.
         string toml = "[mcp_servers.dorlerio-plc]\ncommand = " + JsonSerializer.Serialize(mcp) + "\ntool_timeout_sec = 180\n";
-        engineeringDialogs?.EditText("AI / MCP 接入配置（可复制）", "在 Codex 或支持本地 MCP 的客户端添加 STDIO 服务。无需模型 API Key。\nCodex TOML：\n" + toml + "\nTRAE / 通用 JSON：\n" + server + "\n\n先调用 list_instances 选择当前工程。支持多程序管理、指定程序读取、ST源码、标签和注释批量编辑、编译检查及撤销重做。\n豆包普通客户端需有自定义本地 MCP 功能才可使用；豆包模型可通过支持 MCP 的客户端接入。\nPLC 下载、寄存器写入和 RUN/STOP 不在本服务范围内。", true);
+        engineeringDialogs?.EditText("AI / MCP 接入配置（可复制）", "在 Codex 或支持本地 MCP 的客户端添加 STDIO 服务。无需模型 API Key。\nCodex TOML：\n" + toml + "\nTRAE / 通用 JSON：\n" + server + "\n\n先调用 list_instances 选择当前工程。支持多程序管理、指定程序读取、ST源码、标签和注释批量编辑、编译检查及撤销重做。\n豆包普通客户端需有自定义本地 MCP 功能才可使用；豆包模型可通过支持 MCP 的客户端接入。\n虚拟 CPU 模拟、输入设置和步进扫描与物理 PLC 隔离；连接物理 PLC、寄存器写入、下载和 RUN/STOP 须在本软件弹出的目标确认中同意后才执行，属于非原子的外部操作。", true);
     });
     public void AllowAutomationProjectCreation() => automationBlankInstance = true;
 
