@@ -91,6 +91,8 @@ public static class Fx3uMachineCodeCompiler
         const string Operand = "FX3003";
         string baseName = mnemonic.Length > 1 && mnemonic.EndsWith('P') ? mnemonic[..^1] : mnemonic;
         bool resolved = TryResolveFunction(mnemonic, out var function, out bool isDouble, out bool pulse);
+        // 步长规则把 INT 记作 DINT（9 步），故按 32 位形式编码。
+        if (resolved && function.Name == "INT") isDouble = true;
         foreach (var name in new[] { mnemonic, baseName, resolved ? function.Name : "", resolved ? "D" + function.Name : "" })
         {
             if (name.Length > 0 && Fx3uGeneralMachineCodeRules.Unsupported.TryGetValue(name, out var reason))

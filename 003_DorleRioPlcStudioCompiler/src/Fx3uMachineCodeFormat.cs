@@ -54,8 +54,8 @@ internal static partial class Fx3uMachineCodeFormat
     // 可直接取位软元件（X/Y/M/S）作操作数的应用指令；其余指令的位软元件须写成 Kn 位组。规则表中的指令按其操作数形式。
     internal static readonly HashSet<string> BitOperandFunctions = [.. "ZRST ALT PLSY PWM PLSR SPD HSCS HSCR HSZ REF MTR TKY HKY DSW SEGL ARWS ABS ZRN PLSV DRVI DRVA DSZR DVIT ECMP EZCP DUTY HSCT".Split(' ')];
 
-    // 最后一个操作数为写入目标（不能是常数）的应用指令。
-    internal static readonly HashSet<string> DestinationFunctions = [.. "MOV CML BMOV FMOV XCH BCD BIN ADD SUB MUL DIV INC DEC WAND WOR WXOR NEG ROR ROL RCR RCL SQR FLT EMOV EADD ESUB EMUL EDIV INT".Split(' ')];
+    // 最后一个操作数为写入目标（不能是常数）的应用指令。BMOV/FMOV 的目标在中间、ROR 等循环移位的目标在最前，不在此列。
+    internal static readonly HashSet<string> DestinationFunctions = [.. "MOV CML XCH BCD BIN ADD SUB MUL DIV INC DEC WAND WOR WXOR NEG SQR FLT EMOV EADD ESUB EMUL EDIV INT".Split(' ')];
 
     internal sealed record Function(string Name, int Fnc, int OperandCount);
 

@@ -34,7 +34,7 @@ internal sealed partial class VirtualPlcProgramExecutor
             // Pulse addresses count bytes, so word index pos is stored as pos * 2. The true/false
             // argument after the interval marks the 32-bit (4-word) form, and every 32-bit branch
             // below passes true.
-            instruction = new Instruction(op == 0x82 ? RuntimeOp.Plsy : RuntimeOp.Pwm, pos * 2, output, 0, -1, -1, CompareKind.Eq, delay0, interval, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(op == 0x82 ? RuntimeOp.PulseFixedCount : RuntimeOp.PulsePwm, pos * 2, output, 0, -1, -1, CompareKind.Eq, delay0, interval, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             // 1 opcode word + 2 + 2 + 2 operand words = 7.
             consumed = 7;
             return true;
@@ -53,7 +53,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return false;
             }
 
-            instruction = new Instruction(RuntimeOp.Plsy, pos * 2, output, 0, -1, -1, CompareKind.Eq, delay0, interval, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(RuntimeOp.PulseFixedCount, pos * 2, output, 0, -1, -1, CompareKind.Eq, delay0, interval, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             // The output bit is padded to 4 words. With two 4-word constants this gives 1 + 4 + 4
             // + 4 = 13.
             consumed = 1 + width0 + width1 + 4;
@@ -75,7 +75,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return false;
             }
 
-            instruction = new Instruction(RuntimeOp.Plsr, pos * 2, output, 0, -1, -1, CompareKind.Eq, delay0, interval, false, total, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(RuntimeOp.PulseRamp, pos * 2, output, 0, -1, -1, CompareKind.Eq, delay0, interval, false, total, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             // 1 + 2 + 2 + 2 + 2 = 9 words.
             consumed = 9;
             return true;
@@ -93,7 +93,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return false;
             }
 
-            instruction = new Instruction(RuntimeOp.Plsr, pos * 2, output, 0, -1, -1, CompareKind.Eq, delay0, interval, true, total, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(RuntimeOp.PulseRamp, pos * 2, output, 0, -1, -1, CompareKind.Eq, delay0, interval, true, total, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             consumed = 1 + width0 + width1 + width2 + 4;
             return true;
         }
@@ -120,7 +120,7 @@ internal sealed partial class VirtualPlcProgramExecutor
             // The source and phase0Image operands go in the last two constructor slots.
             // phase1Image goes in the slot that the other branches use for their second bit
             // operand.
-            instruction = new Instruction(RuntimeOp.Dszr, pos * 2, output, 0, -1, -1, CompareKind.Eq, default, default, false, default, phase1Image, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, source, phase0Image);
+            instruction = new Instruction(RuntimeOp.PulseDualSignalHome, pos * 2, output, 0, -1, -1, CompareKind.Eq, default, default, false, default, phase1Image, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, source, phase0Image);
             consumed = 9;
             return true;
         }
@@ -142,7 +142,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 
             // The source and total are passed in the two constant slots that Plsy and Pwm use for
             // delay and interval.
-            instruction = new Instruction(RuntimeOp.Dvit, pos * 2, output, 0, -1, -1, CompareKind.Eq, source, total, false, default, phase1Image, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(RuntimeOp.PulseInterruptFeed, pos * 2, output, 0, -1, -1, CompareKind.Eq, source, total, false, default, phase1Image, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             consumed = 9;
             return true;
         }
@@ -160,7 +160,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return false;
             }
 
-            instruction = new Instruction(RuntimeOp.Dvit, pos * 2, output, 0, -1, -1, CompareKind.Eq, source, total, true, default, phase1Image, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(RuntimeOp.PulseInterruptFeed, pos * 2, output, 0, -1, -1, CompareKind.Eq, source, total, true, default, phase1Image, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             // The two padded bits take 8 words. With 4-word constants this gives 1 + 4 + 4 + 8 =
             // 17.
             consumed = 1 + sourceWidth + totalWidth + 8;
@@ -185,7 +185,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 
             // The second constant slot is left as default because this form decodes only one
             // value.
-            instruction = new Instruction(RuntimeOp.Plsv, pos * 2, target, 0, -1, -1, CompareKind.Eq, arg2, default, false, default, pulseImage, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(RuntimeOp.PulseVelocity, pos * 2, target, 0, -1, -1, CompareKind.Eq, arg2, default, false, default, pulseImage, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             consumed = 7;
             return true;
         }
@@ -202,7 +202,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return false;
             }
 
-            instruction = new Instruction(RuntimeOp.Plsv, pos * 2, target, 0, -1, -1, CompareKind.Eq, arg2, default, true, default, pulseImage, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(RuntimeOp.PulseVelocity, pos * 2, target, 0, -1, -1, CompareKind.Eq, arg2, default, true, default, pulseImage, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             consumed = 1 + arg2Width + 8;
             return true;
         }
@@ -223,7 +223,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return false;
             }
 
-            instruction = new Instruction(op == 0x14C ? RuntimeOp.Drvi : RuntimeOp.Drva, pos * 2, target, 0, -1, -1, CompareKind.Eq, source, hour, false, default, minute, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(op == 0x14C ? RuntimeOp.PulseRelativePosition : RuntimeOp.PulseAbsolutePosition, pos * 2, target, 0, -1, -1, CompareKind.Eq, source, hour, false, default, minute, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             consumed = 9;
             return true;
         }
@@ -242,7 +242,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return false;
             }
 
-            instruction = new Instruction(op == 0x14D ? RuntimeOp.Drvi : RuntimeOp.Drva, pos * 2, target, 0, -1, -1, CompareKind.Eq, source, hour, true, default, minute, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(op == 0x14D ? RuntimeOp.PulseRelativePosition : RuntimeOp.PulseAbsolutePosition, pos * 2, target, 0, -1, -1, CompareKind.Eq, source, hour, true, default, minute, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             consumed = 1 + sourceWidth + hourWidth + 8;
             return true;
         }
@@ -261,7 +261,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return false;
             }
 
-            instruction = new Instruction(RuntimeOp.Zrn, pos * 2, target, 0, -1, -1, CompareKind.Eq, speed, creepSpeed, false, default, nearPoint, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(RuntimeOp.PulseHome, pos * 2, target, 0, -1, -1, CompareKind.Eq, speed, creepSpeed, false, default, nearPoint, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             consumed = 9;
             return true;
         }
@@ -278,7 +278,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return false;
             }
 
-            instruction = new Instruction(RuntimeOp.Zrn, pos * 2, target, 0, -1, -1, CompareKind.Eq, speed, creepSpeed, true, default, nearPoint, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(RuntimeOp.PulseHome, pos * 2, target, 0, -1, -1, CompareKind.Eq, speed, creepSpeed, true, default, nearPoint, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             consumed = 1 + speedWidth + creepSpeedWidth + 8;
             return true;
         }

@@ -140,6 +140,10 @@ internal sealed partial class VirtualPlcProgramExecutor
      interrupts=false;
      _interruptsEnabled=interrupts;
      break;
+    case RuntimeOp.Wdt:
+     // The virtual CPU keeps no watchdog timer; the scan guard above counts instructions, not time,
+     // so WDT has nothing to refresh.
+     break;
     case RuntimeOp.Mc:
      // Nesting is limited to 8 levels; a ninth MC sets M8067 and ends the path.
      if(mccGates.Count>=8)
@@ -474,6 +478,11 @@ internal sealed partial class VirtualPlcProgramExecutor
     case RuntimeOp.Ivrd:
     case RuntimeOp.Ivwr:
      ExecuteIvCommunication(memory,instr,effectiveHasAccumulator,elapsedMs,communicationRuntime);
+     break;
+    case RuntimeOp.IoRefresh:
+    case RuntimeOp.InputRefreshFilter:
+     // X and Y live directly in memory and inputs are not filtered, so REF and REFF find every
+     // image already current.
      break;
     case RuntimeOp.BufferMemoryRead:
      if(pulseExecution) ExecuteBufferMemoryTransfer(memory,instr,false);

@@ -221,20 +221,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         PulseAbsolutePosition,
         PulseHome,
         PulseDualSignalHome,
-        PulseInterruptFeed,
-        // Names the decoders emit that no dispatcher case handles yet; they are to be joined by
-        // opcode with the declared ops above.
-        AdapterReadWrite, AnnunciatorReset, AnnunciatorSet, Ascii, BinaryToDecimalAscii,
-        BinaryToGray, BlockCopy, BlockSwap, CheckBitOn, CompareByteSame, CountOnBits,
-        DecimalAsciiToBinary, DirectRead, Distribute, Drva, Drvi, Dszr, Dvit, EnableOutput,
-        FillWords, FromBuffer, GrayToBinary, HexKey, HighSpeedZoneCompare, HourToSecond,
-        IndexAddress, IndexPop, IndexPush, IntToReal, InverterRead, InverterWrite, Matrix,
-        MidRisingEdge, Move, MoveRawWord, ParallelRun, Plsr, Plsv, Plsy, Pwm, Random,
-        ReadAnalogBlock, ReadClock, ReadPointerBits, RealIncrement, RealNegate, RealSwap, RealToInt,
-        RealToWord, RealTruncate, Refresh, RefreshFilter, Scale, Scale2, Search, SecondToHour,
-        SerialCommunication, SerialCommunication2, SetPointer, ShiftLeft, ShiftRead, ShiftRight,
-        ShiftWrite, StringToValue, TableDelete, TableInsert, TenKey, ToBuffer, Unite, ValueToString,
-        VariableResistor, WordsToBits, WriteAnalogBlock, WriteClock, WritePointerBits, Zrn
+        PulseInterruptFeed
     }
 
     /// <summary>

@@ -31,7 +31,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 // The second argument is pos * 2, the position in bytes rather than words, because
                 // every word is two bytes; a word index of 10 is stored as 20.
                 instruction = new Instruction(
-                    RuntimeOp.ShiftWrite, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.FifoWrite, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, target, false, count, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -50,7 +50,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.ShiftRead, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.FifoRead, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, target, false, count, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -123,7 +123,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.CountOnBits, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.SumBits, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, target, false, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -142,7 +142,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.CountOnBits, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.SumBits, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, target, true, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -163,7 +163,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.CheckBitOn, pos * 2, bits.Bit, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.BitOn, pos * 2, bits.Bit, 0, -1, -1, CompareKind.Equal,
                     source, bitIndex, false, default, default, default, default,
                     -1, -1, bits.Width, 1, bits.IndexKind, bits.IndexNumber, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -185,7 +185,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.CheckBitOn, pos * 2, bit, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.BitOn, pos * 2, bit, 0, -1, -1, CompareKind.Equal,
                     source, bitIndex, true, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -246,7 +246,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.AnnunciatorSet, pos * 2, annunciator, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.AlarmSet, pos * 2, annunciator, 0, -1, -1, CompareKind.Equal,
                     timer, time, false, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -260,7 +260,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 // This instruction has no operands. consumed stays 1 and every operand slot keeps
                 // its default.
                 instruction = new Instruction(
-                    RuntimeOp.AnnunciatorReset, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.AlarmReset, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     default, default, false, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -276,7 +276,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.Refresh, pos * 2, bit, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.IoRefresh, pos * 2, bit, 0, -1, -1, CompareKind.Equal,
                     count, default, false, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -292,7 +292,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.RefreshFilter, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.InputRefreshFilter, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     filter, default, false, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -323,7 +323,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 // the slot near the end of the argument list. The runtime reads them from those
                 // slots.
                 instruction = new Instruction(
-                    RuntimeOp.Matrix, pos * 2, input, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.MatrixInput, pos * 2, input, 0, -1, -1, CompareKind.Equal,
                     rows, default, false, default, output, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, result, default);
@@ -455,7 +455,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.TenKey, pos * 2, input, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.TenKeyInput, pos * 2, input, 0, -1, -1, CompareKind.Equal,
                     target, default, false, default, output, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -476,7 +476,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.TenKey, pos * 2, input, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.TenKeyInput, pos * 2, input, 0, -1, -1, CompareKind.Equal,
                     target, default, true, default, output, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -502,7 +502,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.HexKey, pos * 2, input, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.HexKeyInput, pos * 2, input, 0, -1, -1, CompareKind.Equal,
                     target, default, false, default, output, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, key, default);
@@ -525,7 +525,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.HexKey, pos * 2, input, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.HexKeyInput, pos * 2, input, 0, -1, -1, CompareKind.Equal,
                     target, default, true, default, output, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, key, default);
@@ -564,7 +564,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.Ascii, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.AsciiConstant, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     default, target, false, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, text, null, default, default);
@@ -598,7 +598,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    opcode == 0xAC ? RuntimeOp.FromBuffer : RuntimeOp.ToBuffer,
+                    opcode == 0xAC ? RuntimeOp.BufferMemoryRead : RuntimeOp.BufferMemoryWrite,
                     pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     unit, buffer, false, data, default, count, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
@@ -628,7 +628,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    opcode == 0xAD ? RuntimeOp.FromBuffer : RuntimeOp.ToBuffer,
+                    opcode == 0xAD ? RuntimeOp.BufferMemoryRead : RuntimeOp.BufferMemoryWrite,
                     pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     unit, buffer, true, data, default, count, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
@@ -650,7 +650,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.SerialCommunication, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.Rs, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     sendData, sendCount, false, receiveData, default, receiveCount, ValueOperand.FromConstant(1),
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -696,7 +696,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.HighSpeedZoneCompare, pos * 2, output, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.HighSpeedCompareZone, pos * 2, output, 0, -1, -1, CompareKind.Equal,
                     lower, upper, false, counter, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -717,7 +717,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 // carried in the instruction's third argument, not read from the program words.
                 var maximum = opcode == 0xBA ? 255 : 10;
                 instruction = new Instruction(
-                    RuntimeOp.VariableResistor, pos * 2, default, maximum, -1, -1, CompareKind.Equal,
+                    RuntimeOp.PotentiometerRead, pos * 2, default, maximum, -1, -1, CompareKind.Equal,
                     volume, target, false, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -745,7 +745,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    opcode == 0x170 ? RuntimeOp.ReadAnalogBlock : RuntimeOp.WriteAnalogBlock,
+                    opcode == 0x170 ? RuntimeOp.AnalogRead : RuntimeOp.AnalogWrite,
                     pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     module, channel, false, data, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
@@ -767,7 +767,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.Search, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.DataSearch, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     table, searchValue, false, result, default, count, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -787,7 +787,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.Search, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.DataSearch, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     table, searchValue, true, result, default, count, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -902,7 +902,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.SerialCommunication2, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.Rs2, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     sendData, sendCount, false, receiveData, default, receiveCount, channel,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -941,7 +941,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 
                 // One 2-word address: the opcode chooses between push and pop.
                 instruction = new Instruction(
-                    opcode == 0xDC ? RuntimeOp.IndexPush : RuntimeOp.IndexPop,
+                    opcode == 0xDC ? RuntimeOp.IndexRegisterPush : RuntimeOp.IndexRegisterPop,
                     pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     stack, default, false, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
@@ -963,7 +963,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.AdapterReadWrite, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.Adprw, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     station, function, false, deviceAddress, default, count, data,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -985,7 +985,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    opcode == 0x230 ? RuntimeOp.InverterRead : RuntimeOp.InverterWrite,
+                    opcode == 0x230 ? RuntimeOp.Ivrd : RuntimeOp.Ivwr,
                     pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     station, parameter, false, data, default, count, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
@@ -1050,7 +1050,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 {
                     0x12A => RuntimeOp.WordToByte,
                     0x12C => RuntimeOp.ByteToWord,
-                    _ => RuntimeOp.Unite,
+                    _ => RuntimeOp.UnifyNibbles,
                 };
                 instruction = new Instruction(
                     op, pos * 2, default, 0, -1, -1, CompareKind.Equal,
@@ -1071,7 +1071,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.Distribute, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.DistributeNibbles, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, target, false, count, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1173,7 +1173,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    opcode == 0x158 ? RuntimeOp.HourToSecond : RuntimeOp.SecondToHour,
+                    opcode == 0x158 ? RuntimeOp.HoursToSeconds : RuntimeOp.SecondsToHours,
                     pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, target, false, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
@@ -1193,7 +1193,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.HourToSecond, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.HoursToSeconds, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, target, true, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1211,7 +1211,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.SecondToHour, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.SecondsToHours, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, target, true, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1227,7 +1227,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.ReadClock, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.RtcRead, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     target, default, false, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1243,7 +1243,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.WriteClock, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.RtcWrite, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, default, false, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1357,7 +1357,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.ValueToString, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.IntToString, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     digits, source, false, target, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1375,7 +1375,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.ValueToString, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.IntToString, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     digits, source, true, target, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1395,7 +1395,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.StringToValue, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.StringToInt, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, digits, false, target, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1413,7 +1413,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.StringToValue, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.StringToInt, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, digits, true, target, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1558,7 +1558,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.TableDelete, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.DataTableDelete, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     data, table, false, position, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1576,7 +1576,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.TableInsert, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.DataTableInsert, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     data, table, false, position, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1594,7 +1594,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    opcode == 0x164 ? RuntimeOp.BinaryToGray : RuntimeOp.GrayToBinary,
+                    opcode == 0x164 ? RuntimeOp.GrayEncode : RuntimeOp.GrayDecode,
                     pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, target, false, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
@@ -1613,7 +1613,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    opcode == 0x165 ? RuntimeOp.BinaryToGray : RuntimeOp.GrayToBinary,
+                    opcode == 0x165 ? RuntimeOp.GrayEncode : RuntimeOp.GrayDecode,
                     pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, target, true, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
@@ -1699,7 +1699,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    opcode == 0x216 ? RuntimeOp.Scale : RuntimeOp.Scale2,
+                    opcode == 0x216 ? RuntimeOp.ScaleInterleaved : RuntimeOp.ScaleSeparated,
                     pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, table, false, target, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
@@ -1720,7 +1720,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    opcode == 0x217 ? RuntimeOp.Scale : RuntimeOp.Scale2,
+                    opcode == 0x217 ? RuntimeOp.ScaleInterleaved : RuntimeOp.ScaleSeparated,
                     pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, table, true, target, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
@@ -1740,7 +1740,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.DecimalAsciiToBinary, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.AsciiToBinary, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, target, false, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1758,7 +1758,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.DecimalAsciiToBinary, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.AsciiToBinary, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, target, true, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1778,7 +1778,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.BinaryToDecimalAscii, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.BinaryToAscii, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, target, false, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1796,7 +1796,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.BinaryToDecimalAscii, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.BinaryToAscii, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     source, target, true, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1817,7 +1817,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.ParallelRun, pos * 2, source.Bit, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.Prun, pos * 2, source.Bit, 0, -1, -1, CompareKind.Equal,
                     default, default, false, default, target.Bit, default, default,
                     -1, -1, source.Width / 4, target.Width / 4, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1838,7 +1838,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.ParallelRun, pos * 2, source.Bit, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.Prun, pos * 2, source.Bit, 0, -1, -1, CompareKind.Equal,
                     default, default, true, default, target.Bit, default, default,
                     -1, -1, source.Width / 4, target.Width / 4, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1854,7 +1854,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.Random, pos * 2, default, 0, -1, -1, CompareKind.Equal,
+                    RuntimeOp.Rnd, pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     target, default, false, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,
                     false, null, null, default, default);
@@ -1891,7 +1891,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    opcode == 0x1BA ? RuntimeOp.ShiftRight : RuntimeOp.ShiftLeft,
+                    opcode == 0x1BA ? RuntimeOp.WordLogicalShiftRight : RuntimeOp.WordLogicalShiftLeft,
                     pos * 2, default, 0, -1, -1, CompareKind.Equal,
                     target, count, false, default, default, default, default,
                     -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0,

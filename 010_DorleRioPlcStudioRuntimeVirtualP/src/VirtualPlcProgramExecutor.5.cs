@@ -13,11 +13,11 @@ internal sealed partial class VirtualPlcProgramExecutor
         // A failed decode leaves a default instruction and a count of one word, so a caller that
         // steps by this count still moves forward.
         instruction = default;
-        // Opcodes with no operands (edges, output enable) keep this single-word count.
+        // Opcodes with no operands (edges, WDT) keep this single-word count.
         consumed = 1;
         ushort header = words[pos];
-        // Headers 612 to 615 fold onto opcodes 15 to 18, so 612 decodes as a rising edge and 615
-        // as a pointer read. Headers 512 to 525 fold onto 0 to 13, so 520 decodes as Set. Any
+        // Headers 612 to 615 fold onto opcodes 15 to 18, so 612 decodes as MEP and 615 as CALL.
+        // Headers 512 to 525 fold onto 0 to 13, so 520 decodes as PLS. Any
         // other header keeps only its low 12 bits, which means header values differing only in the
         // top nibble reach the same case.
         int opcode = header >= 612 && header < 616
@@ -38,7 +38,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 // The instruction address is a byte offset, two bytes per word, taken from the
                 // header position.
                 instruction = new Instruction(
-                    opcode == 8 ? RuntimeOp.Set : RuntimeOp.Rst,
+                    opcode == 8 ? RuntimeOp.Pls : RuntimeOp.Plf,
                     pos * 2,
                     setResetOperand);
                 // The operand extension reports its own length, so the total is the header plus
@@ -57,7 +57,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                     resetOperand);
                 consumed = 1 + resetConsumed;
                 return true;
-            // Pointer setup is the header plus a two-word address, three words in all.
+            // RST of a word device is the header plus a two-word address, three words in all.
             case 13:
                 if (!TryDecodeAddress2(words, pos + 1, out var ptrAddress))
                 {
@@ -67,7 +67,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 // The -1 fields and CompareKind.Unsupported fill slots that this opcode does not
                 // use. Only the address slot carries data.
                 instruction = new Instruction(
-                    RuntimeOp.SetPointer,
+                    RuntimeOp.ResetWord,
                     pos * 2,
                     default(BitOperand),
                     0,
@@ -83,8 +83,8 @@ internal sealed partial class VirtualPlcProgramExecutor
                 instruction = new Instruction(RuntimeOp.Mep, pos * 2);
                 return true;
             case 16:
-            // Opcodes 16 and 18 share one layout, a two-word immediate after the header. Only the
-            // opcode picks between write and read.
+            // Opcodes 16 and 18 (CJ and CALL) share one layout, a two-word pointer after the header.
+            // Only the opcode picks between jump and call.
             case 18:
                 if (!TryDecodePointerImmediate2(words, pos + 1, out var immediateValue))
                 {
@@ -94,7 +94,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 // The immediate goes in the last constructor slot. Every slot before it is filled
                 // with an unused default.
                 instruction = new Instruction(
-                    opcode == 16 ? RuntimeOp.WritePointerBits : RuntimeOp.ReadPointerBits,
+                    opcode == 16 ? RuntimeOp.Cj : RuntimeOp.Call,
                     pos * 2,
                     default(BitOperand),
                     0,
@@ -116,7 +116,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 instruction = new Instruction(RuntimeOp.Mef, pos * 2);
                 return true;
             case 30:
-                instruction = new Instruction(RuntimeOp.EnableOutput, pos * 2);
+                instruction = new Instruction(RuntimeOp.Wdt, pos * 2);
                 return true;
             // 0x94 is 148, which the header fold can reach only through the low-12-bit path.
             case 0x94:
@@ -125,7 +125,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                     return false;
                 }
 
-                instruction = new Instruction(RuntimeOp.MidRisingEdge, pos * 2, midRisingEdgeOperand);
+                instruction = new Instruction(RuntimeOp.Alt, pos * 2, midRisingEdgeOperand);
                 consumed = 1 + midRisingEdgeConsumed;
                 return true;
             default:
@@ -334,7 +334,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.MoveRawWord,
+                    RuntimeOp.Mov,
                     pos * 2,
                     default,
                     0,
@@ -354,7 +354,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.MoveRawWord,
+                    RuntimeOp.Mov,
                     pos * 2,
                     default,
                     0,

@@ -14,7 +14,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         consumed = 1;
         int opword = words[pos];
         // Only the low 12 bits pick the instruction, so the top four bits of the opword never
-        // change which case runs. Example: 0x702a and 0x002a both select the block move.
+        // change which case runs. Example: 0x702a and 0x002a both select SMOV.
         int key = opword & 0x0fff;
         switch (key)
         {
@@ -29,7 +29,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
                 // The offset is recorded as pos * 2, a byte offset, because every word is two
                 // bytes. Example: the word at pos 10 is stored as offset 20.
-                instruction = new Instruction(RuntimeOp.BlockMove, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, blockValue, nValue, false, destValue, default, valueAddr, lengthValue, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Smov, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, blockValue, nValue, false, destValue, default, valueAddr, lengthValue, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 // One opword plus five fixed two-word operands gives 1 + 5 * 2 = 11.
                 consumed = 11;
                 return true;
@@ -39,7 +39,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.FillMove, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, setValue, setDest, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Cml, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, setValue, setDest, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 consumed = 5;
                 return true;
             case 0x002d:
@@ -51,9 +51,9 @@ internal sealed partial class VirtualPlcProgramExecutor
                 {
                     return false;
                 }
-                // The same FillMove op as the fixed form, with the flag set to true to mark the
+                // The same Cml op as the fixed form, with the flag set to true to mark the
                 // compact-operand encoding.
-                instruction = new Instruction(RuntimeOp.FillMove, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, fillValue, fillDest, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Cml, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, fillValue, fillDest, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 // Example: a two-word value and a three-word destination give 1 + 2 + 3 = 6.
                 consumed = 1 + fillConsumed + compactDestConsumed;
                 return true;
@@ -66,7 +66,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.BlockCopy, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, copyValueSrc, copyDest, false, copyLength, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.BlockMove, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, copyValueSrc, copyDest, false, copyLength, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 consumed = 7;
                 return true;
             case 0x0030:
@@ -76,7 +76,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.BlockSwap, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, swapValue, swapDest, false, swapLength, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.FillMove, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, swapValue, swapDest, false, swapLength, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 consumed = 7;
                 return true;
             case 0x0031:
@@ -88,7 +88,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.BlockSwap, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, swapCompactValue, swapCompactDest, true, swapCompactLength, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.FillMove, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, swapCompactValue, swapCompactDest, true, swapCompactLength, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 // The total must match the sum of the chained widths, or the next instruction is
                 // decoded from the middle of this one.
                 consumed = 1 + swapConsumed + swapDestConsumed + swapLengthConsumed;
@@ -118,7 +118,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.FillWords, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, fillWordsValue, fillWordsDest, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Bcd, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, fillWordsValue, fillWordsDest, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 consumed = 5;
                 return true;
             case 0x0035:
@@ -127,7 +127,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.FillWords, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, fillWordsCompactValue, fillWordsCompactDest, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Bcd, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, fillWordsCompactValue, fillWordsCompactDest, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 consumed = 1 + fillWordsCompactConsumed + fillWordsDestConsumed;
                 return true;
             case 0x0036:
@@ -136,7 +136,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.IndexAddress, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, indexValue, indexDest, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Bin, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, indexValue, indexDest, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 consumed = 5;
                 return true;
             case 0x0037:
@@ -145,7 +145,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.IndexAddress, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, indexCompactValue, indexCompactDest, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Bin, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, indexCompactValue, indexCompactDest, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 consumed = 1 + indexConsumed + indexDestConsumed;
                 return true;
             // These three keys share one operand layout and differ only in the op that
@@ -184,12 +184,12 @@ internal sealed partial class VirtualPlcProgramExecutor
                 consumed = 1 + compactLeftWordConsumed + compactRightWordConsumed + compactWordDestConsumed;
                 return true;
             case 0x004a:
-                // Invert works in place on one address, so there is no separate source operand.
+                // NEG (FNC 29) works in place on one address, so there is no separate source operand.
                 if (!TryDecodeAddress2(words, pos + 1, out ValueOperand invAddress))
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.Inv, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, invAddress, default, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Neg, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, invAddress, default, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 // One opword plus a single two-word address gives 3.
                 consumed = 3;
                 return true;
@@ -198,17 +198,17 @@ internal sealed partial class VirtualPlcProgramExecutor
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.Inv, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, invCompactAddress, default, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Neg, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, invCompactAddress, default, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 consumed = 1 + invCompactConsumed;
                 return true;
-            // Negate lives outside the 0x00xx range used by the other keys here, but it still
+            // SWAP (FNC 147) lives outside the 0x00xx range used by the other keys here, but it still
             // follows the same pattern where the odd key is the compact form.
             case 0x0136:
                 if (!TryDecodeAddress2(words, pos + 1, out ValueOperand negAddress))
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.Neg, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, negAddress, default, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Swap, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, negAddress, default, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 consumed = 3;
                 return true;
             case 0x0137:
@@ -216,7 +216,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.Neg, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, negCompactAddress, default, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Swap, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, negCompactAddress, default, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 consumed = 1 + negCompactConsumed;
                 return true;
             // Any key not listed is left for another decoder. Returning false here keeps consumed

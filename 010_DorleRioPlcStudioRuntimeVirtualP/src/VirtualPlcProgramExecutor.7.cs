@@ -44,12 +44,13 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 // Opcode 84 (SFTR) shifts right; 86 (SFTL) is the only other value that reaches
-                // this line.
+                // this line. The first operand is the source S that fills the freed bits and the
+                // second the shifted register D, so D goes in Bit and S in SourceBit.
                 RuntimeOp runtimeOp = op == 84 ? RuntimeOp.ShiftBitRight : RuntimeOp.ShiftBitLeft;
                 instruction = new Instruction(
                     runtimeOp,
                     pos * 2,
-                    Bit: bitTarget,
+                    Bit: bitStart,
                     Preset: 0,
                     TimerIndex: -1,
                     CounterIndex: -1,
@@ -58,7 +59,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                     Right: count,
                     IsDouble: false,
                     Third: default,
-                    SourceBit: bitStart);
+                    SourceBit: bitTarget);
                 // The opcode word, both bit operands, then two 2-word values. For example,
                 // single-word target and start give 1 + 1 + 1 + 4 = 7 words.
                 consumed = 1 + targetConsumed + startConsumed + 4;
@@ -85,11 +86,11 @@ internal sealed partial class VirtualPlcProgramExecutor
             case 88:
             case 90:
             {
-                // The same operand decoder reads target and start, with requireWritable choosing which
-                // form it accepts. The decoders short-circuit, so a later one only runs after the
-                // earlier ones succeed.
-                if (!TryDecodeWordShiftOperand(words, pos + 1, requireWritable: true, out WordShiftOperand targetOperand, out int targetConsumed)
-                    || !TryDecodeWordShiftOperand(words, pos + 1 + targetConsumed, requireWritable: false, out WordShiftOperand startOperand, out int startConsumed)
+                // The same operand decoder reads the source S and then the written target D, with
+                // requireWritable choosing which form it accepts. The decoders short-circuit, so a
+                // later one only runs after the earlier ones succeed.
+                if (!TryDecodeWordShiftOperand(words, pos + 1, requireWritable: false, out WordShiftOperand startOperand, out int startConsumed)
+                    || !TryDecodeWordShiftOperand(words, pos + 1 + startConsumed, requireWritable: true, out WordShiftOperand targetOperand, out int targetConsumed)
                     || !TryDecodeValue2(words, pos + 1 + targetConsumed + startConsumed, out ValueOperand length)
                     || !TryDecodeValue2(words, pos + 3 + targetConsumed + startConsumed, out ValueOperand count))
                 {
@@ -297,10 +298,10 @@ internal sealed partial class VirtualPlcProgramExecutor
                     return false;
                 }
 
-                // The Move destination is stored in Right, not Third as
+                // The SQR destination is stored in Right, not Third as
                 // arithmetic uses, so the executor must read it from there.
                 instruction = new Instruction(
-                    RuntimeOp.Move,
+                    RuntimeOp.Sqrt,
                     pos * 2,
                     Left: source,
                     Right: destination,
@@ -319,7 +320,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.Move,
+                    RuntimeOp.Sqrt,
                     pos * 2,
                     Left: source,
                     Right: destination,

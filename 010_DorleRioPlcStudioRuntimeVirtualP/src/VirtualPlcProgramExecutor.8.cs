@@ -32,7 +32,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 
                 // pos * 2 is the byte offset of the opcode, since each word is two bytes. Word 10
                 // becomes offset 20.
-                instruction = new Instruction(RuntimeOp.RealToWord, pos * 2, realConductionEnable, 0, -1, -1, CompareKind.Unsupported, destinationReal, sourceReal, false, default, default, default, default, -1, -1, 1, 1);
+                instruction = new Instruction(RuntimeOp.FloatCompareOut, pos * 2, realConductionEnable, 0, -1, -1, CompareKind.Unsupported, destinationReal, sourceReal, false, default, default, default, default, -1, -1, 1, 1);
                 // TryDecodePaddedBit4 reports no width, so the enable bit is counted as a fixed 4
                 // words. With two 4-word values this gives 1 + 4 + 4 + 4 = 13.
                 consumed = 1 + realWords + sourceWords + 4;
@@ -47,7 +47,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                     return false;
                 }
 
-                instruction = new Instruction(RuntimeOp.RealToInt, pos * 2, realToIntEnable, 0, -1, -1, CompareKind.Unsupported, destinationInt, sourceInt, false, sourceIntOperand, default, default, default, -1, -1, 1, 1);
+                instruction = new Instruction(RuntimeOp.FloatZoneCompare, pos * 2, realToIntEnable, 0, -1, -1, CompareKind.Unsupported, destinationInt, sourceInt, false, sourceIntOperand, default, default, default, -1, -1, 1, 1);
                 // The same fixed 4 words count the trailing enable bit. With three 4-word values
                 // this gives 1 + 4 + 4 + 4 + 4 = 17.
                 consumed = 1 + intWords + sourceIntWords + sourceIntOperandWords + 4;
@@ -60,7 +60,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                     return false;
                 }
 
-                instruction = new Instruction(RuntimeOp.RealIncrement, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, destinationFloat, sourceAddress, false, default, default, default, default, -1, -1, 1, 1);
+                instruction = new Instruction(RuntimeOp.FloatMove, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, destinationFloat, sourceAddress, false, default, default, default, default, -1, -1, 1, 1);
                 consumed = 1 + floatWords + sourceWords2;
                 return true;
 
@@ -77,7 +77,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                     return false;
                 }
 
-                instruction = new Instruction(RuntimeOp.RealSwap, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, swapReal, swapDest, false, swapPage, default, default, default);
+                instruction = new Instruction(RuntimeOp.FloatToString, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, swapReal, swapDest, false, swapPage, default, default, default);
                 // This fixed 13 is 1 + 4 + 4 + 4, and only holds because of the width checks
                 // above.
                 consumed = 13;
@@ -94,7 +94,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                     return false;
                 }
 
-                instruction = new Instruction(RuntimeOp.WordsToBits, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, wordsAddress, wordsDest, false);
+                instruction = new Instruction(RuntimeOp.StringToFloat, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, wordsAddress, wordsDest, false);
                 consumed = 9;
                 return true;
 
@@ -108,7 +108,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                     return false;
                 }
 
-                instruction = new Instruction(RuntimeOp.IntToReal, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, value, address, false);
+                instruction = new Instruction(RuntimeOp.FloatConvert, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, value, address, false);
                 consumed = 5;
                 return true;
 
@@ -119,7 +119,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                     return false;
                 }
 
-                instruction = new Instruction(RuntimeOp.IntToReal, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, value4, address4, true);
+                instruction = new Instruction(RuntimeOp.FloatConvert, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, value4, address4, true);
                 consumed = 1 + valueWords4 + addrWords4;
                 return true;
 
@@ -132,7 +132,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                     return false;
                 }
 
-                instruction = new Instruction(RuntimeOp.CompareByteSame, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, destinationWord, sourceWord, false);
+                instruction = new Instruction(RuntimeOp.FloatToScientific, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, destinationWord, sourceWord, false);
                 consumed = 9;
                 return true;
 
@@ -145,7 +145,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                     return false;
                 }
 
-                instruction = new Instruction(RuntimeOp.DirectRead, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, wordAddress, wordValue, false);
+                instruction = new Instruction(RuntimeOp.ScientificToFloat, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, wordAddress, wordValue, false);
                 consumed = 9;
                 return true;
 
@@ -201,7 +201,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 
                 // A single address serves as both source and destination, so the value is negated
                 // in place.
-                instruction = new Instruction(RuntimeOp.RealNegate, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, inPlaceAddress, inPlaceAddress, false, default, default, default, default);
+                instruction = new Instruction(RuntimeOp.FloatNeg, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, inPlaceAddress, inPlaceAddress, false, default, default, default, default);
                 consumed = 1 + inPlaceWords;
                 return true;
 
@@ -212,7 +212,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                     return false;
                 }
 
-                instruction = new Instruction(RuntimeOp.RealTruncate, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, truncateSource, truncateDest, false);
+                instruction = new Instruction(RuntimeOp.IntConvert, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, truncateSource, truncateDest, false);
                 // TryDecodeAddress2 reports no width, so the destination is counted as a fixed 2
                 // words.
                 consumed = 1 + truncateSourceWords + 2;
@@ -227,7 +227,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 
                 // The trailing true flag marks the 4-word destination form, unlike the 2-word form
                 // under 274.
-                instruction = new Instruction(RuntimeOp.RealTruncate, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, truncateSource4, truncateDest4, true);
+                instruction = new Instruction(RuntimeOp.IntConvert, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, truncateSource4, truncateDest4, true);
                 consumed = 1 + truncateSourceWords4 + truncateDestWords4;
                 return true;
         }
