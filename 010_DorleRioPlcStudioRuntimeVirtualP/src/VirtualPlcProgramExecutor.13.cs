@@ -468,6 +468,13 @@ namespace DorleRio.PlcStudio.Runtime.VirtualPlc
             out ValueOperand stackOperand,
             out int baseD)
         {
+            // The decoder gives a plain D0..D7999 as its data word; the stack base is its D number.
+            if (operand.Area == ValueArea.PlcWord && operand.AddressKind == ValueAddressKind.Direct &&
+                VirtualPlcFirmwareMap.TryMapDRegisterToWordIndex(0, out var d0Word) && operand.Index - d0Word is >= 0 and < 8000)
+            {
+                operand = ValueOperand.DRegister(operand.Index - d0Word, operand.IndexKind, operand.IndexNumber);
+            }
+
             baseD = operand.Index;
             stackOperand = default;
             if (operand.Area != ValueArea.PlcWord ||

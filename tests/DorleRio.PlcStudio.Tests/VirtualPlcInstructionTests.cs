@@ -28,8 +28,9 @@ public class VirtualPlcInstructionTests
     [InlineData("data processing", new[] {
         "LD M8000", "MOV K5 D0", "MOV K6 D1", "SET M100", "ZRST D0 D1", "ZRST M100 M101", "DECO K3 M10 K3", "MOV K2 D2",
         "DECO D2 D3 K2", "SET M23", "ENCO M20 D4 K3", "SUM H00F3 D5", "BON H0010 M30 K4", "MOV K10 D40", "MOV K20 D41",
-        "MOV K33 D42", "MEAN D40 D6 K3", "SQR K100 D7", "FLT K7 D8", "END" },
-        new[] { "D0=0", "D1=0", "M100=0", "M13=1", "M12=0", "D3=H0004", "D4=3", "D5=6", "M30=1", "D6=21", "D7=10", "D8:=E7" })]
+        "MOV K33 D42", "MEAN D40 D6 K3", "SQR K100 D7", "FLT K7 D8", "MOV K9 V1", "ZPUSH D60", "END" },
+        new[] { "D0=0", "D1=0", "M100=0", "M13=1", "M12=0", "D3=H0004", "D4=3", "D5=6", "M30=1", "D6=21", "D7=10", "D8:=E7",
+            "D60=1", "D64=9" })]
     [InlineData("comparisons", new[] {
         "LD M8000", "CMP K5 K3 M40", "ZCP K10 K20 K15 M50", "LD= K5 K5", "OUT M60", "LD M8000", "AND> K5 K3", "OUT M61",
         "LDI M8000", "OR<> K5 K3", "OUT M62", "LD= K5 K6", "OUT M63", "END" },
