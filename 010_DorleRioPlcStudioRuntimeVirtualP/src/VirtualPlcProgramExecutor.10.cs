@@ -16,7 +16,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         // here. For example, 0x1082 and 0x0082 both decode as 0x82.
         var op = (ushort)(words[pos] & 0x0FFF);
         // Both rising-form opcodes have the same layout: two 2-word constants, then a 2-word bit
-        // operand. The opcode only decides between Plsy and Pwm.
+        // operand. The opcode only decides between PulseFixedCount (PLSY) and PulsePwm (PWM).
         var rising = op is 0x82 or 0x84;
 
         if (rising)
@@ -140,7 +140,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return false;
             }
 
-            // The source and total are passed in the two constant slots that Plsy and Pwm use for
+            // The source and total are passed in the two constant slots that PLSY and PWM use for
             // delay and interval.
             instruction = new Instruction(RuntimeOp.PulseInterruptFeed, pos * 2, output, 0, -1, -1, CompareKind.Eq, source, total, false, default, phase1Image, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             consumed = 9;
@@ -207,7 +207,8 @@ internal sealed partial class VirtualPlcProgramExecutor
             return true;
         }
 
-        // 0x14C and 0x14E share a layout and differ only in the runtime op, Drvi versus Drva.
+        // 0x14C and 0x14E share a layout and differ only in the runtime op, PulseRelativePosition
+        // (DRVI) versus PulseAbsolutePosition (DRVA).
         if (op is 0x14C or 0x14E)
         {
             if (!TryDecodeValue2(words, pos + 1, out var source)
@@ -228,7 +229,7 @@ internal sealed partial class VirtualPlcProgramExecutor
             return true;
         }
 
-        // These are the 4-word forms of 0x14C and 0x14E, mapped to Drvi and Drva the same way.
+        // These are the 4-word forms of 0x14C and 0x14E, mapped the same way.
         if (op is 0x14D or 0x14F)
         {
             if (!TryDecodeValue4(words, pos + 1, out var source, out var sourceWidth)
