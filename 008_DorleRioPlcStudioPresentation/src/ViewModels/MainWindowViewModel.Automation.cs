@@ -49,7 +49,7 @@ public sealed partial class MainWindowViewModel
             // get_context only reports state, so it stays available and shows why writes wait.
             if (tool.Name is not ("get_context" or "list_instances") && AutomationEditorHeld)
                 return AutomationReply.Fail("invalid_state", "导入、助记符输入或 CSV 视图正在占用编辑器，请完成后重试。");
-            string receiptKey = tool.Name + "\n" + JsonSerializer.Serialize(args with { ExpectedRevision = "", RequestId = "" }, AutomationJson.Options);
+            string receiptKey = tool.Name + "\n" + JsonSerializer.Serialize(args with { RequestId = "" }, AutomationJson.Options);
             if (tool.Mutates)
             {
                 if (string.IsNullOrWhiteSpace(args.RequestId)) return AutomationReply.Fail("invalid_arguments", "写操作必须提供 requestId。");
@@ -74,7 +74,7 @@ public sealed partial class MainWindowViewModel
             return reply;
         }
         catch (OperationCanceledException) { return AutomationReply.Fail("cancelled", "操作已取消；写操作可能未完成，请重新读取工程确认。"); }
-        catch (Exception exception) when (exception is ArgumentException or FormatException or JsonException or OverflowException or KeyNotFoundException or RegexParseException)
+        catch (Exception exception) when (exception is ArgumentException or FormatException or JsonException or OverflowException or KeyNotFoundException or RegexMatchTimeoutException)
         { return AutomationReply.Fail("invalid_arguments", exception.Message); }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         { return AutomationReply.Fail("io_error", exception.Message); }
