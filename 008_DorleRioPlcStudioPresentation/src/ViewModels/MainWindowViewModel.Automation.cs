@@ -264,12 +264,16 @@ public sealed partial class MainWindowViewModel
         return new { documentId = original.DocumentId, committed = true, check = check.Summary };
     }
 
-    private (string? Error, int Instructions) CompileStProgram(LadderGridProgram program)
+    /// <summary>
+    /// Labels and memory are resolved on the UI thread, which owns the program sessions; only the
+    /// compile itself runs on the thread pool.
+    /// </summary>
+    private async Task<StCompileResult> CompileStProgramAsync(LadderGridProgram program, CancellationToken token)
     {
-        LabelResolution resolution = ResolveLabels();
+        LabelResolution resolution = ResolveLabels(token);
         var memory = new StMemoryAllocator(programSessions.Values.Select(s => s.Program), resolution.Labels, LabelAllocation);
-        StCompileResult result = StLadderCompiler.Compile(program, memory, LabelScope(program.DocumentId, resolution.Labels), true);
-        return result.Diagnostic is { } d ? ($"第 {d.Line} 行第 {d.Column} 列：{d.Message}", 0) : (null, result.Compilation!.Csv.Instructions.Count);
+        Dictionary<string, LabelDefinition> scope = LabelScope(program.DocumentId, resolution.Labels);
+        return await Task.Run(() => StLadderCompiler.Compile(program, memory, scope, true), token).ConfigureAwait(true);
     }
 
     private async Task<object> ReplaceStSourceAsync(AutomationArguments args, CancellationToken token)
@@ -278,7 +282,9 @@ public sealed partial class MainWindowViewModel
         if (program.Language != "st") throw new ArgumentException("指定程序不是 ST 程序。");
         if (args.ValidationMode is not ("require_compilable" or "draft")) throw new ArgumentException("validationMode 必须为 require_compilable 或 draft。");
         LadderGridProgram candidate = program with { SourceText = args.Source };
-        var (error, instructions) = await Task.Run(() => CompileStProgram(candidate), token).ConfigureAwait(true);
+        StCompileResult compiled = await CompileStProgramAsync(candidate, token).ConfigureAwait(true);
+        string? error = compiled.Diagnostic is { } d ? $"第 {d.Line} 行第 {d.Column} 列：{d.Message}" : null;
+        int instructions = compiled.Compilation?.Csv.Instructions.Count ?? 0;
         if (error is not null && args.ValidationMode == "require_compilable")
             return AutomationReply.Fail("compile_failed", "ST 源码未通过编译，未提交：" + error, new { compilationSucceeded = false, diagnostic = error });
         if (!args.DryRun)
@@ -424,9 +430,7 @@ public sealed partial class MainWindowViewModel
             string csv;
             if (program.Language == "st")
             {
-                LabelResolution resolution = ResolveLabels(token);
-                var memory = new StMemoryAllocator(programSessions.Values.Select(s => s.Program), resolution.Labels, LabelAllocation);
-                StCompileResult result = await Task.Run(() => StLadderCompiler.Compile(program, memory, LabelScope(program.DocumentId, resolution.Labels), true), token).ConfigureAwait(true);
+                StCompileResult result = await CompileStProgramAsync(program, token).ConfigureAwait(true);
                 if (result.Diagnostic is { } d) throw new FormatException($"{program.Name} 第 {d.Line} 行：{d.Message}");
                 csv = result.Compilation!.Csv.Content;
             }
