@@ -49,7 +49,8 @@ public sealed partial class MainWindowViewModel
             // get_context only reports state, so it stays available and shows why writes wait.
             if (tool.Name is not ("get_context" or "list_instances") && AutomationEditorHeld)
                 return AutomationReply.Fail("invalid_state", "导入、助记符输入或 CSV 视图正在占用编辑器，请完成后重试。");
-            string receiptKey = tool.Name + "\n" + JsonSerializer.Serialize(args with { RequestId = "" }, AutomationJson.Options);
+            // A label sent without an id gets a new one on every binding, so ids stay out of the comparison.
+            string receiptKey = tool.Name + "\n" + JsonSerializer.Serialize(args with { RequestId = "", Labels = args.Labels.Select(l => l with { Id = Guid.Empty }).ToArray() }, AutomationJson.Options);
             if (tool.Mutates)
             {
                 if (string.IsNullOrWhiteSpace(args.RequestId)) return AutomationReply.Fail("invalid_arguments", "写操作必须提供 requestId。");
