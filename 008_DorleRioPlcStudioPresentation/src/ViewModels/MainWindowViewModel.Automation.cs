@@ -470,7 +470,7 @@ public sealed partial class MainWindowViewModel
         // A global label is watched at its device, in the format its data type reads as.
         WatchRowData[] rows = args.WatchAddresses.Select(address => GlobalLabel(address) is { } label
             ? new WatchRowData(LabelDevice(label), WatchFormat(label.DataType), null, label.Name)
-            : new WatchRowData(DeviceCommentCsv.NormalizeAddress(address), null, null, "")).ToArray();
+            : new WatchRowData(address.Trim().ToUpperInvariant(), null, null, "")).ToArray();
         watch.RestoreTable(new WatchTableData(watch.Number, watch.IntervalMilliseconds, rows));
         // RestoreTable raises no configuration change, so the project is marked here.
         NotifyProjectConfigurationChanged();
