@@ -14,8 +14,6 @@ internal sealed class AutomationBridge(
     public void Start()
     {
         workspace.AutomationEndpointStatus = $"本地 MCP · 实例 {Environment.ProcessId}";
-        // Serving the pipe turns AI/MCP on; nothing else enables it.
-        workspace.AutomationEnabled = true;
         // The pipe loop runs on the thread pool, so only the command handlers and status updates
         // go through the dispatcher. Unwrap makes each request wait for the workspace's async
         // command to finish, not just for it to start.
