@@ -3,7 +3,7 @@ using System.IO.Ports;
 namespace DorleRio.PlcStudio.Runtime.VirtualPlc;
 
 /// <summary>
-/// 虚拟 PLC 的 Modbus RTU 从站串口：按功能码推算请求长度分帧，校验 CRC 后应答本站号（0 为广播，不应答）。
+/// 虚拟 PLC 的 Modbus RTU 从站串口：按功能码推算请求长度分帧，校验 CRC 后应答本站号（0 为广播：照常执行，不应答）。
 /// </summary>
 public sealed class VirtualPlcModbusRtuSerialServer(VirtualPlcMemory memory) : VirtualPlcSerialServerBase
 {
@@ -33,8 +33,9 @@ public sealed class VirtualPlcModbusRtuSerialServer(VirtualPlcMemory memory) : V
             return;
         }
         CountReceived();
-        if (frame[0] != _unitId) return;
+        if (frame[0] != _unitId && frame[0] != 0) return;
         var pdu = VirtualPlcModbusSlave.Process(memory, frame.AsSpan(1, frame.Length - 3));
+        if (frame[0] == 0) return;
         var reply = new byte[pdu.Length + 3];
         reply[0] = frame[0];
         pdu.CopyTo(reply, 1);

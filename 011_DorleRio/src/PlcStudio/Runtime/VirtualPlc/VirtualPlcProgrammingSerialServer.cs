@@ -10,8 +10,12 @@ public sealed class VirtualPlcProgrammingSerialServer(VirtualPlcEngine engine) :
     private readonly VirtualPlcProgrammingTcpServer _protocol = new(engine);
     private readonly List<byte> _frame = new(1024);
 
-    public void Start(string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits) =>
+    public void Start(string portName, int baudRate, Parity parity, int dataBits, StopBits stopBits)
+    {
+        // The protocol's NAK and error notes go out through this server's Log.
+        _protocol.Log += WriteLog;
         Open(portName, baudRate, parity, dataBits, stopBits);
+    }
 
     protected override void OnByte(byte raw)
     {
@@ -26,7 +30,10 @@ public sealed class VirtualPlcProgrammingSerialServer(VirtualPlcEngine engine) :
             var frame = _frame.ToArray();
             _frame.Clear();
             CountReceived();
-            Send(_protocol.HandleFrameForTransport(frame));
+            var reply = _protocol.HandleFrameForTransport(frame);
+            // A NAK answer counts as an error frame, as on the TCP port.
+            if (reply is [0x15]) CountError();
+            Send(reply);
         }
         else if (_frame.Count > 2048)
         {
@@ -41,6 +48,7 @@ public sealed class VirtualPlcProgrammingSerialServer(VirtualPlcEngine engine) :
         base.Dispose();
         lock (engine.SyncRoot)
             if (ReferenceEquals(engine.DownloadOwner, _protocol)) engine.AbortProgramDownload();
+        _protocol.Log -= WriteLog;
         _protocol.Dispose();
     }
 }

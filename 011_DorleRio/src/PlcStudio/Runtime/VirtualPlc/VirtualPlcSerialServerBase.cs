@@ -79,6 +79,8 @@ public abstract class VirtualPlcSerialServerBase : IDisposable
         }
     }
 
+    protected void WriteLog(string message) => Log?.Invoke(message);
+
     protected void CountReceived() => Interlocked.Increment(ref _rxFrames);
 
     protected void CountError() => Interlocked.Increment(ref _errorFrames);
