@@ -23,7 +23,7 @@ public class VirtualPlcChannelTests
     public async Task ModbusTcpSlaveAndMcProtocolServeProgramMemory()
     {
         await using var host = await Host.StartAsync();
-        await host.DownloadAndRunAsync("LD M0", "OUT Y0", "LD M8000", "MOV D0 D1", "END");
+        await host.DownloadAndRunAsync("LD M0", "OUT Y0", "LD M8000", "MOV D0 D1", "LD X0", "ADPRW H601 K3 K0 K2 D200", "END");
         int modbusPort = host.FreePort(), mcPort = host.FreePort();
         await host.OkAsync(new("configure") { Channel = new() { Number = 1, Mode = 3, Bound = true, BindAddress = host.Address, LocalPort = modbusPort } });
         await host.OkAsync(new("configure") { Channel = new() { Number = 2, Mode = 4, Bound = true, BindAddress = host.Address, LocalPort = mcPort } });
@@ -57,6 +57,12 @@ public class VirtualPlcChannelTests
         var channels = (await host.SendAsync(new("snapshot"))).State!.Channels.Where(c => !c.Configuration.Serial).ToArray();
         Assert.Equal((4L, 4L), (channels[0].Received, channels[0].Sent));
         Assert.StartsWith("监听中", channels[1].Status);
+
+        // Channel 3 as Modbus TCP master (K6) to channel 1: ADPRW H601 reads D0..D1 of station 1 into D200.
+        await host.OkAsync(new("configure") { Channel = new() { Number = 3, Mode = 2, Bound = true, RemoteHost = host.Address, RemotePort = modbusPort } });
+        await host.OkAsync(new("input") { Input = 0, Value = true });
+        for (var clock = Stopwatch.StartNew(); !(await Modbus(3, 0, 200, 0, 2)).SequenceEqual((byte[])[3, 4, 0x12, 0x34, 0x12, 0x34]); await Task.Delay(20))
+            Assert.True(clock.Elapsed < Timeout, "ADPRW 未读到 D0..D1");
         await host.ExitAsync();
     }
 
@@ -106,15 +112,16 @@ public class VirtualPlcChannelTests
         var socats = new List<Process>();
         try
         {
-            foreach (var pair in new[] { "0", "1" })
+            foreach (var pair in new[] { "0", "1", "2" })
             {
                 var start = new ProcessStartInfo("socat") { UseShellExecute = false, RedirectStandardError = true };
                 foreach (var argument in new[] { $"pty,raw,echo=0,link={folder}/a{pair}", $"pty,raw,echo=0,link={folder}/b{pair}" }) start.ArgumentList.Add(argument);
                 socats.Add(Process.Start(start)!);
             }
-            for (var i = 0; i < 100 && !new[] { "a0", "b0", "a1", "b1" }.All(n => File.Exists(Path.Combine(folder, n))); i++) await Task.Delay(50);
+            for (var i = 0; i < 100 && !new[] { "a0", "b0", "a1", "b1", "a2", "b2" }.All(n => File.Exists(Path.Combine(folder, n))); i++) await Task.Delay(50);
 
             await using var host = await Host.StartAsync();
+            await host.DownloadAndRunAsync("LD M8000", "RS2 D10 K1 D110 K1 K2", "LD M8403", "ADD D110 K1 D10", "RST M8403", "SET M8402", "END");
             await host.OkAsync(new("configure") { Channel = new() { Serial = true, Number = 0, Mode = 1, Bound = true, ComPort = $"{folder}/a0", PeerPort = $"{folder}/b0" } });
             await host.OkAsync(new("configure") { Channel = new() { Serial = true, Number = 1, Mode = 3, Station = 5, Bound = true, ComPort = $"{folder}/a1", PeerPort = $"{folder}/b1" } });
 
@@ -151,6 +158,20 @@ public class VirtualPlcChannelTests
                 var answer = new byte[8];
                 fx.BaseStream.ReadExactly(answer);
                 Assert.Equal($"\u00023412\u0003{(byte)"3412\u0003".Sum(c => c):X2}", Encoding.ASCII.GetString(answer));
+            }
+            // Serial channel 2 as RS2 port (mode 5, K2): the ladder answers each word with the word plus one.
+            await host.OkAsync(new("configure") { Channel = new() { Serial = true, Number = 2, Mode = 5, Bound = true, ComPort = $"{folder}/a2", PeerPort = $"{folder}/b2" } });
+            using (var rs2 = OpenPeer($"{folder}/b2"))
+            {
+                rs2.ReadTimeout = 300;
+                var echo = new byte[2];
+                for (var attempt = 0; ; attempt++)
+                {
+                    rs2.Write([0x41, 0x12], 0, 2);
+                    try { rs2.BaseStream.ReadExactly(echo); break; }
+                    catch (TimeoutException) when (attempt < 30) { }
+                }
+                Assert.Equal([0x42, 0x12], echo);
             }
             var serial = (await host.SendAsync(new("snapshot"))).State!.Channels.Where(c => c.Configuration.Serial).ToArray();
             Assert.Equal((3L, 2L, 1L), (serial[1].Received, serial[1].Sent, serial[1].Errors));
