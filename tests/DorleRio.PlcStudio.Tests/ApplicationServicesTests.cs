@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using DorleRio.PlcStudio.Application.Contracts;
+using DorleRio.PlcStudio.Application.Services;
 using DorleRio.PlcStudio.Compiler;
 using DorleRio.PlcStudio.Ladder;
 using DorleRio.PlcStudio.Runtime.VirtualPlc;
@@ -155,4 +156,28 @@ public sealed class ApplicationServicesTests : IDisposable
         PlcProgramReadResult read = await session.ReadProgramAsync(null, token);
         Assert.Equal(image, read.ProgramImage.ToArray());
     }
+
+    [Theory]
+    [InlineData("FFFF", PlcValueFormat.SignedWord, 16, "-1")]
+    [InlineData("FFFF", PlcValueFormat.UnsignedWord, 16, "65535")]
+    [InlineData("-32768", PlcValueFormat.SignedWord, 10, "-32768")]
+    [InlineData("1010", PlcValueFormat.UnsignedDoubleWord, 2, "10")]
+    [InlineData("on", PlcValueFormat.Bit, 10, "1")]
+    [InlineData("32768", PlcValueFormat.SignedWord, 10, null)]
+    [InlineData("-1", PlcValueFormat.UnsignedWord, 10, null)]
+    [InlineData("1FFFF", PlcValueFormat.UnsignedWord, 16, null)]
+    [InlineData("12a", PlcValueFormat.SignedWord, 10, null)]
+    public void ValueTextNormalizesInputOrRefusesIt(string input, PlcValueFormat format, int radix, string? expected)
+    {
+        if (expected is null) Assert.True(Record.Exception(() => PlcValueText.Normalize(input, format, radix)) is FormatException or OverflowException);
+        else Assert.Equal(expected, PlcValueText.Normalize(input, format, radix));
+    }
+
+    [Theory]
+    [InlineData("-1", "FFFF", PlcValueFormat.SignedWord, 16, "FFFF")]
+    [InlineData("-2", "FEFFFFFF", PlcValueFormat.SignedDoubleWord, 16, "FFFFFFFE")]
+    [InlineData("5", "0500", PlcValueFormat.UnsignedWord, 2, "0000000000000101")]
+    [InlineData("-7", "F9FF", PlcValueFormat.SignedWord, 10, "-7")]
+    public void ValueTextFormatsRawBitsInRadix(string value, string hex, PlcValueFormat format, int radix, string expected)
+        => Assert.Equal(expected, PlcValueText.Format(new PlcRegisterValue("D0", value, hex), format, radix));
 }
