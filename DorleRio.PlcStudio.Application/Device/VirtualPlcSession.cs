@@ -193,6 +193,13 @@ public sealed class VirtualPlcSession : IVirtualPlcSession, IPlcConnectionServic
         {
             return failed(OperationResult.Failure("Rejected", ex.Message));
         }
+        catch (OperationCanceledException)
+        {
+            // A reply may still be on its way, so a cancelled exchange leaves the link unusable.
+            CloseLink();
+            SetState(new(PlcOnlineState.Disconnected, PlcRunState.Unknown, Snapshot.Target, "通讯操作已取消"));
+            throw;
+        }
         finally { linkGate.Release(); }
     }
 
