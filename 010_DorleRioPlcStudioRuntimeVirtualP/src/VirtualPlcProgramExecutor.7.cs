@@ -297,10 +297,10 @@ internal sealed partial class VirtualPlcProgramExecutor
                     return false;
                 }
 
-                // The Move destination is stored in Right, not Third as
+                // The SQR destination is stored in Right, not Third as
                 // arithmetic uses, so the executor must read it from there.
                 instruction = new Instruction(
-                    RuntimeOp.Move,
+                    RuntimeOp.Sqrt,
                     pos * 2,
                     Left: source,
                     Right: destination,
@@ -319,7 +319,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 }
 
                 instruction = new Instruction(
-                    RuntimeOp.Move,
+                    RuntimeOp.Sqrt,
                     pos * 2,
                     Left: source,
                     Right: destination,
