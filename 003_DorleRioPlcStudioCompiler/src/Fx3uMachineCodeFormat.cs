@@ -47,13 +47,15 @@ internal static partial class Fx3uMachineCodeFormat
         "BKCMP<:196:4 BKCMP<>:197:4 BKCMP<=:198:4 BKCMP>=:199:4 STR:200:3 VAL:201:3 $+:202:3 LEN:203:2 " +
         "RIGHT:204:3 LEFT:205:3 MIDR:206:3 MIDW:207:3 INSTR:208:4 $MOV:209:2 FDEL:210:3 FINS:211:3 POP:212:3 " +
         "SFR:213:2 SFL:214:2 LIMIT:256:4 BAND:257:4 ZONE:258:4 SCL:259:3 DABIN:260:2 BINDA:261:2 SCL2:269:3 " +
-        "IVCK:270:5 IVDR:271:5 IVRD:272:5 IVWR:273:5 IVBWR:274:5 ADPRW:276:5 RBFM:278:5 WBFM:279:5 HSCT:280:5";
+        "IVCK:270:4 IVDR:271:4 IVRD:272:4 IVWR:273:4 IVBWR:274:4 IVMC:275:5 ADPRW:276:5 RBFM:278:5 WBFM:279:5 HSCT:280:5 " +
+        "LOADR:290:2 SAVER:291:3 INITR:292:2 LOGR:293:5 RWER:294:2 INITER:295:2 FLCRT:300:3 FLDEL:301:3 FLWR:302:4 FLRD:303:4 " +
+        "FLCMD:304:2 FLSTRD:305:3";
 
     // 可直接取位软元件（X/Y/M/S）作操作数的应用指令；其余指令的位软元件须写成 Kn 位组。规则表中的指令按其操作数形式。
-    internal static readonly HashSet<string> BitOperandFunctions = [.. "ZRST ALT PLSY PWM PLSR SPD HSCS HSCR HSZ REF MTR TKY HKY DSW SEGL ARWS ABS ZRN PLSV DRVI DRVA DSZR DVIT ECMP EZCP DUTY HSCT".Split(' ')];
+    internal static readonly HashSet<string> BitOperandFunctions = [.. "ZRST ALT PR PLSY PWM PLSR SPD HSCS HSCR HSZ REF MTR TKY HKY DSW SEGL ARWS ABS ZRN PLSV DRVI DRVA DSZR DVIT ECMP EZCP DUTY HSCT".Split(' ')];
 
     // 最后一个操作数为写入目标（不能是常数）的应用指令。
-    internal static readonly HashSet<string> DestinationFunctions = [.. "MOV CML BMOV FMOV XCH BCD BIN ADD SUB MUL DIV INC DEC WAND WOR WXOR NEG ROR ROL RCR RCL SQR FLT EMOV EADD ESUB EMUL EDIV INT".Split(' ')];
+    internal static readonly HashSet<string> DestinationFunctions = [.. "MOV CML XCH BCD BIN ADD SUB MUL DIV INC DEC WAND WOR WXOR NEG SQR FLT EMOV EADD ESUB EMUL EDIV INT".Split(' ')];
 
     internal sealed record Function(string Name, int Fnc, int OperandCount);
 

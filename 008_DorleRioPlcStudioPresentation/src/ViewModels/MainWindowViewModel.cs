@@ -56,6 +56,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private ICommand? importProgramCsvCommand;
     private ICommand? exportProgramCsvCommand;
     private ICommand? deleteProgramCommand;
+    private ICommand? createProgramCommand;
     private readonly Dictionary<DiagnosticEntryViewModel, Guid> diagnosticPrograms = new();
     private IProjectRepository projectRepository;
     private IRecentProjectStore recentProjectStore;
@@ -67,16 +68,16 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private bool projectBusy;
     private bool restoringProject;
     private Func<WorkspaceData>? captureWorkspace;
-    private Func<WorkspaceData, string>? restoreWorkspace;
+    private Func<WorkspaceData, string?>? restoreWorkspace;
     private Action? commitWorkspaceEdits;
     private bool isSearchOpen;
     private bool isReplaceMode;
     private bool searchMatchCase;
     private bool searchWholeField;
-    private string? searchText;
-    private string? replaceText;
-    private string? searchStatus;
-    private LadderSearchScope selectedSearchScope;
+    private string searchText = string.Empty;
+    private string replaceText = string.Empty;
+    private string searchStatus = string.Empty;
+    private LadderSearchScope selectedSearchScope = LadderSearchScope.All[0];
     private LadderSearchResultViewModel? selectedSearchResult;
     private LadderGridProgram? searchProgramSnapshot;
     private string? searchCommentSnapshot;
@@ -95,16 +96,16 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private ICommand? insertStTemplateCommand;
     private readonly Dictionary<DiagnosticEntryViewModel, StDiagnostic> stDiagnosticLocations = new();
     private StDiagnostic? pendingStDiagnostic;
-    private static readonly string? CurrentProductVersion;
+    private static readonly string? CurrentProductVersion = typeof(MainWindowViewModel).Assembly.GetName().Version?.ToString(3);
     private Action? cancelUpdateDownload;
     private bool updateCancellationRequested;
     private bool isUpdateBusy;
     private bool isUpdateProgressVisible;
     private bool updateCanCancel;
     private int updateProgressPercent;
-    private string? updateProgressTitle;
-    private string? updateProgressDetail;
-    private string? updateProgressSize;
+    private string updateProgressTitle = string.Empty;
+    private string updateProgressDetail = string.Empty;
+    private string updateProgressSize = string.Empty;
     private double[] columnWidths;
     private LadderGridEditorSession editor;
     private readonly ILadderCsvImportService csvImport;
@@ -148,10 +149,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private double zoomViewportWidth;
     private double zoomScrollBarWidth;
     private int zoomRevision;
-    private CompilationResult machineCompilation = new(Array.Empty<CompiledInstruction>(), Array.Empty<CompiledRow>(), Array.Empty<DiagnosticEntry>(), new ByteCodeObject(0, MemoryImageMetrics.WorkMemoryRequired(2048), 0), new RuntimeResourcePlan(10, 128, 512, 1024, MemoryImageMetrics.WorkMemoryRequired(512))) { ObjectCode = MachineCodeObject.CreateUnavailable() };
+    private CompilationResult? machineCompilation;
     private bool programProcessing;
     private static readonly char[] MnemonicSeparators = [' ', '\t'];
-    private string? instructionSearch;
+    private string instructionSearch = string.Empty;
     private double displayContentWidth;
 
     public DeviceCommentsViewModel DeviceComments { get; }
@@ -241,7 +242,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 // Distinct runs on the raw spellings, so two spellings of one address can both be
                 // offered.
                 string[] operands = editor.Program.Rows.SelectMany(r => r.Cells)
-                    .Select(c => c.Element).First(e => e?.Id == id)!.AllOperands
+                    .Select(c => c.Element).First(e => e?.ElementId == id)!.AllOperands
                     .Where(o => { try { DeviceCommentCsv.NormalizeAddress(o); return true; } catch (FormatException) { return false; } })
                     .Distinct().ToArray();
                 if (operands.Length == 0)
@@ -454,10 +455,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// </summary>
     private static PlcValueFormat WatchFormat(string? type) => DorleRio.PlcStudio.Ladder.LabelResolver.NormalizeType(type) switch
     {
-        "BOOL" => PlcValueFormat.Bool,
-        "DINT" or "REAL" => PlcValueFormat.DoubleWord,
+        "BOOL" => PlcValueFormat.Bit,
+        "DINT" or "REAL" => PlcValueFormat.SignedDoubleWord,
         "DWORD" => PlcValueFormat.UnsignedDoubleWord,
-        _ => PlcValueFormat.Word
+        _ => PlcValueFormat.SignedWord
     };
 
     /// <summary>
