@@ -259,7 +259,7 @@ public sealed class VirtualPlcSession : IVirtualPlcSession, IPlcConnectionServic
         string path = Environment.GetEnvironmentVariable(HostVariable) is { Length: > 0 } configured ? configured
             : Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "DorleRio.VirtualPlc.Host.exe" : "DorleRio.VirtualPlc.Host");
         if (!File.Exists(path) && File.Exists(Path.ChangeExtension(path, ".dll"))) path = Path.ChangeExtension(path, ".dll");
-        var start = path.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) ? new ProcessStartInfo("dotnet") { ArgumentList = { path } } : new ProcessStartInfo(path);
+        var start = path.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) ? new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { ArgumentList = { path } } : new ProcessStartInfo(path);
         start.ArgumentList.Add(guid);
         start.ArgumentList.Add(Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
         start.UseShellExecute = false;

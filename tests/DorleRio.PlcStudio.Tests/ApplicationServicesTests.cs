@@ -180,4 +180,54 @@ public sealed class ApplicationServicesTests : IDisposable
     [InlineData("-7", "F9FF", PlcValueFormat.SignedWord, 10, "-7")]
     public void ValueTextFormatsRawBitsInRadix(string value, string hex, PlcValueFormat format, int radix, string expected)
         => Assert.Equal(expected, PlcValueText.Format(new PlcRegisterValue("D0", value, hex), format, radix));
+
+    [Fact]
+    public async Task VirtualSessionRunsProgramInRealHost()
+    {
+        byte[] image = CompileLadder("LD X0", "OUT Y0", "LD X0", "MOV K123 D10", "END");
+        var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        string host = Path.Combine(output.FullName, "..", "..", "..", "..", "..", "011_DorleRio", "bin", output.Parent!.Name, output.Name, "DorleRio.VirtualPlc.Host.dll");
+        Environment.SetEnvironmentVariable(VirtualPlcSession.HostVariable, host);
+        // The host keeps its project data under XDG_DATA_HOME, here the test's folder.
+        string? dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        CancellationToken token = timeout.Token;
+        var session = new VirtualPlcSession();
+        try
+        {
+            OperationResult start = await session.StartSimulationAsync(image, token);
+            Assert.True(start.IsSuccess, start.Message);
+            Assert.True((await session.ControlAsync(new VirtualPlcRequest("restore") { ProjectId = Guid.NewGuid() }, token)).Success);
+            Assert.True((await session.SetRunStateAsync(false, token)).IsSuccess);
+            PlcProgramDownloadResult download = await session.DownloadProgramAsync(new PlcProgramDownloadRequest(image, null, null, null, "hash"), null, token);
+            Assert.True(download.Result.IsSuccess, download.Result.Message);
+            Assert.Equal("hash", session.ProgramInputHash);
+            Assert.True((await session.ControlAsync(new VirtualPlcRequest("input") { Input = 0, Value = true }, token)).Success);
+            Assert.True((await session.SetRunStateAsync(true, token)).IsSuccess);
+            // The host scans every 10 ms; the output follows within a few scans.
+            PlcReadResult y = await session.ReadAsync(new PlcRegisterRequest("Y0", 1, PlcValueFormat.Bit), token);
+            for (int i = 0; i < 100 && y.Values.Single().Value != "1"; i++)
+            {
+                await Task.Delay(20, token);
+                y = await session.ReadAsync(new PlcRegisterRequest("Y0", 1, PlcValueFormat.Bit), token);
+            }
+            Assert.Equal("1", y.Values.Single().Value);
+            Assert.Equal("123", (await session.ReadAsync(new PlcRegisterRequest("D10", 1, PlcValueFormat.SignedWord), token)).Values.Single().Value);
+            Assert.True((await session.WriteAsync(new PlcRegisterRequest("D20", 1, PlcValueFormat.SignedWord), ["-12"], token)).IsSuccess);
+            Assert.Equal("-12", (await session.ReadAsync(new PlcRegisterRequest("D20", 1, PlcValueFormat.SignedWord), token)).Values.Single().Value);
+            Assert.True((await session.SetRunStateAsync(false, token)).IsSuccess);
+            Assert.False((await session.ControlAsync(new VirtualPlcRequest("snapshot"), token)).State!.Running);
+            Assert.Equal(image, (await session.ReadProgramAsync(null, token)).ProgramImage.ToArray());
+            await session.EndSimulationAsync(token);
+            Assert.False(session.IsActive);
+            Assert.Equal(PlcOnlineState.Disconnected, session.Snapshot.State);
+        }
+        finally
+        {
+            session.Dispose();
+            Environment.SetEnvironmentVariable(VirtualPlcSession.HostVariable, null);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        }
+    }
 }
