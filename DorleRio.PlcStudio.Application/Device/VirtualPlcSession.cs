@@ -334,6 +334,10 @@ public sealed class VirtualPlcSession : IVirtualPlcSession, IPlcConnectionServic
     {
         if (disposed) return;
         disposed = true;
+        // Disposal runs at shutdown, often on the UI thread: handlers that marshal back to it
+        // synchronously would wait on it forever, so no more events are raised.
+        SimulationChanged = null;
+        StateChanged = null;
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
         try { EndSimulationAsync(timeout.Token).GetAwaiter().GetResult(); }
         catch (OperationCanceledException) { host?.Kill(true); }
