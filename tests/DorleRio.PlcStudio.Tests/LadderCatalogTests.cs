@@ -18,6 +18,14 @@ public class LadderCatalogTests
         Assert.Equal(kind, result.Kind);
     }
 
+    [Fact]
+    public void FormatWritesElementAsMnemonic()
+    {
+        Assert.Equal("OUT T0 K10 ; 延时", LadderMnemonicFormatter.Format(LadderElement.Create(LadderElementKind.TimerOnDelay, "t0", "K10", "延时")));
+        Assert.Equal("LDD>= D0 K5", LadderMnemonicFormatter.Format(LadderElement.Create(LadderElementKind.Comparison, "D0", "K5") with { BitWidth = 32, ComparisonOperator = ">=" }));
+        Assert.Equal("BMOV D0 D10 K5", LadderMnemonicFormatter.Format(LadderElement.CreateApplication("bmov", ["D0", "D10", "K5"])));
+    }
+
     [Theory]
     [InlineData("FOO D0")]
     [InlineData("DMOV K1")]

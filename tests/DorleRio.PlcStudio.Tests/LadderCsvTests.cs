@@ -51,6 +51,9 @@ public sealed class LadderCsvTests
         Assert.Contains(imported.Program.Rows, row => row.PointerLabels.Any(label => label.Name == "P0"));
         Assert.Contains(imported.Program.Rows, row => row.Statement == "起保停");
         Assert.Equal(text, MitsubishiSevenColumnCsvExporter.Export(imported.Program).Content);
+        // The project file keeps the grid: capture and restore give back the same program text.
+        var restored = LadderProjectMapping.Restore(LadderProjectMapping.Capture(imported.Program));
+        Assert.Equal(text, MitsubishiSevenColumnCsvExporter.Export(restored).Content);
 
         var compiled = LadderGridCompiler.Compile(imported.Program);
         Assert.True(compiled.Succeeded, string.Join("\n", compiled.Diagnostics.Select(item => item.Message)));
