@@ -40,6 +40,8 @@ public sealed class FreeWatchViewModel : ObservableObject, IDisposable
     public string Title => $"监视 {Number}";
     public ObservableCollection<FreeWatchRowViewModel> Rows { get; } = [];
     public ICommand ToggleMonitoringCommand { get; }
+    /// <summary>Turns a label (or label[index]) in a row into its device before reading or writing.</summary>
+    public Func<string, string>? OperandResolver { get; set; }
     /// <summary>Raised when rows are added or removed or a row's device, type, radix or comment changes; the project saves these.</summary>
     public event EventHandler? ConfigurationChanged;
     public int IntervalMilliseconds { get => intervalMilliseconds; set => SetProperty(ref intervalMilliseconds, Math.Clamp(value, 100, 60000)); }
@@ -93,7 +95,7 @@ public sealed class FreeWatchViewModel : ObservableObject, IDisposable
         try
         {
             var value = NormalizeWriteValue(input, format, row.Radix.GetValueOrDefault());
-            var result = await connection.WriteAsync(new PlcRegisterRequest(row.DeviceOrLabel.Trim(), 1, format), [value], token).ConfigureAwait(true);
+            var result = await connection.WriteAsync(new PlcRegisterRequest(Device(row), 1, format), [value], token).ConfigureAwait(true);
             if (result.IsSuccess) return null;
             row.ApplyError(result.Message);
             return result.Message;
@@ -141,7 +143,7 @@ public sealed class FreeWatchViewModel : ObservableObject, IDisposable
             {
                 foreach (var row in Rows.Where(r => !string.IsNullOrWhiteSpace(r.DeviceOrLabel) && !r.IsValuePaused).ToArray())
                 {
-                    var result = await connection.ReadAsync(new PlcRegisterRequest(row.DeviceOrLabel.Trim(), 1, row.DataType ?? PlcValueFormat.SignedWord), token).ConfigureAwait(true);
+                    var result = await connection.ReadAsync(new PlcRegisterRequest(Device(row), 1, row.DataType ?? PlcValueFormat.SignedWord), token).ConfigureAwait(true);
                     if (row.IsValuePaused) continue;
                     if (result.Result.IsSuccess && result.Values.Count == 1) row.Apply(result.Values[0]);
                     else row.ApplyError(result.Result.Message);
@@ -150,8 +152,10 @@ public sealed class FreeWatchViewModel : ObservableObject, IDisposable
             }
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-        catch (Exception exception) when (exception is IOException or InvalidOperationException) { StopMonitoring(); Status = "监控停止 · " + exception.Message; }
+        catch (Exception exception) when (exception is IOException or InvalidOperationException or FormatException) { StopMonitoring(); Status = "监控停止 · " + exception.Message; }
     }
+
+    private string Device(FreeWatchRowViewModel row) => OperandResolver?.Invoke(row.DeviceOrLabel) ?? row.DeviceOrLabel.Trim();
 
     private void RowChanged(object? sender, PropertyChangedEventArgs e)
     {

@@ -58,6 +58,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         DeviceComments.Changed += (_, _) => FreeWatch.BatchMonitor.RefreshComments();
         // Writing from the batch monitor connects with the current settings first.
         FreeWatch.BatchMonitor.EnsureConnectionAsync = connection.EnsureConnectedAsync;
+        // A free-watch row may name a label; it is read and written at its allocated device.
+        foreach (FreeWatchViewModel watch in FreeWatch.Watches) watch.OperandResolver = ResolveWatchOperand;
 
         CheckForUpdatesCommand = new AsyncCommand(() => CheckForUpdatesAsync(true), UpdateError, () => !IsImporting && !IsUpdateBusy && AppUpdateService is not null);
         CancelUpdateCommand = new RelayCommand(_ => CancelUpdate(), _ => IsUpdateProgressVisible && UpdateCanCancel);
