@@ -86,11 +86,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // The elapsed-time figure in the completion report counts only from this point. It
             // leaves out the time spent in the file dialog and CSV parsing.
             if (!elapsed.IsRunning) elapsed.Start();
+            // The imported rows replace the current program's content; it keeps its ID and name,
+            // as a program read from the PLC does.
+            var current = editor.Program;
             // The editing session and its validation messages are built on the thread pool. For a
             // large program this work would otherwise block the UI.
             var preparedEditor = await Task.Run(() =>
             {
-                var preparedEditor = new LadderGridEditorSession(imported.Program);
+                var preparedEditor = new LadderGridEditorSession(imported.Program with { DocumentId = current.DocumentId, Name = current.Name });
                 preparedEditor.RefreshValidationMessages(imported.ValidationDiagnostics);
                 return preparedEditor;
             }, cancellationToken).ConfigureAwait(true);

@@ -174,7 +174,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 // alone.
                 if (changed)
                 {
-                    editor.ReplaceProgram(result.Program);
+                    editor.ReplaceProgram(result.Program with { DocumentId = editor.Program.DocumentId, Name = editor.Program.Name });
                     MarkChanged("CSV 修改已转换为梯形图");
                 }
                 SetCsvView(false);
