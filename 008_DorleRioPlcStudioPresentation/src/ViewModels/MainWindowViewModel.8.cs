@@ -16,11 +16,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
         IReadOnlyList<LadderSearchResultViewModel> targets)
     {
         var editorSession = new LadderGridEditorSession(source);
-        // Element-level edits are grouped by row, but every target in a group is assumed to hit
-        // the same column as the first one. The element is rebuilt once per row, so several hits
-        // on one instruction end up as a single reparse.
+        // Element-level edits are grouped by row and column, so every target in a group hits the
+        // same instruction. The element is rebuilt once per instruction, so several hits on one
+        // instruction end up as a single reparse.
         foreach (var group in targets.Where(target => target.Field is LadderSearchField.Mnemonic or LadderSearchField.Operand or
-                     LadderSearchField.InstructionNote).GroupBy(target => target.RowId!.Value))
+                     LadderSearchField.InstructionNote).GroupBy(target => (target.RowId!.Value, target.Column)))
         {
             var first = group.First();
             var row = editorSession.Program.Rows.First(item => item.RowId == first.RowId);
