@@ -237,7 +237,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         int rungCount = editor.Program.Rows.Count(row => row.Cells.Any(cell => cell.Element is not null));
         int branchCount = editor.Program.Rows.Sum(row => row.Cells.Count(cell => cell.Element is not null));
         int wireCount = editor.Program.Rows.Sum(row => row.Cells.Count(static cell =>
-            cell.Connections.HasFlag(LadderWireConnections.Vertical)));
+            (cell.Connections & LadderWireConnections.Vertical) != LadderWireConnections.None));
         NetworkSummary = $"{rungCount} 个梯级 · {wireCount} 个分支 · {branchCount} 个元件";
         UpdateSelectionProperties();
         CommandManager.InvalidateRequerySuggested();
