@@ -5,7 +5,6 @@ using System.Windows.Input;
 using ComboBox = System.Windows.Controls.ComboBox;
 using DataGrid = System.Windows.Controls.DataGrid;
 using DataGridRow = System.Windows.Controls.DataGridRow;
-using DataGridSortDirection = System.Windows.Controls.DataGridSortDirection;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using TextBox = System.Windows.Controls.TextBox;
