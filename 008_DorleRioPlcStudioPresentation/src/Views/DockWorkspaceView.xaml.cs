@@ -897,7 +897,7 @@ public sealed partial class DockWorkspaceView : UserControl, IDisposable
 		var entry = workspace!.Programs.First(p => p.DocumentId == id);
 		var contentId = ProgramContentId(id);
 		EnsureProgramView(id, contentId);
-		var document = new LayoutDocument { ContentId = contentId, Title = entry.DisplayName, Content = ProgramPlaceholder(entry.Name), CanClose = true, CanFloat = true, CanMove = true, FloatingWidth = 1000, FloatingHeight = 700 };
+		var document = new LayoutDocument { ContentId = contentId, Title = entry.Name, Content = ProgramPlaceholder(entry.Name), CanClose = true, CanFloat = true, CanMove = true, FloatingWidth = 1000, FloatingHeight = 700 };
 		document.PropertyChanged += DocumentLayoutChanged;
 		programDocuments[id] = document;
 		documentPrograms[document] = id;
@@ -1019,7 +1019,7 @@ public sealed partial class DockWorkspaceView : UserControl, IDisposable
 		{
 			pair.Value.Title = pair.Key == workspace.ActiveProgramId
 				? workspace.DocumentTitle
-				: workspace.Programs.First(p => p.DocumentId == pair.Key).DisplayName;
+				: workspace.Programs.First(p => p.DocumentId == pair.Key).Name;
 		}
 	}
 

@@ -26,6 +26,7 @@ public partial class MainWindow : Window
         viewModel.SearchPanelRequested += OpenSearchWindow;
         viewModel.ProgramImportSelectionRequested += OpenProgramImportSelection;
         viewModel.UpdateExitRequested += ExitForUpdate;
+        viewModel.LabelsRequested += OpenLabelTable;
         // The Closing handler cannot await before deciding, so every unapproved close is cancelled
         // first. After RequestCloseAsync approves, Close is issued again with closeApproved set,
         // which lets it pass.
@@ -73,6 +74,7 @@ public partial class MainWindow : Window
             viewModel.ProgramImportSelectionRequested -= OpenProgramImportSelection;
             viewModel.RegisterModifyRequested -= OpenRegisterModifyWindow;
             viewModel.UpdateExitRequested -= ExitForUpdate;
+            viewModel.LabelsRequested -= OpenLabelTable;
             viewModel.RegisterModify.Dispose();
             viewModel.LadderMonitor.Dispose();
             DockWorkspace.Dispose();
@@ -97,6 +99,13 @@ public partial class MainWindow : Window
         };
         if (dialog.ShowDialog() == true && dialog.SelectedProgramId is { } programId)
             viewModel.ImportProgramCsv(programId);
+    }
+
+    /// <summary>A null program id opens the global label table, otherwise that program's local one.</summary>
+    private void OpenLabelTable(object? sender, Guid? programId)
+    {
+        if (DataContext is MainWindowViewModel viewModel && !windowClosed)
+            new LabelTableDialog(viewModel, programId) { Owner = this }.ShowDialog();
     }
 
     private void OpenSearchWindow(object? sender, EventArgs e)
