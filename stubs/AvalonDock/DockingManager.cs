@@ -79,9 +79,11 @@ public class DockingManager : ContentControl
 			foreach (TabItem old in tabs.Items)
 				old.Content = null;
 			tabs.Items.Clear();
+			// A view can stand in one tab only; a second content naming the same view shows empty.
+			var shown = new HashSet<object>(ReferenceEqualityComparer.Instance);
 			foreach (var content in layout.RootPanel.Descendents().OfType<LayoutContent>())
 			{
-				var item = new TabItem { Header = CreateHeader(content), Content = content.Content, Tag = content };
+				var item = new TabItem { Header = CreateHeader(content), Content = content.Content is { } view && shown.Add(view) ? view : null, Tag = content };
 				tabs.Items.Add(item);
 				if (content == layout.ActiveContent)
 					tabs.SelectedItem = item;
