@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using DorleRio.PlcStudio.Ladder;
@@ -91,6 +92,8 @@ public static class Fx3uMachineCodeCompiler
         const string Operand = "FX3003";
         string baseName = mnemonic.Length > 1 && mnemonic.EndsWith('P') ? mnemonic[..^1] : mnemonic;
         bool resolved = TryResolveFunction(mnemonic, out var function, out bool isDouble, out bool pulse);
+        // 步长规则把 INT 记作 DINT（9 步），故按 32 位形式编码。
+        if (resolved && function.Name == "INT") isDouble = true;
         foreach (var name in new[] { mnemonic, baseName, resolved ? function.Name : "", resolved ? "D" + function.Name : "" })
         {
             if (name.Length > 0 && Fx3uGeneralMachineCodeRules.Unsupported.TryGetValue(name, out var reason))
@@ -106,7 +109,7 @@ public static class Fx3uMachineCodeCompiler
                 return ("", null);
             }
 
-            if (baseName == "WDT" && mnemonic == "WDTP")
+            if (mnemonic == "WDTP")
             {
                 words.Add(0x101E);
                 return ("", null);
@@ -114,7 +117,7 @@ public static class Fx3uMachineCodeCompiler
 
             if (mnemonic.Length is >= 2 and <= 5 && mnemonic[0] == 'P' && mnemonic[1..].All(char.IsAsciiDigit))
             {
-                int pointer = int.Parse(mnemonic[1..]);
+                int pointer = int.Parse(mnemonic[1..], CultureInfo.InvariantCulture);
                 if (pointer > 4095) return (Operand, "指针标签超出 P4095");
                 if (pointer <= 127) words.Add((ushort)(0xB000 | pointer));
                 else
@@ -141,11 +144,11 @@ public static class Fx3uMachineCodeCompiler
                 return (Operand, error);
             }
 
-            if (BitRaw(device) < 0 || (device.Kind is 'D' or 'R'))
+            if (BitRaw(device) < 0 && SingleBitWord(device) < 0 || device.Kind is 'D' or 'R')
                 return (Operand, "位软元件超出范围");
             bool edge = contact >= 10;
             int raw = BitRaw(device);
-            if (contact >= 2 && !edge && !device.Indexed && raw <= 0x0FFF)
+            if (contact >= 2 && !edge && !device.Indexed && raw is >= 0 and <= 0x0FFF)
             {
                 words.Add((ushort)((contact << 12) | raw));
                 return ("", null);
@@ -157,7 +160,7 @@ public static class Fx3uMachineCodeCompiler
                 return (Operand, "输入 X 不能作为线圈");
             if (mnemonic is "PLS" or "PLF" && device.Kind is not ('M' or 'Y'))
                 return (Operand, "PLS/PLF 只能用于 Y 或 M");
-            if (coil >= 0 && device.Kind is 'Y' or 'M' && !device.Indexed && raw <= 0x0FFF)
+            if (coil >= 0 && device.Kind is 'Y' or 'M' && !device.Indexed && raw is >= 0 and <= 0x0FFF)
             {
                 words.Add((ushort)((0xC + coil) << 12 | raw));
                 return ("", null);
@@ -219,7 +222,7 @@ public static class Fx3uMachineCodeCompiler
         if (baseName is "CJ" or "CALL" && operands.Length == 1)
         {
             if (operands[0].Length < 2 || operands[0][0] != 'P' || !operands[0][1..].All(char.IsAsciiDigit)
-                || !int.TryParse(operands[0][1..], out int pointer) || pointer > 4095)
+                || !int.TryParse(operands[0][1..], CultureInfo.InvariantCulture, out int pointer) || pointer > 4095)
                 return (Operand, "需要 P0..P4095 指针");
             words.Add((ushort)((baseName == "CJ" ? Cj : Call) | (mnemonic != baseName ? 0x1000 : 0)));
             words.Add((ushort)(0x8800 | ((pointer * 2) & 0xFF)));

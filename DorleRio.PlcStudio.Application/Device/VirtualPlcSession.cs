@@ -193,6 +193,13 @@ public sealed class VirtualPlcSession : IVirtualPlcSession, IPlcConnectionServic
         {
             return failed(OperationResult.Failure("Rejected", ex.Message));
         }
+        catch (OperationCanceledException)
+        {
+            // A reply may still be on its way, so a cancelled exchange leaves the link unusable.
+            CloseLink();
+            SetState(new(PlcOnlineState.Disconnected, PlcRunState.Unknown, Snapshot.Target, "通讯操作已取消"));
+            throw;
+        }
         finally { linkGate.Release(); }
     }
 
@@ -252,7 +259,7 @@ public sealed class VirtualPlcSession : IVirtualPlcSession, IPlcConnectionServic
         string path = Environment.GetEnvironmentVariable(HostVariable) is { Length: > 0 } configured ? configured
             : Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "DorleRio.VirtualPlc.Host.exe" : "DorleRio.VirtualPlc.Host");
         if (!File.Exists(path) && File.Exists(Path.ChangeExtension(path, ".dll"))) path = Path.ChangeExtension(path, ".dll");
-        var start = path.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) ? new ProcessStartInfo("dotnet") { ArgumentList = { path } } : new ProcessStartInfo(path);
+        var start = path.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) ? new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { ArgumentList = { path } } : new ProcessStartInfo(path);
         start.ArgumentList.Add(guid);
         start.ArgumentList.Add(Environment.ProcessId.ToString(CultureInfo.InvariantCulture));
         start.UseShellExecute = false;

@@ -11,19 +11,8 @@ using System.Threading;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using DorleRio.PlcStudio.Application.UseCases.Runtime;
-using DorleRio.PlcStudio.Domain.Models.Communication;
 using DorleRio.PlcStudio.Ladder;
-using DorleRio.PlcStudio.Presentation.Services;
 using DorleRio.PlcStudio.Domain;
-using DorleRio.PlcStudio.Domain.Models.DataBlocks;
-using DorleRio.PlcStudio.Domain.Models.ProgramBlocks;
-using DorleRio.PlcStudio.Domain.Models.Symbols;
-using DorleRio.PlcStudio.Domain.Services.SymbolResolution;
-using DorleRio.PlcStudio.Domain.Services.Validation;
-using DorleRio.PlcStudio.Ladder.Compiler;
-using DorleRio.PlcStudio.Ladder.Commands;
-using DorleRio.PlcStudio.Domain.Models.Hardware;
 using LadderOperand = DorleRio.PlcStudio.Ladder.LadderOperand;
 
 namespace DorleRio.PlcStudio.Presentation.ViewModels;
@@ -293,6 +282,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
             SelectCell(previousCells[^1]);
         }
     }
+
+    private static void AppendImportPerformanceLine(string line) => Debug.WriteLine("CSV 导入 · " + line);
+
+    /// <summary>
+    /// Confirms that an import may replace the current program; unsaved edits are never dropped
+    /// without the user's consent (no dialog service means no).
+    /// </summary>
+    private Task<bool> AskWrapMainContactsAsync(int columns)
+        => Task.FromResult(!IsDirty || engineeringDialogs?.Confirm("导入 CSV", $"导入将按 {columns} 列替换当前程序，未保存的修改会丢失。是否继续？") == true);
 
     public void EditSelectedCell() => OpenCellEditor(FindSelectedCellViewModel());
 

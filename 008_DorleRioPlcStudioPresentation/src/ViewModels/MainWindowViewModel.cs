@@ -56,6 +56,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private ICommand? importProgramCsvCommand;
     private ICommand? exportProgramCsvCommand;
     private ICommand? deleteProgramCommand;
+    private ICommand? createProgramCommand;
     private readonly Dictionary<DiagnosticEntryViewModel, Guid> diagnosticPrograms = new();
     private IProjectRepository projectRepository;
     private IRecentProjectStore recentProjectStore;
@@ -67,16 +68,16 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private bool projectBusy;
     private bool restoringProject;
     private Func<WorkspaceData>? captureWorkspace;
-    private Func<WorkspaceData, string>? restoreWorkspace;
+    private Func<WorkspaceData, string?>? restoreWorkspace;
     private Action? commitWorkspaceEdits;
     private bool isSearchOpen;
     private bool isReplaceMode;
     private bool searchMatchCase;
     private bool searchWholeField;
-    private string? searchText;
-    private string? replaceText;
-    private string? searchStatus;
-    private LadderSearchScope selectedSearchScope;
+    private string searchText = string.Empty;
+    private string replaceText = string.Empty;
+    private string searchStatus = string.Empty;
+    private LadderSearchScope selectedSearchScope = LadderSearchScope.All[0];
     private LadderSearchResultViewModel? selectedSearchResult;
     private LadderGridProgram? searchProgramSnapshot;
     private string? searchCommentSnapshot;
@@ -95,16 +96,16 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private ICommand? insertStTemplateCommand;
     private readonly Dictionary<DiagnosticEntryViewModel, StDiagnostic> stDiagnosticLocations = new();
     private StDiagnostic? pendingStDiagnostic;
-    private static readonly string? CurrentProductVersion;
+    private static readonly string? CurrentProductVersion = typeof(MainWindowViewModel).Assembly.GetName().Version?.ToString(3);
     private Action? cancelUpdateDownload;
     private bool updateCancellationRequested;
     private bool isUpdateBusy;
     private bool isUpdateProgressVisible;
     private bool updateCanCancel;
     private int updateProgressPercent;
-    private string? updateProgressTitle;
-    private string? updateProgressDetail;
-    private string? updateProgressSize;
+    private string updateProgressTitle = string.Empty;
+    private string updateProgressDetail = string.Empty;
+    private string updateProgressSize = string.Empty;
     private double[] columnWidths;
     private LadderGridEditorSession editor;
     private readonly ILadderCsvImportService csvImport;
@@ -148,10 +149,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private double zoomViewportWidth;
     private double zoomScrollBarWidth;
     private int zoomRevision;
-    private CompilationResult machineCompilation = new(Array.Empty<CompiledInstruction>(), Array.Empty<CompiledRow>(), Array.Empty<DiagnosticEntry>(), new ByteCodeObject(0, MemoryImageMetrics.WorkMemoryRequired(2048), 0), new RuntimeResourcePlan(10, 128, 512, 1024, MemoryImageMetrics.WorkMemoryRequired(512))) { ObjectCode = MachineCodeObject.CreateUnavailable() };
+    private CompilationResult? machineCompilation;
     private bool programProcessing;
     private static readonly char[] MnemonicSeparators = [' ', '\t'];
-    private string? instructionSearch;
+    private string instructionSearch = string.Empty;
     private double displayContentWidth;
 
     public DeviceCommentsViewModel DeviceComments { get; }
@@ -241,7 +242,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 // Distinct runs on the raw spellings, so two spellings of one address can both be
                 // offered.
                 string[] operands = editor.Program.Rows.SelectMany(r => r.Cells)
-                    .Select(c => c.Element).First(e => e?.Id == id)!.AllOperands
+                    .Select(c => c.Element).First(e => e?.ElementId == id)!.AllOperands
                     .Where(o => { try { DeviceCommentCsv.NormalizeAddress(o); return true; } catch (FormatException) { return false; } })
                     .Distinct().ToArray();
                 if (operands.Length == 0)
@@ -373,7 +374,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // JSON string escaping is also valid in a TOML basic string, so the serialized path can be
         // pasted as the command value.
         string toml = "[mcp_servers.dorlerio-plc]\ncommand = " + JsonSerializer.Serialize(mcp) + "\ntool_timeout_sec = 180\n";
-        engineeringDialogs?.EditText("AI / MCP 接入配置（可复制）", "在 Codex 或支持本地 MCP 的客户端添加 STDIO 服务。无需模型 API Key。\nCodex TOML：\n" + toml + "\nTRAE / 通用 JSON：\n" + server + "\n\n先调用 list_instances 选择当前工程。支持多程序管理、指定程序读取、ST源码、标签和注释批量编辑、编译检查及撤销重做。\n豆包普通客户端需有自定义本地 MCP 功能才可使用；豆包模型可通过支持 MCP 的客户端接入。\nPLC 下载、寄存器写入和 RUN/STOP 不在本服务范围内。", true);
+        engineeringDialogs?.EditText("AI / MCP 接入配置（可复制）", "在 Codex 或支持本地 MCP 的客户端添加 STDIO 服务。无需模型 API Key。\nCodex TOML：\n" + toml + "\nTRAE / 通用 JSON：\n" + server + "\n\n先调用 list_instances 选择当前工程。支持多程序管理、指定程序读取、ST源码、标签和注释批量编辑、编译检查及撤销重做。\n豆包普通客户端需有自定义本地 MCP 功能才可使用；豆包模型可通过支持 MCP 的客户端接入。\n虚拟 CPU 模拟、输入设置和步进扫描与物理 PLC 隔离；连接物理 PLC、寄存器写入、下载和 RUN/STOP 须在本软件弹出的目标确认中同意后才执行，属于非原子的外部操作。", true);
     });
     public void AllowAutomationProjectCreation() => automationBlankInstance = true;
 
@@ -454,10 +455,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// </summary>
     private static PlcValueFormat WatchFormat(string? type) => DorleRio.PlcStudio.Ladder.LabelResolver.NormalizeType(type) switch
     {
-        "BOOL" => PlcValueFormat.Bool,
-        "DINT" or "REAL" => PlcValueFormat.DoubleWord,
+        "BOOL" => PlcValueFormat.Bit,
+        "DINT" or "REAL" => PlcValueFormat.SignedDoubleWord,
         "DWORD" => PlcValueFormat.UnsignedDoubleWord,
-        _ => PlcValueFormat.Word
+        _ => PlcValueFormat.SignedWord
     };
 
     /// <summary>
