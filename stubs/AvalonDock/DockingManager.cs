@@ -71,20 +71,32 @@ public class DockingManager : ContentControl
 		}));
 	}
 
+	/// <summary>
+	/// Rebuilds the tabs when the docked contents or their views changed; otherwise only titles and
+	/// the selection are brought up to date, so a view keeps its focus while the layout changes.
+	/// </summary>
 	private void Refresh()
 	{
 		refreshing = true;
 		try
 		{
-			foreach (TabItem old in tabs.Items)
-				old.Content = null;
-			tabs.Items.Clear();
-			// A view can stand in one tab only; a second content naming the same view shows empty.
-			var shown = new HashSet<object>(ReferenceEqualityComparer.Instance);
-			foreach (var content in layout.RootPanel.Descendents().OfType<LayoutContent>())
+			var contents = layout.RootPanel.Descendents().OfType<LayoutContent>().ToArray();
+			var same = contents.Length == tabs.Items.Count && contents.Select((content, index) => tabs.Items[index] is TabItem { Tag: LayoutContent shown } item
+				&& shown == content && item.Content == content.Content).All(match => match);
+			if (!same)
 			{
-				var item = new TabItem { Header = CreateHeader(content), Content = content.Content is { } view && shown.Add(view) ? view : null, Tag = content };
-				tabs.Items.Add(item);
+				foreach (TabItem old in tabs.Items)
+					old.Content = null;
+				tabs.Items.Clear();
+				// A view can stand in one tab only; a second content naming the same view shows empty.
+				var views = new HashSet<object>(ReferenceEqualityComparer.Instance);
+				foreach (var content in contents)
+					tabs.Items.Add(new TabItem { Content = content.Content is { } view && views.Add(view) ? view : null, Tag = content });
+			}
+			foreach (TabItem item in tabs.Items)
+			{
+				var content = (LayoutContent)item.Tag;
+				item.Header = CreateHeader(content);
 				if (content == layout.ActiveContent)
 					tabs.SelectedItem = item;
 			}
