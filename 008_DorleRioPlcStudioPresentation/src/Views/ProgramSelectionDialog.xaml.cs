@@ -5,13 +5,13 @@ using DorleRio.PlcStudio.Presentation.ViewModels;
 
 namespace DorleRio.PlcStudio.Presentation.Views;
 
-/// <summary>Lists the ladder programs; SelectedProgramId is set when the dialog closes through confirm.</summary>
+/// <summary>Lists the programs; SelectedProgramId is set when the dialog closes through confirm.</summary>
 public partial class ProgramSelectionDialog : Window
 {
     public ProgramSelectionDialog(MainWindowViewModel workspace)
     {
         InitializeComponent();
-        ProgramList.ItemsSource = workspace.Programs.Where(p => p.Language != "st").ToArray();
+        ProgramList.ItemsSource = workspace.Programs;
         ProgramList.SelectedItem = workspace.Programs.FirstOrDefault(p => p.DocumentId == workspace.ActiveProgramId);
     }
 
