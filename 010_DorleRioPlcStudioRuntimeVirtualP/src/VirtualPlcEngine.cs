@@ -951,7 +951,7 @@ public sealed class VirtualPlcEngine : IDisposable
             ApplyAnalog();
             for (int input = 0; input < 6; input++)
             {
-                _highSpeedCounters.CaptureInputLevel(input, Memory.GetInput(input));
+                _highSpeedCounters.CaptureInputLevel(input, Memory.GetInput(input), Memory.GetM(8235 + input) ? -1 : 1);
             }
             ApplyHighCounters();
             // Without an executable program, all outputs are forced off every scan.

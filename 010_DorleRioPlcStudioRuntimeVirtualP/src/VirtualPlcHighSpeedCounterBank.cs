@@ -104,7 +104,7 @@ internal sealed class VirtualPlcHighSpeedCounterBank
         }
     }
 
-    public void CaptureInputLevel(int axis, bool level)
+    public void CaptureInputLevel(int axis, bool level, int direction)
     {
         if (!IsValidAxis(axis))
         {
@@ -131,6 +131,9 @@ internal sealed class VirtualPlcHighSpeedCounterBank
             resource.InterruptLastInput = level;
             if (level)
             {
+                // A rising edge of the input is also one count of its counter, down when direction
+                // is negative.
+                resource.Current += direction < 0 ? -1 : 1;
                 resource.PendingRisingInterruptEdges++;
             }
             else

@@ -293,6 +293,8 @@ internal sealed partial class VirtualPlcProgramExecutor
     case RuntimeOp.Out:
      // OUT routes in this order: timer, then counter, then STL transfer, then a plain bit write.
      if(instr.TimerIndex>=0) ExecuteTimer(memory,instr,effectiveHasAccumulator,elapsedMs);
+     // C235..C240 count in the high-speed counter bank; OUT only hands it the preset.
+     else if(instr.CounterIndex is >= 235 and <= 240) highSpeedCounters.SetTarget(instr.CounterIndex-235,ReadInstructionPreset(memory,instr));
      else if(instr.CounterIndex>=0) ExecuteCounter(memory,instr,effectiveHasAccumulator);
      else if(stl && instr.Bit.Area==BitArea.S)
      {
