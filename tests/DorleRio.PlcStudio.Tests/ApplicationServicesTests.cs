@@ -9,6 +9,7 @@ using DorleRio.PlcStudio.Domain.Engineering;
 using DorleRio.PlcStudio.Device;
 using DorleRio.PlcStudio.Infrastructure;
 using DorleRio.UpdateFeed.StandIn;
+using static DorleRio.PlcStudio.Tests.TestPrograms;
 
 namespace DorleRio.PlcStudio.Tests;
 
@@ -111,25 +112,10 @@ public sealed class ApplicationServicesTests : IDisposable
         Assert.Equal("NotConnected", read.Result.Code);
     }
 
-    internal static byte[] CompileLadder(params string[] lines)
-    {
-        var rows = new List<MitsubishiCsvInstructionRow>();
-        int step = 0;
-        foreach (string line in lines)
-        {
-            MitsubishiCsvInstructionRow row = MitsubishiSevenColumnCsvExporter.ParseEditedRow(step, "", line);
-            rows.Add(row);
-            step += FxProgramStepRules.GetLength(row.Mnemonic, row.Operands) ?? throw new InvalidOperationException(line);
-        }
-        CompilationResult result = Fx3uMachineCodeCompiler.Compile(rows);
-        Assert.True(result.Succeeded, string.Join("\n", result.Diagnostics.Select(d => d.Message)));
-        return result.ProgramImage!.Value.ToArray();
-    }
-
     [Fact]
     public async Task PlcOverTcpDownloadsRunsReadsWritesAndReadsProgramBack()
     {
-        byte[] image = CompileLadder("LD X0", "OUT Y0", "LDI X0", "OUT Y1", "END");
+        byte[] image = Compile("LD X0", "OUT Y0", "LDI X0", "OUT Y1", "END");
         using var engine = new VirtualPlcEngine();
         using var server = new VirtualPlcProgrammingTcpServer(engine);
         await server.StartAsync(System.Net.IPAddress.Loopback, 0);
@@ -184,7 +170,7 @@ public sealed class ApplicationServicesTests : IDisposable
     [Fact]
     public async Task VirtualSessionRunsProgramInRealHost()
     {
-        byte[] image = CompileLadder("LD X0", "OUT Y0", "LD X0", "MOV K123 D10", "END");
+        byte[] image = Compile("LD X0", "OUT Y0", "LD X0", "MOV K123 D10", "END");
         var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         string host = Path.Combine(output.FullName, "..", "..", "..", "..", "..", "011_DorleRio", "bin", output.Parent!.Name, output.Name, "DorleRio.VirtualPlc.Host.dll");
         Environment.SetEnvironmentVariable(VirtualPlcSession.HostVariable, host);

@@ -1,25 +1,12 @@
 using DorleRio.PlcStudio.Compiler;
 using DorleRio.PlcStudio.Ladder;
 using DorleRio.PlcStudio.Runtime.VirtualPlc;
+using static DorleRio.PlcStudio.Tests.TestPrograms;
 
 namespace DorleRio.PlcStudio.Tests;
 
 public class FxMachineCodeTests
 {
-    // Rows are parsed and numbered the way the CSV exporter numbers them: by the step rules.
-    private static List<MitsubishiCsvInstructionRow> Rows(params string[] lines)
-    {
-        var rows = new List<MitsubishiCsvInstructionRow>();
-        int step = 0;
-        foreach (var line in lines)
-        {
-            var row = MitsubishiSevenColumnCsvExporter.ParseEditedRow(step, "", line);
-            rows.Add(row);
-            step += FxProgramStepRules.GetLength(row.Mnemonic, row.Operands) ?? throw new InvalidOperationException(line);
-        }
-        return rows;
-    }
-
     private static readonly string[] Program =
     [
         "LD X0", "OR Y0", "LDI X1", "AND M2000", "ORB", "LD X2", "ORI M4000", "ANB", "OUT Y0",

@@ -269,16 +269,7 @@ public class VirtualPlcChannelTests
         /// </summary>
         public async Task DownloadAndRunAsync(params string[] lines)
         {
-            var rows = new List<MitsubishiCsvInstructionRow>();
-            var step = 0;
-            foreach (var line in lines)
-            {
-                rows.Add(MitsubishiSevenColumnCsvExporter.ParseEditedRow(step, "", line));
-                step += FxProgramStepRules.GetLength(rows[^1].Mnemonic, rows[^1].Operands) ?? throw new InvalidOperationException(line);
-            }
-            var compiled = Fx3uMachineCodeCompiler.Compile(rows);
-            Assert.True(compiled.Succeeded, string.Join("\n", compiled.Diagnostics.Select(d => d.Message)));
-            var logic = compiled.ProgramImage!.Value.ToArray();
+            var logic = TestPrograms.Compile(lines);
             using var tcp = new TcpClient();
             await tcp.ConnectAsync(Address, hello.ProgrammingPort).WaitAsync(Timeout);
             var port = tcp.GetStream();

@@ -16,10 +16,7 @@ public class VirtualPlcHostTests
     [Fact]
     public async Task HostServesSessionDownloadsOverFxPortAndRestoresProject()
     {
-        var rows = new List<MitsubishiCsvInstructionRow>();
-        foreach (var line in new[] { "LD X0", "OUT Y0", "END" })
-            rows.Add(MitsubishiSevenColumnCsvExporter.ParseEditedRow(rows.Count, "", line));
-        var logic = Fx3uMachineCodeCompiler.Compile(rows).ProgramImage!.Value.ToArray();
+        var logic = TestPrograms.Compile("LD X0", "OUT Y0", "END");
         var project = Guid.NewGuid();
         var dataHome = Directory.CreateTempSubdirectory("vplc-host-").FullName;
         try

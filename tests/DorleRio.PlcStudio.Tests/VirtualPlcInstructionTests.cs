@@ -2,6 +2,7 @@ using System.Globalization;
 using DorleRio.PlcStudio.Compiler;
 using DorleRio.PlcStudio.Ladder;
 using DorleRio.PlcStudio.Runtime.VirtualPlc;
+using static DorleRio.PlcStudio.Tests.TestPrograms;
 
 namespace DorleRio.PlcStudio.Tests;
 
@@ -71,23 +72,4 @@ public class VirtualPlcInstructionTests
 
     private static int Read32(VirtualPlcMemory memory, int d) => memory.GetDRegister(d) | memory.GetDRegister(d + 1) << 16;
 
-    private static VirtualPlcEngine Load(string[] lines)
-    {
-        var rows = new List<MitsubishiCsvInstructionRow>();
-        int step = 0;
-        foreach (var line in lines)
-        {
-            var row = MitsubishiSevenColumnCsvExporter.ParseEditedRow(step, "", line);
-            rows.Add(row);
-            step += FxProgramStepRules.GetLength(row.Mnemonic, row.Operands) ?? throw new InvalidOperationException(line);
-        }
-        var result = Fx3uMachineCodeCompiler.Compile(rows);
-        Assert.True(result.Succeeded, string.Join("\n", result.Diagnostics.Select(d => d.Message)));
-        var engine = new VirtualPlcEngine();
-        engine.BeginProgramDownload();
-        engine.WriteProgramBlock(92, result.ProgramImage!.Value.Span);
-        engine.CommitProgramDownload("test");
-        engine.Run();
-        return engine;
-    }
 }

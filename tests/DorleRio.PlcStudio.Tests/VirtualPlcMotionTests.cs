@@ -1,6 +1,7 @@
 using DorleRio.PlcStudio.Compiler;
 using DorleRio.PlcStudio.Ladder;
 using DorleRio.PlcStudio.Runtime.VirtualPlc;
+using static DorleRio.PlcStudio.Tests.TestPrograms;
 
 namespace DorleRio.PlcStudio.Tests;
 
@@ -42,23 +43,4 @@ public class VirtualPlcMotionTests
         }
     }
 
-    private static VirtualPlcEngine Load(params string[] lines)
-    {
-        var rows = new List<MitsubishiCsvInstructionRow>();
-        int step = 0;
-        foreach (var line in lines)
-        {
-            var row = MitsubishiSevenColumnCsvExporter.ParseEditedRow(step, "", line);
-            rows.Add(row);
-            step += FxProgramStepRules.GetLength(row.Mnemonic, row.Operands) ?? throw new InvalidOperationException(line);
-        }
-        var result = Fx3uMachineCodeCompiler.Compile(rows);
-        Assert.True(result.Succeeded, string.Join("\n", result.Diagnostics.Select(d => d.Message)));
-        var engine = new VirtualPlcEngine();
-        engine.BeginProgramDownload();
-        engine.WriteProgramBlock(92, result.ProgramImage!.Value.Span);
-        engine.CommitProgramDownload("test");
-        engine.Run();
-        return engine;
-    }
 }
