@@ -22,7 +22,7 @@ public class VirtualPlcChannelTests
     [Fact]
     public async Task ModbusTcpSlaveAndMcProtocolServeProgramMemory()
     {
-        await using var host = await Host.StartAsync();
+        await using var host = await VirtualPlcHostProcess.StartAsync();
         await host.DownloadAndRunAsync("LD M0", "OUT Y0", "LD M8000", "MOV D0 D1", "LD X0", "ADPRW H601 K3 K0 K2 D200", "END");
         int modbusPort = host.FreePort(), mcPort = host.FreePort();
         await host.OkAsync(new("configure") { Channel = new() { Number = 1, Mode = 3, Bound = true, BindAddress = host.Address, LocalPort = modbusPort } });
@@ -75,7 +75,7 @@ public class VirtualPlcChannelTests
     [InlineData(5)]
     public async Task Rs2OverTcpMovesDataThroughLadder(int mode)
     {
-        await using var host = await Host.StartAsync();
+        await using var host = await VirtualPlcHostProcess.StartAsync();
         await host.DownloadAndRunAsync("LD M8000", "RS2 D0 K2 D100 K2 K4", "LD M8423", "MOV D101 D0", "MOV D100 D1", "RST M8423", "SET M8422", "END");
         var peer = new TcpListener(IPAddress.Loopback, 0);
         peer.Start();
@@ -120,7 +120,7 @@ public class VirtualPlcChannelTests
             }
             for (var i = 0; i < 100 && !new[] { "a0", "b0", "a1", "b1", "a2", "b2" }.All(n => File.Exists(Path.Combine(folder, n))); i++) await Task.Delay(50);
 
-            await using var host = await Host.StartAsync();
+            await using var host = await VirtualPlcHostProcess.StartAsync();
             await host.DownloadAndRunAsync("LD M8000", "RS2 D10 K1 D110 K1 K2", "LD M8403", "ADD D110 K1 D10", "RST M8403", "SET M8402", "END");
             await host.OkAsync(new("configure") { Channel = new() { Serial = true, Number = 0, Mode = 1, Bound = true, ComPort = $"{folder}/a0", PeerPort = $"{folder}/b0" } });
             await host.OkAsync(new("configure") { Channel = new() { Serial = true, Number = 1, Mode = 3, Station = 5, Bound = true, ComPort = $"{folder}/a1", PeerPort = $"{folder}/b1" } });
@@ -221,118 +221,4 @@ public class VirtualPlcChannelTests
     /// <summary>
     /// The built host started as in VirtualPlcHostTests, with its own data folder.
     /// </summary>
-    private sealed class Host : IAsyncDisposable
-    {
-        private readonly Process process;
-        private readonly NamedPipeClientStream pipe;
-        private readonly string dataHome;
-        private VirtualPlcReply hello = new(false, "");
-
-        private Host(Process process, NamedPipeClientStream pipe, string dataHome) => (this.process, this.pipe, this.dataHome) = (process, pipe, dataHome);
-
-        public string Address => hello.ProgrammingAddress!;
-
-        public static async Task<Host> StartAsync()
-        {
-            var dataHome = Directory.CreateTempSubdirectory("vplc-channel-").FullName;
-            var guid = Guid.NewGuid().ToString("N");
-            var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { UseShellExecute = false };
-            foreach (var argument in new[] { HostDll(), guid, Environment.ProcessId.ToString() }) start.ArgumentList.Add(argument);
-            start.Environment["XDG_DATA_HOME"] = dataHome;
-            var host = new Host(Process.Start(start)!, new NamedPipeClientStream(".", "DorleRio.VirtualPlc." + guid, PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly), dataHome);
-            try
-            {
-                using var connect = new CancellationTokenSource(Timeout);
-                await host.pipe.ConnectAsync(connect.Token);
-                host.hello = await host.SendAsync(new("hello"));
-                return host;
-            }
-            catch
-            {
-                await host.DisposeAsync();
-                throw;
-            }
-        }
-
-        public int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Parse(Address), 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
-        /// <summary>
-        /// Compiles the lines, downloads them over the FX programming endpoint behind the 92-byte
-        /// parameter header (address H805C) and puts the CPU in RUN.
-        /// </summary>
-        public async Task DownloadAndRunAsync(params string[] lines)
-        {
-            var logic = TestPrograms.Compile(lines);
-            using var tcp = new TcpClient();
-            await tcp.ConnectAsync(Address, hello.ProgrammingPort).WaitAsync(Timeout);
-            var port = tcp.GetStream();
-            async Task Ack(string payload)
-            {
-                var body = "E" + payload + "\u0003";
-                await port.WriteAsync(Encoding.ASCII.GetBytes($"\u0002{body}{(byte)body.Sum(c => c):X2}"));
-                var answer = new byte[1];
-                await port.ReadExactlyAsync(answer).AsTask().WaitAsync(Timeout);
-                Assert.True(answer[0] == 0x06, "E" + payload[..2] + " NAK");
-            }
-            await Ack("77");
-            for (var offset = 0; offset < logic.Length; offset += 64)
-                await Ack($"11{0x805C + offset:X4}{Math.Min(64, logic.Length - offset):X2}{Convert.ToHexString(logic.AsSpan(offset, Math.Min(64, logic.Length - offset)))}");
-            await Ack("87");
-            await OkAsync(new("run"));
-        }
-
-        public async Task<VirtualPlcReply> SendAsync(VirtualPlcRequest request)
-        {
-            using var timeout = new CancellationTokenSource(Timeout);
-            await VirtualPlcWire.WriteAsync(pipe, request, timeout.Token);
-            return await VirtualPlcWire.ReadAsync<VirtualPlcReply>(pipe, timeout.Token);
-        }
-
-        public async Task OkAsync(VirtualPlcRequest request)
-        {
-            var reply = await SendAsync(request);
-            Assert.True(reply.Success, request.Command + ": " + reply.Message);
-        }
-
-        public async Task WaitAsync(Func<VirtualPlcState, bool> condition)
-        {
-            for (var clock = Stopwatch.StartNew(); !condition((await SendAsync(new("snapshot"))).State!); await Task.Delay(20))
-                Assert.True(clock.Elapsed < Timeout, "等待快照条件超时");
-        }
-
-        public async Task ExitAsync()
-        {
-            await OkAsync(new("exit"));
-            using var timeout = new CancellationTokenSource(Timeout);
-            await process.WaitForExitAsync(timeout.Token);
-            Assert.Equal(0, process.ExitCode);
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            await pipe.DisposeAsync();
-            if (!process.HasExited) process.Kill(true);
-            process.Dispose();
-            try { Directory.Delete(dataHome, true); } catch (IOException) { }
-        }
-
-        private static string HostDll()
-        {
-            var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            var (framework, configuration) = (output.Name, output.Parent!.Name);
-            for (var folder = output; folder is not null; folder = folder.Parent)
-            {
-                var path = Path.Combine(folder.FullName, "011_DorleRio", "bin", configuration, framework, "DorleRio.VirtualPlc.Host.dll");
-                if (File.Exists(path)) return path;
-            }
-            throw new FileNotFoundException("DorleRio.VirtualPlc.Host.dll not built");
-        }
-    }
 }
