@@ -84,4 +84,36 @@ public partial class ProjectExplorerView : UserControl
         if (Program(sender) is { } program)
             Workspace?.ExportProgramCsv(program.DocumentId);
     }
+
+    private void AddExecution_Click(object sender, RoutedEventArgs e) => ChangeExecutionOrder(sender, (ids, id) => { if (!ids.Contains(id)) ids.Add(id); });
+
+    private void RemoveExecution_Click(object sender, RoutedEventArgs e) => ChangeExecutionOrder(sender, (ids, id) => ids.Remove(id));
+
+    private void MoveExecutionUp_Click(object sender, RoutedEventArgs e) => MoveExecution(sender, -1);
+
+    private void MoveExecutionDown_Click(object sender, RoutedEventArgs e) => MoveExecution(sender, 1);
+
+    private void MoveExecution(object sender, int step) => ChangeExecutionOrder(sender, (ids, id) =>
+    {
+        int index = ids.IndexOf(id), target = index + step;
+        if (index >= 0 && target >= 0 && target < ids.Count)
+            (ids[index], ids[target]) = (ids[target], ids[index]);
+    });
+
+    /// <summary>Edits a copy of the shown run order for the clicked program and hands it to SetExecutionOrder.</summary>
+    private void ChangeExecutionOrder(object sender, Action<List<Guid>, Guid> change)
+    {
+        if (Program(sender) is not { } program || Workspace is not { } workspace)
+            return;
+        List<Guid> ids = workspace.ExecutionPrograms.Select(p => p.DocumentId).ToList();
+        change(ids, program.DocumentId);
+        try
+        {
+            workspace.SetExecutionOrder(ids);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
+        {
+            MessageBox.Show(ex.Message, "执行顺序", MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+    }
 }
