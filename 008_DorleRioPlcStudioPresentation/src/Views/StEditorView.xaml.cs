@@ -1,12 +1,15 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using DorleRio.PlcStudio.Presentation.ViewModels;
 
 namespace DorleRio.PlcStudio.Presentation.Views;
 
 /// <summary>
 /// The ST program editor: the source text of the active ST program, templates inserted at the
-/// caret and compile errors shown by moving the caret to their line and column.
+/// caret, Ctrl+Space completing the word before the caret, and compile errors shown by moving the
+/// caret to their line and column.
 /// </summary>
 public partial class StEditorView : UserControl
 {
@@ -32,6 +35,40 @@ public partial class StEditorView : UserControl
     {
         if (Syntax.SelectedItem is StCompletion item && DataContext is MainWindowViewModel workspace && workspace.InsertStTemplateCommand.CanExecute(item.Text))
             workspace.InsertStTemplateCommand.Execute(item.Text);
+    }
+
+    /// <summary>Ctrl+Space completes the word before the caret: one match is inserted at once, several are offered in a menu at the caret.</summary>
+    private void Source_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Space || Keyboard.Modifiers != ModifierKeys.Control || Source.IsReadOnly || DataContext is not MainWindowViewModel workspace)
+            return;
+        e.Handled = true;
+        int end = Source.CaretIndex, start = end;
+        while (start > 0 && (char.IsLetterOrDigit(Source.Text[start - 1]) || Source.Text[start - 1] == '_'))
+            start--;
+        var items = workspace.CompleteSt(Source.Text[start..end]);
+        if (items.Count == 1)
+        {
+            Complete(start, end, items[0].Text);
+            return;
+        }
+        var caret = Source.GetRectFromCharacterIndex(end);
+        var menu = new ContextMenu { PlacementTarget = Source, Placement = PlacementMode.Relative, HorizontalOffset = caret.Left, VerticalOffset = caret.Bottom };
+        foreach (var item in items)
+        {
+            var entry = new MenuItem { Header = new TextBlock { Text = item.Text }, InputGestureText = item.Detail };
+            entry.Click += (_, _) => Complete(start, end, item.Text);
+            menu.Items.Add(entry);
+        }
+        menu.IsOpen = items.Count > 0;
+    }
+
+    private void Complete(int start, int end, string text)
+    {
+        Source.Select(start, end - start);
+        Source.SelectedText = text;
+        Source.CaretIndex = start + text.Length;
+        Source.Focus();
     }
 
     private void InsertTemplate(object? sender, string template)
