@@ -7,7 +7,8 @@ namespace DorleRio.PlcStudio.Presentation.Views;
 
 /// <summary>
 /// The modeless register window. Reads run only while it is shown; selecting a row makes that
-/// operand current and an edited comment is committed with the row.
+/// operand current and an edited comment is committed with the row; Esc loads the latest comment
+/// after a conflict.
 /// </summary>
 public partial class RegisterModifyWindow : Window
 {
@@ -23,6 +24,15 @@ public partial class RegisterModifyWindow : Window
         {
             if (e.EditAction == DataGridEditAction.Commit && e.Row.Item is RegisterOperandViewModel row)
                 Dispatcher.BeginInvoke(() => viewModel.CommitComment(row));
+        };
+        // Esc outside a cell edit drops comment drafts; a row whose draft met a conflict loads the latest comment.
+        KeyDown += (_, e) =>
+        {
+            if (e.Key != Key.Escape)
+                return;
+            foreach (var row in viewModel.Operands)
+                row.CancelComment();
+            e.Handled = true;
         };
         Closed += (_, _) => viewModel.SetVisible(false);
     }
