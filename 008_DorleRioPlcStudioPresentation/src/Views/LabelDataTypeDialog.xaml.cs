@@ -1,4 +1,5 @@
 using System.Windows;
+using DorleRio.PlcStudio.Presentation.ViewModels;
 
 namespace DorleRio.PlcStudio.Presentation.Views;
 
@@ -8,12 +9,10 @@ namespace DorleRio.PlcStudio.Presentation.Views;
 /// </summary>
 public partial class LabelDataTypeDialog : Window
 {
-    private static readonly string[] Types = ["BOOL", "INT", "DINT", "WORD", "DWORD", "REAL", "TIMER", "COUNTER"];
-
     public LabelDataTypeDialog(string dataType)
     {
         InitializeComponent();
-        TypeInput.ItemsSource = Types;
+        TypeInput.ItemsSource = LabelTableViewModel.Types;
         TypeInput.Text = dataType;
         SelectedType = dataType;
         Loaded += (_, _) => TypeInput.Focus();
