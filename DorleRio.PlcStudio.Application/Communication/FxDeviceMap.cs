@@ -17,13 +17,23 @@ internal static partial class FxDeviceMap
 
     public static async Task<IReadOnlyList<PlcRegisterValue>> ReadAsync(FxProgrammingLink link, PlcRegisterRequest request, CancellationToken token)
     {
-        var values = new List<PlcRegisterValue>(request.Count);
-        foreach (Element element in Elements(request))
+        Element[] elements = [.. Elements(request)];
+        var values = new List<PlcRegisterValue>(elements.Length);
+        // A run of elements whose bytes follow on without a gap (bits sharing a byte, consecutive
+        // words) is read in one request rather than one request per element.
+        for (int first = 0, next; first < elements.Length; first = next)
         {
-            byte[] raw = await link.ReadBytesAsync(element.Address, element.Bit >= 0 ? 1 : element.Bytes, token).ConfigureAwait(false);
-            values.Add(element.Bit >= 0
-                ? new PlcRegisterValue(element.Name, (raw[0] >> element.Bit & 1).ToString(CultureInfo.InvariantCulture), Convert.ToHexString(raw))
-                : new PlcRegisterValue(element.Name, Decode(raw, request.Format), Convert.ToHexString(raw)));
+            int start = elements[first].Address, end = start + elements[first].Bytes;
+            for (next = first + 1; next < elements.Length && elements[next].Address >= elements[next - 1].Address && elements[next].Address <= end; next++)
+                end = Math.Max(end, elements[next].Address + elements[next].Bytes);
+            byte[] block = await link.ReadBytesAsync(start, end - start, token).ConfigureAwait(false);
+            foreach (Element element in elements[first..next])
+            {
+                byte[] raw = block[(element.Address - start)..(element.Address - start + element.Bytes)];
+                values.Add(element.Bit >= 0
+                    ? new PlcRegisterValue(element.Name, (raw[0] >> element.Bit & 1).ToString(CultureInfo.InvariantCulture), Convert.ToHexString(raw))
+                    : new PlcRegisterValue(element.Name, Decode(raw, request.Format), Convert.ToHexString(raw)));
+            }
         }
         return values;
     }
