@@ -27,7 +27,7 @@ public sealed class VirtualPlcModbusRtuSerialServer(VirtualPlcMemory memory) : V
         if (_frame.Count < expected) return;
         var frame = _frame.ToArray();
         _frame.Clear();
-        if (VirtualPlcModbusSlave.Crc16(frame.AsSpan(0, frame.Length - 2)) != (frame[^2] | frame[^1] << 8))
+        if (VirtualPlcTcpInstructionTransport.CalculateModbusCrc(frame.AsSpan(0, frame.Length - 2)) != (frame[^2] | frame[^1] << 8))
         {
             CountError();
             return;
@@ -39,7 +39,7 @@ public sealed class VirtualPlcModbusRtuSerialServer(VirtualPlcMemory memory) : V
         var reply = new byte[pdu.Length + 3];
         reply[0] = frame[0];
         pdu.CopyTo(reply, 1);
-        var crc = VirtualPlcModbusSlave.Crc16(reply.AsSpan(0, reply.Length - 2));
+        var crc = VirtualPlcTcpInstructionTransport.CalculateModbusCrc(reply.AsSpan(0, reply.Length - 2));
         reply[^2] = (byte)crc;
         reply[^1] = (byte)(crc >> 8);
         if (pdu[0] >= 0x80) CountError();

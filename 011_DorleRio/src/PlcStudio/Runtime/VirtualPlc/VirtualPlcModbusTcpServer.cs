@@ -187,18 +187,4 @@ internal static class VirtualPlcModbusSlave
     }
 
     private static byte[] Exception(byte function, byte code) => [(byte)(function | 0x80), code];
-
-    /// <summary>
-    /// Modbus RTU CRC-16 (polynomial 0xA001, initial 0xFFFF), sent low byte first.
-    /// </summary>
-    public static ushort Crc16(ReadOnlySpan<byte> data)
-    {
-        ushort crc = 0xFFFF;
-        foreach (var octet in data)
-        {
-            crc ^= octet;
-            for (var i = 0; i < 8; i++) crc = (crc & 1) == 0 ? (ushort)(crc >> 1) : (ushort)((crc >> 1) ^ 0xA001);
-        }
-        return crc;
-    }
 }

@@ -483,7 +483,7 @@ internal sealed class VirtualPlcTcpInstructionTransport : IDisposable
         cts?.Dispose();
     }
 
-    private static ushort CalculateModbusCrc(ReadOnlySpan<byte> data)
+    internal static ushort CalculateModbusCrc(ReadOnlySpan<byte> data)
     {
         // Standard Modbus CRC-16: starts at 0xFFFF and uses the reflected polynomial 0xA001.
         ushort crc = 0xFFFF;
