@@ -330,7 +330,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         for (var index = start.Index; index <= end.Index; index++)
         {
             var word = start with { Index = index };
-            if (word.Area == ValueArea.Counter && index >= 200) memory.SetCounter32(index, 0);
+            if (word.Area == ValueArea.Counter) ResetCounterValue(memory, index);
             else WriteInt16(memory, word, 0);
             if (word.Area is ValueArea.Timer or ValueArea.Counter && BitOperand.TryCreate(word.Area == ValueArea.Timer ? BitArea.T : BitArea.C, index, out var contact))
                 WriteBit(memory, contact, false);
