@@ -595,7 +595,7 @@ public sealed partial class MainWindowViewModel
         }
         OperationResult result = await connection.WriteAsync(new PlcRegisterRequest(address, args.Values.Length, format), args.Values, token).ConfigureAwait(true);
         if (!result.IsSuccess) throw new IOException(result.Message);
-        int width = format is PlcValueFormat.SignedDoubleWord or PlcValueFormat.UnsignedDoubleWord or PlcValueFormat.Float ? 2 : 1;
+        int width = BatchDeviceAddressing.AddressStep(format);
         return new
         {
             target = args.Target,
