@@ -169,14 +169,17 @@ public sealed class FreeWatchRowViewModel : ObservableObject
     }
 
     internal static string Format(PlcRegisterValue value, PlcValueFormat type, FreeWatchRadix radix) =>
-        PlcValueText.Format(value, type, radix switch
-        {
-            FreeWatchRadix.Base10 => 10,
-            FreeWatchRadix.Base16 => 16,
-            FreeWatchRadix.Base2 => 2,
-            FreeWatchRadix.Base8 => 8,
-            _ => -1
-        });
+        PlcValueText.Format(value, type, RadixNumber(radix));
+
+    /// <summary>The radix number PlcValueText and saved watch tables use.</summary>
+    internal static int RadixNumber(FreeWatchRadix radix) => radix switch
+    {
+        FreeWatchRadix.Base10 => 10,
+        FreeWatchRadix.Base16 => 16,
+        FreeWatchRadix.Base2 => 2,
+        FreeWatchRadix.Base8 => 8,
+        _ => 10
+    };
 
     /// <summary>
     /// A bit device is a D register bit address or M, S, X or Y followed only by digits, e.g.

@@ -49,7 +49,7 @@ public sealed class FreeWatchViewModel : ObservableObject, IDisposable
     public string Status { get => status; private set => SetProperty(ref status, value); }
 
     public WatchTableData CaptureTable() => new(Number, IntervalMilliseconds, Rows.Where(r => !string.IsNullOrWhiteSpace(r.DeviceOrLabel))
-        .Select(r => new WatchRowData(r.DeviceOrLabel.Trim(), r.DataType, r.Radix is { } radix ? RadixNumber(radix) : null, r.Comment)).ToArray());
+        .Select(r => new WatchRowData(r.DeviceOrLabel.Trim(), r.DataType, r.Radix is { } radix ? FreeWatchRowViewModel.RadixNumber(radix) : null, r.Comment)).ToArray());
 
     public void RestoreTable(WatchTableData table)
     {
@@ -84,7 +84,7 @@ public sealed class FreeWatchViewModel : ObservableObject, IDisposable
 
     /// <summary>User input in the radix shown becomes the decimal text a write takes.</summary>
     public static string NormalizeWriteValue(string input, PlcValueFormat format, FreeWatchRadix radix)
-        => PlcValueText.Normalize(input.Trim(), format, RadixNumber(radix));
+        => PlcValueText.Normalize(input.Trim(), format, FreeWatchRowViewModel.RadixNumber(radix));
 
     /// <summary>Writes one row's value; returns null on success, else the reason (also shown on the row).</summary>
     public async Task<string?> WriteValueAsync(FreeWatchRowViewModel row, string input, CancellationToken token = default)
@@ -170,6 +170,5 @@ public sealed class FreeWatchViewModel : ObservableObject, IDisposable
         if (dispatcher.CheckAccess()) StopMonitoring(); else dispatcher.BeginInvoke(StopMonitoring);
     }
 
-    private static int RadixNumber(FreeWatchRadix radix) => radix switch { FreeWatchRadix.Base16 => 16, FreeWatchRadix.Base2 => 2, FreeWatchRadix.Base8 => 8, _ => 10 };
     private static FreeWatchRadix RadixOf(int radix) => radix switch { 16 => FreeWatchRadix.Base16, 2 => FreeWatchRadix.Base2, 8 => FreeWatchRadix.Base8, _ => FreeWatchRadix.Base10 };
 }
