@@ -165,13 +165,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         OnPropertyChanged(nameof(IsImporting));
         try
         {
-            var resolution = ResolveLabels();
             var source = editor.Program;
-            var memory = new StMemoryAllocator(programSessions.Values.Select(s => s.Program), resolution.Labels, LabelAllocation);
-            var scope = LabelScope(source.DocumentId, resolution.Labels);
             // Compilation runs off the UI thread. ConfigureAwait(true) brings the result back to
             // the UI thread so the bound properties are updated there.
-            var result = await Task.Run(() => StLadderCompiler.Compile(source, memory, scope, true)).ConfigureAwait(true);
+            var result = await CompileStProgramAsync(source, CancellationToken.None).ConfigureAwait(true);
             if (result.Diagnostic is { } diagnostic)
             {
                 // The compiler's diagnostic carries no program id, so the exported program's id is
