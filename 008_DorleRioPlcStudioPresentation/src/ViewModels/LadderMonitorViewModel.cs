@@ -12,22 +12,22 @@ namespace DorleRio.PlcStudio.Presentation.ViewModels;
 /// </summary>
 public sealed class LadderMonitorViewModel : ObservableObject, IDisposable
 {
-    private readonly IPlcConnectionService? connection;
+    private readonly IPlcConnectionService connection;
     private readonly Func<IEnumerable<LadderGridCellViewModel>> cells;
     private readonly DispatcherTimer timer;
     private CancellationTokenSource? sampling;
     private bool running, disposed;
     private string status = "监控未启动";
 
-    public LadderMonitorViewModel(IPlcConnectionService? connection, Func<IEnumerable<LadderGridCellViewModel>> cells)
+    public LadderMonitorViewModel(IPlcConnectionService connection, Func<IEnumerable<LadderGridCellViewModel>> cells)
     {
         this.connection = connection;
         this.cells = cells;
         timer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(300) };
         timer.Tick += async (_, _) => await SampleAsync();
-        if (connection is not null) connection.StateChanged += ConnectionChanged;
+        connection.StateChanged += ConnectionChanged;
         ToggleCommand = new RelayCommand(_ => { if (IsRunning) Stop("监控已停止"); else Start(); },
-            _ => IsRunning || connection?.Snapshot.State == PlcOnlineState.Connected);
+            _ => IsRunning || connection.Snapshot.State == PlcOnlineState.Connected);
     }
 
     public ICommand ToggleCommand { get; }
@@ -39,7 +39,7 @@ public sealed class LadderMonitorViewModel : ObservableObject, IDisposable
     public void Start()
     {
         if (disposed || IsRunning) return;
-        if (connection?.Snapshot.State != PlcOnlineState.Connected) { Status = "监控需要先连接 PLC"; return; }
+        if (connection.Snapshot.State != PlcOnlineState.Connected) { Status = "监控需要先连接 PLC"; return; }
         sampling = new CancellationTokenSource();
         IsRunning = true;
         Status = "监控中";
@@ -64,7 +64,7 @@ public sealed class LadderMonitorViewModel : ObservableObject, IDisposable
         if (disposed) return;
         Stop("监控已停止");
         disposed = true;
-        if (connection is not null) connection.StateChanged -= ConnectionChanged;
+        connection.StateChanged -= ConnectionChanged;
     }
 
     private void ConnectionChanged(object? sender, PlcConnectionSnapshot snapshot)
@@ -78,7 +78,7 @@ public sealed class LadderMonitorViewModel : ObservableObject, IDisposable
     /// <summary>One sampling pass over the shown cells; a tick arriving while a pass runs is dropped.</summary>
     private async Task SampleAsync()
     {
-        if (busy || !IsRunning || connection is null || sampling is not { } source) return;
+        if (busy || !IsRunning || sampling is not { } source) return;
         busy = true;
         try
         {
@@ -158,7 +158,7 @@ public sealed class LadderMonitorViewModel : ObservableObject, IDisposable
         if (address.NativeDouble && format != PlcValueFormat.Bit) format = PlcValueFormat.SignedDoubleWord;
         var key = LadderMonitorRules.Key(address, format);
         if (data.TryGetValue(key, out var cached)) return cached;
-        var result = await connection!.ReadAsync(new PlcRegisterRequest(address.Name, 1, format), token).ConfigureAwait(true);
+        var result = await connection.ReadAsync(new PlcRegisterRequest(address.Name, 1, format), token).ConfigureAwait(true);
         return data[key] = result.Result.IsSuccess && result.Values.Count == 1 ? result.Values[0] : null;
     }
 }
