@@ -126,9 +126,12 @@ public sealed partial class MainWindowViewModel:ObservableObject
   var linked=await System.Threading.Tasks.Task.Run(()=>ProgramLinker.Link(compiled.Select(item=>new ProgramLinkInput(item.Source.DocumentId,item.Source.Name,item.Rows)).ToArray(),token),token).ConfigureAwait(true);
   var result=await System.Threading.Tasks.Task.Run(()=>Fx3uMachineCodeCompiler.Compile(linked.Csv.Instructions,token),token).ConfigureAwait(true);
   if(!result.Succeeded)throw new FormatException(string.Join("；",result.Diagnostics.Select(d=>d.Message)));
-  // Each linked step of an ST program points back to its source line for runtime diagnostics.
+  // Each linked step of an ST program points back to its source line for runtime diagnostics;
+  // the locations are keyed once by program and local step (the first one of a step wins).
+  var locations=new Dictionary<(Guid,int),StInstructionLocation>();
+  foreach(var item in compiled)foreach(var location in item.Locations)locations.TryAdd((item.Source.DocumentId,location.Step),location);
   foreach(var step in linked.Sources)
-   if(compiled.FirstOrDefault(item=>item.Source.DocumentId==step.DocumentId).Locations?.FirstOrDefault(l=>l.Step==step.LocalStep) is{}location)
+   if(locations.TryGetValue((step.DocumentId,step.LocalStep),out var location))
     stLocations.Add(new StProgramLocation(step.DocumentId,step.ProgramName,step.Step,location.Line,location.Column));
   // Compilation runs on worker threads, so labels, run order or a program session may have been
   // replaced meanwhile; a changed label revision, reordered run list or swapped program object
