@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text.RegularExpressions;
 using DorleRio.PlcStudio.Domain.Engineering;
 using DorleRio.PlcStudio.Ladder;
 
@@ -9,11 +8,8 @@ namespace DorleRio.PlcStudio.Compiler;
 /// ST编译的临时软元件分配：在标签自动分配的 M/D 范围内取址，避开已分配标签、梯形图操作数和
 /// ST源码直接使用的软元件。一次编译的所有ST程序共用一个分配器，临时地址互不重叠。
 /// </summary>
-public sealed partial class StMemoryAllocator
+public sealed class StMemoryAllocator
 {
-    [GeneratedRegex(@"^(?:K([1-8]))?([XYMDTCSR])([0-9]+)(?:\.[0-9A-F])?(?:[ZV][0-7])?$", RegexOptions.CultureInvariant)]
-    private static partial Regex AddressPattern();
-
     private readonly HashSet<string> occupied = new(StringComparer.Ordinal);
     private readonly LabelAllocationSettings allocation;
 
@@ -31,18 +27,9 @@ public sealed partial class StMemoryAllocator
                 foreach (var device in StDirectDevices.Scan(program.SourceText)) Occupy(device, 2);
             foreach (var element in program.Rows.SelectMany(r => r.Cells).Select(c => c.Element).OfType<LadderElement>())
             {
+                // Same widths as LabelResolver.
                 var operands = element.AllOperands;
-                var mn = element.Mnemonic;
-                for (var i = 0; i < operands.Count; i++)
-                {
-                    // Same widths as LabelResolver: 32-bit forms take two cells, a MUL/DIV result
-                    // twice its source width, and block moves count times the element width.
-                    var width = element.BitWidth == 32 || mn.StartsWith('D') ? 2 : 1;
-                    if (i == operands.Count - 1 && mn is "MUL" or "DMUL" or "DIV" or "DDIV") width *= 2;
-                    if (operands.Count >= 3 && mn is "BMOV" or "FMOV" or "DFMOV" && operands[^1].StartsWith('K') &&
-                        int.TryParse(operands[^1].AsSpan(1), out var count)) width = Math.Max(width, count * width);
-                    Occupy(operands[i], width);
-                }
+                for (var i = 0; i < operands.Count; i++) Occupy(operands[i], LabelResolver.OperandWidth(element, operands, i));
             }
         }
     }
@@ -64,14 +51,6 @@ public sealed partial class StMemoryAllocator
         throw new FormatException($"ST临时软元件分配失败，{area} 区没有连续 {width} 个可用地址。");
     }
 
-    private void Occupy(string token, int width)
-    {
-        var match = AddressPattern().Match(token.Trim().ToUpperInvariant());
-        if (!match.Success) return;
-        var area = match.Groups[2].Value[0];
-        // X/Y are octal, the same cell keys LabelResolver uses; a Kn group covers n*4 bits.
-        var start = Convert.ToInt32(match.Groups[3].Value, area is 'X' or 'Y' ? 8 : 10);
-        if (match.Groups[1].Success) width = int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture) * 4;
-        for (var i = 0; i < width; i++) occupied.Add(area + (start + i).ToString(CultureInfo.InvariantCulture));
-    }
+    // X/Y are octal, the same cell keys LabelResolver uses; a Kn group covers n*4 bits.
+    private void Occupy(string token, int width) => occupied.UnionWith(LabelResolver.AddressCells(token, width));
 }

@@ -91,18 +91,9 @@ public static partial class LabelResolver
                     if (address.Groups[5].Success) dynamicAreas.Add(storageArea);
                     string mnemonic = LadderMnemonicFormatter.Format(instruction).Split(' ')[0];
                     if (!HasBoundedMemoryAccess(mnemonic)) dynamicAreas.Add(storageArea);
-                    // 32-bit instructions, including any mnemonic starting with D, occupy two
-                    // consecutive cells per operand.
-                    int width = instruction.BitWidth == 32 || instruction.Mnemonic.StartsWith('D') ? 2 : 1;
                     string mn = instruction.Mnemonic;
-                    // The last operand of a multiply or divide receives a result twice the source
-                    // width. DMUL, for example, occupies 4 cells.
-                    if (i == operands.Count - 1 && mn is "MUL" or "DMUL" or "DIV" or "DDIV") width *= 2;
                     if (mn.Contains("MOV", StringComparison.Ordinal) && mn is not ("MOV" or "DMOV" or "MOVP" or "DMOVP")) dynamicAreas.Add(storageArea);
-                    // Block moves cover count times element width. With BMOV D0 D100 K5, each D
-                    // operand occupies 5 cells.
-                    if (operands.Count >= 3 && mn is "BMOV" or "FMOV" or "DFMOV" && operands[^1].StartsWith('K') && int.TryParse(operands[^1].AsSpan(1), out int count)) width = Math.Max(width, count * width);
-                    foreach (string occupiedCell in AddressCells(operands[i], width)) occupied.Add(occupiedCell);
+                    foreach (string occupiedCell in AddressCells(operands[i], OperandWidth(instruction, operands, i))) occupied.Add(occupiedCell);
                 }
             }
         }
@@ -223,7 +214,24 @@ public static partial class LabelResolver
         int start = Convert.ToInt32(match.Groups[3].Value, area is 'X' or 'Y' ? 8 : 10), limit = area switch { 'M' => 8511, 'D' => 8511, 'R' => 32767, 'T' => 511, 'C' => 255, 'S' => 4095, 'V' or 'Z' => 7, _ => 511 };
         if (start + storage.Width - 1 > limit) throw new FormatException($"{label.Name} 地址范围越界。");
     }
-    private static IEnumerable<string> AddressCells(string token, int width)
+    /// <summary>
+    /// Cells operands[index] of an instruction occupies; operands is instruction.AllOperands.
+    /// </summary>
+    public static int OperandWidth(LadderElement instruction, IReadOnlyList<string> operands, int index)
+    {
+        // 32-bit instructions, including any mnemonic starting with D, occupy two
+        // consecutive cells per operand.
+        int width = instruction.BitWidth == 32 || instruction.Mnemonic.StartsWith('D') ? 2 : 1;
+        string mn = instruction.Mnemonic;
+        // The last operand of a multiply or divide receives a result twice the source
+        // width. DMUL, for example, occupies 4 cells.
+        if (index == operands.Count - 1 && mn is "MUL" or "DMUL" or "DIV" or "DDIV") width *= 2;
+        // Block moves cover count times element width. With BMOV D0 D100 K5, each D
+        // operand occupies 5 cells.
+        if (operands.Count >= 3 && mn is "BMOV" or "FMOV" or "DFMOV" && operands[^1].StartsWith('K') && int.TryParse(operands[^1].AsSpan(1), out int count)) width = Math.Max(width, count * width);
+        return width;
+    }
+    public static IEnumerable<string> AddressCells(string token, int width)
     {
         Match match = AddressPattern().Match(token.Trim().ToUpperInvariant());
         if (!match.Success) yield break;
