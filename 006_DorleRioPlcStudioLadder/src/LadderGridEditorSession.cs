@@ -1323,22 +1323,7 @@ public sealed class LadderGridEditorSession
 
             foreach (int first in logicalElements)
             {
-                int span = rows[row][first].Element?.ColumnSpan ?? 1;
-                for (int column = first; column < first + span; column++)
-                {
-                    changed |= rows[row][column].Element is not null || rows[row][column].Connections != LadderWireConnections.None;
-                    if (row > 0)
-                    {
-                        rows[row - 1][column] = rows[row - 1][column] with { Connections = rows[row - 1][column].Connections & ~LadderWireConnections.Down };
-                    }
-
-                    if (row + 1 < rows.Length)
-                    {
-                        rows[row + 1][column] = rows[row + 1][column] with { Connections = rows[row + 1][column].Connections & ~LadderWireConnections.Up };
-                    }
-
-                    rows[row][column] = new LadderGridCell(column, null, LadderWireConnections.None);
-                }
+                changed |= DeleteBlock(rows, row, first);
             }
         }
 
@@ -1346,6 +1331,30 @@ public sealed class LadderGridEditorSession
         {
             Commit(program with { Rows = rows.Select((cells, index) => program.Rows[index] with { Cells = cells }).ToArray() });
         }
+    }
+
+    /// <summary>清空从 first 列起的完整元件及其上下竖线；返回是否有内容被删除。</summary>
+    private static bool DeleteBlock(LadderGridCell[][] rows, int row, int first)
+    {
+        bool changed = false;
+        int span = rows[row][first].Element?.ColumnSpan ?? 1;
+        for (int column = first; column < first + span; column++)
+        {
+            changed |= rows[row][column].Element is not null || rows[row][column].Connections != LadderWireConnections.None;
+            if (row > 0)
+            {
+                rows[row - 1][column] = rows[row - 1][column] with { Connections = rows[row - 1][column].Connections & ~LadderWireConnections.Down };
+            }
+
+            if (row + 1 < rows.Length)
+            {
+                rows[row + 1][column] = rows[row + 1][column] with { Connections = rows[row + 1][column].Connections & ~LadderWireConnections.Up };
+            }
+
+            rows[row][column] = new LadderGridCell(column, null, LadderWireConnections.None);
+        }
+
+        return changed;
     }
 
     /// <summary>将片段及其縱線按相同偏移粘貼到另一個選區；若目標與來源重疊，清除和寫入會在一次事務內完成。</summary>
@@ -1696,23 +1705,7 @@ public sealed class LadderGridEditorSession
         foreach (LadderGridPlacement p in selection.Where(p => !IsEndRow(program.Rows[p.Row])))
         {
             // A placement inside a block deletes the whole block from its first cell.
-            int first = rows[p.Row][p.Column].CoveredByColumn ?? p.Column;
-            int span = rows[p.Row][first].Element?.ColumnSpan ?? 1;
-            for (int column = first; column < first + span; column++)
-            {
-                changed |= rows[p.Row][column].Element is not null || rows[p.Row][column].Connections != LadderWireConnections.None;
-                if (p.Row > 0)
-                {
-                    rows[p.Row - 1][column] = rows[p.Row - 1][column] with { Connections = rows[p.Row - 1][column].Connections & ~LadderWireConnections.Down };
-                }
-
-                if (p.Row + 1 < rows.Length)
-                {
-                    rows[p.Row + 1][column] = rows[p.Row + 1][column] with { Connections = rows[p.Row + 1][column].Connections & ~LadderWireConnections.Up };
-                }
-
-                rows[p.Row][column] = new LadderGridCell(column, null, LadderWireConnections.None);
-            }
+            changed |= DeleteBlock(rows, p.Row, rows[p.Row][p.Column].CoveredByColumn ?? p.Column);
         }
 
         if (changed)
