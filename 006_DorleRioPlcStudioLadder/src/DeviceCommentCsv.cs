@@ -30,7 +30,7 @@ public static partial class DeviceCommentCsv
     public static IReadOnlyList<DeviceComment> Parse(string text)
     {
         var result = new List<DeviceComment>();
-        var rows = Rows(text.TrimStart('\uFEFF'));
+        var rows = LabelCsv.Parse(text.TrimStart('\uFEFF'), comma: true, name: "注释");
         for (int index = 0; index < rows.Count; index++)
         {
             var row = rows[index];
@@ -56,27 +56,6 @@ public static partial class DeviceCommentCsv
 
     private static void Append(StringBuilder text, string[] fields)
         => text.AppendJoin('\t', fields.Select(v => "\"" + v.Replace("\"", "\"\"", StringComparison.Ordinal) + "\"")).Append("\r\n");
-
-    private static List<string[]> Rows(string text)
-    {
-        var rows = new List<string[]>(); var row = new List<string>(); var cell = new StringBuilder(); bool quoted = false;
-        for (int i = 0; i < text.Length; ++i)
-        {
-            char ch = text[i];
-            if (ch == '"') { if (quoted && i + 1 < text.Length && text[i + 1] == '"') { cell.Append('"'); ++i; } else quoted = !quoted; continue; }
-            if (!quoted && ch is '\t' or ',' or '\r' or '\n')
-            {
-                row.Add(cell.ToString()); cell.Clear();
-                if (ch is '\t' or ',') continue;
-                if (ch == '\r' && i + 1 < text.Length && text[i + 1] == '\n') ++i;
-                rows.Add([.. row]); row.Clear(); continue;
-            }
-            cell.Append(ch);
-        }
-        if (quoted) throw new FormatException("注释CSV引号未闭合。");
-        if (cell.Length > 0 || row.Count > 0) { row.Add(cell.ToString()); rows.Add([.. row]); }
-        return rows;
-    }
 
     [GeneratedRegex("^[VZ][0-7]$", RegexOptions.CultureInvariant)]
     private static partial Regex IndexRegister();

@@ -66,7 +66,11 @@ public static class LabelCsv
         return [.. preamble, .. content];
     }
 
-    private static List<string[]> Parse(string text)
+    /// <summary>
+    /// Also reads the device comment CSV: comma then separates fields as a tab does, and name
+    /// starts the error message.
+    /// </summary>
+    internal static List<string[]> Parse(string text, bool comma = false, string name = "标签")
     {
         var rows = new List<string[]>(); var row = new List<string>(); var cell = new StringBuilder(); bool quoted = false;
         for (int i = 0; i < text.Length; ++i) {
@@ -75,11 +79,11 @@ public static class LabelCsv
             // closes quoting.
             if (ch == '"') { if (quoted && i + 1 < text.Length && text[i + 1] == '"') { cell.Append('"'); ++i; } else quoted = !quoted; continue; }
             // CRLF counts as one row break; a lone CR or LF also ends the row.
-            if (!quoted && (ch == '\t' || ch == '\r' || ch == '\n')) { row.Add(cell.ToString()); cell.Clear(); if (ch == '\t') continue; if (ch == '\r' && i + 1 < text.Length && text[i + 1] == '\n') ++i; rows.Add(row.ToArray()); row.Clear(); continue; }
+            if (!quoted && (ch == '\t' || comma && ch == ',' || ch == '\r' || ch == '\n')) { row.Add(cell.ToString()); cell.Clear(); if (ch is '\t' or ',') continue; if (ch == '\r' && i + 1 < text.Length && text[i + 1] == '\n') ++i; rows.Add(row.ToArray()); row.Clear(); continue; }
             cell.Append(ch);
         }
         // Adds a last row that has no line break at its end.
-        if (quoted) throw new FormatException("标签CSV引号未闭合。"); if (cell.Length > 0 || row.Count > 0) { row.Add(cell.ToString()); rows.Add(row.ToArray()); }
+        if (quoted) throw new FormatException(name + "CSV引号未闭合。"); if (cell.Length > 0 || row.Count > 0) { row.Add(cell.ToString()); rows.Add(row.ToArray()); }
         return rows;
     }
 }
