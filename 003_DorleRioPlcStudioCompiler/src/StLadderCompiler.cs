@@ -284,7 +284,7 @@ public static partial class StLadderCompiler
                 Place(top);
                 // 步长为负常数时向下计数，越过终值即退出。
                 var down = by is { Kind: "n" } && by.Text.StartsWith('-');
-                Jump(new Cond("k", (Bits(type) == 32 ? "D" : "") + (down ? "<" : ">"), [variable.Dev, Num(to, type)]), exit);
+                Jump(new Cond("k", Op(down ? "<" : ">", type), [variable.Dev, Num(to, type)]), exit);
                 loops.Push(exit);
                 Statements(false, "END_FOR");
                 loops.Pop();
@@ -380,7 +380,7 @@ public static partial class StLadderCompiler
         private void Move(Expr value, Expr target, string type)
         {
             var result = Num(value, type, target.Dev);
-            if (result != target.Dev) Exec(type == "REAL" ? "DEMOV" : Bits(type) == 32 ? "DMOV" : "MOV", result, target.Dev);
+            if (result != target.Dev) Exec(Op("MOV", type), result, target.Dev);
         }
 
         private void Call(Token name, List<Expr> args)
@@ -691,7 +691,7 @@ public static partial class StLadderCompiler
             var (type, _) = Unify(e.A!, e.B!, e.At);
             var a = Num(e.A!, type);
             var b = Num(e.B!, type);
-            if (type != "REAL") return new("k", (Bits(type) == 32 ? "D" : "") + e.Text, [a, b]);
+            if (type != "REAL") return new("k", Op(e.Text, type), [a, b]);
             // REAL 比较用 DECMP：m 为 >，m+1 为 =，m+2 为 <。
             var m = Temp('M', 3);
             Exec("DECMP", a, b, m);
