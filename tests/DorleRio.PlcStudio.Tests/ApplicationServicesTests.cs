@@ -171,9 +171,7 @@ public sealed class ApplicationServicesTests : IDisposable
     public async Task VirtualSessionRunsProgramInRealHost()
     {
         byte[] image = Compile("LD X0", "OUT Y0", "LD X0", "MOV K123 D10", "END");
-        var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-        string host = Path.Combine(output.FullName, "..", "..", "..", "..", "..", "011_DorleRio", "bin", output.Parent!.Name, output.Name, "DorleRio.VirtualPlc.Host.dll");
-        Environment.SetEnvironmentVariable(VirtualPlcSession.HostVariable, host);
+        Environment.SetEnvironmentVariable(VirtualPlcSession.HostVariable, VirtualPlcHostProcess.HostDll());
         // The host keeps its project data under XDG_DATA_HOME, here the test's folder.
         string? dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);

@@ -16,20 +16,6 @@ public sealed class McpServerTests
 
         private McpProcess(Process process) => this.process = process;
 
-        private static string ServerPath()
-        {
-            // The server is built next to its project with the test assembly's configuration and
-            // target framework: <root>/007_DorleRioPlcStudioMcp/bin/<configuration>/<tfm>/.
-            string baseDirectory = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-            string framework = Path.GetFileName(baseDirectory), configuration = Path.GetFileName(Path.GetDirectoryName(baseDirectory)!);
-            for (var directory = new DirectoryInfo(baseDirectory); directory is not null; directory = directory.Parent)
-            {
-                string candidate = Path.Combine(directory.FullName, "007_DorleRioPlcStudioMcp", "bin", configuration, framework, "DorleRio.PlcStudio.Mcp.dll");
-                if (File.Exists(candidate)) return candidate;
-            }
-            throw new FileNotFoundException("DorleRio.PlcStudio.Mcp.dll was not built.");
-        }
-
         public static async Task<McpProcess> StartAsync()
         {
             var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
@@ -38,7 +24,7 @@ public sealed class McpServerTests
                 StandardOutputEncoding = System.Text.Encoding.UTF8
             };
             start.ArgumentList.Add("exec");
-            start.ArgumentList.Add(ServerPath());
+            start.ArgumentList.Add(VirtualPlcHostProcess.BuiltDll("007_DorleRioPlcStudioMcp", "DorleRio.PlcStudio.Mcp.dll"));
             var server = new McpProcess(Process.Start(start)!);
             server.Initialize = await server.RequestAsync("initialize", new { protocolVersion = "2025-06-18", capabilities = new { }, clientInfo = new { name = "tests", version = "1" } });
             await server.SendAsync(new { jsonrpc = "2.0", method = "notifications/initialized" });

@@ -126,16 +126,19 @@ internal sealed class VirtualPlcHostProcess : IAsyncDisposable
         if (ownedData is not null) try { Directory.Delete(ownedData, true); } catch (IOException) { }
     }
 
-    // The host is built by the test project's reference into 011_DorleRio/bin/<configuration>/<framework>.
-    private static string HostDll()
+    public static string HostDll() => BuiltDll("011_DorleRio", "DorleRio.VirtualPlc.Host.dll");
+
+    // The executables the test project references without their assembly (host, MCP server) are
+    // built into <project folder>/bin/<configuration>/<framework>, with the tests' configuration.
+    public static string BuiltDll(string projectFolder, string dll)
     {
         var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var (framework, configuration) = (output.Name, output.Parent!.Name);
         for (var folder = output; folder is not null; folder = folder.Parent)
         {
-            var path = Path.Combine(folder.FullName, "011_DorleRio", "bin", configuration, framework, "DorleRio.VirtualPlc.Host.dll");
+            var path = Path.Combine(folder.FullName, projectFolder, "bin", configuration, framework, dll);
             if (File.Exists(path)) return path;
         }
-        throw new FileNotFoundException("DorleRio.VirtualPlc.Host.dll not built");
+        throw new FileNotFoundException(dll + " not built");
     }
 }
