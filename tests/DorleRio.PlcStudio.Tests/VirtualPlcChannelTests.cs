@@ -153,11 +153,10 @@ public class VirtualPlcChannelTests
             {
                 fx.Write([0x05], 0, 1);
                 Assert.Equal(0x06, fx.BaseStream.ReadByte());
-                var body = "0100002\u0003";
-                fx.Write($"\u0002{body}{(byte)body.Sum(c => c):X2}");
+                fx.Write(VirtualPlcHostProcess.FxFrame("0100002"));
                 var answer = new byte[8];
                 fx.BaseStream.ReadExactly(answer);
-                Assert.Equal($"\u00023412\u0003{(byte)"3412\u0003".Sum(c => c):X2}", Encoding.ASCII.GetString(answer));
+                Assert.Equal(VirtualPlcHostProcess.FxFrame("3412"), Encoding.ASCII.GetString(answer));
             }
             // Serial channel 2 as RS2 port (mode 5, K2): the ladder answers each word with the word plus one.
             await host.OkAsync(new("configure") { Channel = new() { Serial = true, Number = 2, Mode = 5, Bound = true, ComPort = $"{folder}/a2", PeerPort = $"{folder}/b2" } });

@@ -79,8 +79,7 @@ internal sealed class VirtualPlcHostProcess : IAsyncDisposable
         var port = tcp.GetStream();
         async Task Ack(string payload)
         {
-            var body = "E" + payload + "\u0003";
-            await port.WriteAsync(Encoding.ASCII.GetBytes($"\u0002{body}{(byte)body.Sum(c => c):X2}"));
+            await port.WriteAsync(Encoding.ASCII.GetBytes(FxFrame("E" + payload)));
             var answer = new byte[1];
             await port.ReadExactlyAsync(answer).AsTask().WaitAsync(TestTimeout);
             Assert.True(answer[0] == 0x06, "E" + payload[..2] + " NAK");
@@ -89,6 +88,13 @@ internal sealed class VirtualPlcHostProcess : IAsyncDisposable
         for (var offset = 0; offset < logic.Length; offset += 64)
             await Ack($"11{0x805C + offset:X4}{Math.Min(64, logic.Length - offset):X2}{Convert.ToHexString(logic.AsSpan(offset, Math.Min(64, logic.Length - offset)))}");
         await Ack("87");
+    }
+
+    /// <summary>An FX programming-protocol frame: STX, the text, ETX and the two-digit sum of text and ETX.</summary>
+    public static string FxFrame(string text)
+    {
+        var body = text + "\u0003";
+        return $"\u0002{body}{(byte)body.Sum(c => c):X2}";
     }
 
     public async Task<VirtualPlcReply> SendAsync(VirtualPlcRequest request)
