@@ -31,15 +31,7 @@ public class VirtualPlcChannelTests
         using var modbus = new TcpClient();
         await modbus.ConnectAsync(host.Address, modbusPort).WaitAsync(Timeout);
         var stream = modbus.GetStream();
-        async Task<byte[]> Modbus(params byte[] pdu)
-        {
-            await stream.WriteAsync((byte[])[0, 1, 0, 0, 0, (byte)(pdu.Length + 1), 1, .. pdu]);
-            var header = new byte[7];
-            await stream.ReadExactlyAsync(header).AsTask().WaitAsync(Timeout);
-            var reply = new byte[header[5] - 1];
-            await stream.ReadExactlyAsync(reply).AsTask().WaitAsync(Timeout);
-            return reply;
-        }
+        Task<byte[]> Modbus(params byte[] pdu) => VirtualPlcHostProcess.ModbusAsync(stream, pdu);
         // D0 = H1234 and coil M0 on; the program copies D0 to D1 and drives Y0 (coil 13056) from M0.
         Assert.Equal([16, 0, 0, 0, 1], await Modbus(16, 0, 0, 0, 1, 2, 0x12, 0x34));
         Assert.Equal([5, 0, 0, 0xFF, 0], await Modbus(5, 0, 0, 0xFF, 0));

@@ -97,6 +97,17 @@ internal sealed class VirtualPlcHostProcess : IAsyncDisposable
         return $"\u0002{body}{(byte)body.Sum(c => c):X2}";
     }
 
+    /// <summary>Sends one Modbus TCP request to unit 1 and returns the reply's PDU.</summary>
+    public static async Task<byte[]> ModbusAsync(Stream stream, params byte[] pdu)
+    {
+        await stream.WriteAsync((byte[])[0, 1, 0, 0, 0, (byte)(pdu.Length + 1), 1, .. pdu]);
+        var header = new byte[7];
+        await stream.ReadExactlyAsync(header).AsTask().WaitAsync(TestTimeout);
+        var reply = new byte[header[5] - 1];
+        await stream.ReadExactlyAsync(reply).AsTask().WaitAsync(TestTimeout);
+        return reply;
+    }
+
     public async Task<VirtualPlcReply> SendAsync(VirtualPlcRequest request)
     {
         using var timeout = new CancellationTokenSource(TestTimeout);

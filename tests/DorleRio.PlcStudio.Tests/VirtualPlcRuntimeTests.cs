@@ -83,16 +83,7 @@ public class VirtualPlcRuntimeTests
         using var client = new TcpClient();
         await client.ConnectAsync(IPAddress.Loopback, port).WaitAsync(TimeSpan.FromSeconds(5));
         var stream = client.GetStream();
-        async Task<byte[]> Request(params byte[] pdu)
-        {
-            byte[] frame = [0, 7, 0, 0, 0, (byte)(pdu.Length + 1), 1, .. pdu];
-            await stream.WriteAsync(frame);
-            var header = new byte[7];
-            await stream.ReadExactlyAsync(header).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
-            var reply = new byte[header[5] - 1];
-            await stream.ReadExactlyAsync(reply);
-            return reply;
-        }
+        Task<byte[]> Request(params byte[] pdu) => VirtualPlcHostProcess.ModbusAsync(stream, pdu);
 
         // Write D0..D1, read them back; force coil Y0 (Modbus bit 13056); an address in the gap
         // 13248–13311 is refused with exception 2.
