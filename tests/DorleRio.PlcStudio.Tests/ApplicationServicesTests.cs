@@ -99,10 +99,7 @@ public sealed class ApplicationServicesTests : IDisposable
     [Fact]
     public async Task ConnectingToClosedPortFailsWithResult()
     {
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = VirtualPlcHostProcess.FreePort(System.Net.IPAddress.Loopback);
         using var session = new VirtualPlcSession();
         OperationResult result = await session.ConnectAsync(new PlcConnectionSettings { Kind = PlcLinkKind.Tcp, Host = "127.0.0.1", Port = port, TimeoutMilliseconds = 2000 }, CancellationToken.None);
         Assert.False(result.IsSuccess);

@@ -50,9 +50,11 @@ internal sealed class VirtualPlcHostProcess : IAsyncDisposable
         }
     }
 
-    public int FreePort()
+    public int FreePort() => FreePort(IPAddress.Parse(Address));
+
+    public static int FreePort(IPAddress address)
     {
-        var probe = new TcpListener(IPAddress.Parse(Address), 0);
+        var probe = new TcpListener(address, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();

@@ -74,10 +74,7 @@ public class VirtualPlcRuntimeTests
     public async Task ModbusTcpSlaveServesMemory()
     {
         var memory = new VirtualPlcMemory();
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        var port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
+        var port = VirtualPlcHostProcess.FreePort(IPAddress.Loopback);
         using var server = new VirtualPlcModbusTcpServer(memory);
         await server.StartAsync(IPAddress.Loopback, port, 1);
         using var client = new TcpClient();
