@@ -1,7 +1,6 @@
 using DorleRio.PlcStudio.Compiler;
 using DorleRio.PlcStudio.Domain.Engineering;
 using DorleRio.PlcStudio.Ladder;
-using DorleRio.PlcStudio.Runtime.VirtualPlc;
 
 namespace DorleRio.PlcStudio.Tests;
 
@@ -67,11 +66,7 @@ public class StCompilerTests
         var machine = Fx3uMachineCodeCompiler.Compile(link.Csv.Instructions);
         Assert.True(machine.Succeeded, string.Join("; ", machine.Diagnostics.Select(d => d.Message)));
         // One scan runs the loop body ten times through the backward jump: total = 2 * (1 + ... + 10).
-        using var engine = new VirtualPlcEngine();
-        engine.BeginProgramDownload();
-        engine.WriteProgramBlock(92, machine.ProgramImage!.Value.Span);
-        engine.CommitProgramDownload("st");
-        engine.Run();
+        using var engine = TestPrograms.Load(machine.ProgramImage!.Value.Span);
         engine.ScanOnce();
         Assert.Equal((1, 11, 110), (engine.Memory.GetDRegister(500), engine.Memory.GetDRegister(501), engine.Memory.GetDRegister(502)));
     }

@@ -30,11 +30,13 @@ internal static class TestPrograms
 
     // The compiled logic is downloaded behind the 92-byte firmware header, as the programming port
     // does, and the CPU is put in RUN.
-    public static VirtualPlcEngine Load(params string[] lines)
+    public static VirtualPlcEngine Load(params string[] lines) => Load(Compile(lines));
+
+    public static VirtualPlcEngine Load(ReadOnlySpan<byte> logic)
     {
         var engine = new VirtualPlcEngine();
         engine.BeginProgramDownload();
-        engine.WriteProgramBlock(92, Compile(lines));
+        engine.WriteProgramBlock(92, logic);
         engine.CommitProgramDownload("test");
         engine.Run();
         return engine;
