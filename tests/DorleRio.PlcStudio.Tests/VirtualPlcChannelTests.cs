@@ -48,8 +48,11 @@ public class VirtualPlcChannelTests
         Assert.Equal([0x81, 0, 0x34, 0x12, 0x34, 0x12], answer);
         var channels = (await host.SendAsync(new("snapshot"))).State!.Channels.Where(c => !c.Configuration.Serial).ToArray();
         Assert.Equal((4L, 4L), (channels[0].Received, channels[0].Sent));
-        Assert.StartsWith("监听中", channels[1].Status);
+        Assert.Equal((1, 3, modbusPort), (channels[0].Configuration.Number, channels[0].Configuration.Mode, channels[0].Configuration.LocalPort));
+        Assert.All(channels[..2], c => Assert.StartsWith("监听中", c.Status));
 
+        // A Modbus master without a target is refused; the session goes on.
+        Assert.False((await host.SendAsync(new("configure") { Channel = new() { Number = 3, Mode = 2, Bound = true } })).Success);
         // Channel 3 as Modbus TCP master (K6) to channel 1: ADPRW H601 reads D0..D1 of station 1 into D200.
         await host.OkAsync(new("configure") { Channel = new() { Number = 3, Mode = 2, Bound = true, RemoteHost = host.Address, RemotePort = modbusPort } });
         await host.OkAsync(new("input") { Input = 0, Value = true });

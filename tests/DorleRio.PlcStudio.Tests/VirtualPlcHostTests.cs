@@ -1,11 +1,7 @@
-using System.Net.Sockets;
-
 namespace DorleRio.PlcStudio.Tests;
 
 public class VirtualPlcHostTests
 {
-    private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
-
     [Fact]
     public async Task HostServesSessionDownloadsOverFxPortAndRestoresProject()
     {
@@ -51,21 +47,5 @@ public class VirtualPlcHostTests
         {
             Directory.Delete(dataHome, true);
         }
-    }
-
-    [Fact]
-    public async Task ConfigureStartsChannelServiceAndRefusesBadSettings()
-    {
-        await using var host = await VirtualPlcHostProcess.StartAsync();
-        var (address, port) = (host.Address, host.FreePort());
-        // Ethernet channel 1 as Modbus TCP slave on the slot address.
-        await host.OkAsync(new("configure") { Channel = new() { Number = 1, Mode = 3, Bound = true, BindAddress = address, LocalPort = port } });
-        var channel = (await host.SendAsync(new("snapshot"))).State!.Channels.Single(c => !c.Configuration.Serial && c.Configuration.Number == 1);
-        Assert.Equal((3, port), (channel.Configuration.Mode, channel.Configuration.LocalPort));
-        Assert.StartsWith("监听中", channel.Status);
-        using (var client = new TcpClient()) await client.ConnectAsync(address, port).WaitAsync(Timeout);
-        // A Modbus master without a target is refused; the session goes on.
-        Assert.False((await host.SendAsync(new("configure") { Channel = new() { Number = 2, Mode = 2, Bound = true } })).Success);
-        await host.ExitAsync();
     }
 }
