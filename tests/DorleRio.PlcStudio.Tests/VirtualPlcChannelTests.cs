@@ -1,13 +1,8 @@
 using System.Diagnostics;
-using System.IO.Pipes;
 using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using DorleRio.PlcStudio.Application.Contracts;
-using DorleRio.PlcStudio.Communication;
-using DorleRio.PlcStudio.Compiler;
-using DorleRio.PlcStudio.Ladder;
 
 namespace DorleRio.PlcStudio.Tests;
 
@@ -211,8 +206,4 @@ public class VirtualPlcChannelTests
                 Skip = "socat 未安装：串口通道测试需要 socat 的 pty 对（apt-get install socat）。";
         }
     }
-
-    /// <summary>
-    /// The built host started as in VirtualPlcHostTests, with its own data folder.
-    /// </summary>
 }
