@@ -8,7 +8,10 @@ using DorleRio.PlcStudio.Communication;
 
 namespace DorleRio.PlcStudio.Tests;
 
-/// <summary>The built virtual CPU host as a real process, driven over its pipe.</summary>
+/// <summary>
+/// The built virtual CPU host as a real process, driven over its pipe; also the built-output
+/// locator, free-port probe and FX/Modbus frames the process and channel tests share.
+/// </summary>
 internal sealed class VirtualPlcHostProcess : IAsyncDisposable
 {
     private static readonly TimeSpan TestTimeout = TimeSpan.FromSeconds(20);
