@@ -99,10 +99,7 @@ public sealed class ApplicationServicesTests : IDisposable
     [Fact]
     public async Task ConnectingToClosedPortFailsWithResult()
     {
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = VirtualPlcHostProcess.FreePort(System.Net.IPAddress.Loopback);
         using var session = new VirtualPlcSession();
         OperationResult result = await session.ConnectAsync(new PlcConnectionSettings { Kind = PlcLinkKind.Tcp, Host = "127.0.0.1", Port = port, TimeoutMilliseconds = 2000 }, CancellationToken.None);
         Assert.False(result.IsSuccess);
@@ -171,9 +168,7 @@ public sealed class ApplicationServicesTests : IDisposable
     public async Task VirtualSessionRunsProgramInRealHost()
     {
         byte[] image = Compile("LD X0", "OUT Y0", "LD X0", "MOV K123 D10", "END");
-        var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-        string host = Path.Combine(output.FullName, "..", "..", "..", "..", "..", "011_DorleRio", "bin", output.Parent!.Name, output.Name, "DorleRio.VirtualPlc.Host.dll");
-        Environment.SetEnvironmentVariable(VirtualPlcSession.HostVariable, host);
+        Environment.SetEnvironmentVariable(VirtualPlcSession.HostVariable, VirtualPlcHostProcess.HostDll());
         // The host keeps its project data under XDG_DATA_HOME, here the test's folder.
         string? dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);

@@ -1,13 +1,8 @@
 using System.Diagnostics;
-using System.IO.Pipes;
 using System.IO.Ports;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using DorleRio.PlcStudio.Application.Contracts;
-using DorleRio.PlcStudio.Communication;
-using DorleRio.PlcStudio.Compiler;
-using DorleRio.PlcStudio.Ladder;
 
 namespace DorleRio.PlcStudio.Tests;
 
@@ -31,15 +26,7 @@ public class VirtualPlcChannelTests
         using var modbus = new TcpClient();
         await modbus.ConnectAsync(host.Address, modbusPort).WaitAsync(Timeout);
         var stream = modbus.GetStream();
-        async Task<byte[]> Modbus(params byte[] pdu)
-        {
-            await stream.WriteAsync((byte[])[0, 1, 0, 0, 0, (byte)(pdu.Length + 1), 1, .. pdu]);
-            var header = new byte[7];
-            await stream.ReadExactlyAsync(header).AsTask().WaitAsync(Timeout);
-            var reply = new byte[header[5] - 1];
-            await stream.ReadExactlyAsync(reply).AsTask().WaitAsync(Timeout);
-            return reply;
-        }
+        Task<byte[]> Modbus(params byte[] pdu) => VirtualPlcHostProcess.ModbusAsync(stream, pdu);
         // D0 = H1234 and coil M0 on; the program copies D0 to D1 and drives Y0 (coil 13056) from M0.
         Assert.Equal([16, 0, 0, 0, 1], await Modbus(16, 0, 0, 0, 1, 2, 0x12, 0x34));
         Assert.Equal([5, 0, 0, 0xFF, 0], await Modbus(5, 0, 0, 0xFF, 0));
@@ -56,8 +43,11 @@ public class VirtualPlcChannelTests
         Assert.Equal([0x81, 0, 0x34, 0x12, 0x34, 0x12], answer);
         var channels = (await host.SendAsync(new("snapshot"))).State!.Channels.Where(c => !c.Configuration.Serial).ToArray();
         Assert.Equal((4L, 4L), (channels[0].Received, channels[0].Sent));
-        Assert.StartsWith("监听中", channels[1].Status);
+        Assert.Equal((1, 3, modbusPort), (channels[0].Configuration.Number, channels[0].Configuration.Mode, channels[0].Configuration.LocalPort));
+        Assert.All(channels[..2], c => Assert.StartsWith("监听中", c.Status));
 
+        // A Modbus master without a target is refused; the session goes on.
+        Assert.False((await host.SendAsync(new("configure") { Channel = new() { Number = 3, Mode = 2, Bound = true } })).Success);
         // Channel 3 as Modbus TCP master (K6) to channel 1: ADPRW H601 reads D0..D1 of station 1 into D200.
         await host.OkAsync(new("configure") { Channel = new() { Number = 3, Mode = 2, Bound = true, RemoteHost = host.Address, RemotePort = modbusPort } });
         await host.OkAsync(new("input") { Input = 0, Value = true });
@@ -153,11 +143,10 @@ public class VirtualPlcChannelTests
             {
                 fx.Write([0x05], 0, 1);
                 Assert.Equal(0x06, fx.BaseStream.ReadByte());
-                var body = "0100002\u0003";
-                fx.Write($"\u0002{body}{(byte)body.Sum(c => c):X2}");
+                fx.Write(VirtualPlcHostProcess.FxFrame("0100002"));
                 var answer = new byte[8];
                 fx.BaseStream.ReadExactly(answer);
-                Assert.Equal($"\u00023412\u0003{(byte)"3412\u0003".Sum(c => c):X2}", Encoding.ASCII.GetString(answer));
+                Assert.Equal(VirtualPlcHostProcess.FxFrame("3412"), Encoding.ASCII.GetString(answer));
             }
             // Serial channel 2 as RS2 port (mode 5, K2): the ladder answers each word with the word plus one.
             await host.OkAsync(new("configure") { Channel = new() { Serial = true, Number = 2, Mode = 5, Bound = true, ComPort = $"{folder}/a2", PeerPort = $"{folder}/b2" } });
@@ -217,8 +206,4 @@ public class VirtualPlcChannelTests
                 Skip = "socat 未安装：串口通道测试需要 socat 的 pty 对（apt-get install socat）。";
         }
     }
-
-    /// <summary>
-    /// The built host started as in VirtualPlcHostTests, with its own data folder.
-    /// </summary>
 }

@@ -8,7 +8,10 @@ using DorleRio.PlcStudio.Communication;
 
 namespace DorleRio.PlcStudio.Tests;
 
-/// <summary>The built virtual CPU host as a real process, driven over its pipe.</summary>
+/// <summary>
+/// The built virtual CPU host as a real process, driven over its pipe; also the built-output
+/// locator, free-port probe and FX/Modbus frames the process and channel tests share.
+/// </summary>
 internal sealed class VirtualPlcHostProcess : IAsyncDisposable
 {
     private static readonly TimeSpan TestTimeout = TimeSpan.FromSeconds(20);
@@ -50,9 +53,11 @@ internal sealed class VirtualPlcHostProcess : IAsyncDisposable
         }
     }
 
-    public int FreePort()
+    public int FreePort() => FreePort(IPAddress.Parse(Address));
+
+    public static int FreePort(IPAddress address)
     {
-        var probe = new TcpListener(IPAddress.Parse(Address), 0);
+        var probe = new TcpListener(address, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
@@ -79,8 +84,7 @@ internal sealed class VirtualPlcHostProcess : IAsyncDisposable
         var port = tcp.GetStream();
         async Task Ack(string payload)
         {
-            var body = "E" + payload + "\u0003";
-            await port.WriteAsync(Encoding.ASCII.GetBytes($"\u0002{body}{(byte)body.Sum(c => c):X2}"));
+            await port.WriteAsync(Encoding.ASCII.GetBytes(FxFrame("E" + payload)));
             var answer = new byte[1];
             await port.ReadExactlyAsync(answer).AsTask().WaitAsync(TestTimeout);
             Assert.True(answer[0] == 0x06, "E" + payload[..2] + " NAK");
@@ -89,6 +93,24 @@ internal sealed class VirtualPlcHostProcess : IAsyncDisposable
         for (var offset = 0; offset < logic.Length; offset += 64)
             await Ack($"11{0x805C + offset:X4}{Math.Min(64, logic.Length - offset):X2}{Convert.ToHexString(logic.AsSpan(offset, Math.Min(64, logic.Length - offset)))}");
         await Ack("87");
+    }
+
+    /// <summary>An FX programming-protocol frame: STX, the text, ETX and the two-digit sum of text and ETX.</summary>
+    public static string FxFrame(string text)
+    {
+        var body = text + "\u0003";
+        return $"\u0002{body}{(byte)body.Sum(c => c):X2}";
+    }
+
+    /// <summary>Sends one Modbus TCP request to unit 1 and returns the reply's PDU.</summary>
+    public static async Task<byte[]> ModbusAsync(Stream stream, params byte[] pdu)
+    {
+        await stream.WriteAsync((byte[])[0, 1, 0, 0, 0, (byte)(pdu.Length + 1), 1, .. pdu]);
+        var header = new byte[7];
+        await stream.ReadExactlyAsync(header).AsTask().WaitAsync(TestTimeout);
+        var reply = new byte[header[5] - 1];
+        await stream.ReadExactlyAsync(reply).AsTask().WaitAsync(TestTimeout);
+        return reply;
     }
 
     public async Task<VirtualPlcReply> SendAsync(VirtualPlcRequest request)
@@ -126,16 +148,19 @@ internal sealed class VirtualPlcHostProcess : IAsyncDisposable
         if (ownedData is not null) try { Directory.Delete(ownedData, true); } catch (IOException) { }
     }
 
-    // The host is built by the test project's reference into 011_DorleRio/bin/<configuration>/<framework>.
-    private static string HostDll()
+    public static string HostDll() => BuiltDll("011_DorleRio", "DorleRio.VirtualPlc.Host.dll");
+
+    // The executables the test project references without their assembly (host, MCP server) are
+    // built into <project folder>/bin/<configuration>/<framework>, with the tests' configuration.
+    public static string BuiltDll(string projectFolder, string dll)
     {
         var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
         var (framework, configuration) = (output.Name, output.Parent!.Name);
         for (var folder = output; folder is not null; folder = folder.Parent)
         {
-            var path = Path.Combine(folder.FullName, "011_DorleRio", "bin", configuration, framework, "DorleRio.VirtualPlc.Host.dll");
+            var path = Path.Combine(folder.FullName, projectFolder, "bin", configuration, framework, dll);
             if (File.Exists(path)) return path;
         }
-        throw new FileNotFoundException("DorleRio.VirtualPlc.Host.dll not built");
+        throw new FileNotFoundException(dll + " not built");
     }
 }
