@@ -659,11 +659,7 @@ public sealed partial class MainWindowViewModel
     {
         string path = ValidateExistingProjectPath(args.ProjectPath);
         // Unsaved work is not dropped silently: the open asks the user as the menu command does.
-        await ProjectOperationAsync(async operationToken =>
-        {
-            using var linked = CancellationTokenSource.CreateLinkedTokenSource(token, operationToken);
-            await OpenProjectAsync(path, linked.Token).ConfigureAwait(true);
-        }).ConfigureAwait(true);
+        await OpenProjectFileAsync(path, token).ConfigureAwait(true);
         if (!string.Equals(projectPath, path, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("工程未打开（用户取消或软件忙）。");
         return AutomationContext();
     }
@@ -674,13 +670,9 @@ public sealed partial class MainWindowViewModel
             ? projectPath ?? throw new ArgumentException("工程尚未保存过，请提供 projectPath。")
             : Path.IsPathFullyQualified(args.ProjectPath) && args.ProjectPath.EndsWith(".xtkj", StringComparison.OrdinalIgnoreCase)
                 ? Path.GetFullPath(args.ProjectPath) : throw new ArgumentException("projectPath 必须是绝对 .xtkj 文件路径。");
-        bool saved = false;
-        await ProjectOperationAsync(async operationToken =>
-        {
-            using var linked = CancellationTokenSource.CreateLinkedTokenSource(token, operationToken);
-            saved = await SaveProjectCoreAsync(false, path, linked.Token).ConfigureAwait(true);
-        }).ConfigureAwait(true);
-        if (!saved) throw new InvalidOperationException("工程未保存（用户取消或软件忙）。");
+        await SaveProjectFileAsync(path, token).ConfigureAwait(true);
+        // SaveProjectFileAsync returns no result: a save leaves the project at path with nothing unsaved.
+        if (!string.Equals(projectPath, path, StringComparison.OrdinalIgnoreCase) || IsDirty) throw new InvalidOperationException("工程未保存（用户取消或软件忙）。");
         return new { projectPath = path };
     }
 }
