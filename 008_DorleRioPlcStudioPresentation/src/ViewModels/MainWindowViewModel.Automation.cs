@@ -596,10 +596,13 @@ public sealed partial class MainWindowViewModel
         OperationResult result = await connection.WriteAsync(new PlcRegisterRequest(address, args.Values.Length, format), args.Values, token).ConfigureAwait(true);
         if (!result.IsSuccess) throw new IOException(result.Message);
         int width = BatchDeviceAddressing.AddressStep(format);
+        string prefix = address[..1].ToUpperInvariant();
+        // Each bit is reported at its own device, X and Y stepping in octal; a D bit such as D100.F keeps its start address.
         return new
         {
             target = args.Target,
-            written = args.Values.Select((value, index) => new { address = format == PlcValueFormat.Bit ? address : AddWordOffset(address, index * width), value }).ToArray()
+            written = args.Values.Select((value, index) => new { address = format == PlcValueFormat.Bit && !address.Contains('.')
+                ? BatchDeviceAddressing.Format(prefix, BatchDeviceAddressing.ParseStart(prefix, address) + index) : AddWordOffset(address, index * width), value }).ToArray()
         };
     }
 
