@@ -153,7 +153,7 @@ public static class AutomationTools
         Tool("delete_program", true, "Delete a program and its local labels; the project keeps at least one program.", "documentId", "documentId"),
         Tool("set_execution_order", true, "Set which programs run and in which order.", "executionOrder", "executionOrder"),
         Tool("search_project", false, "Search instructions, operands, statements, notes and device comments.", "query searchMode programIds offset limit", "query"),
-        Tool("replace_in_project", true, "Replace text in instructions, operands, statements, notes and device comments; the whole result must compile and is one undoable change.", "search replace searchMode programIds dryRun", "search"),
+        Tool("replace_in_project", true, "Replace text in instructions, operands, statements, notes and device comments; every changed program must compile. Each changed program is its own undo step; device comment changes clear the comments' undo history.", "search replace searchMode programIds dryRun", "search"),
         Tool("get_labels", false, "Read the global label table or the local table of a program.", "scope documentId query offset limit"),
         Tool("set_labels", true, "Replace the global or a local label table; with allocation, labels without a device get one from the given ranges.", "scope documentId labels allocation", "labels"),
         Tool("get_device_comments", false, "Read global device comments.", "query offset limit"),
