@@ -41,7 +41,7 @@ public sealed class LastProjectStore : ILastProjectStore
     {
         if (path is null)
         {
-            File.Delete(file);
+            if (File.Exists(file)) File.Delete(file);
             return Task.CompletedTask;
         }
         return AtomicFile.WriteAsync(file, JsonSerializer.SerializeToUtf8Bytes(Path.GetFullPath(path)), token);

@@ -74,6 +74,24 @@ public sealed class ApplicationServicesTests : IDisposable
     }
 
     [Fact]
+    public async Task LastProjectForgetsQuietlyOnNewMachine()
+    {
+        // A new machine: the studio's data folder under XDG_DATA_HOME does not exist yet.
+        string? dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+        try
+        {
+            var store = new LastProjectStore();
+            await store.RememberAsync(null, CancellationToken.None);
+            Assert.Null(await store.ReadAsync(CancellationToken.None));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        }
+    }
+
+    [Fact]
     public async Task UpdateCheckFindsNewerVersionOnFeed()
     {
         string installer = Path.Combine(folder, "setup-1.3.0.exe");
