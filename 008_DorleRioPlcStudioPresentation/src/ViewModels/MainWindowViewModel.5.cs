@@ -167,6 +167,8 @@ public sealed partial class MainWindowViewModel:ObservableObject
  public ObservableCollection<ProgramTreeEntry>Programs{get;}=[];
  public ObservableCollection<ProgramTreeEntry>ExecutionPrograms{get;}=[];
  public Guid ActiveProgramId=>editor.Program.DocumentId;
+ // The program menu hands this entry to the commands that act on one program.
+ public ProgramTreeEntry? ActiveProgramEntry=>Programs.FirstOrDefault(p=>p.DocumentId==ActiveProgramId);
  public string ActiveProgramName=>editor.Program.Name;
  public string? LinkedCsvText{get;private set;}
  public IReadOnlyList<LinkedInstructionSource>LinkedSources{get;private set;}=Array.Empty<LinkedInstructionSource>();
@@ -222,7 +224,7 @@ public sealed partial class MainWindowViewModel:ObservableObject
   Programs.Clear();ExecutionPrograms.Clear();
   foreach(var id in programOrder)Programs.Add(new(id,programSessions[id].Program.Name,"program",programSessions[id].Program.Language));
   foreach(var id in executionOrder)ExecutionPrograms.Add(new(id,programSessions[id].Program.Name,"program",programSessions[id].Program.Language));
-  OnPropertyChanged(nameof(ActiveProgramId));OnPropertyChanged(nameof(ActiveProgramName));
+  OnPropertyChanged(nameof(ActiveProgramId));OnPropertyChanged(nameof(ActiveProgramName));OnPropertyChanged(nameof(ActiveProgramEntry));
  }
  private void CacheActiveProgramUi()
  {

@@ -126,6 +126,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         NotifyStProgram();
         OnPropertyChanged(nameof(ActiveProgramId));
         OnPropertyChanged(nameof(ActiveProgramName));
+        OnPropertyChanged(nameof(ActiveProgramEntry));
         CommandManager.InvalidateRequerySuggested();
         return true;
     }
