@@ -7,8 +7,9 @@ using DorleRio.PlcStudio.Application.Services;
 namespace DorleRio.PlcStudio.Communication;
 
 /// <summary>
-/// Device addresses (X/Y octal, M, S, T, C, D and D bits such as D100.F) mapped onto the raw byte
-/// addresses of the FX programming port, and register values read and written through them.
+/// Device addresses (X/Y octal, M, S, T, C, D, index registers Z/V and D bits such as D100.F) mapped
+/// onto the raw byte addresses of the FX programming port, R file registers onto the byte addresses of
+/// its E06/E16 commands, and register values read and written through them.
 /// </summary>
 internal static partial class FxDeviceMap
 {
@@ -26,7 +27,7 @@ internal static partial class FxDeviceMap
             int start = elements[first].Address, end = start + elements[first].Bytes;
             for (next = first + 1; next < elements.Length && elements[next].Address >= elements[next - 1].Address && elements[next].Address <= end; next++)
                 end = Math.Max(end, elements[next].Address + elements[next].Bytes);
-            byte[] block = await link.ReadBytesAsync(start, end - start, token).ConfigureAwait(false);
+            byte[] block = await link.ReadBytesAsync(start, end - start, token, elements[first].Name[0] == 'R').ConfigureAwait(false);
             foreach (Element element in elements[first..next])
             {
                 byte[] raw = block[(element.Address - start)..(element.Address - start + element.Bytes)];
@@ -57,7 +58,7 @@ internal static partial class FxDeviceMap
             byte[] raw = new byte[element.Bytes];
             if (request.Format == PlcValueFormat.Float) BinaryPrimitives.WriteSingleLittleEndian(raw, float.Parse(text, CultureInfo.InvariantCulture));
             else for (int b = 0; b < raw.Length; b++) raw[b] = (byte)(long.Parse(text, CultureInfo.InvariantCulture) >> (8 * b));
-            await link.WriteBytesAsync(element.Address, raw, token).ConfigureAwait(false);
+            await link.WriteBytesAsync(element.Address, raw, token, element.Name[0] == 'R').ConfigureAwait(false);
         }
     }
 
@@ -105,13 +106,14 @@ internal static partial class FxDeviceMap
 
     private static int BitAddress(char area, int number) => (area, number) switch
     {
-        ('X', <= 191) => 0x400 + number,
-        ('Y', <= 191) => 0x500 + number,
+        ('X', <= 255) => 0x400 + number,
+        ('Y', <= 255) => 0x500 + number,
         ('M', <= 1535) => 0x800 + number,
         ('M', >= 1536 and <= 7679) => 10240 + number - 1536,
         ('M', >= 8000 and <= 8511) => 0xF00 + number - 8000,
         ('S', <= 1023) => number,
-        ('T', <= 255) => 0x600 + number,
+        ('S', >= 1024 and <= 4095) => 4096 + number,
+        ('T', <= 511) => 0x600 + number,
         ('C', <= 255) => 0xE00 + number,
         _ => throw new FormatException($"软元件 {area}{number} 超出范围。")
     };
@@ -122,11 +124,16 @@ internal static partial class FxDeviceMap
         ('D', >= 8000 and <= 8255) => 0xE00 + 2 * (number - 8000),
         ('D', >= 8256 and <= 8511) => 20096 + 2 * (number - 8256),
         ('T', <= 255) => 0x800 + 2 * number,
+        ('T', >= 256 and <= 511) => 20608 + 2 * (number - 256),
         ('C', <= 199) => 0xA00 + 2 * number,
         ('C', >= 200 and <= 255) => 0xC00 + 4 * (number - 200),
+        ('R', <= 32767) => 2 * number,
+        // The CPU keeps Z0/V0 in D8028/D8029 and Zn/Vn (n 1–7) in D8180 + 2n/D8181 + 2n.
+        ('Z', <= 7) => WordAddress('D', number == 0 ? 8028 : 8180 + 2 * number),
+        ('V', <= 7) => WordAddress('D', number == 0 ? 8029 : 8181 + 2 * number),
         _ => throw new FormatException($"软元件 {area}{number} 不是字软元件或超出范围。")
     };
 
-    [GeneratedRegex(@"^([XYMSTCDxymstcd])(\d+)(?:\.([0-9A-Fa-f]))?$")]
+    [GeneratedRegex(@"^([XYMSTCDRZVxymstcdrzv])(\d+)(?:\.([0-9A-Fa-f]))?$")]
     private static partial Regex AddressPattern();
 }

@@ -7,7 +7,8 @@ namespace DorleRio.PlcStudio.Communication;
 /// Client side of the FX programming-port protocol over any byte stream (a serial port or TCP):
 /// ENQ/ACK handshake; frames STX, command, ASCII hex, ETX and a two-character sum over everything
 /// after STX. Device memory is read and written with commands '0'/'1' at raw byte addresses
-/// (X 0x0080, Y 0x00A0, M 0x0100, D 0x1000 …); the program with E01/E11 at 0x8000 upward.
+/// (X 0x0080, Y 0x00A0, M 0x0100, D 0x1000 …), or the R file registers with E06/E16 at byte
+/// address 2 × number; the program with E01/E11 at 0x8000 upward.
 /// </summary>
 internal sealed class FxProgrammingLink(Stream stream, int timeoutMilliseconds, IDisposable? owner = null) : IDisposable
 {
@@ -19,24 +20,26 @@ internal sealed class FxProgrammingLink(Stream stream, int timeoutMilliseconds, 
         if (reply.Length != 0) throw new IOException("PLC 握手应答无效。");
     }
 
-    public async Task<byte[]> ReadBytesAsync(int address, int length, CancellationToken token)
+    public async Task<byte[]> ReadBytesAsync(int address, int length, CancellationToken token, bool fileRegisters = false)
     {
         var result = new List<byte>(length);
         // One frame carries at most 64 bytes, as the programming port allows.
         for (int done = 0; done < length; done += 64)
         {
             int count = Math.Min(64, length - done);
-            result.AddRange(await ReadDataAsync(Command('0', Hex((ushort)(address + done)) + Hex((byte)count)), count, token).ConfigureAwait(false));
+            string payload = Hex((ushort)(address + done)) + Hex((byte)count);
+            result.AddRange(await ReadDataAsync(fileRegisters ? Command('E', "06" + payload) : Command('0', payload), count, token).ConfigureAwait(false));
         }
         return [.. result];
     }
 
-    public async Task WriteBytesAsync(int address, byte[] data, CancellationToken token)
+    public async Task WriteBytesAsync(int address, byte[] data, CancellationToken token, bool fileRegisters = false)
     {
         for (int done = 0; done < data.Length; done += 64)
         {
             byte[] part = data[done..Math.Min(data.Length, done + 64)];
-            await ExpectAckAsync(Command('1', Hex((ushort)(address + done)) + Hex((byte)part.Length) + Convert.ToHexString(part)), token).ConfigureAwait(false);
+            string payload = Hex((ushort)(address + done)) + Hex((byte)part.Length) + Convert.ToHexString(part);
+            await ExpectAckAsync(fileRegisters ? Command('E', "16" + payload) : Command('1', payload), token).ConfigureAwait(false);
         }
     }
 

@@ -211,4 +211,34 @@ public sealed class ApplicationServicesTests : IDisposable
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
         }
     }
+
+    [Fact]
+    public async Task SessionReadsAndWritesIndexRegistersWhereHostKeepsThem()
+    {
+        await using var host = await VirtualPlcHostProcess.StartAsync();
+        // Every scan sets Z0 and copies V7 to D20.
+        await host.DownloadAndRunAsync("LD M8000", "MOV K3 Z0", "MOV V7 D20", "END");
+        using var session = new VirtualPlcSession();
+        Assert.True((await session.ConnectAsync(new PlcConnectionSettings { Kind = PlcLinkKind.Tcp, Host = host.Address, Port = host.Hello.ProgrammingPort }, CancellationToken.None)).IsSuccess);
+        Assert.True((await session.WriteAsync(new PlcRegisterRequest("V7", 1, PlcValueFormat.SignedWord), ["-5"], CancellationToken.None)).IsSuccess);
+        await host.OkAsync(new("step") { ScanCount = 1 });
+        Assert.Equal("3", (await session.ReadAsync(new PlcRegisterRequest("Z0", 1, PlcValueFormat.SignedWord), CancellationToken.None)).Values.Single().Value);
+        Assert.Equal("-5", (await session.ReadAsync(new PlcRegisterRequest("D20", 1, PlcValueFormat.SignedWord), CancellationToken.None)).Values.Single().Value);
+    }
+
+    [Fact]
+    public async Task SessionReadsAndWritesUpperRangesAndFileRegistersOfHost()
+    {
+        await using var host = await VirtualPlcHostProcess.StartAsync();
+        // Every scan copies R100 (written through E16) to T300.
+        await host.DownloadAndRunAsync("LD M8000", "MOV R100 T300", "END");
+        using var session = new VirtualPlcSession();
+        Assert.True((await session.ConnectAsync(new PlcConnectionSettings { Kind = PlcLinkKind.Tcp, Host = host.Address, Port = host.Hello.ProgrammingPort }, CancellationToken.None)).IsSuccess);
+        (string Device, PlcValueFormat Format, string Value)[] written = [("R100", PlcValueFormat.SignedWord, "1234"), ("S4095", PlcValueFormat.Bit, "1"), ("Y377", PlcValueFormat.Bit, "1")];
+        foreach (var (device, format, value) in written)
+            Assert.True((await session.WriteAsync(new PlcRegisterRequest(device, 1, format), [value], CancellationToken.None)).IsSuccess, device);
+        await host.OkAsync(new("step") { ScanCount = 1 });
+        foreach (var (device, format, value) in written.Append(("T300", PlcValueFormat.SignedWord, "1234")))
+            Assert.Equal(value, (await session.ReadAsync(new PlcRegisterRequest(device, 1, format), CancellationToken.None)).Values.Single().Value);
+    }
 }
