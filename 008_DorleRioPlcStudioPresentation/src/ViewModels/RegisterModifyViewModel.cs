@@ -327,12 +327,12 @@ public sealed class RegisterModifyViewModel : ObservableObject, IDisposable
             {
                 if (toggle)
                 {
-                    // Toggle reads the bit as Unsigned16 and writes its inverse. A read value of
-                    // "0" becomes a write of 1, and anything else becomes a write of 0.
-                    var read = await connection.ReadAsync(new PlcRegisterRequest(row.Address, 1, PlcValueFormat.UnsignedWord), timeout.Token);
+                    // Toggle reads the bit (of T or C the contact, not the current value) and writes
+                    // its inverse. A read value of "0" becomes a write of 1, and "1" a write of 0.
+                    var read = await connection.ReadAsync(new PlcRegisterRequest(row.Address, 1, PlcValueFormat.Bit), timeout.Token);
                     if (!Valid()) return;
                     if (!read.Result.IsSuccess || read.Values.Count != 1) { Feedback = read.Result.Message; return; }
-                    bitValue = PlcValueText.Normalize(read.Values[0].Value, PlcValueFormat.UnsignedWord, 10) == "0";
+                    bitValue = PlcValueText.Normalize(read.Values[0].Value, PlcValueFormat.Bit, 10) == "0";
                 }
                 if (bitValue is null) return;
                 value = bitValue.Value ? "1" : "0";
