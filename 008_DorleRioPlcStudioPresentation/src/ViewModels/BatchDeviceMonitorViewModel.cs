@@ -85,7 +85,7 @@ public sealed class BatchDeviceMonitorViewModel : ObservableObject, IDisposable
     /// Returns false and shows the message when the start does not parse or exceeds the device
     /// maximum; otherwise it clamps so a full page fits and skips the reserved M range.
     /// </summary>
-    public bool Locate() { try { start = BatchDeviceAddressing.ParseStart(SelectedPrefix, StartInput); if (start > BatchDeviceAddressing.MaximumAddress(SelectedPrefix)) throw new FormatException("起始软元件超出当前固件支持范围。"); start = Math.Min(start, MaximumStart); start = NormalizeReservedRange(start, true); SyncStartInput(); ValidationMessage = string.Empty; revision++; RebuildRows(); OnPropertyChanged(nameof(StartIndex)); Status = IsMonitoring ? "监控范围已更新" : $"已定位到 {BatchDeviceAddressing.Format(SelectedPrefix, start)}"; return true; } catch (FormatException reason) { ValidationMessage = reason.Message; return false; } }
+    public bool Locate() { try { int next = BatchDeviceAddressing.ParseStart(SelectedPrefix, StartInput); if (next > BatchDeviceAddressing.MaximumAddress(SelectedPrefix)) throw new FormatException("起始软元件超出当前固件支持范围。"); start = Math.Min(next, MaximumStart); start = NormalizeReservedRange(start, true); SyncStartInput(); ValidationMessage = string.Empty; revision++; RebuildRows(); OnPropertyChanged(nameof(StartIndex)); Status = IsMonitoring ? "监控范围已更新" : $"已定位到 {BatchDeviceAddressing.Format(SelectedPrefix, start)}"; return true; } catch (FormatException reason) { ValidationMessage = reason.Message; return false; } }
     public void ScrollTo(int requestedStart)
     {
         int next = Math.Clamp(requestedStart, 0, MaximumStart);
