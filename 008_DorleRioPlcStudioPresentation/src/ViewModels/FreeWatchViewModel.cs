@@ -143,7 +143,11 @@ public sealed class FreeWatchViewModel : ObservableObject, IDisposable
             {
                 foreach (var row in Rows.Where(r => !string.IsNullOrWhiteSpace(r.DeviceOrLabel) && !r.IsValuePaused).ToArray())
                 {
-                    var result = await connection.ReadAsync(new PlcRegisterRequest(Device(row), 1, row.DataType ?? PlcValueFormat.SignedWord), token).ConfigureAwait(true);
+                    // A label the resolver refuses (an array index out of range) fails its own row only.
+                    string device;
+                    try { device = Device(row); }
+                    catch (FormatException exception) { row.ApplyError(exception.Message); continue; }
+                    var result = await connection.ReadAsync(new PlcRegisterRequest(device, 1, row.DataType ?? PlcValueFormat.SignedWord), token).ConfigureAwait(true);
                     if (row.IsValuePaused) continue;
                     if (result.Result.IsSuccess && result.Values.Count == 1) row.Apply(result.Values[0]);
                     else row.ApplyError(result.Result.Message);
