@@ -416,7 +416,10 @@ public sealed class VirtualPlcEngine : IDisposable
         _ = VirtualPlcProgramExecutor.Compile(logic, analysis);
     }
 
-    public void ScanOnce()
+    /// <summary>
+    /// With step set, the program runs this one scan even while stopped (the host's "step").
+    /// </summary>
+    public void ScanOnce(bool step = false)
     {
         lock (_sync)
         {
@@ -425,7 +428,7 @@ public sealed class VirtualPlcEngine : IDisposable
             {
                 // Any exception in a scan is recorded in LastFault, sets M8067 and stops the PLC,
                 // so a faulting program cannot keep scanning.
-                OnScanTimer(null);
+                OnScanTimer(step);
             }
             catch (Exception exception)
             {
@@ -859,7 +862,7 @@ public sealed class VirtualPlcEngine : IDisposable
         Memory.SetDRegister(8019, (ushort)value.DayOfWeek);
     }
 
-    private void OnScanTimer(object? state)
+    private void OnScanTimer(bool step)
     {
         if (_disposed)
         {
@@ -874,7 +877,7 @@ public sealed class VirtualPlcEngine : IDisposable
         DateTime wallClock;
         lock (_sync)
         {
-            run = _running;
+            run = _running || step;
             executor = _programExecutor;
             // With no previous timestamp, 10 ms is assumed for the scan time.
             scanMs = _lastScanTicks == 0 ? 10.0 : (now - _lastScanTicks) * 1000.0 / Stopwatch.Frequency;
@@ -910,8 +913,8 @@ public sealed class VirtualPlcEngine : IDisposable
             }
             UpdateRtcRegisters(wallClock);
 
-            // When stopped, only the clock and analog registers refresh. No program runs and
-            // outputs are left as they are.
+            // When stopped and not stepping, only the clock and analog registers refresh. No
+            // program runs and outputs are left as they are.
             if (!run)
             {
                 ApplyAnalog();

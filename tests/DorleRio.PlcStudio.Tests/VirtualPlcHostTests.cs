@@ -32,6 +32,14 @@ public class VirtualPlcHostTests
                 Assert.True(state.Outputs[0]);
                 Assert.Equal(logic.Length, state.ProgramBytes);
                 hash = state.ProgramHash;
+
+                // STOP turns Y0 off; each step scan runs the program once while stopped.
+                await first.OkAsync(new("stop"));
+                var stopped = (await first.SendAsync(new("snapshot"))).State!;
+                Assert.False(stopped.Outputs[0]);
+                await first.OkAsync(new("step") { ScanCount = 3 });
+                var stepped = (await first.SendAsync(new("snapshot"))).State!;
+                Assert.Equal((false, stopped.ScanCount + 3, true), (stepped.Running, stepped.ScanCount, stepped.Outputs[0]));
                 await first.OkAsync(new("persist"));
                 await first.ExitAsync();
             }

@@ -131,7 +131,7 @@ internal sealed partial class CpuHost : IDisposable
                 if (request.ScanCount is < 1 or > 10_000) throw new ArgumentException("步进扫描数应为1–10000。");
                 // The lock is taken per scan rather than around the whole loop, so other commands
                 // can get in between scans during a step of up to 10 000 scans.
-                for (var i = 0; i < request.ScanCount; i++) lock (engine.SyncRoot) engine.ScanOnce();
+                for (var i = 0; i < request.ScanCount; i++) lock (engine.SyncRoot) engine.ScanOnce(step: true);
                 break;
             case "resetFault": engine.ResetFault(); break;
             case "abort": engine.AbortProgramDownload(); break;
