@@ -214,11 +214,9 @@ internal sealed partial class VirtualPlcProgramExecutor
 
             case 0x6B:
             {
-                // Unlike 0x6A, the last operand of this form is decoded as an address, while the
-                // second is decoded as a value.
                 if (!TryDecodeValue4(words, pos + 1, out var source, out var sourceLength) ||
-                    !TryDecodeValue4(words, pos + 1 + sourceLength, out var target, out var targetLength) ||
-                    !TryDecodeAddress4(words, pos + 1 + sourceLength + targetLength, out var count, out var countLength))
+                    !TryDecodeAddress4(words, pos + 1 + sourceLength, out var target, out var targetLength) ||
+                    !TryDecodeValue4(words, pos + 1 + sourceLength + targetLength, out var count, out var countLength))
                 {
                     return false;
                 }

@@ -10,13 +10,13 @@ public class VirtualPlcInstructionTests
 {
     // One program per instruction family, compiled to FX machine code and run for one scan in the
     // virtual CPU. Expectations: "D10=5" (16-bit, K or H), "D2:=123456" (32-bit), "D0:=E3.75"
-    // (real), "M10=1", "S20=0" (bits).
+    // (real), "M10=1", "S20=0" (bits; S read at its Modbus coil, 8192 + n).
     [Theory]
     [InlineData("data transfer", new[] {
         "LD M8000", "MOV K1234 D0", "DMOV K123456 D2", "BMOV D0 D10 K3", "FMOV K7 D20 K3", "MOV K1 D30", "MOV K2 D31",
-        "XCH D30 D31", "BCD K1234 D40", "BIN H5678 D41", "END" },
+        "XCH D30 D31", "BCD K1234 D40", "BIN H5678 D41", "MOV HFF00 K4S1016", "END" },
         new[] { "D0=1234", "D2:=123456", "D10=1234", "D11=0", "D12=HE240", "D13=0", "D20=7", "D22=7", "D23=0", "D30=2", "D31=1",
-            "D40=H1234", "D41=5678" })]
+            "D40=H1234", "D41=5678", "S1023=0", "S1024=1" })]
     [InlineData("arithmetic and logic", new[] {
         "LD M8000", "ADD K7 K5 D0", "SUB K7 K5 D1", "MUL K300 K300 D2", "DIV K17 K5 D4", "MOV K10 D6", "INC D6", "MOV K10 D7",
         "DEC D7", "WAND H0FF0 H00FF D8", "WOR H0F00 H00F0 D9", "WXOR H0FF0 H00FF D10", "MOV K5 D11", "NEG D11", "END" },
@@ -29,9 +29,10 @@ public class VirtualPlcInstructionTests
     [InlineData("data processing", new[] {
         "LD M8000", "MOV K5 D0", "MOV K6 D1", "SET M100", "ZRST D0 D1", "ZRST M100 M101", "DECO K3 M10 K3", "MOV K2 D2",
         "DECO D2 D3 K2", "SET M23", "ENCO M20 D4 K3", "SUM H00F3 D5", "BON H0010 M30 K4", "MOV K10 D40", "MOV K20 D41",
-        "MOV K33 D42", "MEAN D40 D6 K3", "SQR K100 D7", "FLT K7 D8", "MOV K9 V1", "ZPUSH D60", "END" },
+        "MOV K33 D42", "MEAN D40 D6 K3", "SQR K100 D7", "FLT K7 D8", "MOV K9 V1", "ZPUSH D60", "DMOV K100000 D50",
+        "DMOV K200000 D52", "DMEAN D50 D54 K2", "END" },
         new[] { "D0=0", "D1=0", "M100=0", "M13=1", "M12=0", "D3=H0004", "D4=3", "D5=6", "M30=1", "D6=21", "D7=10", "D8:=E7",
-            "D60=1", "D64=9" })]
+            "D60=1", "D64=9", "D54:=150000" })]
     [InlineData("comparisons", new[] {
         "LD M8000", "CMP K5 K3 M40", "ZCP K10 K20 K15 M50", "LD= K5 K5", "OUT M60", "LD M8000", "AND> K5 K3", "OUT M61",
         "LDI M8000", "OR<> K5 K3", "OUT M62", "LD= K5 K6", "OUT M63", "END" },
@@ -57,7 +58,7 @@ public class VirtualPlcInstructionTests
             object actual = device[0] switch
             {
                 'M' => memory.GetM(number) ? "1" : "0",
-                'S' => memory.GetFirmwareBit(number) ? "1" : "0",
+                'S' => memory.TryReadModbusBit((ushort)(8192 + number), out var s) && s ? "1" : "0",
                 _ when expected[0] == 'E' => BitConverter.Int32BitsToSingle(Read32(memory, number)).ToString(CultureInfo.InvariantCulture),
                 _ when device.EndsWith(':') => Read32(memory, number).ToString(CultureInfo.InvariantCulture),
                 _ => memory.GetDRegister(number),

@@ -77,7 +77,7 @@ internal sealed class VirtualPlcPersistenceStore(string folder)
         (Math.Clamp(keep.MBitStart - VirtualPlcFirmwareMap.M0BitBase, 0, MEnd + 1), Math.Min((int)keep.SBitStart, SEnd + 1), Math.Min(keep.DByteStart / 2, DEnd + 1));
 
     // S0–S1023 sit at their own bit number, S1024 and up from bit 5120.
-    private static int SBit(int number) => number < 1024 ? number : number + 4096;
+    internal static int SBit(int number) => number < 1024 ? number : number + 4096;
 
     private string PathOf(VirtualPlcPersistentDataKind kind) => Path.Combine(folder, kind.ToString().ToLowerInvariant() + ".bin");
 
