@@ -63,6 +63,19 @@ internal sealed class VirtualPlcHighSpeedCounterBank
         }
     }
 
+    public void ClearCurrent(int axis)
+    {
+        if (!IsValidAxis(axis))
+        {
+            return;
+        }
+
+        lock (_sync)
+        {
+            _resources[axis].Current = 0;
+        }
+    }
+
     public bool TryGetCurrent(int axis, out int value)
     {
         value = 0;

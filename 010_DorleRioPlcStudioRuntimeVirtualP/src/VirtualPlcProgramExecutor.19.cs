@@ -154,7 +154,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         return done;
     }
 
-    private void ResetTarget(VirtualPlcMemory memory, Instruction instruction)
+    private void ResetTarget(VirtualPlcMemory memory, Instruction instruction, VirtualPlcHighSpeedCounterBank highSpeedCounters)
     {
         // A direct timer or counter index takes precedence over the bit operand; only one target
         // is reset per instruction.
@@ -170,7 +170,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         }
         if (instruction.CounterIndex >= 0)
         {
-            ResetCounterValue(memory, instruction.CounterIndex);
+            ResetCounterValue(memory, instruction.CounterIndex, highSpeedCounters);
             if (VirtualPlcFirmwareMap.TryGetCounterBitAddress(instruction.CounterIndex, out var counterBit))
             {
                 memory.SetFirmwareBit(counterBit, false);
@@ -186,7 +186,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         }
         else if (bit.Area == BitArea.C)
         {
-            ResetCounterValue(memory, bit.Number);
+            ResetCounterValue(memory, bit.Number, highSpeedCounters);
             WriteBit(memory, bit, false);
         }
         else
@@ -215,8 +215,10 @@ internal sealed partial class VirtualPlcProgramExecutor
                 : unchecked((short)ReadInt16(memory, instruction.Left));
     }
 
-    private static void ResetCounterValue(VirtualPlcMemory memory, int counterIndex)
+    private static void ResetCounterValue(VirtualPlcMemory memory, int counterIndex, VirtualPlcHighSpeedCounterBank highSpeedCounters)
     {
+        // C235..C240 count in the high-speed counter bank, which writes its count back every scan.
+        if (counterIndex is >= 235 and <= 240) highSpeedCounters.ClearCurrent(counterIndex - 235);
         if (counterIndex >= 200)
         {
             memory.SetCounter32(counterIndex, 0);

@@ -319,7 +319,7 @@ internal sealed partial class VirtualPlcProgramExecutor
      }
      break;
     case RuntimeOp.Rst:
-     if(effectiveHasAccumulator) ResetTarget(memory,instr);
+     if(effectiveHasAccumulator) ResetTarget(memory,instr,highSpeedCounters);
      break;
     case RuntimeOp.ResetWord:
      if(effectiveHasAccumulator) WriteInt16(memory,instr.Left,0);
@@ -814,7 +814,7 @@ internal sealed partial class VirtualPlcProgramExecutor
      if(pulseExecution) ExecuteWordShift(memory,instr,true);
      break;
     case RuntimeOp.ZoneReset:
-     if(pulseExecution) ExecuteZoneReset(memory,instr);
+     if(pulseExecution) ExecuteZoneReset(memory,instr,highSpeedCounters);
      break;
     case RuntimeOp.Spd:
      ExecuteSpd(memory,instr,pulseExecution,elapsedMs,highSpeedCounters);

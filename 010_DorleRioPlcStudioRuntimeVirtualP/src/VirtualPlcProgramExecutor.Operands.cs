@@ -313,7 +313,7 @@ internal sealed partial class VirtualPlcProgramExecutor
     /// ZRST: clears the bits Bit..EndBit, or the words Left..Right (timers and counters also lose
     /// their contacts; C200 and up are 32-bit).
     /// </summary>
-    private static void ExecuteZoneReset(VirtualPlcMemory memory, Instruction instruction)
+    private void ExecuteZoneReset(VirtualPlcMemory memory, Instruction instruction, VirtualPlcHighSpeedCounterBank highSpeedCounters)
     {
         if (instruction.Bit.IsValid)
         {
@@ -330,8 +330,9 @@ internal sealed partial class VirtualPlcProgramExecutor
         for (var index = start.Index; index <= end.Index; index++)
         {
             var word = start with { Index = index };
-            if (word.Area == ValueArea.Counter) ResetCounterValue(memory, index);
+            if (word.Area == ValueArea.Counter) ResetCounterValue(memory, index, highSpeedCounters);
             else WriteInt16(memory, word, 0);
+            if (word.Area == ValueArea.Timer) _timerAccumulatedMs[TimerAccumulatorKey(index)] = 0d;
             if (word.Area is ValueArea.Timer or ValueArea.Counter && BitOperand.TryCreate(word.Area == ValueArea.Timer ? BitArea.T : BitArea.C, index, out var contact))
                 WriteBit(memory, contact, false);
         }

@@ -46,6 +46,25 @@ public class VirtualPlcRuntimeTests
     }
 
     [Fact]
+    public void ZoneResetClearsRetentiveTimeLikeRst()
+    {
+        // T250 is retentive with a 100 ms base: 350 ms gives 3 or more; after ZRST the coil starts again from 0.
+        using var engine = Load("LD X0", "OUT T250 K100", "LD X1", "ZRST T250 T250", "END");
+        engine.Memory.SetInput(0, true);
+        engine.ScanOnce();
+        Thread.Sleep(350);
+        engine.ScanOnce();
+        Assert.True(engine.Memory.GetTimer(250) >= 3);
+        engine.Memory.SetInput(0, false);
+        engine.Memory.SetInput(1, true);
+        engine.ScanOnce();
+        engine.Memory.SetInput(1, false);
+        engine.Memory.SetInput(0, true);
+        engine.ScanOnce();
+        Assert.Equal((ushort)0, engine.Memory.GetTimer(250));
+    }
+
+    [Fact]
     public void SetResetAndCounter()
     {
         using var engine = Load("LD X0", "SET M0", "LD X1", "RST M0", "LD X2", "OUT C0 K3", "LD C0", "OUT Y0", "LD X3", "RST C0", "END");
