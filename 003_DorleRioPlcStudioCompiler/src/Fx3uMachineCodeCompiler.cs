@@ -128,6 +128,14 @@ public static class Fx3uMachineCodeCompiler
 
                 return ("", null);
             }
+
+            if (mnemonic.Length == 4 && mnemonic[0] == 'I' && mnemonic[1..].All(char.IsAsciiDigit))
+            {
+                int pointer = int.Parse(mnemonic[1..], CultureInfo.InvariantCulture);
+                if (pointer > 899) return (Operand, "中断指针超出 I899");
+                words.Add((ushort)(0xB800 + pointer));
+                return ("", null);
+            }
         }
 
         int contact = Array.IndexOf(Contacts, mnemonic);

@@ -84,6 +84,8 @@ public static class Fx3uMachineCodeDecoder
             return Named("P" + (word & 0xFF), [], 1, out mnemonic, out operands, out consumed);
         if (high is 0xB1 or 0xB2 && pos + 1 < words.Length)
             return Named("P" + ((((words[pos + 1] & 0xFF) << 8) | (word & 0xFF)) & 0x0FFF), [], 2, out mnemonic, out operands, out consumed);
+        if (word is >= 0xB800 and <= 0xBB83)
+            return Named($"I{word - 0xB800:D3}", [], 1, out mnemonic, out operands, out consumed);
 
         // 定时器/计数器线圈：0x06/0x07 为 T，0x0E 为 C；变址形式 0x04/0x05 为 T、0x0C 为 C，后随变址字。
         if (high is 0x04 or 0x05 or 0x06 or 0x07 or 0x0C or 0x0E)

@@ -63,6 +63,14 @@ public static class FxProgramStepRules
             return pointer <= 127 ? 1 : 2;
         }
 
+        // Interrupt pointers I000 to I899 take 1 step.
+        if (cells.Length == 0 && normalized.Length == 4 && normalized[0] == 'I' &&
+            int.TryParse(normalized.AsSpan(1), NumberStyles.None, CultureInfo.InvariantCulture, out int interrupt) &&
+            interrupt <= 899)
+        {
+            return 1;
+        }
+
         if (cells.Length == 0 &&
             normalized is "ANB" or "ORB" or "MPS" or "MRD" or "MPP" or "MEP" or "MEF" or
                 "INV" or "NOP" or "END" or "RET" or "WDT" or "SRET" or "IRET" or

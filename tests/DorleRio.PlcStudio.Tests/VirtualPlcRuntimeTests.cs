@@ -71,6 +71,18 @@ public class VirtualPlcRuntimeTests
     }
 
     [Fact]
+    public void InputInterruptRunsItsRoutine()
+    {
+        // I001 runs on a rising edge of X0 once EI has enabled interrupts; the main program never reaches it.
+        using var engine = Load("EI", "FEND", "I001", "LD M8000", "SET Y0", "IRET", "END");
+        engine.ScanOnce();
+        Assert.False(engine.Memory.GetOutput(0));
+        engine.Memory.SetInput(0, true);
+        engine.ScanOnce();
+        Assert.True(engine.Memory.GetOutput(0));
+    }
+
+    [Fact]
     public async Task ModbusTcpSlaveServesMemory()
     {
         var memory = new VirtualPlcMemory();
