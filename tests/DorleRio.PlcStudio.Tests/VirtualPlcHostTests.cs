@@ -1,3 +1,6 @@
+using System.Net.Sockets;
+using System.Text;
+
 namespace DorleRio.PlcStudio.Tests;
 
 public class VirtualPlcHostTests
@@ -23,6 +26,14 @@ public class VirtualPlcHostTests
                 await first.OkAsync(new("restore") { ProjectId = project });
                 await first.OkAsync(new("validate") { Program = logic });
 
+                // A download unlocked (E77) by a client that then drops is aborted; the next download still starts.
+                using (var dropped = new TcpClient())
+                {
+                    await dropped.ConnectAsync(first.Address, hello.ProgrammingPort);
+                    dropped.GetStream().Write(Encoding.ASCII.GetBytes(VirtualPlcHostProcess.FxFrame("E77")));
+                    Assert.Equal(0x06, dropped.GetStream().ReadByte());
+                }
+                await first.WaitAsync(state => state.Events.Any(e => e.EndsWith("编程口客户端断开")));
                 await first.DownloadAsync(logic);
                 await first.OkAsync(new("run"));
                 await first.OkAsync(new("input") { Input = 0, Value = true });

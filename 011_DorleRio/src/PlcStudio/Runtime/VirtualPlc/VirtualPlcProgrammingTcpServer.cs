@@ -425,9 +425,10 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
 
     private void BeginProgramDownload()
     {
-        // Only the first unlock starts an engine download and takes ownership. Repeated unlock
-        // commands keep the program data already written.
-        if (!_downloadUnlocked)
+        // An unlock starts an engine download and takes ownership unless the engine's download is
+        // still under way; repeated unlock commands keep the program data already written, and an
+        // unlock after an abort or erase starts afresh.
+        if (!_downloadUnlocked || !_engine.DownloadInProgress)
         {
             _engine.BeginProgramDownload();
             _engine.DownloadOwner = this;
