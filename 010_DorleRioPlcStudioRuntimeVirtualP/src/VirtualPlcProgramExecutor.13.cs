@@ -815,6 +815,12 @@ namespace DorleRio.PlcStudio.Runtime.VirtualPlc
                 memory.SetM(newRegisters.ReceiveCompleteBit, false);
                 memory.SetM(newRegisters.TimeoutBit, false);
             }
+            else
+            {
+                // A port held from an earlier scan is claimed again: the same owner keeps it as it
+                // is, and a transport that a channel reconfiguration put in its place is taken over.
+                communicationRuntime.TryAcquireSerial(existing.Channel, existing.Owner);
+            }
 
             var channel = GetSerialChannelRegisters(existing.Channel);
             var mode = memory.GetDRegister(channel.ModeRegister);
