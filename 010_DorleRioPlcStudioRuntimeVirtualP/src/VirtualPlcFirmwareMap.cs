@@ -380,6 +380,9 @@ internal static class VirtualPlcFirmwareMap
     public static bool TryGetCounterBitAddress(int number, out int bitAddress) => TryMakeSequentialBitAddress(number, 512, CBitBase, out bitAddress);
     public static bool TryGetCounterCoilBitAddress(int number, out int bitAddress) => TryMakeSequentialBitAddress(number, 256, CCoilBitBase, out bitAddress);
 
+    // S0–S1023 sit at their own bit number, S1024 and up from bit 5120.
+    public static int SBitAddress(int number) => number < 1024 ? number : number + 4096;
+
     public static bool TryGetMBitAddress(int number, out int bitAddress)
     {
         bitAddress = number switch

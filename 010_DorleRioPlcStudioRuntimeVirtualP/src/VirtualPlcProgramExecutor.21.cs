@@ -103,7 +103,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 BitArea.M => VirtualPlcFirmwareMap.TryGetMBitAddress(number, out var mAddress) ? mAddress : -1,
                 BitArea.T => VirtualPlcFirmwareMap.TryGetTimerBitAddress(number, out var timerAddress) ? timerAddress : -1,
                 BitArea.C => VirtualPlcFirmwareMap.TryGetCounterBitAddress(number, out var counterAddress) ? counterAddress : -1,
-                BitArea.S => number is >= 0 and <= 0x0FFF ? VirtualPlcPersistenceStore.SBit(number) : -1,
+                BitArea.S => number is >= 0 and <= 0x0FFF ? VirtualPlcFirmwareMap.SBitAddress(number) : -1,
                 _ => -1
             };
             // The operand is built even when invalid, so callers must check the return value

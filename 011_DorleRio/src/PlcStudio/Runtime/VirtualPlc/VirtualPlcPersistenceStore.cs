@@ -36,7 +36,7 @@ internal sealed class VirtualPlcPersistenceStore(string folder)
                 writer.Write(m);
                 for (var i = m; i <= MEnd; i++) writer.Write(memory.GetM(i));
                 writer.Write(s);
-                for (var i = s; i <= SEnd; i++) writer.Write(memory.GetFirmwareBit(SBit(i)));
+                for (var i = s; i <= SEnd; i++) writer.Write(memory.GetFirmwareBit(VirtualPlcFirmwareMap.SBitAddress(i)));
                 writer.Write(d);
                 for (var i = d; i <= DEnd; i++) writer.Write(memory.GetDRegister(i));
             }
@@ -58,7 +58,7 @@ internal sealed class VirtualPlcPersistenceStore(string folder)
             lock (memory.SyncRoot)
             {
                 for (int i = reader.ReadInt32(); i <= MEnd; i++) { var v = reader.ReadBoolean(); if (i >= mKeep) memory.SetM(i, v); }
-                for (int i = reader.ReadInt32(); i <= SEnd; i++) { var v = reader.ReadBoolean(); if (i >= sKeep) memory.SetFirmwareBit(SBit(i), v); }
+                for (int i = reader.ReadInt32(); i <= SEnd; i++) { var v = reader.ReadBoolean(); if (i >= sKeep) memory.SetFirmwareBit(VirtualPlcFirmwareMap.SBitAddress(i), v); }
                 for (int i = reader.ReadInt32(); i <= DEnd; i++) { var v = reader.ReadUInt16(); if (i >= dKeep) memory.SetDRegister(i, v); }
             }
             return true;
@@ -75,9 +75,6 @@ internal sealed class VirtualPlcPersistenceStore(string folder)
     /// </summary>
     private static (int M, int S, int D) Starts(VirtualPlcKeepParameters keep) =>
         (Math.Clamp(keep.MBitStart - VirtualPlcFirmwareMap.M0BitBase, 0, MEnd + 1), Math.Min((int)keep.SBitStart, SEnd + 1), Math.Min(keep.DByteStart / 2, DEnd + 1));
-
-    // S0–S1023 sit at their own bit number, S1024 and up from bit 5120.
-    internal static int SBit(int number) => number < 1024 ? number : number + 4096;
 
     private string PathOf(VirtualPlcPersistentDataKind kind) => Path.Combine(folder, kind.ToString().ToLowerInvariant() + ".bin");
 
