@@ -81,7 +81,7 @@ public partial class App : System.Windows.Application
         ShellStarted(logger, null);
     }
 
-    protected override async void OnExit(System.Windows.ExitEventArgs e)
+    protected override void OnExit(System.Windows.ExitEventArgs e)
     {
         // Handlers come off first, so exceptions raised during teardown are not logged through
         // them.
@@ -91,7 +91,7 @@ public partial class App : System.Windows.Application
         {
             // Quiesce external input first. The generic host timeout below bounds ordinary
             // shutdown; WPF events are not deferred for async work.
-            await host.Services.GetRequiredService<AutomationBridge>().StopAsync().ConfigureAwait(true);
+            Task.Run(async () => await host!.Services.GetRequiredService<AutomationBridge>().StopAsync().ConfigureAwait(false)).GetAwaiter().GetResult();
             CancellationTokenSource? shutdownCancellation = new(TimeSpan.FromSeconds(5));
             try
             {
@@ -99,7 +99,7 @@ public partial class App : System.Windows.Application
                 {
                     // A timeout is logged and teardown carries on to disposal instead of ending
                     // here.
-                    await host.StopAsync(shutdownCancellation.Token).ConfigureAwait(true);
+                    Task.Run(async () => await host!.StopAsync(shutdownCancellation.Token).ConfigureAwait(false)).GetAwaiter().GetResult();
                 }
                 catch (OperationCanceledException)
                 {
@@ -113,11 +113,11 @@ public partial class App : System.Windows.Application
                 host.Services.GetRequiredService<FreeWatchWorkspaceViewModel>().Dispose();
                 host.Services.GetRequiredService<ConnectionViewModel>().Dispose();
                 // Disconnect before the host is disposed.
-                await host.Services.GetRequiredService<IPlcConnectionService>().DisconnectAsync(CancellationToken.None).ConfigureAwait(true);
+                Task.Run(async () => await host!.Services.GetRequiredService<IPlcConnectionService>().DisconnectAsync(CancellationToken.None).ConfigureAwait(false)).GetAwaiter().GetResult();
                 // Async disposal is preferred so singletons with async cleanup get it.
                 if (host is IAsyncDisposable asyncDisposable)
                 {
-                    await asyncDisposable.DisposeAsync().ConfigureAwait(true);
+                    Task.Run(async () => await asyncDisposable.DisposeAsync().ConfigureAwait(false)).GetAwaiter().GetResult();
                 }
                 else host.Dispose();
             }
