@@ -36,7 +36,8 @@ public static class StInstructionCatalog
         var parameters = new List<StParameter> { new("EN", "BOOL", false, false) };
 
         // A trailing P marks the pulse form, which uses the same layout as its base name. The
-        // D-prefix test on the base name decides between 32-bit and 16-bit operands.
+        // D-prefix test on the base name decides between 32-bit and 16-bit operands; DIV is the
+        // 16-bit divide, whose own name starts with D.
         var baseName = name.EndsWith('P') ? name[..^1] : name;
         var isPulseRealOutput = baseName is "DPLSV" or "PLSV";
         var isDrvRealLayout = baseName is "DDRVA" or "DDRVI" or "DRVA" or "DRVI";
@@ -44,7 +45,7 @@ public static class StInstructionCatalog
         var isArithmetic = baseName is
             "ADD" or "SUB" or "MUL" or "DIV" or "MOV" or
             "DADD" or "DSUB" or "DMUL" or "DDIV" or "DMOV";
-        var realOperands = baseName.StartsWith('D') ? "ANY32" : "ANY16";
+        var realOperands = baseName.StartsWith('D') && baseName != "DIV" ? "ANY32" : "ANY16";
 
         if (isPulseRealOutput)
         {
