@@ -102,10 +102,13 @@ public static partial class LabelResolver
         {
             (char area, int width) = Storage(label.DataType);
             ValidateDevice(label, label.Device, (area, width));
+            Match bitMatch = AddressPattern().Match(label.Device.Trim().ToUpperInvariant());
+            string suffix = bitMatch.Groups[4].Success ? "." + bitMatch.Groups[4].Value : "";
             foreach (string cell in AddressCells(label.Device, width))
             {
-                if (explicitOwner.TryGetValue(cell, out string? owner)) throw new FormatException($"标签 {label.Name} 与 {owner} 的地址 {cell} 重叠。");
-                explicitOwner[cell] = label.Name;
+                string? owner = explicitOwner.GetValueOrDefault(cell + suffix) ?? (suffix.Length > 0 ? explicitOwner.GetValueOrDefault(cell) : explicitOwner.FirstOrDefault(p => p.Key.StartsWith(cell + ".", StringComparison.OrdinalIgnoreCase)).Value);
+                if (owner != null) throw new FormatException($"标签 {label.Name} 与 {owner} 的地址 {cell} 重叠。");
+                explicitOwner[cell + suffix] = label.Name;
                 occupied.Add(cell);
             }
         }
