@@ -296,7 +296,7 @@ public static partial class LadderCsvImporter
             if (node.Contact is not null)
             {
                 var r = row;
-                while (!Free(r, column, columns)) r++;
+                while (!Free(r, column, Math.Max(columns, column + node.Width))) r++;
                 Vertical(row, r, column);
                 cells[r][column] = cells[r][column] with { Element = node.Contact };
                 Wire(r, column, column + 1);
