@@ -424,10 +424,17 @@ public sealed class LadderGridEditorSession
         }
 
         List<LadderGridRow> rows = [.. program.Rows];
-        // Every Down link above and every Up link below the removed row is cut first. Otherwise
-        // the rows next to it would keep half-links into the gap.
+        // Down links above and Up links below the removed row are cut first, unless the removed
+        // row carries the vertical straight through. Otherwise the rows next to it would keep
+        // half-links into the gap.
         for (int column = 0; column < program.ColumnCount; column++)
         {
+            LadderWireConnections through = LadderWireConnections.Up | LadderWireConnections.Down;
+            if ((program.Rows[index].Cells[column].Connections & through) == through)
+            {
+                continue;
+            }
+
             if (index > 0)
             {
                 rows[index - 1] = RemoveConnection(rows[index - 1], column, LadderWireConnections.Down);
@@ -894,7 +901,7 @@ public sealed class LadderGridEditorSession
     }
 
     /// <summary>应用自动化工具生成的未编号候选程序；会话只校验外形，不在这里修补任何布局。</summary>
-    public void ApplyAutomationCandidate(LadderGridProgram candidate) => ApplyCompilation(candidate with { IsNumberingCurrent = false });
+    public void ApplyAutomationCandidate(LadderGridProgram candidate) => Commit(candidate ?? throw new ArgumentNullException(nameof(candidate)));
 
     private static bool IsEndRow(LadderGridRow row) => row.Cells.Any(cell => cell.Element?.Kind == LadderElementKind.End);
 
