@@ -250,7 +250,7 @@ public static class MitsubishiSevenColumnCsvExporter
         var pending = new List<PendingInstruction>();
         var outputIndex = 0;
         var commentIndex = 0;
-        outputs.Sort((left, right) => left.Row.CompareTo(right.Row));
+        outputs = outputs.OrderBy(item => item.Row).ToList();
         comments = comments.OrderBy(item => item.Row).ToList();
         while (outputIndex < outputs.Count || commentIndex < comments.Count)
         {
