@@ -84,10 +84,10 @@ public sealed partial class MainWindowViewModel:ObservableObject
    // Any non-constant label allocated to an X device is an input, so writing to it is refused.
    if(!gxContact&&targetOperand&&!label.IsConstant&&label.AllocatedDevice.StartsWith('X'))throw new FormatException("输入标签 "+label.Name+" 不能写入。");
    // Word count accessed: comparisons use their bit width divided by 16, D-prefixed instructions
-   // use 2, and all others use 1. For example, DMUL's target becomes 4 words because a product or
-   // quotient doubles the width.
-   int units=comparison?comparisonBits/16:instruction.StartsWith('D')?2:1;
-   if(targetOperand&&instruction is "MUL" or "DIV" or "DMUL" or "DDIV")units*=2;
+   // other than DEC, DECP, DIV and DIVP use 2, and all others use 1. For example, DMUL's target
+   // becomes 4 words because a product or quotient doubles the width.
+   int units=comparison?comparisonBits/16:instruction.StartsWith('D')&&instruction is not "DEC" and not "DECP" and not "DIV" and not "DIVP"?2:1;
+   if(targetOperand&&instruction is "MUL" or "DIV" or "DMUL" or "DDIV" or "MULP" or "DIVP" or "DMULP" or "DDIVP")units*=2;
    // Only word-type labels are size-checked; constants take no storage, so they are skipped.
    if(type is "INT" or "WORD" or "DINT" or "DWORD" or "REAL"&&!label.IsConstant&&LabelResolver.Storage(type).Width<units)throw new FormatException($"{mnemonic} 会访问 {units} 个字，标签 {label.Name} 的 {type} 空间不足。");
   }
