@@ -279,25 +279,30 @@ public sealed partial class MainWindowViewModel
         // compared case-insensitively. Another existing file has its fingerprint read from disk
         // first, and a new file passes null.
         string? expected = string.Equals(destination, projectPath, StringComparison.OrdinalIgnoreCase) ? projectFingerprint : null;
-        if (expected is null && File.Exists(destination))
+        bool wasProcessing = ProgramProcessing;
+        try
         {
-            // Only a caller-supplied path asks here. A path chosen through SelectProjectPath gets
-            // no second prompt in this method.
-            if (requestedPath is not null && engineeringDialogs?.Confirm("覆盖工程文件", "目标文件已存在，是否替换？") != true) return false;
-            ProgramProcessing = true;
-            expected = (await projectRepository.LoadAsync(destination, token)).Fingerprint;
-        }
+            if (expected is null && File.Exists(destination))
+            {
+                // Only a caller-supplied path asks here. A path chosen through SelectProjectPath gets
+                // no second prompt in this method.
+                if (requestedPath is not null && engineeringDialogs?.Confirm("覆盖工程文件", "目标文件已存在，是否替换？") != true) return false;
+                ProgramProcessing = true;
+                expected = (await projectRepository.LoadAsync(destination, token)).Fingerprint;
+            }
 
-        ProgramProcessing = true;
-        ProjectSnapshot snapshot = CaptureProject() with { ModifiedUtc = DateTimeOffset.UtcNow };
-        string fingerprint = await projectRepository.SaveAsync(destination, snapshot, expected, token);
-        projectData = snapshot; projectPath = destination; projectFingerprint = fingerprint;
-        // The baseline key comes from the snapshot actually written. A fresh capture that differs
-        // from it leaves the project dirty.
-        savedContentKey = ContentKey(snapshot); IsDirty = ContentKey(CaptureProject()) != savedContentKey;
-        OnPropertyChanged(nameof(ProjectPath)); OnPropertyChanged(nameof(WindowTitle));
-        StatusMessage = "已保存工程：" + destination;
-        await RememberProjectAsync(destination); return true;
+            ProgramProcessing = true;
+            ProjectSnapshot snapshot = CaptureProject() with { ModifiedUtc = DateTimeOffset.UtcNow };
+            string fingerprint = await projectRepository.SaveAsync(destination, snapshot, expected, token);
+            projectData = snapshot; projectPath = destination; projectFingerprint = fingerprint;
+            // The baseline key comes from the snapshot actually written. A fresh capture that differs
+            // from it leaves the project dirty.
+            savedContentKey = ContentKey(snapshot); IsDirty = ContentKey(CaptureProject()) != savedContentKey;
+            OnPropertyChanged(nameof(ProjectPath)); OnPropertyChanged(nameof(WindowTitle));
+            StatusMessage = "已保存工程：" + destination;
+            await RememberProjectAsync(destination); return true;
+        }
+        finally { ProgramProcessing = wasProcessing; }
     }
 
     public Task SaveProjectFileAsync(string path, CancellationToken token)
