@@ -76,7 +76,18 @@ public sealed class RegisterOperandViewModel : ObservableObject
         }
     }
 
-    public int Radix { get => radix; }
+    public int Radix
+    {
+        get => radix;
+        set
+        {
+            if (SetProperty(ref radix, value))
+            {
+                OnPropertyChanged(nameof(CurrentValue));
+                OnPropertyChanged(nameof(Hint));
+            }
+        }
+    }
 
     private static string FormatHex(string text, PlcValueFormat type)
     {
