@@ -683,6 +683,16 @@ public sealed partial class DockWorkspaceView : UserControl, IDisposable
 		{
 			warning = "页面布局无法恢复，已使用默认布局：" + ex.Message;
 			preservedLayout = false;
+			foreach (var tool in tools.Values)
+			{
+				tool.PropertyChanged -= ToolStateChanged;
+				tool.PropertyChanged += ToolStateChanged;
+			}
+			if (mainDocument != null)
+			{
+				mainDocument.PropertyChanged -= DocumentLayoutChanged;
+				mainDocument.PropertyChanged += DocumentLayoutChanged;
+			}
 			ResetLayout();
 		}
 		// Runs on both paths so the active program is always bound to an editor, then the reading
@@ -834,7 +844,7 @@ public sealed partial class DockWorkspaceView : UserControl, IDisposable
 			if (entry.IsChecked)
 				ShowTool(id);
 			else
-				tool.Hide();
+				tools[id].Hide();
 			RefreshMenu();
 		};
 		menu.Items.Add(entry);
