@@ -377,7 +377,7 @@ internal static class VirtualPlcFirmwareMap
     public static bool TryGetXBitAddress(int number, out int bitAddress) => TryMakeSequentialBitAddress(number, 192, XBitBase, out bitAddress);
     public static bool TryGetYBitAddress(int number, out int bitAddress) => TryMakeSequentialBitAddress(number, 192, YBitBase, out bitAddress);
     public static bool TryGetTimerBitAddress(int number, out int bitAddress) => TryMakeSequentialBitAddress(number, 512, TBitBase, out bitAddress);
-    public static bool TryGetCounterBitAddress(int number, out int bitAddress) => TryMakeSequentialBitAddress(number, 512, CBitBase, out bitAddress);
+    public static bool TryGetCounterBitAddress(int number, out int bitAddress) => TryMakeSequentialBitAddress(number, 256, CBitBase, out bitAddress);
     public static bool TryGetCounterCoilBitAddress(int number, out int bitAddress) => TryMakeSequentialBitAddress(number, 256, CCoilBitBase, out bitAddress);
 
     // S0–S1023 sit at their own bit number, S1024 and up from bit 5120.
@@ -461,9 +461,14 @@ internal static class VirtualPlcFirmwareMap
         {
             wordIndex = 10304 + (address - 41536);
         }
-        else if (address is >= 41792 and <= 42103)
+        else if (address is >= 41792 and <= 41991)
         {
             wordIndex = 1280 + (address - 41792);
+        }
+        else if (address is >= 41992 and <= 42103)
+        {
+            // C200 to C255 follow C199 in the Modbus block but keep their own words from 1536.
+            wordIndex = 1536 + (address - 41992);
         }
         else if (address is >= 42104 and <= 42200)
         {
