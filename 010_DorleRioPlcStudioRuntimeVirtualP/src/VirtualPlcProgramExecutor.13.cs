@@ -518,8 +518,8 @@ namespace DorleRio.PlcStudio.Runtime.VirtualPlc
                 }
 
                 // MaxStlMergeCount is used here as the nibble mask. Nibbles are taken from the
-                // lowest first, four per word, so 0x1234 gives "4321".
-                var nibble = (ReadInt16(memory, source) >> ((i & 3) * 4)) & MaxStlMergeCount;
+                // highest first, four per word, so 0x1234 gives "1234".
+                var nibble = (ReadInt16(memory, source) >> ((3 - (i & 3)) * 4)) & MaxStlMergeCount;
                 output[i] = (byte)(nibble < 10 ? '0' + nibble : 'A' + nibble - 10);
             }
 
