@@ -832,16 +832,17 @@ internal sealed partial class VirtualPlcProgramExecutor
             return;
         }
 
-        memory.SetM(8048, true);
         for (var number = 900; number <= 999; number++)
         {
             if (memory.GetM(number))
             {
+                memory.SetM(8048, true);
                 memory.SetDRegister(8049, unchecked((ushort)number));
                 return;
             }
         }
 
+        memory.SetM(8048, false);
         memory.SetDRegister(8049, 0xFFFF);
     }
 
