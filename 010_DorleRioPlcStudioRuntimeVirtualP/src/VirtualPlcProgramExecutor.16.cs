@@ -72,7 +72,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         // When M8161 is on, each character takes a whole word. Otherwise two characters share a
         // word (low byte first). Both layouts reserve room for a terminating zero; for example, 3
         // characters use 4 words or 2 words.
-        int count = memory.GetM(8161) ? text.Length + 1 : (text.Length + 1) / 2;
+        int count = memory.GetM(8161) ? text.Length + 1 : text.Length / 2 + 1;
         int step = TransferElementStep(instruction.Right);
         var destinations = new ValueOperand[count];
         for (int index = 0; index < count; index++)
