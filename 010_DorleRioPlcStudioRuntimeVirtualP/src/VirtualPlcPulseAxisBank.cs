@@ -313,7 +313,8 @@ internal sealed class VirtualPlcPulseAxisBank
     }
 
     /// <summary>
-    /// Accepts only HomeFast or HomeHigh jobs; a job started as Home is rejected here.
+    /// Accepts only HomeFast or HomeHigh jobs; HomeFast is the same mode as Home, so ZRN's job
+    /// completes here.
     /// </summary>
     public bool CompleteHomeInstruction(int axis, int ownerKey)
     {
