@@ -110,12 +110,13 @@ public sealed class VirtualPlcEthernetChannelManager(VirtualPlcEngine engine) : 
         server.Log += message => Log?.Invoke($"[{channel.Name}] {message}");
         try
         {
-            server.StartAsync(BindAddress(channel.Number), port, unitId).GetAwaiter().GetResult();
+            IPAddress bindAddress = BindAddress(channel.Number);
+            server.StartAsync(bindAddress, port, unitId).GetAwaiter().GetResult();
             _bindings[channel.Number] = new Binding(
                 channel.Number, channel.Name, channel.Mode, "Modbus TCP 从站", port, unitId,
                 server, () => server.IsRunning, () => server.ConnectedClients,
                 () => server.RxFrames, () => server.TxFrames, () => server.ErrorFrames,
-                () => $"{BindAddress(channel.Number)}:{port}");
+                () => $"{bindAddress}:{port}");
             Log?.Invoke($"{channel.Name} 已按 {VirtualPlcConstants.FormatD(channel.ModeRegister)}={channel.ModeValue} 启动 Modbus TCP 从站，端口 {port}，站号 {unitId}");
         }
         catch (Exception exception)
@@ -191,12 +192,13 @@ public sealed class VirtualPlcEthernetChannelManager(VirtualPlcEngine engine) : 
         server.Log += message => Log?.Invoke($"[{channel.Name}] {message}");
         try
         {
-            server.StartAsync(BindAddress(channel.Number), port).GetAwaiter().GetResult();
+            IPAddress bindAddress = BindAddress(channel.Number);
+            server.StartAsync(bindAddress, port).GetAwaiter().GetResult();
             _bindings[channel.Number] = new Binding(
                 channel.Number, channel.Name, channel.Mode, "上位机协议（CMP）", port, 0,
                 server, () => server.IsRunning, () => server.ConnectedClients,
                 () => server.RxFrames, () => server.TxFrames, () => server.ErrorFrames,
-                () => $"{BindAddress(channel.Number)}:{port}");
+                () => $"{bindAddress}:{port}");
             Log?.Invoke($"{channel.Name} 已按 {VirtualPlcConstants.FormatD(channel.ModeRegister)}={channel.ModeValue} 启动上位机协议（CMP）：{BindAddress(channel.Number)}:{port}");
         }
         catch (Exception exception)
@@ -223,12 +225,13 @@ public sealed class VirtualPlcEthernetChannelManager(VirtualPlcEngine engine) : 
         server.Log += message => Log?.Invoke($"[{channel.Name}] {message}");
         try
         {
-            server.StartAsync(BindAddress(channel.Number), port).GetAwaiter().GetResult();
+            IPAddress bindAddress = BindAddress(channel.Number);
+            server.StartAsync(bindAddress, port).GetAwaiter().GetResult();
             _bindings[channel.Number] = new Binding(
                 channel.Number, channel.Name, channel.Mode, "编程口", port, 0,
                 server, () => server.IsRunning, () => server.ConnectedClients,
                 () => server.RxFrames, () => server.TxFrames, () => server.ErrorFrames,
-                () => $"{BindAddress(channel.Number)}:{port}");
+                () => $"{bindAddress}:{port}");
             // A ModeRegister of 0 or less means the port is not register-driven, so the log says
             // fixed configuration instead of naming a register.
             string configuration = channel.ModeRegister > 0
