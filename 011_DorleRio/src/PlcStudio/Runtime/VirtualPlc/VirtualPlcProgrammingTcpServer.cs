@@ -211,6 +211,8 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
                     if (ReferenceEquals(_engine.DownloadOwner, this))
                     {
                         _engine.AbortProgramDownload();
+                        _downloadUnlocked = false;
+                        _programDirty = false;
                     }
                 }
                 Log?.Invoke("编程口客户端断开");
