@@ -121,11 +121,15 @@ public sealed class LadderCsvTests
         [
             new() { Name = "RUN", DataType = "BOOL" },
             new() { Name = "MaxSpeed", Class = "VAR_GLOBAL_CONSTANT", DataType = "INT", Constant = "100", Comment = "上限\t\"值\"" },
+            new() { Name = "Lamp", DataType = "BOOL", Device = "D10.3" },
+            new() { Name = "Horn", DataType = "BOOL", Device = "D10.4" },
         ];
 
         var resolution = LabelResolver.Resolve([program], new ProjectSymbolsData { Labels = labels });
         Assert.Equal("M3840", resolution.Programs[program.DocumentId]["RUN"]);
         Assert.Equal("M3840", resolution.Labels[0].AllocatedDevice);
+        // Two BOOL labels on different bits of one word do not overlap.
+        Assert.Equal("D10.4", resolution.Labels[3].AllocatedDevice);
 
         var read = LabelCsv.Read(LabelCsv.Write(labels, null, "全局标签"), null);
         Assert.Equal(labels.Select(label => (label.Name, label.Class, label.DataType, label.Constant, label.Comment)),

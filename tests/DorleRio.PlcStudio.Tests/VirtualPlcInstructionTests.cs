@@ -46,6 +46,9 @@ public class VirtualPlcInstructionTests
         "MCR N0", "LD M8002", "SET S20", "STL S20", "LD M8000", "MOV K6 D6", "OUT S21", "STL S21", "LD M8000", "MOV K7 D7",
         "STL S22", "LD M8000", "MOV K9 D9", "RET", "LD M8000", "MOV K8 D8", "FEND", "P1", "LD M8000", "MOV K3 D2", "SRET", "END" },
         new[] { "D0=0", "D1=2", "D2=3", "D3=3", "D4=4", "M100=1", "D5=0", "M101=0", "D6=6", "S20=0", "S21=1", "D7=7", "D9=0", "D8=8" })]
+    [InlineData("text and annunciator", new[] {
+        "LD M8000", "MOV H1234 D0", "ASCI D0 D10 K4", "OUT M8049", "END" },
+        new[] { "D10=H3231", "D11=H3433", "M8048=0" })]
     public void EachFamilyRunsItsOwnSemantics(string family, string[] program, string[] expectations)
     {
         using var engine = Load(program);

@@ -67,7 +67,7 @@ public class VirtualPlcRuntimeTests
     [Fact]
     public void SetResetAndCounter()
     {
-        using var engine = Load("LD X0", "SET M0", "LD X1", "RST M0", "LD X2", "OUT C0 K3", "LD C0", "OUT Y0", "LD X3", "RST C0", "END");
+        using var engine = Load("LD X0", "SET M0", "LD X1", "RST M0", "LD X2", "OUT C0 K3", "LD C0", "OUT Y0", "LD X3", "RST C0", "LD X2", "OUT C200 K9", "END");
         void Scan(int input, bool on) { engine.Memory.SetInput(input, on); engine.ScanOnce(); }
 
         Scan(0, true);
@@ -85,6 +85,8 @@ public class VirtualPlcRuntimeTests
         }
         Assert.Equal((ushort)3, engine.Memory.GetCounter(0));
         Assert.True(engine.Memory.GetOutput(0));
+        // Modbus serves C200's low word at 41992, right after C199.
+        Assert.True(engine.Memory.TryReadModbusWord(41992, out var c200) && c200 == 3);
         Scan(3, true);
         Assert.Equal(((ushort)0, false), (engine.Memory.GetCounter(0), engine.Memory.GetCounterContact(0)));
     }
