@@ -3,18 +3,18 @@ using System.Collections.ObjectModel;
 namespace DorleRio.PlcStudio.Ladder;
 
 /// <summary>
-/// 对 P4B 基础网格执行一次确定性的布尔梯形图扫描。
+/// 对基础网格执行一次确定性的布尔梯形图扫描。
 /// </summary>
 public static class LadderBooleanScan
 {
     /// <summary>
     /// 执行一次扫描，并返回包括保持属性在内的输出后软元件。
     /// </summary>
-    /// <param name="program">待执行的 P4B 网格。</param>
+    /// <param name="program">待执行的网格。</param>
     /// <param name="before">扫描前的软元件，键使用现有软元件地址编码。</param>
     /// <returns>扫描后的软元件字典。</returns>
     /// <exception cref="InvalidOperationException">存在阻止执行的校验错误。</exception>
-    /// <exception cref="NotSupportedException">不属于本次验收范围的梯形图指令。</exception>
+    /// <exception cref="NotSupportedException">布尔扫描不支持的梯形图指令。</exception>
     public static IReadOnlyDictionary<string, bool> Execute(LadderGridProgram program, IReadOnlyDictionary<string, bool> before)
     {
         ArgumentNullException.ThrowIfNull(before);
