@@ -827,7 +827,7 @@ public sealed class LadderGridEditorSession
         // Column count must be 2 to 128, there must be at least one row, and every row needs
         // exactly ColumnCount cells whose Column equals their index.
         if (candidate.ColumnCount < 2
-            || candidate.ColumnCount > 128
+            || candidate.ColumnCount > LadderGridProgram.MaximumColumnCount
             || candidate.Rows.Count == 0
             || candidate.Rows.Any(row => row.Cells.Count != candidate.ColumnCount || row.Cells.Where((cell, column) => cell.Column != column).Any()))
         {
@@ -999,7 +999,7 @@ public sealed class LadderGridEditorSession
         // The minimum of 3 is stricter than ValidateShape's minimum of 2. It keeps at least one
         // input column next to an output column.
         ArgumentOutOfRangeException.ThrowIfLessThan(count, 3);
-        ArgumentOutOfRangeException.ThrowIfGreaterThan(count, 128);
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(count, LadderGridProgram.MaximumColumnCount);
         if (count == program.ColumnCount)
         {
             return;

@@ -8,7 +8,7 @@ public static class LadderGridValidator
         var diagnostics=new List<LadderGridDiagnostic>();
         // Shape checks come first and return early, because every later step indexes Cells by
         // column and assumes each row is exactly ColumnCount wide.
-        if(program.ColumnCount<2||program.ColumnCount>128||program.Rows.Count==0||program.Rows.Any(row=>row.Cells.Count!=program.ColumnCount||row.Cells.Where((cell,c)=>cell.Column!=c).Any()))
+        if(program.ColumnCount<2||program.ColumnCount>LadderGridProgram.MaximumColumnCount||program.Rows.Count==0||program.Rows.Any(row=>row.Cells.Count!=program.ColumnCount||row.Cells.Where((cell,c)=>cell.Column!=c).Any()))
         { diagnostics.Add(new("LG2000",LadderDiagnosticSeverity.Error,"网格列数或单元格坐标无效。",Guid.Empty)); return diagnostics; }
         // Row IDs and element IDs share one set, so an element that reuses a row's ID is also
         // reported as a duplicate.
