@@ -11,7 +11,7 @@ public static partial class LadderCsvImporter
     /// </summary>
     public static LadderCsvImportResult ImportText(
         string text,
-        int columns = 12,
+        int columns = LadderGridProgram.DefaultColumnCount,
         bool continueOnError = false,
         bool autoExpand = false,
         IProgress<LadderImportProgress>? progress = null,

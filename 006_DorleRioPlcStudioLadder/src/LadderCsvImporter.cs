@@ -20,7 +20,7 @@ public static partial class LadderCsvImporter
     /// </summary>
     public static LadderCsvImportResult Import(
         byte[] bytes,
-        int columns = 12,
+        int columns = LadderGridProgram.DefaultColumnCount,
         bool continueOnError = false,
         bool autoExpand = false,
         IProgress<LadderImportProgress>? progress = null,
