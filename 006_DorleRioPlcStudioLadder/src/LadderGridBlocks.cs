@@ -43,10 +43,10 @@ public static class LadderGridBlocks
             // step of the first cell holding an element; rows with none of these get no entry.
             var step = row.PointerLabels.Count > 0
                 ? (int?)row.PointerLabels[0].SourceStep
-                : (int?)row.SourceStep
+                : row.SourceStep
                     ?? row.Cells
                         .Where (cell => cell.Element is not null)
-                        .Select (cell => (int?)cell.Element!.SourceStep)
+                        .Select (cell => cell.Element!.SourceStep)
                         .FirstOrDefault ();
             if (step is not null)
             {
