@@ -76,7 +76,7 @@ public static class LadderGridValidator
         var networkInputs=topology.Reach(topology.Sources,null,false,cancellationToken);
         // This walk runs backward from every output, so it marks which nodes can still reach a
         // terminal element.
-        var toOutputs=topology.Reach(topology.Outputs.Select(output=>output.Item1),null,true,cancellationToken);
+        var toOutputs=topology.Reach(topology.Outputs.Select(output=>output.Node),null,true,cancellationToken);
         for(var r=0;r<program.Rows.Count;r++) { cancellationToken.ThrowIfCancellationRequested(); var row=program.Rows[r];
             foreach(var cell in row.Cells)
             { var element=cell.Element; if(element is null||element.Kind is LadderElementKind.End or LadderElementKind.NoOperation) continue;
