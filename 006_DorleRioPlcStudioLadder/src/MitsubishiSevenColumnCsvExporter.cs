@@ -502,8 +502,8 @@ public static class MitsubishiSevenColumnCsvExporter
         // The formatter may append " ; comment" to the instruction. CSV export
         // keeps only the instruction fields and puts the element's own Comment
         // in the CSV's dedicated comment column.
-        var mnemonic = LadderMnemonicFormatter.Format(element); var comment = mnemonic.IndexOf(" ; ", StringComparison.Ordinal) is var index and >= 0 ? mnemonic[..index] : mnemonic;
-        var tokens = comment.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var formatted = LadderMnemonicFormatter.Format(element); var instruction = formatted.IndexOf(" ; ", StringComparison.Ordinal) is var index and >= 0 ? formatted[..index] : formatted;
+        var tokens = instruction.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         Add(target, statement, tokens[0], Array.AsReadOnly(tokens.Skip(1).ToArray()), element.Comment, element.SourceStep, element.ElementId);
     }
 
