@@ -1456,7 +1456,7 @@ public sealed class LadderGridEditorSession
             for (int sourceColumn = 0; sourceColumn < fragment.Width; sourceColumn++)
             {
                 int targetColumn = effectiveColumn + sourceColumn;
-                LadderGridCell[] sourceCells = Cells(targetRow);
+                LadderGridCell[] targetCells = Cells(targetRow);
                 // 只有片段内部的纵线会被复制;复制片段外已有的纵线必须保留,上/下边缘若不属于复制片段则不能继续延长。
                 LadderWireConnections preservedVertical = LadderWireConnections.None;
                 // The Up link on the top edge and the Down link on the bottom edge of the target
@@ -1464,19 +1464,19 @@ public sealed class LadderGridEditorSession
                 // attached.
                 if (sourceRow == 0)
                 {
-                    preservedVertical |= sourceCells[targetColumn].Connections & LadderWireConnections.Up;
+                    preservedVertical |= targetCells[targetColumn].Connections & LadderWireConnections.Up;
                 }
                 if (sourceRow == fragment.Rows.Count - 1)
                 {
-                    preservedVertical |= sourceCells[targetColumn].Connections & LadderWireConnections.Down;
+                    preservedVertical |= targetCells[targetColumn].Connections & LadderWireConnections.Down;
                 }
                 if (preservedVertical != LadderWireConnections.None)
                 {
                     pastedVerticalConnections[(targetRow, targetColumn)] = preservedVertical;
                 }
 
-                int coveredBy = sourceCells[targetColumn].CoveredByColumn ?? targetColumn;
-                if (sourceCells[coveredBy].Element is not null)
+                int coveredBy = targetCells[targetColumn].CoveredByColumn ?? targetColumn;
+                if (targetCells[coveredBy].Element is not null)
                 {
                     overwrittenElements.Add((targetRow, coveredBy));
                 }
