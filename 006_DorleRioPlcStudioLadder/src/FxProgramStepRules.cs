@@ -102,13 +102,13 @@ public static class FxProgramStepRules
         }
 
         if (normalized == "MC" && cells.Length == 2 && IsNesting(cells[0]) &&
-            TryDevice(cells[1], out DeviceOperand callDevice) &&
-            callDevice.Kind is 'M' or 'Y')
+            TryDevice(cells[1], out DeviceOperand controlDevice) &&
+            controlDevice.Kind is 'M' or 'Y')
         {
-            int? argumentLength = BasicDeviceLength(callDevice);
+            int? argumentLength = BasicDeviceLength(controlDevice);
             // MC takes at least 3 steps. A device that needs n steps of its own makes it n + 1.
             // For example, M2000 (2 steps) still yields 3, and M4000 (3 steps) yields 4.
-            return argumentLength is int callLength ? Math.Max(3, callLength + 1) : null;
+            return argumentLength is int controlLength ? Math.Max(3, controlLength + 1) : null;
         }
 
         if (normalized == "OUT" && cells.Length == 2 &&
