@@ -119,7 +119,7 @@ public static partial class LadderCsvImporter
 
     /// <summary>A pointer label is a P followed only by digits.</summary>
     private static bool IsPointerLabel(string text)
-        => text.Length > 1 && text[0] == 'P' && text[1..].ToString().All(char.IsAsciiDigit);
+        => text.Length > 1 && text[0] == 'P' && text[1..].All(char.IsAsciiDigit);
 
     private static void AttachPointerLabels(List<LadderGridRow> grid, List<LadderPointerLabel> labels)
     {
