@@ -26,7 +26,7 @@ public static partial class LadderOperand
         if (v[2] == 'Y' && v.AsSpan(3).ContainsAnyExceptInRange('0', '7')) return false;
         try { NormalizeDeviceAddress(v[2..]); return true; } catch (FormatException) { return false; }
     }
-    public static bool IsMasterControlNumber(string value) => value.Length >= 2 && char.ToUpperInvariant(value[0]) == 'N' && value.AsSpan(1).ToString().All(char.IsAsciiDigit);
+    public static bool IsMasterControlNumber(string value) => value.Length >= 2 && char.ToUpperInvariant(value[0]) == 'N' && value[1..].All(char.IsAsciiDigit);
     public static bool IsBitDevice(string value)
     {
         var v = value.Trim().ToUpperInvariant();
