@@ -33,7 +33,7 @@ public sealed partial class MainWindowViewModel
         ProjectSnapshot project = new()
         {
             Name = name.Trim(),
-            Program = LadderProjectMapping.Capture(LadderGridProgram.CreateEmpty(32), (GridProgramData?)null),
+            Program = LadderProjectMapping.Capture(LadderGridProgram.CreateEmpty(32), null),
         };
         // The path and fingerprint are cleared after applying, so nothing ties the blank program
         // to the previously open file.
@@ -61,7 +61,7 @@ public sealed partial class MainWindowViewModel
         await DisconnectForProjectAsync(token).ConfigureAwait(true);
         ProjectSnapshot project = new()
         {
-            Program = LadderProjectMapping.Capture(LadderGridProgram.CreateEmpty(32), (GridProgramData?)null),
+            Program = LadderProjectMapping.Capture(LadderGridProgram.CreateEmpty(32), null),
         };
         ApplyProject(project, PrepareProject(project));
         projectPath = null;
@@ -157,7 +157,7 @@ public sealed partial class MainWindowViewModel
     {
         ProjectSnapshot project = new()
         {
-            Program = LadderProjectMapping.Capture(LadderGridProgram.CreateEmpty(32), (GridProgramData?)null),
+            Program = LadderProjectMapping.Capture(LadderGridProgram.CreateEmpty(32), null),
         };
         ApplyProject(project, PrepareProject(project));
         projectPath = null;

@@ -506,7 +506,7 @@ public sealed partial class DockWorkspaceView : UserControl, IDisposable
 		using var writer = new StringWriter(CultureInfo.InvariantCulture);
 		new XmlLayoutSerializer(Manager).Serialize(writer);
 		var xml = System.Xml.Linq.XElement.Parse(writer.ToString());
-		var ladderView = ((LayoutContent?)mainDocument)?.Content as LadderEditorView
+		var ladderView = mainDocument?.Content as LadderEditorView
 			?? views.Values.OfType<LadderEditorView>().FirstOrDefault(v => v.DataContext == workspace);
 		// The reading position of the ladder editor is stored with the dock layout. A primary
 		// program is recorded only when "main" maps to a non-empty id.

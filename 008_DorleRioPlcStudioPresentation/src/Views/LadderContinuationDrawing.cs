@@ -24,10 +24,10 @@ public sealed class LadderContinuationDrawing : FrameworkElement
     {
         var target = (LadderContinuationDrawing)sender;
         if (args.OldValue is LadderDisplayRowViewModel oldRow)
-            System.ComponentModel.PropertyChangedEventManager.RemoveHandler((System.ComponentModel.INotifyPropertyChanged)oldRow,
+            System.ComponentModel.PropertyChangedEventManager.RemoveHandler(oldRow,
                 target.RowPropertyChanged, string.Empty);
         if (args.NewValue is LadderDisplayRowViewModel newRow)
-            System.ComponentModel.PropertyChangedEventManager.AddHandler((System.ComponentModel.INotifyPropertyChanged)newRow,
+            System.ComponentModel.PropertyChangedEventManager.AddHandler(newRow,
                 target.RowPropertyChanged, string.Empty);
     }
 

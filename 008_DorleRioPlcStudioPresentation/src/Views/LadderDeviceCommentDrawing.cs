@@ -30,10 +30,10 @@ public sealed class LadderDeviceCommentDrawing : FrameworkElement
         var target = (LadderDeviceCommentDrawing)sender;
         if (e.OldValue is LadderGridCellViewModel old)
             System.ComponentModel.PropertyChangedEventManager.RemoveHandler(
-                (System.ComponentModel.INotifyPropertyChanged)old, target.Refresh, string.Empty);
+                old, target.Refresh, string.Empty);
         if (e.NewValue is LadderGridCellViewModel cell)
             System.ComponentModel.PropertyChangedEventManager.AddHandler(
-                (System.ComponentModel.INotifyPropertyChanged)cell, target.Refresh, string.Empty);
+                cell, target.Refresh, string.Empty);
     }
 
     private void Refresh(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => InvalidateVisual();
