@@ -36,15 +36,15 @@ public sealed class LadderGridCellViewModel : ObservableObject
     /// </summary>
     public IReadOnlyDictionary<string, string> DeviceCommentValues { get => deviceCommentValues; internal set { deviceCommentValues = value; OnPropertyChanged(nameof(DeviceCommentValues)); } }
     private IReadOnlyDictionary<string, string> deviceCommentValues = new Dictionary<string, string>();
-    public double WireOffset { get; internal set; } = 32d;
-    public double Height { get; internal set; } = 80d;
+    public double WireOffset { get; internal set; } = LadderInstructionLayout.WireY;
+    public double Height { get; internal set; } = LadderInstructionLayout.RowHeight;
     public double TextScale { get; private set; } = 1;
     public LadderGridCellViewModel(Guid rowId, int rowIndex, LadderGridCell cell, int columns = 12, IReadOnlyList<double>? columnWidths = null)
     {
         Span = cell.Element?.ColumnSpan ?? 1;
         // With no column widths each column counts as 76; otherwise the widths of the spanned
         // columns are summed, e.g. column 2 with span 3 sums widths 2, 3 and 4.
-        Width = columnWidths is null ? 76d * Span : columnWidths.Skip(cell.Column).Take(Span).Sum();
+        Width = columnWidths is null ? LadderInstructionLayout.CellWidth * Span : columnWidths.Skip(cell.Column).Take(Span).Sum();
         BitWidth = cell.Element?.BitWidth ?? 16;
         ComparisonOperator = cell.Element?.ComparisonOperator ?? "=";
         RowId = rowId;
@@ -102,7 +102,7 @@ public sealed class LadderGridCellViewModel : ObservableObject
     {
         // Same 4 and 2 spacing rules applied to NoteMargin in the row constructor, recomputed here
         // for a new statement height.
-        var margin = new Thickness(4d, statementHeight + 2d, 4d, 0);
+        var margin = new Thickness(LadderVisualMetrics.AnnotationGap, statementHeight + LadderVisualMetrics.TextMargin, LadderVisualMetrics.AnnotationGap, 0);
         if (Height == height && AnnotationOffset == annotation && NoteMargin == margin) return;
         Height = height;
         AnnotationOffset = annotation;

@@ -205,7 +205,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         var blockSteps = await Task.Run(() => GetDisplayBlockSteps(program), cancellationToken).ConfigureAwait(true);
         // Every column gets the same starting width of 76.
-        var widths = Enumerable.Repeat(76d, program.ColumnCount).ToArray();
+        var widths = Enumerable.Repeat(LadderVisualMetrics.CellWidth, program.ColumnCount).ToArray();
         var gutter = 40d;
         for (var index = 0; index < program.Rows.Count; index++)
         {

@@ -488,7 +488,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 ComparisonOperator = parsed.ComparisonOperator,
                 Mnemonic = parsed.Mnemonic,
                 AdditionalOperands = parsed.AdditionalOperands
-            }, LadderTextScale) / 76d))
+            }, LadderTextScale) / LadderVisualMetrics.CellWidth))
             : null;
         var (newRowId, cell) = session.CommitMnemonic(
             selectedRowId, selectedColumn, parsed, mnemonicEditingElementId, newCellSpan);

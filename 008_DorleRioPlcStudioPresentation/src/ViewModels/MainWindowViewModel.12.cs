@@ -27,7 +27,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         ClearRegionSelection();
         CancelCellEditor();
         // Every column gets the same width of 76.
-        var widths = Enumerable.Repeat(76d, editor.Program.ColumnCount).ToArray();
+        var widths = Enumerable.Repeat(LadderVisualMetrics.CellWidth, editor.Program.ColumnCount).ToArray();
         // The gutter is 40 when there are no pointer labels. Otherwise it fits the widest label,
         // and each label takes at least 80. A label measuring 90 at size 14 needs 102.
         var gutter = Math.Max(40d, editor.Program.Rows.SelectMany(row => row.PointerLabels)

@@ -424,7 +424,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         selectedElementKind = last.Kind;
         RegisterModify.ShowSelection(last);
         // Columns are counted at 76 units per cell, e.g. a width of 228 reads as 3 cells.
-        SelectionSummary = $"已选 {rows.Length} 显示行 × {(right - left) / 76:0} 格";
+        SelectionSummary = $"已选 {rows.Length} 显示行 × {(right - left) / LadderVisualMetrics.CellWidth:0} 格";
         StatusMessage = "复制、剪切和删除作用于高亮范围内的完整元件与连线。";
     }
 
@@ -488,8 +488,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             cell.RowIndex,
             cell.Column,
             rowIds[cell.RowIndex],
-            (int)Math.Round((cell.DisplayX - left) / 76),
-            (int)Math.Round(cell.Width / 76))).ToArray();
+            (int)Math.Round((cell.DisplayX - left) / LadderVisualMetrics.CellWidth),
+            (int)Math.Round(cell.Width / LadderVisualMetrics.CellWidth))).ToArray();
     }
     private void CopySelectedRegion()
     {

@@ -233,7 +233,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     public int LadderFontPercent => ladderFontPercent;
     public double LadderTextScale => LadderFontPercent / 100d;
-    public double LadderAnnotationFontSize => 14 * LadderTextScale;
+    public double LadderAnnotationFontSize => LadderInstructionLayout.CommentFontSize * LadderTextScale;
     public double LadderStepFontSize => 11 * LadderTextScale;
     public void SetLadderFontPercent(int percent)
     {

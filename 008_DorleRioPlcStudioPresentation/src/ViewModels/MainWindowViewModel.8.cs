@@ -64,7 +64,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // example, a layout width of 190 gives Round(2.5), which is 2 under .NET's default
             // banker's rounding.
             var replacementWidth = LadderInstructionSemantics.IsTerminal(parsed.Kind.Value) ? 1 :
-                Math.Max(replacementElement.ColumnSpan, (int)Math.Round(LadderInstructionLayout.ElementWidth(replacementElement, 1) / 76));
+                Math.Max(replacementElement.ColumnSpan, (int)Math.Round(LadderInstructionLayout.ElementWidth(replacementElement, 1) / LadderVisualMetrics.CellWidth));
             var originalWidth = element.ColumnSpan;
             // Only growth is checked; a narrower replacement just releases columns. Each newly
             // spanned cell must be empty and uncovered, and the last cell of the row is never

@@ -46,7 +46,7 @@ public sealed class LadderDeviceCommentDrawing : FrameworkElement
         {
             if (slot.Text.Length == 0) continue;
             var text = new FormattedText(slot.Text, System.Globalization.CultureInfo.CurrentCulture,
-                FlowDirection.LeftToRight, LadderInstructionLayout.Typeface, 14 * cell.TextScale,
+                FlowDirection.LeftToRight, LadderInstructionLayout.Typeface, LadderInstructionLayout.CommentFontSize * cell.TextScale,
                 cell.IsSelected ? Brushes.White : Brushes.DarkGreen,
                 VisualTreeHelper.GetDpi(this).PixelsPerDip)
             { MaxTextWidth = Math.Max(4, slot.Width - 8), TextAlignment = TextAlignment.Center };
