@@ -72,7 +72,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // await sets bound properties and ObservableCollections directly.
             var imported = await csvImport.ImportConfirmedAsync(
                 ColumnCount,
-                () => AskWrapMainContactsAsync(ColumnCount),
+                () => ConfirmImportReplacementAsync(ColumnCount),
                 progress,
                 cancellationToken).ConfigureAwait(true);
             // A null result means nothing was imported. Returning here still runs the finally
@@ -292,7 +292,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// Confirms that an import may replace the current program; unsaved edits are never dropped
     /// without the user's consent (no dialog service means no).
     /// </summary>
-    private Task<bool> AskWrapMainContactsAsync(int columns)
+    private Task<bool> ConfirmImportReplacementAsync(int columns)
         => Task.FromResult(!IsDirty || engineeringDialogs?.Confirm("导入 CSV", $"导入将按 {columns} 列替换当前程序，未保存的修改会丢失。是否继续？") == true);
 
     public void EditSelectedCell() => OpenCellEditor(FindSelectedCellViewModel());

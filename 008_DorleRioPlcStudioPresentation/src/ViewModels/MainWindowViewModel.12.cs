@@ -235,10 +235,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Only rows holding at least one element are counted here. The other two totals count
         // element cells and cells with a vertical wire.
         int rungCount = editor.Program.Rows.Count(row => row.Cells.Any(cell => cell.Element is not null));
-        int branchCount = editor.Program.Rows.Sum(row => row.Cells.Count(cell => cell.Element is not null));
+        int elementCount = editor.Program.Rows.Sum(row => row.Cells.Count(cell => cell.Element is not null));
         int wireCount = editor.Program.Rows.Sum(row => row.Cells.Count(static cell =>
             (cell.Connections & LadderWireConnections.Vertical) != LadderWireConnections.None));
-        NetworkSummary = $"{rungCount} 个梯级 · {wireCount} 个分支 · {branchCount} 个元件";
+        NetworkSummary = $"{rungCount} 个梯级 · {wireCount} 个分支 · {elementCount} 个元件";
         UpdateSelectionProperties();
         CommandManager.InvalidateRequerySuggested();
     }

@@ -31,19 +31,19 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // instead.
             var parts = (LadderMnemonicFormatter.Format(element).Split(';')[0].Trim()).Split(' ', StringSplitOptions.RemoveEmptyEntries);
             var mnemonic = parts[0];
-            var rowStatement = element.AllOperands.ToList();
+            var operands = element.AllOperands.ToList();
             var comment = element.Comment;
             foreach (var target in group)
             {
                 var replacement = target.ReplacementPreview;
                 if (target.Field == LadderSearchField.Mnemonic) mnemonic = replacement;
-                else if (target.Field == LadderSearchField.Operand) rowStatement[target.DetailIndex] = replacement;
+                else if (target.Field == LadderSearchField.Operand) operands[target.DetailIndex] = replacement;
                 else if (target.Field == LadderSearchField.InstructionNote) comment = replacement;
             }
             // The edited instruction is turned back into mnemonic text and reparsed. A replacement
             // that yields invalid syntax therefore throws here, before anything reaches the
             // editor.
-            var text = string.Join(' ', new[] { mnemonic }.Concat(rowStatement)) + (comment.Length == 0 ? "" : " ; " + comment);
+            var text = string.Join(' ', new[] { mnemonic }.Concat(operands)) + (comment.Length == 0 ? "" : " ; " + comment);
             var parsed = source.LabelBindings is { Count: > 0 } labels
                 ? LadderMnemonicParser.ParseWithLabels(text, labels)
                 : LadderMnemonicParser.Parse(text);

@@ -326,10 +326,10 @@ public sealed partial class MainWindowViewModel
         ProgramProcessing = true;
         ProjectLoadResult loaded = await projectRepository.LoadAsync(path, token);
         LadderGridEditorSession prepared = PrepareProject(loaded.Snapshot);
-        (double[] widths, double rowHeight, List<LadderGridRowViewModel> rows) = await PrepareImportViewAsync(prepared.Program, token);
+        (double[] widths, double gutter, List<LadderGridRowViewModel> rows) = await PrepareImportViewAsync(prepared.Program, token);
         Dictionary<string, string> comments = loaded.Snapshot.Symbols.DeviceComments.ToDictionary(c => c.Address, c => c.Text, StringComparer.Ordinal);
         foreach (LadderGridRowViewModel row in rows) foreach (LadderGridCellViewModel cell in row.Cells) cell.DeviceCommentValues = comments;
-        LadderWrappedLayout.Create(prepared.Program, rows, loaded.Snapshot.Workspace.WrapColumns, rowHeight, loaded.Snapshot.Workspace.FontPercent / 100d);
+        LadderWrappedLayout.Create(prepared.Program, rows, loaded.Snapshot.Workspace.WrapColumns, gutter, loaded.Snapshot.Workspace.FontPercent / 100d);
         // This is the last cancellation point. Disconnecting and applying follow and are not
         // rolled back.
         token.ThrowIfCancellationRequested();
