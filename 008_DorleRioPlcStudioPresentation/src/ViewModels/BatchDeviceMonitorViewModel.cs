@@ -197,7 +197,7 @@ public sealed class BatchDeviceMonitorViewModel : ObservableObject, IDisposable
             PlcValueFormat format = longCounter ? SelectedDataType == PlcValueFormat.UnsignedWord ? PlcValueFormat.UnsignedDoubleWord : PlcValueFormat.SignedDoubleWord : SelectedDataType;
             PlcReadResult result = await connection.ReadAsync(new PlcRegisterRequest(rows[offset].Address, count, format), token).ConfigureAwait(true);
             if (requestedRevision != revision) return;
-            if (!result.Result.IsSuccess || result.Values.Count != count) { foreach (BatchDeviceMonitorRowViewModel late in rows.Skip(offset).Take(count)) late.ApplyError(result.Result.Message); return; }
+            if (!result.Result.IsSuccess || result.Values.Count != count) { foreach (BatchDeviceMonitorRowViewModel row in rows.Skip(offset).Take(count)) row.ApplyError(result.Result.Message); return; }
             for (int i = 0; i < count; i++) rows[offset + i].ApplyWord(result.Values[i], format, SelectedRadix);
             offset += count;
         }
@@ -216,7 +216,7 @@ public sealed class BatchDeviceMonitorViewModel : ObservableObject, IDisposable
             if (requestedRevision != revision) return;
             // A failed or short chunk marks every row as errored, including rows already filled by
             // earlier chunks in this pass.
-            if (!result.Result.IsSuccess || result.Values.Count != count) { foreach (BatchDeviceMonitorRowViewModel late in rows) late.ApplyError(result.Result.Message); return; }
+            if (!result.Result.IsSuccess || result.Values.Count != count) { foreach (BatchDeviceMonitorRowViewModel row in rows) row.ApplyError(result.Result.Message); return; }
             for (int i = 0; i < count; i += 16) rows[(offset + i) / 16].ApplyBits(result.Values.Skip(i).Take(Math.Min(16, count - i)).ToArray(), SelectedRadix);
             offset += count;
         }

@@ -161,15 +161,15 @@ public static class LadderInstructionLayout
                 continue;
             }
             // Clamped so an element spanning past the grid edge measures only the columns that
-            // exist; span - 1 then indexes the last real column.
-            var span = Math.Min(widths.Length, cell.Column + element.ColumnSpan);
-            var available = widths.Skip(cell.Column).Take(span - cell.Column).Sum();
+            // exist; end - 1 then indexes the last real column.
+            var end = Math.Min(widths.Length, cell.Column + element.ColumnSpan);
+            var available = widths.Skip(cell.Column).Take(end - cell.Column).Sum();
             var required = ElementWidth(element, textScale);
             if (required > available)
             {
                 // Any shortfall goes entirely to the last spanned column, so earlier columns keep
                 // their size and later rows can only widen a column, never shrink it.
-                widths[span - 1] += required - available;
+                widths[end - 1] += required - available;
             }
         }
     }

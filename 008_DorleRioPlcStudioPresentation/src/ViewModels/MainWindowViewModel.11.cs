@@ -142,9 +142,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
         // The delegate hands the same already-finished compilation to every request, checking only
         // for cancellation.
-        using var viewModel = new ProgramDownloadViewModel(plcConnection, programTransfer, _ =>
+        using var viewModel = new ProgramDownloadViewModel(plcConnection, programTransfer, token =>
         {
-            _.ThrowIfCancellationRequested();
+            token.ThrowIfCancellationRequested();
             return Task.FromResult(compilation);
         })
         {

@@ -477,7 +477,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
 
         double left = cells.Min(cell => cell.DisplayX);
-        var rowIds = cells
+        var rowOrder = cells
             .Select(cell => cell.RowIndex)
             .Distinct()
             .Select((row, index) => (row, index))
@@ -487,7 +487,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         return cells.Select(cell => new LadderGridPlacement(
             cell.RowIndex,
             cell.Column,
-            rowIds[cell.RowIndex],
+            rowOrder[cell.RowIndex],
             (int)Math.Round((cell.DisplayX - left) / LadderVisualMetrics.CellWidth),
             (int)Math.Round(cell.Width / LadderVisualMetrics.CellWidth))).ToArray();
     }

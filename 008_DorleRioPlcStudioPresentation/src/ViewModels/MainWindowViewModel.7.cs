@@ -31,8 +31,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             normalizedQuery = normalizedQuery, matchCase = matchCase, whole = whole, sequence = 1 };
         bool AddResult(
             LadderSearchField field,
-            string container,
-            string context,
+            string kind,
+            string location,
             string content,
             Guid? rowId,
             int rowIndex,
@@ -43,7 +43,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             bool canReplace = true)
         {
             int count = scan.result.Count;
-            Add(field, container, context, content, rowId, rowIndex, column, elementId, operandIndex,
+            Add(field, kind, location, content, rowId, rowIndex, column, elementId, operandIndex,
                 comparisonValue ?? query, canReplace, ref scan);
             return scan.result.Count > count;
         }
@@ -178,8 +178,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // when it parses. If it does not parse, it is left as it stands instead of having zeros
         // stripped.
         if (normalized.Contains('.', StringComparison.Ordinal))
-            return DRegisterBitAddress.TryParse(normalized, out int dSequence, out int dBit)
-                ? DRegisterBitAddress.Format(dSequence, dBit)
+            return DRegisterBitAddress.TryParse(normalized, out int register, out int bit)
+                ? DRegisterBitAddress.Format(register, bit)
                 : normalized;
         ReadOnlySpan<char> suffix = normalized.AsSpan(1);
         // X and Y numbers are octal here, so a digit 8 or 9 leaves the name unnormalised. Any

@@ -346,10 +346,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (!stop.IsSuccess) throw new InvalidOperationException(stop.Message);
             // Download progress maps into the 25–95% band. The clamp keeps the value inside it,
             // and a zero total leaves the percentage unchanged.
-            var progress = new DispatcherProgress<PlcProgramTransferProgress>(progress =>
+            var progress = new DispatcherProgress<PlcProgramTransferProgress>(update =>
             {
-                ImportStage = $"模拟运行 · {progress.Message}";
-                if (progress.TotalBytes > 0) ImportPercent = 25 + Math.Clamp(progress.CompletedBytes * 70 / progress.TotalBytes, 0, 70);
+                ImportStage = $"模拟运行 · {update.Message}";
+                if (update.TotalBytes > 0) ImportPercent = 25 + Math.Clamp(update.CompletedBytes * 70 / update.TotalBytes, 0, 70);
             });
             var download = await programTransfer.DownloadProgramAsync(new PlcProgramDownloadRequest(image, compilation.TargetDescriptor, compilation.InstructionSet,
                 compilation.CompilerVersion, compilation.InputHash), progress, cancellation.Token).ConfigureAwait(true);

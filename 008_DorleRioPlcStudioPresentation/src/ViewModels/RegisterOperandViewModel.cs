@@ -83,8 +83,8 @@ public sealed class RegisterOperandViewModel : ObservableObject
         long value = long.Parse(text, NumberStyles.Integer, CultureInfo.InvariantCulture);
         // 16-bit formats show four hex digits, others eight; e.g. -1 gives FFFF as Signed16 and
         // FFFFFFFF as Signed32.
-        bool temporary = type is PlcValueFormat.SignedWord or PlcValueFormat.UnsignedWord;
-        return temporary
+        bool sixteenBit = type is PlcValueFormat.SignedWord or PlcValueFormat.UnsignedWord;
+        return sixteenBit
             ? ((ushort)value).ToString("X4", CultureInfo.InvariantCulture)
             : ((uint)value).ToString("X8", CultureInfo.InvariantCulture);
     }

@@ -216,8 +216,8 @@ public sealed partial class DockWorkspaceView : UserControl, IDisposable
 		};
 		var layout = Manager.Layout;
 		// An auto-hidden tool must be toggled back before it can be moved into a pane.
-		if (content is LayoutAnchorable to && to.IsAutoHidden)
-			to.ToggleAutoHide();
+		if (content is LayoutAnchorable tool && tool.IsAutoHidden)
+			tool.ToggleAutoHide();
 		content.Parent?.RemoveChild(content);
 		// Floating document panes are skipped; if no docked one exists a new pane is added to the
 		// root.

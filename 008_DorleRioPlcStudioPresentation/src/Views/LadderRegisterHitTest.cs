@@ -24,8 +24,8 @@ public static class LadderRegisterHitTest
         var centre = Math.Max(0, width - cell.BlockWidth);
         // The band grows upward by half of the extra height that the text scale adds, matching
         // text drawn scaled about its base size.
-        bool AddressBand(string text, double id, double slotWidth, double top, double size) => !string.IsNullOrWhiteSpace(text)
-            && Contains(id, slotWidth, Math.Max(0, top - size * (cell.TextScale - 1) / 2),
+        bool AddressBand(string text, double slotLeft, double slotWidth, double top, double size) => !string.IsNullOrWhiteSpace(text)
+            && Contains(slotLeft, slotWidth, Math.Max(0, top - size * (cell.TextScale - 1) / 2),
                 Measure(text, size * cell.TextScale).Height);
         // Half-open intervals: the left and top edges hit, the right and bottom edges do not.
         bool Contains(double left, double slotWidth, double top, double height) => point.X >= left
@@ -56,25 +56,25 @@ public static class LadderRegisterHitTest
         // would hit values that are never drawn.
         var hasBlock = cell.BlockTokens.Count > 0 || cell.Kind is LadderElementKind.TimerOnDelay or LadderElementKind.CounterUp;
         if (!hasBlock) return null;
-        var left2 = centre;
+        var valueLeft = centre;
         if (cell.BlockTokens.Count > 0)
-            left2 += LadderInstructionLayout.SlotWidth(cell.BlockTokens[0], 0, cell.TextScale);
+            valueLeft += LadderInstructionLayout.SlotWidth(cell.BlockTokens[0], 0, cell.TextScale);
         foreach (var value in cell.Monitor.Values.Where(value => value.OperandIndex >= 0))
         {
             var operandIndex = value.OperandIndex + 1;
-            var width2 = cell.BlockTokens.Count > operandIndex ? LadderInstructionLayout.SlotWidth(cell.BlockTokens[operandIndex], operandIndex, cell.TextScale) : width;
+            var valueWidth = cell.BlockTokens.Count > operandIndex ? LadderInstructionLayout.SlotWidth(cell.BlockTokens[operandIndex], operandIndex, cell.TextScale) : width;
             if (value.Text.Length > 0)
             {
                 // 复制渲染层的字号收敛逻辑，确保命中区域覆盖真实显示的可视值。
                 var fontSize = Math.Max(8, Math.Min(14 * cell.TextScale,
                     (cell.Height - titleTop - 15) / 1.4));
                 var formatted = Measure(value.Text, fontSize);
-                if (formatted.Width > width2 - 8 && value.Text.StartsWith('H')) { fontSize = Math.Max(8, fontSize * Math.Max(1, width2 - 8) / formatted.Width); formatted = Measure(value.Text, fontSize); }
-                else if (formatted.Width > width2 - 8 && !value.Text.StartsWith('H') && value.Number is { } number) formatted = Measure(number.ToString("0.##E+0", CultureInfo.InvariantCulture), fontSize);
-                if (formatted.Width > width2 - 8) formatted = Measure("…", fontSize);
-                if (Contains(left2, width2, titleTop + 13, formatted.Height)) return value.OperandIndex;
+                if (formatted.Width > valueWidth - 8 && value.Text.StartsWith('H')) { fontSize = Math.Max(8, fontSize * Math.Max(1, valueWidth - 8) / formatted.Width); formatted = Measure(value.Text, fontSize); }
+                else if (formatted.Width > valueWidth - 8 && !value.Text.StartsWith('H') && value.Number is { } number) formatted = Measure(number.ToString("0.##E+0", CultureInfo.InvariantCulture), fontSize);
+                if (formatted.Width > valueWidth - 8) formatted = Measure("…", fontSize);
+                if (Contains(valueLeft, valueWidth, titleTop + 13, formatted.Height)) return value.OperandIndex;
             }
-            left2 += width2;
+            valueLeft += valueWidth;
         }
         return null;
     }

@@ -199,10 +199,10 @@ public partial class MainWindow : Window
             // In CSV view, Delete, F7, Ctrl+Y and Ctrl+Z are swallowed here.
             if (viewModel.IsCsvView)
             {
-                var blocksMachineSpecificShortcut =
+                var blocksEditShortcut =
                     e.Key is Key.Delete or Key.F7 ||
                     (Keyboard.Modifiers == ModifierKeys.Control && e.Key is (Key.Y or Key.Z));
-                if (blocksMachineSpecificShortcut)
+                if (blocksEditShortcut)
                     e.Handled = true;
             }
             return;
