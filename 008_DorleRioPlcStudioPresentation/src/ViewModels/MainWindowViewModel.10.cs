@@ -56,8 +56,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // checkpoint.
         void Checkpoint(string phase)
         {
-            var now = phaseClock.ElapsedMilliseconds;
-            AppendImportPerformanceLine($"{now} ms | {previousPhase}");
+            AppendImportPerformanceLine($"{phaseClock.ElapsedMilliseconds} ms | {previousPhase}");
             previousPhase = phase;
             phaseClock.Restart();
         }

@@ -296,18 +296,17 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
 
         // 只改助记符和操作数，沿用原元件编号。
-        var mnemonic = raw switch
+        var normalized = raw switch
         {
             "AND" or "ANI" or "LD" or "LDI" or "LDP" or "LDF" or "ANDP" or "ANDF" or "OUT" or "SET" or "RST" => raw + " " + previous.Operand,
             "MEP" or "MEF" or "INV" => raw,
             _ => ""
         };
-        var normalized = mnemonic;
         // Comparison mnemonics carry over every operand of the old element, not just the first.
         // This fallback runs only when the plain mnemonic table gave nothing and the old element
         // is a contact or coil.
         if (normalized.Length == 0 && previous.Kind is LadderElementKind.NormallyOpenContact or LadderElementKind.Coil
-            && LadderOperand.TryComparisonMnemonic(raw, out _, out _, out var comparisonOperator))
+            && LadderOperand.TryComparisonMnemonic(raw, out _, out _, out _))
         {
             normalized = raw + " " + string.Join(' ', previous.AllOperands);
         }
@@ -638,9 +637,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return;
         }
         if (parameter is DiagnosticEntryViewModel diagnosticForNavigation
-            && diagnosticForNavigation.NetworkId is { } navigationNetworkId)
+            && diagnosticForNavigation.NetworkId is { } networkId)
         {
-            var networkId = navigationNetworkId;
             // A diagnostic from another program opens that program first, and navigation stops if
             // it cannot be opened.
             if (diagnosticPrograms.TryGetValue(diagnosticForNavigation, out var programId) && programId != ActiveProgramId

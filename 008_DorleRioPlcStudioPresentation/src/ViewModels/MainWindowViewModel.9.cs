@@ -127,7 +127,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 .GroupBy(l => l.Name, StringComparer.OrdinalIgnoreCase)
                 .Select(g => g.FirstOrDefault(l => l.ProgramId == ActiveProgramId) ?? g.First())
                 .Where(l => l.Name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-                .Select(l => { var n = l.Name; return new StCompletion(n, $"{l.DataType} · {(l.ProgramId is null ? "全局" : "局部")} · {l.Comment}"); }))
+                .Select(l => new StCompletion(l.Name, $"{l.DataType} · {(l.ProgramId is null ? "全局" : "局部")} · {l.Comment}")))
             .OrderBy(c => c.Text, StringComparer.OrdinalIgnoreCase).Take(40).ToArray();
     }
 
