@@ -56,8 +56,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // checkpoint.
         void Checkpoint(string phase)
         {
-            var now = phaseClock.ElapsedMilliseconds;
-            AppendImportPerformanceLine($"{now} ms | {previousPhase}");
+            AppendImportPerformanceLine($"{phaseClock.ElapsedMilliseconds} ms | {previousPhase}");
             previousPhase = phase;
             phaseClock.Restart();
         }
@@ -72,7 +71,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // await sets bound properties and ObservableCollections directly.
             var imported = await csvImport.ImportConfirmedAsync(
                 ColumnCount,
-                () => AskWrapMainContactsAsync(ColumnCount),
+                () => ConfirmImportReplacementAsync(ColumnCount),
                 progress,
                 cancellationToken).ConfigureAwait(true);
             // A null result means nothing was imported. Returning here still runs the finally
@@ -205,7 +204,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         var blockSteps = await Task.Run(() => GetDisplayBlockSteps(program), cancellationToken).ConfigureAwait(true);
         // Every column gets the same starting width of 76.
-        var widths = Enumerable.Repeat(76d, program.ColumnCount).ToArray();
+        var widths = Enumerable.Repeat(LadderVisualMetrics.CellWidth, program.ColumnCount).ToArray();
         var gutter = 40d;
         for (var index = 0; index < program.Rows.Count; index++)
         {
@@ -292,7 +291,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// Confirms that an import may replace the current program; unsaved edits are never dropped
     /// without the user's consent (no dialog service means no).
     /// </summary>
-    private Task<bool> AskWrapMainContactsAsync(int columns)
+    private Task<bool> ConfirmImportReplacementAsync(int columns)
         => Task.FromResult(!IsDirty || engineeringDialogs?.Confirm("导入 CSV", $"导入将按 {columns} 列替换当前程序，未保存的修改会丢失。是否继续？") == true);
 
     public void EditSelectedCell() => OpenCellEditor(FindSelectedCellViewModel());

@@ -27,7 +27,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         ClearRegionSelection();
         CancelCellEditor();
         // Every column gets the same width of 76.
-        var widths = Enumerable.Repeat(76d, editor.Program.ColumnCount).ToArray();
+        var widths = Enumerable.Repeat(LadderVisualMetrics.CellWidth, editor.Program.ColumnCount).ToArray();
         // The gutter is 40 when there are no pointer labels. Otherwise it fits the widest label,
         // and each label takes at least 80. A label measuring 90 at size 14 needs 102.
         var gutter = Math.Max(40d, editor.Program.Rows.SelectMany(row => row.PointerLabels)
@@ -235,10 +235,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Only rows holding at least one element are counted here. The other two totals count
         // element cells and cells with a vertical wire.
         int rungCount = editor.Program.Rows.Count(row => row.Cells.Any(cell => cell.Element is not null));
-        int branchCount = editor.Program.Rows.Sum(row => row.Cells.Count(cell => cell.Element is not null));
+        int elementCount = editor.Program.Rows.Sum(row => row.Cells.Count(cell => cell.Element is not null));
         int wireCount = editor.Program.Rows.Sum(row => row.Cells.Count(static cell =>
             (cell.Connections & LadderWireConnections.Vertical) != LadderWireConnections.None));
-        NetworkSummary = $"{rungCount} 个梯级 · {wireCount} 个分支 · {branchCount} 个元件";
+        NetworkSummary = $"{rungCount} 个梯级 · {wireCount} 个分支 · {elementCount} 个元件";
         UpdateSelectionProperties();
         CommandManager.InvalidateRequerySuggested();
     }

@@ -31,19 +31,19 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // instead.
             var parts = (LadderMnemonicFormatter.Format(element).Split(';')[0].Trim()).Split(' ', StringSplitOptions.RemoveEmptyEntries);
             var mnemonic = parts[0];
-            var rowStatement = element.AllOperands.ToList();
+            var operands = element.AllOperands.ToList();
             var comment = element.Comment;
             foreach (var target in group)
             {
                 var replacement = target.ReplacementPreview;
                 if (target.Field == LadderSearchField.Mnemonic) mnemonic = replacement;
-                else if (target.Field == LadderSearchField.Operand) rowStatement[target.DetailIndex] = replacement;
+                else if (target.Field == LadderSearchField.Operand) operands[target.DetailIndex] = replacement;
                 else if (target.Field == LadderSearchField.InstructionNote) comment = replacement;
             }
             // The edited instruction is turned back into mnemonic text and reparsed. A replacement
             // that yields invalid syntax therefore throws here, before anything reaches the
             // editor.
-            var text = string.Join(' ', new[] { mnemonic }.Concat(rowStatement)) + (comment.Length == 0 ? "" : " ; " + comment);
+            var text = string.Join(' ', new[] { mnemonic }.Concat(operands)) + (comment.Length == 0 ? "" : " ; " + comment);
             var parsed = source.LabelBindings is { Count: > 0 } labels
                 ? LadderMnemonicParser.ParseWithLabels(text, labels)
                 : LadderMnemonicParser.Parse(text);
@@ -64,7 +64,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // example, a layout width of 190 gives Round(2.5), which is 2 under .NET's default
             // banker's rounding.
             var replacementWidth = LadderInstructionSemantics.IsTerminal(parsed.Kind.Value) ? 1 :
-                Math.Max(replacementElement.ColumnSpan, (int)Math.Round(LadderInstructionLayout.ElementWidth(replacementElement, 1) / 76));
+                Math.Max(replacementElement.ColumnSpan, (int)Math.Round(LadderInstructionLayout.ElementWidth(replacementElement, 1) / LadderVisualMetrics.CellWidth));
             var originalWidth = element.ColumnSpan;
             // Only growth is checked; a narrower replacement just releases columns. Each newly
             // spanned cell must be empty and uncovered, and the last cell of the row is never
@@ -346,10 +346,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (!stop.IsSuccess) throw new InvalidOperationException(stop.Message);
             // Download progress maps into the 25–95% band. The clamp keeps the value inside it,
             // and a zero total leaves the percentage unchanged.
-            var progress = new DispatcherProgress<PlcProgramTransferProgress>(progress =>
+            var progress = new DispatcherProgress<PlcProgramTransferProgress>(update =>
             {
-                ImportStage = $"模拟运行 · {progress.Message}";
-                if (progress.TotalBytes > 0) ImportPercent = 25 + Math.Clamp(progress.CompletedBytes * 70 / progress.TotalBytes, 0, 70);
+                ImportStage = $"模拟运行 · {update.Message}";
+                if (update.TotalBytes > 0) ImportPercent = 25 + Math.Clamp(update.CompletedBytes * 70 / update.TotalBytes, 0, 70);
             });
             var download = await programTransfer.DownloadProgramAsync(new PlcProgramDownloadRequest(image, compilation.TargetDescriptor, compilation.InstructionSet,
                 compilation.CompilerVersion, compilation.InputHash), progress, cancellation.Token).ConfigureAwait(true);

@@ -424,7 +424,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         selectedElementKind = last.Kind;
         RegisterModify.ShowSelection(last);
         // Columns are counted at 76 units per cell, e.g. a width of 228 reads as 3 cells.
-        SelectionSummary = $"已选 {rows.Length} 显示行 × {(right - left) / 76:0} 格";
+        SelectionSummary = $"已选 {rows.Length} 显示行 × {(right - left) / LadderVisualMetrics.CellWidth:0} 格";
         StatusMessage = "复制、剪切和删除作用于高亮范围内的完整元件与连线。";
     }
 
@@ -477,7 +477,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
 
         double left = cells.Min(cell => cell.DisplayX);
-        var rowIds = cells
+        var rowOrder = cells
             .Select(cell => cell.RowIndex)
             .Distinct()
             .Select((row, index) => (row, index))
@@ -487,9 +487,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         return cells.Select(cell => new LadderGridPlacement(
             cell.RowIndex,
             cell.Column,
-            rowIds[cell.RowIndex],
-            (int)Math.Round((cell.DisplayX - left) / 76),
-            (int)Math.Round(cell.Width / 76))).ToArray();
+            rowOrder[cell.RowIndex],
+            (int)Math.Round((cell.DisplayX - left) / LadderVisualMetrics.CellWidth),
+            (int)Math.Round(cell.Width / LadderVisualMetrics.CellWidth))).ToArray();
     }
     private void CopySelectedRegion()
     {

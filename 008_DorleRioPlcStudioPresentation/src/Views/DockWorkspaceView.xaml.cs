@@ -216,8 +216,8 @@ public sealed partial class DockWorkspaceView : UserControl, IDisposable
 		};
 		var layout = Manager.Layout;
 		// An auto-hidden tool must be toggled back before it can be moved into a pane.
-		if (content is LayoutAnchorable to && to.IsAutoHidden)
-			to.ToggleAutoHide();
+		if (content is LayoutAnchorable tool && tool.IsAutoHidden)
+			tool.ToggleAutoHide();
 		content.Parent?.RemoveChild(content);
 		// Floating document panes are skipped; if no docked one exists a new pane is added to the
 		// root.
@@ -506,7 +506,7 @@ public sealed partial class DockWorkspaceView : UserControl, IDisposable
 		using var writer = new StringWriter(CultureInfo.InvariantCulture);
 		new XmlLayoutSerializer(Manager).Serialize(writer);
 		var xml = System.Xml.Linq.XElement.Parse(writer.ToString());
-		var ladderView = ((LayoutContent?)mainDocument)?.Content as LadderEditorView
+		var ladderView = mainDocument?.Content as LadderEditorView
 			?? views.Values.OfType<LadderEditorView>().FirstOrDefault(v => v.DataContext == workspace);
 		// The reading position of the ladder editor is stored with the dock layout. A primary
 		// program is recorded only when "main" maps to a non-empty id.

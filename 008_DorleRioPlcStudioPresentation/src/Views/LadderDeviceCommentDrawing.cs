@@ -30,10 +30,10 @@ public sealed class LadderDeviceCommentDrawing : FrameworkElement
         var target = (LadderDeviceCommentDrawing)sender;
         if (e.OldValue is LadderGridCellViewModel old)
             System.ComponentModel.PropertyChangedEventManager.RemoveHandler(
-                (System.ComponentModel.INotifyPropertyChanged)old, target.Refresh, string.Empty);
+                old, target.Refresh, string.Empty);
         if (e.NewValue is LadderGridCellViewModel cell)
             System.ComponentModel.PropertyChangedEventManager.AddHandler(
-                (System.ComponentModel.INotifyPropertyChanged)cell, target.Refresh, string.Empty);
+                cell, target.Refresh, string.Empty);
     }
 
     private void Refresh(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => InvalidateVisual();
@@ -46,7 +46,7 @@ public sealed class LadderDeviceCommentDrawing : FrameworkElement
         {
             if (slot.Text.Length == 0) continue;
             var text = new FormattedText(slot.Text, System.Globalization.CultureInfo.CurrentCulture,
-                FlowDirection.LeftToRight, LadderInstructionLayout.Typeface, 14 * cell.TextScale,
+                FlowDirection.LeftToRight, LadderInstructionLayout.Typeface, LadderInstructionLayout.CommentFontSize * cell.TextScale,
                 cell.IsSelected ? Brushes.White : Brushes.DarkGreen,
                 VisualTreeHelper.GetDpi(this).PixelsPerDip)
             { MaxTextWidth = Math.Max(4, slot.Width - 8), TextAlignment = TextAlignment.Center };
