@@ -236,9 +236,9 @@ public static partial class LadderMonitorRules
         address = null;
         bits = 0;
         // Formats other than word widths give digits = 0, which makes the range check below reject
-        // every token. Int16/Word allow K1–K4 and Int32/Dword allow K1–K8.
-        var digits = format is PlcValueFormat.SignedWord or PlcValueFormat.SignedWord ? 4
-            : format is PlcValueFormat.SignedDoubleWord or PlcValueFormat.SignedDoubleWord ? 8 : 0;
+        // every token. 16-bit words allow K1–K4 and 32-bit double words allow K1–K8.
+        var digits = format is PlcValueFormat.SignedWord or PlcValueFormat.UnsignedWord ? 4
+            : format is PlcValueFormat.SignedDoubleWord or PlcValueFormat.UnsignedDoubleWord ? 8 : 0;
         if (token.Length < 4 || token[0] != 'K' || token[1] < '1' || token[1] > '0' + digits
             || !MonitorAddress.TryParse(token[2..], out address)
             || address is null || address.Area is not ('M' or 'S' or 'X' or 'Y'))
