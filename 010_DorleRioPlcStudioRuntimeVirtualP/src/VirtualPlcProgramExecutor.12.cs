@@ -341,7 +341,7 @@ internal sealed partial class VirtualPlcProgramExecutor
     /// </summary>
     private static bool IsPaddingWord(ushort word) => word is 0x8000 or 0;
 
-    // #35 - Only an instruction boundary count is safe to skip. A fixed
+    // Only an instruction boundary count is safe to skip. A fixed
     // unknown length could desynchronise every following instruction.
     private static int EstimateUnsupportedInstructionWords(ushort[] words, int pos)
     {
@@ -432,7 +432,7 @@ internal sealed partial class VirtualPlcProgramExecutor
             or 0x21B or 0x22A or 0x22B or 0x238;
     }
 
-    // #40 - Edge operands use byte_offset * 8 plus a conversion kind. Keep
+    // Edge operands use byte_offset * 8 plus a conversion kind. Keep
     // separate slots for VLDP and VLDF so shared operands cannot alias.
     private bool EvaluateEdge(int offsetBytes, EdgeStateKind kind, bool current, bool rising)
     {
@@ -630,7 +630,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         }
     }
 
-    // #41 - GX SMOV is 1-based, nibble-addressed and non-wrapping. A count of
+    // GX SMOV is 1-based, nibble-addressed and non-wrapping. A count of
     // zero is a no-op; an invalid range asserts M8067 and writes nothing.
     private static void ExecuteSmov(VirtualPlcMemory memory, Instruction instruction)
     {
