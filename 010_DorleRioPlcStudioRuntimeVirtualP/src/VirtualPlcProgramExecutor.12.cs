@@ -345,8 +345,8 @@ internal sealed partial class VirtualPlcProgramExecutor
     // unknown length could desynchronise every following instruction.
     private static int EstimateUnsupportedInstructionWords(ushort[] words, int pos)
     {
-        // The scan is capped at MaxCallStackDepth words and at the end of the program.
-        int end = Math.Min(words.Length, pos + MaxCallStackDepth);
+        // The scan is capped at 20 words and at the end of the program.
+        int end = Math.Min(words.Length, pos + 20);
         for (int scan = pos + 1; scan < end; scan++)
         {
             if (LooksLikeInstructionBoundary(words[scan]))

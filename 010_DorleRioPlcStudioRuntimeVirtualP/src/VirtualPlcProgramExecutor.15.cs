@@ -13,10 +13,10 @@ internal sealed partial class VirtualPlcProgramExecutor
         BitOperand firstState = ResolveIndexedBit(memory, instruction.EndBit, instruction.EndBit.IndexKind, instruction.EndBit.IndexNumber);
         BitOperand lastState = ResolveIndexedBit(memory, instruction.SourceBit, instruction.SourceBit.IndexKind, instruction.SourceBit.IndexNumber);
         // The mode bit must be in X or M and both state bounds in S. The first state must be at
-        // least MaxCallStackDepth and the last must not precede it. Any other combination raises
+        // least S20 and the last must not precede it. Any other combination raises
         // the operation range error and changes nothing.
         if ((mode.Area != BitArea.X && mode.Area != BitArea.M) || firstState.Area != BitArea.S || lastState.Area != BitArea.S ||
-            firstState.Number < MaxCallStackDepth || lastState.Number < firstState.Number)
+            firstState.Number < 20 || lastState.Number < firstState.Number)
         {
             SetOperationRangeError(memory);
             return;

@@ -781,7 +781,8 @@ internal sealed partial class VirtualPlcProgramExecutor
             }
         }
 
-        if (Math.Abs(exponent) > MaxStringBytes)
+        // The exponent is written with at most two digits.
+        if (Math.Abs(exponent) > 99)
         {
             return null;
         }

@@ -137,7 +137,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         }
 
         // Falling and rising edges on the same channel use keys that differ by 1.
-        int key = channel * TeachingTimerBaseMs + (rising ? 1 : 0);
+        int key = channel * 100 + (rising ? 1 : 0);
         if (!_inputInterruptTargets.TryGetValue(key, out int target))
         {
             return true;
