@@ -33,7 +33,7 @@ internal sealed partial class VirtualPlcProgramExecutor
   Stack<bool> mpsStack=new();
   Stack<CallFrame> callStack=new();
   Stack<ForFrame> forLoops=new();
-  Stack<bool> mccGates=new();
+  Stack<bool> mcGates=new();
   List<BitOperand> stlBits=new(MaxStlMergeCount);
   bool stl=false,stlGate=true;
   int pc=startPc,scanProgramSteps=0;
@@ -55,15 +55,15 @@ internal sealed partial class VirtualPlcProgramExecutor
    // Outside STL the gate is the innermost MC result, or true when no MC is open; inside STL it is
    // the merged STL gate. This one value is what lets MC and STL switch off every output below
    // them.
-   bool stlBitActive=!stl ? (mccGates.Count==0 || mccGates.Peek()) : stlGate;
+   bool gateOpen=!stl ? (mcGates.Count==0 || mcGates.Peek()) : stlGate;
    // Power flow needs a loaded accumulator, a true accumulator and an open gate, so an output
    // under a closed MC or inactive STL state is driven as off rather than skipped.
-   bool effectiveHasAccumulator=hasAccumulator&&accumulator&&stlBitActive;
+   bool powerFlow=hasAccumulator&&accumulator&&gateOpen;
    // Pulse-type instructions act only on the rising edge of the effective flow, tracked per
    // instruction by OffsetBytes; the others act on every scan the flow is true.
    bool pulseExecution=instr.IsPulseExecution
-    ? EvaluateEdge(instr.OffsetBytes,EdgeStateKind.Application,effectiveHasAccumulator,true)
-    : effectiveHasAccumulator;
+    ? EvaluateEdge(instr.OffsetBytes,EdgeStateKind.Application,powerFlow,true)
+    : powerFlow;
    switch(instr.Code)
    {
     case RuntimeOp.End:
@@ -95,7 +95,7 @@ internal sealed partial class VirtualPlcProgramExecutor
        memory.SetM(8067,true);
        return;
       }
-      if(_pointerTargets.TryGetValue(instr.Pointer,out int callees))
+      if(_pointerTargets.TryGetValue(instr.Pointer,out int callTarget))
       {
        // Only the contact-logic state is saved. MC gates, FOR frames and STL state stay in effect
        // inside the subroutine and after it returns.
@@ -106,7 +106,7 @@ internal sealed partial class VirtualPlcProgramExecutor
        mpsStack.Clear();
        accumulator=false;
        hasAccumulator=false;
-       next=callees;
+       next=callTarget;
       }
       else memory.SetM(8065,true);
      }
@@ -146,21 +146,21 @@ internal sealed partial class VirtualPlcProgramExecutor
      break;
     case RuntimeOp.Mc:
      // Nesting is limited to 8 levels; a ninth MC sets M8067 and ends the path.
-     if(mccGates.Count>=8)
+     if(mcGates.Count>=MaxMasterControlDepth)
      {
       memory.SetM(8067,true);
       return;
      }
-     bool mcGate=effectiveHasAccumulator;
+     bool mcGate=powerFlow;
      WriteBit(memory,instr.Bit,mcGate);
-     mccGates.Push(mcGate);
+     mcGates.Push(mcGate);
      // MC leaves its gate loaded, so the contacts that follow start from it.
      accumulator=mcGate;
      hasAccumulator=true;
      break;
     case RuntimeOp.Mcr:
      // MCR closes only the innermost gate; an extra MCR is ignored.
-     if(mccGates.Count>0) mccGates.Pop();
+     if(mcGates.Count>0) mcGates.Pop();
      break;
     case RuntimeOp.Stl:
      stl=true;
@@ -200,7 +200,7 @@ internal sealed partial class VirtualPlcProgramExecutor
       else
       {
        // FOR nesting is limited to 7 levels; an eighth level sets M8067 and ends the path.
-       if(forLoops.Count>=7)
+       if(forLoops.Count>=MaxForStackDepth)
        {
         memory.SetM(8067,true);
         return;
@@ -292,24 +292,24 @@ internal sealed partial class VirtualPlcProgramExecutor
      break;
     case RuntimeOp.Out:
      // OUT routes in this order: timer, then counter, then STL transfer, then a plain bit write.
-     if(instr.TimerIndex>=0) ExecuteTimer(memory,instr,effectiveHasAccumulator,elapsedMs);
+     if(instr.TimerIndex>=0) ExecuteTimer(memory,instr,powerFlow,elapsedMs);
      // C235..C240 count in the high-speed counter bank; OUT only hands it the preset.
      else if(instr.CounterIndex is >= 235 and <= 240) highSpeedCounters.SetTarget(instr.CounterIndex-235,ReadInstructionPreset(memory,instr));
-     else if(instr.CounterIndex>=0) ExecuteCounter(memory,instr,effectiveHasAccumulator);
+     else if(instr.CounterIndex>=0) ExecuteCounter(memory,instr,powerFlow);
      else if(stl && instr.Bit.Area==BitArea.S)
      {
       // Inside STL, OUT to an S bit is a state transfer: it clears the active merged states and
       // sets the target, and it never writes false. While M8040 is on, no transfer happens.
-      if(effectiveHasAccumulator && !memory.GetM(8040))
+      if(powerFlow && !memory.GetM(8040))
       {
        ClearActiveStlStates(memory,stlBits);
        WriteBit(memory,instr.Bit,true);
       }
      }
-     else WriteBit(memory,instr.Bit,effectiveHasAccumulator);
+     else WriteBit(memory,instr.Bit,powerFlow);
      break;
     case RuntimeOp.Set:
-     if(effectiveHasAccumulator)
+     if(powerFlow)
      {
       // SET to an S bit follows the same transfer rule as OUT and is blocked in the same way while
       // M8040 is on.
@@ -319,18 +319,18 @@ internal sealed partial class VirtualPlcProgramExecutor
      }
      break;
     case RuntimeOp.Rst:
-     if(effectiveHasAccumulator) ResetTarget(memory,instr,highSpeedCounters);
+     if(powerFlow) ResetTarget(memory,instr,highSpeedCounters);
      break;
     case RuntimeOp.ResetWord:
-     if(effectiveHasAccumulator) WriteInt16(memory,instr.Left,0);
+     if(powerFlow) WriteInt16(memory,instr.Left,0);
      break;
     case RuntimeOp.Pls:
      // PLS and PLF write the edge result on every scan, so the bit is on for exactly one scan.
      // Their edge state is kept apart from contact edges under the same offset.
-     WriteBit(memory,instr.Bit,EvaluateEdge(instr.OffsetBytes,EdgeStateKind.PulseOutput,effectiveHasAccumulator,true));
+     WriteBit(memory,instr.Bit,EvaluateEdge(instr.OffsetBytes,EdgeStateKind.PulseOutput,powerFlow,true));
      break;
     case RuntimeOp.Plf:
-     WriteBit(memory,instr.Bit,EvaluateEdge(instr.OffsetBytes,EdgeStateKind.PulseOutput,effectiveHasAccumulator,false));
+     WriteBit(memory,instr.Bit,EvaluateEdge(instr.OffsetBytes,EdgeStateKind.PulseOutput,powerFlow,false));
      break;
     case RuntimeOp.Alt:
      if(pulseExecution) WriteBit(memory,instr.Bit,!ReadBit(memory,instr.Bit));
@@ -362,11 +362,11 @@ internal sealed partial class VirtualPlcProgramExecutor
     case RuntimeOp.Mep:
      // MEP and MEF take the edge of the gated flow, so closing an MC or STL gate counts as a
      // falling edge.
-     accumulator=EvaluateEdge(instr.OffsetBytes,EdgeStateKind.Result,effectiveHasAccumulator,true);
+     accumulator=EvaluateEdge(instr.OffsetBytes,EdgeStateKind.Result,powerFlow,true);
      hasAccumulator=true;
      break;
     case RuntimeOp.Mef:
-     accumulator=EvaluateEdge(instr.OffsetBytes,EdgeStateKind.Result,effectiveHasAccumulator,false);
+     accumulator=EvaluateEdge(instr.OffsetBytes,EdgeStateKind.Result,powerFlow,false);
      hasAccumulator=true;
      break;
     case RuntimeOp.CompareLd:
@@ -467,19 +467,19 @@ internal sealed partial class VirtualPlcProgramExecutor
     case RuntimeOp.Rs2:
      // Communication, pulse-output, timer-like and similar handlers are called on every scan with
      // the flow value and decide themselves what no flow means.
-     ExecuteRs2(memory,instr,effectiveHasAccumulator,elapsedMs,communicationRuntime);
+     ExecuteRs2(memory,instr,powerFlow,elapsedMs,communicationRuntime);
      break;
     case RuntimeOp.Rs:
      // RS writes 4 to D8419, then takes the same path as RS2.
      memory.SetDRegister(8419,4);
-     ExecuteRs2(memory,instr,effectiveHasAccumulator,elapsedMs,communicationRuntime);
+     ExecuteRs2(memory,instr,powerFlow,elapsedMs,communicationRuntime);
      break;
     case RuntimeOp.Adprw:
-     ExecuteAdprw(memory,instr,effectiveHasAccumulator,elapsedMs,communicationRuntime);
+     ExecuteAdprw(memory,instr,powerFlow,elapsedMs,communicationRuntime);
      break;
     case RuntimeOp.Ivrd:
     case RuntimeOp.Ivwr:
-     ExecuteIvCommunication(memory,instr,effectiveHasAccumulator,elapsedMs,communicationRuntime);
+     ExecuteIvCommunication(memory,instr,powerFlow,elapsedMs,communicationRuntime);
      break;
     case RuntimeOp.IoRefresh:
     case RuntimeOp.InputRefreshFilter:
@@ -493,7 +493,7 @@ internal sealed partial class VirtualPlcProgramExecutor
      if(pulseExecution) ExecuteBufferMemoryTransfer(memory,instr,true);
      break;
     case RuntimeOp.AlarmSet:
-     ExecuteAlarmSet(memory,instr,effectiveHasAccumulator,elapsedMs);
+     ExecuteAlarmSet(memory,instr,powerFlow,elapsedMs);
      break;
     case RuntimeOp.AlarmReset:
      if(pulseExecution) ExecuteAlarmReset(memory);
@@ -502,13 +502,13 @@ internal sealed partial class VirtualPlcProgramExecutor
      if(pulseExecution) ExecuteMatrixInput(memory,instr);
      break;
     case RuntimeOp.InitialState:
-     ExecuteInitialState(memory,instr,effectiveHasAccumulator);
+     ExecuteInitialState(memory,instr,powerFlow);
      break;
     case RuntimeOp.TenKeyInput:
-     ExecuteTenKeyInput(memory,instr,effectiveHasAccumulator);
+     ExecuteTenKeyInput(memory,instr,powerFlow);
      break;
     case RuntimeOp.HexKeyInput:
-     ExecuteHexKeyInput(memory,instr,effectiveHasAccumulator);
+     ExecuteHexKeyInput(memory,instr,powerFlow);
      break;
     case RuntimeOp.SevenSegmentDecode:
      if(pulseExecution) ExecuteSevenSegmentDecode(memory,instr);
@@ -529,7 +529,7 @@ internal sealed partial class VirtualPlcProgramExecutor
     case RuntimeOp.HighSpeedCompareSet:
     case RuntimeOp.HighSpeedCompareReset:
     case RuntimeOp.HighSpeedCompareZone:
-     ExecuteHighSpeedCompare(memory,instr,effectiveHasAccumulator,highSpeedCounters);
+     ExecuteHighSpeedCompare(memory,instr,powerFlow,highSpeedCounters);
      break;
     case RuntimeOp.AsciiConstant:
      if(pulseExecution) ExecuteAsciiConstant(memory,instr);
@@ -538,22 +538,22 @@ internal sealed partial class VirtualPlcProgramExecutor
      if(pulseExecution) ExecuteAbsoluteDrum(memory,instr);
      break;
     case RuntimeOp.IncrementalDrum:
-     ExecuteIncrementalDrum(memory,instr,effectiveHasAccumulator);
+     ExecuteIncrementalDrum(memory,instr,powerFlow);
      break;
     case RuntimeOp.TeachingTimer:
-     ExecuteTeachingTimer(memory,instr,effectiveHasAccumulator,elapsedMs);
+     ExecuteTeachingTimer(memory,instr,powerFlow,elapsedMs);
      break;
     case RuntimeOp.SpecialTimer:
-     ExecuteSpecialTimer(memory,instr,effectiveHasAccumulator,elapsedMs);
+     ExecuteSpecialTimer(memory,instr,powerFlow,elapsedMs);
      break;
     case RuntimeOp.Ramp:
-     ExecuteRamp(memory,instr,effectiveHasAccumulator);
+     ExecuteRamp(memory,instr,powerFlow);
      break;
     case RuntimeOp.Sort:
-     ExecuteSort(memory,instr,effectiveHasAccumulator);
+     ExecuteSort(memory,instr,powerFlow);
      break;
     case RuntimeOp.Duty:
-     ExecuteDuty(memory,instr,effectiveHasAccumulator);
+     ExecuteDuty(memory,instr,powerFlow);
      break;
     case RuntimeOp.WordToByte:
      if(pulseExecution) ExecuteWordToByte(memory,instr);
@@ -822,29 +822,29 @@ internal sealed partial class VirtualPlcProgramExecutor
     case RuntimeOp.PulseFixedCount:
     case RuntimeOp.PulseRamp:
     case RuntimeOp.PulsePwm:
-     ExecutePulseOutput(memory,instr,effectiveHasAccumulator);
+     ExecutePulseOutput(memory,instr,powerFlow);
      break;
     case RuntimeOp.PulseVelocity:
-     ExecutePulseVelocity(memory,instr,effectiveHasAccumulator);
+     ExecutePulseVelocity(memory,instr,powerFlow);
      break;
     case RuntimeOp.PulseRelativePosition:
     case RuntimeOp.PulseAbsolutePosition:
-     ExecutePulsePositioning(memory,instr,effectiveHasAccumulator);
+     ExecutePulsePositioning(memory,instr,powerFlow);
      break;
     case RuntimeOp.PulseHome:
-     ExecutePulseHome(memory,instr,effectiveHasAccumulator,elapsedMs);
+     ExecutePulseHome(memory,instr,powerFlow,elapsedMs);
      break;
     case RuntimeOp.PulseDualSignalHome:
-     ExecutePulseDualSignalHome(memory,instr,effectiveHasAccumulator);
+     ExecutePulseDualSignalHome(memory,instr,powerFlow);
      break;
     case RuntimeOp.PulseInterruptFeed:
-     ExecutePulseInterruptFeed(memory,instr,effectiveHasAccumulator);
+     ExecutePulseInterruptFeed(memory,instr,powerFlow);
      break;
    }
    // While the gate is closed, codes picked by IsScanControlSensitiveLogic leave a loaded false
    // behind, so a contact chain under the closed gate cannot rebuild flow for the next
    // instruction.
-   if(!stlBitActive && IsScanControlSensitiveLogic(instr.Code)) { accumulator=false; hasAccumulator=true; }
+   if(!gateOpen && IsScanControlSensitiveLogic(instr.Code)) { accumulator=false; hasAccumulator=true; }
    pc=next;
   }
   // Falling off the end of the program writes the local interrupt flag back. An interrupt routine
