@@ -294,22 +294,22 @@ internal sealed partial class VirtualPlcProgramExecutor
         var value = word - 0xB800;
         // The offset splits into a hundreds group and a two-digit sequence. For example, 0xB800 +
         // 601 gives group 6 and sequence 1.
-        var rawNumber = value / 100;
+        var channel = value / 100;
         var sequence = value % 100;
-        // Groups 0 to 5 are input interrupts only with sequence 0 or 1; sequence 1 sets the final
+        // Groups 0 to 5 are input interrupts only with sequence 0 or 1; sequence 1 sets the Rising
         // flag. Group 0 with any other sequence falls through to Other.
-        if (rawNumber is >= 0 and <= 5 && sequence is 0 or 1)
+        if (channel is >= 0 and <= 5 && sequence is 0 or 1)
         {
-            label = new InterruptLabel(InterruptLabelKind.Input, value, rawNumber, sequence, sequence == 1);
+            label = new InterruptLabel(InterruptLabelKind.Input, value, channel, sequence, sequence == 1);
             return true;
         }
-        if (rawNumber is >= 6 and <= 8)
+        if (channel is >= 6 and <= 8)
         {
-            label = new InterruptLabel(InterruptLabelKind.Timer, value, rawNumber, sequence, false);
+            label = new InterruptLabel(InterruptLabelKind.Timer, value, channel, sequence, false);
             return true;
         }
 
-        label = new InterruptLabel(InterruptLabelKind.Other, value, rawNumber, sequence, false);
+        label = new InterruptLabel(InterruptLabelKind.Other, value, channel, sequence, false);
         return true;
     }
 
