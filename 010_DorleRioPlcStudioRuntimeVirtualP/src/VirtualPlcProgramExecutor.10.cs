@@ -44,8 +44,8 @@ internal sealed partial class VirtualPlcProgramExecutor
         {
             // The 32-bit constants can have different widths, so each following offset is built
             // from the widths already read. Hard-coded offsets would read the wrong words.
-            if (!TryDecodeValue4(words, pos + 1, out var delay0, out var width0)
-                || !TryDecodeValue4(words, pos + 1 + width0, out var interval, out var width1)
+            if (!TryDecodeValue4(words, pos + 1, out var frequency, out var width0)
+                || !TryDecodeValue4(words, pos + 1 + width0, out var pulseCount, out var width1)
                 || !TryDecodePaddedBit4(words, pos + 1 + width0 + width1, out var output)
                 || output.Area != BitArea.Y
                 || output.Number is < 0 or >= 6)
@@ -53,7 +53,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return false;
             }
 
-            instruction = new Instruction(RuntimeOp.PulseFixedCount, pos * 2, output, 0, -1, -1, CompareKind.Eq, delay0, interval, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(RuntimeOp.PulseFixedCount, pos * 2, output, 0, -1, -1, CompareKind.Eq, frequency, pulseCount, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             // The output bit is padded to 4 words. With two 4-word constants this gives 1 + 4 + 4
             // + 4 = 13.
             consumed = 1 + width0 + width1 + 4;
@@ -62,11 +62,11 @@ internal sealed partial class VirtualPlcProgramExecutor
 
         if (op == 0x86)
         {
-            // This layout is like the 0x82 form but adds a third constant, the total. That moves
-            // the output operand to pos + 7.
-            if (!TryDecodeValue2(words, pos + 1, out var delay0)
-                || !TryDecodeValue2(words, pos + 3, out var interval)
-                || !TryDecodeValue2(words, pos + 5, out var total)
+            // This layout is like the 0x82 form but adds a third constant, the acceleration time.
+            // That moves the output operand to pos + 7.
+            if (!TryDecodeValue2(words, pos + 1, out var frequency)
+                || !TryDecodeValue2(words, pos + 3, out var pulseCount)
+                || !TryDecodeValue2(words, pos + 5, out var acceleration)
                 || !TryDecodeOperandExtension(words, pos + 7, out var output, out var outputWidth)
                 || outputWidth != 2
                 || output.Area != BitArea.Y
@@ -75,7 +75,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return false;
             }
 
-            instruction = new Instruction(RuntimeOp.PulseRamp, pos * 2, output, 0, -1, -1, CompareKind.Eq, delay0, interval, false, total, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(RuntimeOp.PulseRamp, pos * 2, output, 0, -1, -1, CompareKind.Eq, frequency, pulseCount, false, acceleration, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             // 1 + 2 + 2 + 2 + 2 = 9 words.
             consumed = 9;
             return true;
@@ -83,9 +83,9 @@ internal sealed partial class VirtualPlcProgramExecutor
 
         if (op == 0x87)
         {
-            if (!TryDecodeValue4(words, pos + 1, out var delay0, out var width0)
-                || !TryDecodeValue4(words, pos + 1 + width0, out var interval, out var width1)
-                || !TryDecodeValue4(words, pos + 1 + width0 + width1, out var total, out var width2)
+            if (!TryDecodeValue4(words, pos + 1, out var frequency, out var width0)
+                || !TryDecodeValue4(words, pos + 1 + width0, out var pulseCount, out var width1)
+                || !TryDecodeValue4(words, pos + 1 + width0 + width1, out var acceleration, out var width2)
                 || !TryDecodePaddedBit4(words, pos + 1 + width0 + width1 + width2, out var output)
                 || output.Area != BitArea.Y
                 || output.Number is < 0 or >= 6)
@@ -93,7 +93,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return false;
             }
 
-            instruction = new Instruction(RuntimeOp.PulseRamp, pos * 2, output, 0, -1, -1, CompareKind.Eq, delay0, interval, true, total, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(RuntimeOp.PulseRamp, pos * 2, output, 0, -1, -1, CompareKind.Eq, frequency, pulseCount, true, acceleration, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             consumed = 1 + width0 + width1 + width2 + 4;
             return true;
         }
@@ -102,68 +102,68 @@ internal sealed partial class VirtualPlcProgramExecutor
         {
             // Every operand must be exactly 2 words wide, so the fixed offsets 1, 3, 5 and 7 stay
             // correct. A wider operand is rejected instead of being mis-parsed.
-            if (!TryDecodeOperandExtension(words, pos + 1, out var source, out var sourceWidth)
-                || sourceWidth != 2
-                || !TryDecodeOperandExtension(words, pos + 3, out var phase0Image, out var phase0Width)
-                || phase0Width != 2
+            if (!TryDecodeOperandExtension(words, pos + 1, out var dog, out var dogWidth)
+                || dogWidth != 2
+                || !TryDecodeOperandExtension(words, pos + 3, out var zero, out var zeroWidth)
+                || zeroWidth != 2
                 || !TryDecodeOperandExtension(words, pos + 5, out var output, out var outputWidth)
                 || outputWidth != 2
-                || !TryDecodeOperandExtension(words, pos + 7, out var phase1Image, out var phase1Width)
-                || phase1Width != 2
+                || !TryDecodeOperandExtension(words, pos + 7, out var direction, out var directionWidth)
+                || directionWidth != 2
                 || output.Area != BitArea.Y
                 || output.Number is < 0 or >= 6
-                || phase1Image.Area == BitArea.X)
+                || direction.Area == BitArea.X)
             {
                 return false;
             }
 
-            // The source and phase0Image operands go in the last two constructor slots.
-            // phase1Image goes in the slot that the other branches use for their second bit
+            // The dog and zero operands go in the last two constructor slots. The direction bit
+            // goes in the slot that the other branches use for their second bit
             // operand.
-            instruction = new Instruction(RuntimeOp.PulseDualSignalHome, pos * 2, output, 0, -1, -1, CompareKind.Eq, default, default, false, default, phase1Image, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, source, phase0Image);
+            instruction = new Instruction(RuntimeOp.PulseDualSignalHome, pos * 2, output, 0, -1, -1, CompareKind.Eq, default, default, false, default, direction, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, dog, zero);
             consumed = 9;
             return true;
         }
 
         if (op == 0x13E)
         {
-            if (!TryDecodeValue2(words, pos + 1, out var source)
-                || !TryDecodeValue2(words, pos + 3, out var total)
+            if (!TryDecodeValue2(words, pos + 1, out var pulseCount)
+                || !TryDecodeValue2(words, pos + 3, out var speed)
                 || !TryDecodeOperandExtension(words, pos + 5, out var output, out var outputWidth)
                 || outputWidth != 2
-                || !TryDecodeOperandExtension(words, pos + 7, out var phase1Image, out var phase1Width)
-                || phase1Width != 2
+                || !TryDecodeOperandExtension(words, pos + 7, out var direction, out var directionWidth)
+                || directionWidth != 2
                 || output.Area != BitArea.Y
                 || output.Number is < 0 or >= 6
-                || phase1Image.Area == BitArea.X)
+                || direction.Area == BitArea.X)
             {
                 return false;
             }
 
-            // The source and total are passed in the two constant slots that PLSY and PWM use for
-            // delay and interval.
-            instruction = new Instruction(RuntimeOp.PulseInterruptFeed, pos * 2, output, 0, -1, -1, CompareKind.Eq, source, total, false, default, phase1Image, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            // The pulse count and speed are passed in the two constant slots that PLSY and PWM use
+            // for their two constants.
+            instruction = new Instruction(RuntimeOp.PulseInterruptFeed, pos * 2, output, 0, -1, -1, CompareKind.Eq, pulseCount, speed, false, default, direction, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             consumed = 9;
             return true;
         }
 
         if (op == 0x13F)
         {
-            if (!TryDecodeValue4(words, pos + 1, out var source, out var sourceWidth)
-                || !TryDecodeValue4(words, pos + 1 + sourceWidth, out var total, out var totalWidth)
-                || !TryDecodePaddedBit4(words, pos + 1 + sourceWidth + totalWidth, out var output)
-                || !TryDecodePaddedBit4(words, pos + 1 + sourceWidth + totalWidth + 4, out var phase1Image)
+            if (!TryDecodeValue4(words, pos + 1, out var pulseCount, out var pulseCountWidth)
+                || !TryDecodeValue4(words, pos + 1 + pulseCountWidth, out var speed, out var speedWidth)
+                || !TryDecodePaddedBit4(words, pos + 1 + pulseCountWidth + speedWidth, out var output)
+                || !TryDecodePaddedBit4(words, pos + 1 + pulseCountWidth + speedWidth + 4, out var direction)
                 || output.Area != BitArea.Y
                 || output.Number is < 0 or >= 6
-                || phase1Image.Area == BitArea.X)
+                || direction.Area == BitArea.X)
             {
                 return false;
             }
 
-            instruction = new Instruction(RuntimeOp.PulseInterruptFeed, pos * 2, output, 0, -1, -1, CompareKind.Eq, source, total, true, default, phase1Image, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(RuntimeOp.PulseInterruptFeed, pos * 2, output, 0, -1, -1, CompareKind.Eq, pulseCount, speed, true, default, direction, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             // The two padded bits take 8 words. With 4-word constants this gives 1 + 4 + 4 + 8 =
             // 17.
-            consumed = 1 + sourceWidth + totalWidth + 8;
+            consumed = 1 + pulseCountWidth + speedWidth + 8;
             return true;
         }
 
@@ -171,39 +171,39 @@ internal sealed partial class VirtualPlcProgramExecutor
         {
             // The 0x14A form has no second constant, so the target bit starts at pos + 3 and the
             // total is 1 + 2 + 2 + 2 = 7.
-            if (!TryDecodeValue2(words, pos + 1, out var arg2)
+            if (!TryDecodeValue2(words, pos + 1, out var frequency)
                 || !TryDecodeOperandExtension(words, pos + 3, out var target, out var targetWidth)
                 || targetWidth != 2
-                || !TryDecodeOperandExtension(words, pos + 5, out var pulseImage, out var pulseWidth)
-                || pulseWidth != 2
+                || !TryDecodeOperandExtension(words, pos + 5, out var direction, out var directionWidth)
+                || directionWidth != 2
                 || target.Area != BitArea.Y
                 || target.Number is < 0 or >= 6
-                || pulseImage.Area == BitArea.X)
+                || direction.Area == BitArea.X)
             {
                 return false;
             }
 
             // The second constant slot is left as default because this form decodes only one
             // value.
-            instruction = new Instruction(RuntimeOp.PulseVelocity, pos * 2, target, 0, -1, -1, CompareKind.Eq, arg2, default, false, default, pulseImage, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(RuntimeOp.PulseVelocity, pos * 2, target, 0, -1, -1, CompareKind.Eq, frequency, default, false, default, direction, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             consumed = 7;
             return true;
         }
 
         if (op == 0x14B)
         {
-            if (!TryDecodeValue4(words, pos + 1, out var arg2, out var arg2Width)
-                || !TryDecodePaddedBit4(words, pos + 1 + arg2Width, out var target)
-                || !TryDecodePaddedBit4(words, pos + 1 + arg2Width + 4, out var pulseImage)
+            if (!TryDecodeValue4(words, pos + 1, out var frequency, out var frequencyWidth)
+                || !TryDecodePaddedBit4(words, pos + 1 + frequencyWidth, out var target)
+                || !TryDecodePaddedBit4(words, pos + 1 + frequencyWidth + 4, out var direction)
                 || target.Area != BitArea.Y
                 || target.Number is < 0 or >= 6
-                || pulseImage.Area == BitArea.X)
+                || direction.Area == BitArea.X)
             {
                 return false;
             }
 
-            instruction = new Instruction(RuntimeOp.PulseVelocity, pos * 2, target, 0, -1, -1, CompareKind.Eq, arg2, default, true, default, pulseImage, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
-            consumed = 1 + arg2Width + 8;
+            instruction = new Instruction(RuntimeOp.PulseVelocity, pos * 2, target, 0, -1, -1, CompareKind.Eq, frequency, default, true, default, direction, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            consumed = 1 + frequencyWidth + 8;
             return true;
         }
 
@@ -212,19 +212,19 @@ internal sealed partial class VirtualPlcProgramExecutor
         if (op is 0x14C or 0x14E)
         {
             if (!TryDecodeValue2(words, pos + 1, out var source)
-                || !TryDecodeValue2(words, pos + 3, out var hour)
+                || !TryDecodeValue2(words, pos + 3, out var frequency)
                 || !TryDecodeOperandExtension(words, pos + 5, out var target, out var targetWidth)
                 || targetWidth != 2
-                || !TryDecodeOperandExtension(words, pos + 7, out var minute, out var minuteWidth)
-                || minuteWidth != 2
+                || !TryDecodeOperandExtension(words, pos + 7, out var direction, out var directionWidth)
+                || directionWidth != 2
                 || target.Area != BitArea.Y
                 || target.Number is < 0 or >= 6
-                || minute.Area == BitArea.X)
+                || direction.Area == BitArea.X)
             {
                 return false;
             }
 
-            instruction = new Instruction(op == 0x14C ? RuntimeOp.PulseRelativePosition : RuntimeOp.PulseAbsolutePosition, pos * 2, target, 0, -1, -1, CompareKind.Eq, source, hour, false, default, minute, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            instruction = new Instruction(op == 0x14C ? RuntimeOp.PulseRelativePosition : RuntimeOp.PulseAbsolutePosition, pos * 2, target, 0, -1, -1, CompareKind.Eq, source, frequency, false, default, direction, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
             consumed = 9;
             return true;
         }
@@ -233,18 +233,18 @@ internal sealed partial class VirtualPlcProgramExecutor
         if (op is 0x14D or 0x14F)
         {
             if (!TryDecodeValue4(words, pos + 1, out var source, out var sourceWidth)
-                || !TryDecodeValue4(words, pos + 1 + sourceWidth, out var hour, out var hourWidth)
-                || !TryDecodePaddedBit4(words, pos + 1 + sourceWidth + hourWidth, out var target)
-                || !TryDecodePaddedBit4(words, pos + 1 + sourceWidth + hourWidth + 4, out var minute)
+                || !TryDecodeValue4(words, pos + 1 + sourceWidth, out var frequency, out var frequencyWidth)
+                || !TryDecodePaddedBit4(words, pos + 1 + sourceWidth + frequencyWidth, out var target)
+                || !TryDecodePaddedBit4(words, pos + 1 + sourceWidth + frequencyWidth + 4, out var direction)
                 || target.Area != BitArea.Y
                 || target.Number is < 0 or >= 6
-                || minute.Area == BitArea.X)
+                || direction.Area == BitArea.X)
             {
                 return false;
             }
 
-            instruction = new Instruction(op == 0x14D ? RuntimeOp.PulseRelativePosition : RuntimeOp.PulseAbsolutePosition, pos * 2, target, 0, -1, -1, CompareKind.Eq, source, hour, true, default, minute, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
-            consumed = 1 + sourceWidth + hourWidth + 8;
+            instruction = new Instruction(op == 0x14D ? RuntimeOp.PulseRelativePosition : RuntimeOp.PulseAbsolutePosition, pos * 2, target, 0, -1, -1, CompareKind.Eq, source, frequency, true, default, direction, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+            consumed = 1 + sourceWidth + frequencyWidth + 8;
             return true;
         }
 
