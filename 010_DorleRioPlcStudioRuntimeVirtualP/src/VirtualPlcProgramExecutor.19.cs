@@ -342,14 +342,14 @@ internal sealed partial class VirtualPlcProgramExecutor
         }
 
         long target = ReadSignedPulseOperand(memory, instruction.Left, instruction.IsDouble);
-        var requestedPulseCount = Math.Abs((long)ReadSignedPulseOperand(memory, instruction.Right, instruction.IsDouble));
-        // A pulse count of zero is a range error and starts nothing.
-        if (requestedPulseCount == 0)
+        var requestedFrequency = Math.Abs((long)ReadSignedPulseOperand(memory, instruction.Right, instruction.IsDouble));
+        // A frequency of zero is a range error and starts nothing.
+        if (requestedFrequency == 0)
         {
             SetOperationRangeError(memory);
             return;
         }
-        var pulseCount = (int)Math.Min(200000L, requestedPulseCount);
+        var frequency = (int)Math.Min(VirtualPlcPulseAxisBank.MaxFrequencyHz, requestedFrequency);
         // An owned axis keeps its committed direction. A new relative move takes its direction
         // from the target's sign, and a new absolute move compares the target with the current
         // position.
@@ -384,7 +384,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                     ownerKey,
                     mode,
                     target,
-                    pulseCount,
+                    frequency,
                     acceleration,
                     out axisState))
             {
@@ -450,16 +450,16 @@ internal sealed partial class VirtualPlcProgramExecutor
             return;
         }
         var speedValue = ReadSignedPulseOperand(memory, instruction.Left, instruction.IsDouble);
-        var offsetValue = ReadSignedPulseOperand(memory, instruction.Right, instruction.IsDouble);
+        var creepSpeedValue = ReadSignedPulseOperand(memory, instruction.Right, instruction.IsDouble);
         var requestedHomeSpeed = Math.Abs((long)speedValue);
-        var requestedCreepSpeed = Math.Abs((long)offsetValue);
+        var requestedCreepSpeed = Math.Abs((long)creepSpeedValue);
         if (requestedHomeSpeed == 0 || requestedCreepSpeed == 0)
         {
             SetOperationRangeError(memory);
             return;
         }
-        var homeSpeed = (int)Math.Min(200000L, requestedHomeSpeed);
-        var creepSpeed = (int)Math.Min(200000L, requestedCreepSpeed);
+        var homeSpeed = (int)Math.Min(VirtualPlcPulseAxisBank.MaxFrequencyHz, requestedHomeSpeed);
+        var creepSpeed = (int)Math.Min(VirtualPlcPulseAxisBank.MaxFrequencyHz, requestedCreepSpeed);
         if (!axisState.OwnedByCaller)
         {
             if (!pulseAxes.TryStartHomeInstruction(
@@ -560,7 +560,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         // Home speed is capped at 200000. Running speed defaults to the maximum speed when it is
         // zero, is capped by the maximum when one is set, and is never allowed below home speed.
         // Example: running 0, maximum 5000, home 8000 gives a running speed of 8000.
-        var homeSpeed = Math.Min(200000, memory.GetDRegister(statusBase + 5));
+        var homeSpeed = Math.Min(VirtualPlcPulseAxisBank.MaxFrequencyHz, memory.GetDRegister(statusBase + 5));
         var maximumSpeed = ReadAxisUnsignedDoubleWord(memory, statusBase + 3);
         var requestedRunningSpeed = ReadAxisUnsignedDoubleWord(
             memory,
@@ -574,7 +574,7 @@ internal sealed partial class VirtualPlcProgramExecutor
             requestedRunningSpeed = Math.Min(requestedRunningSpeed, maximumSpeed);
         }
         requestedRunningSpeed = Math.Max(requestedRunningSpeed, homeSpeed);
-        var runningSpeed = (int)Math.Min(200000L, requestedRunningSpeed);
+        var runningSpeed = (int)Math.Min(VirtualPlcPulseAxisBank.MaxFrequencyHz, requestedRunningSpeed);
         if (runningSpeed <= 0 || homeSpeed <= 0)
         {
             SetOperationRangeError(memory);
@@ -828,7 +828,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         }
 
         var commandedSpeed = (int)Math.Min(
-            200000L,
+            VirtualPlcPulseAxisBank.MaxFrequencyHz,
             requestedSpeed);
         if (!axisState.OwnedByCaller)
         {
