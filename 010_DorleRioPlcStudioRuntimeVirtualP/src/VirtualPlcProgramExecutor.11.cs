@@ -330,14 +330,14 @@ internal sealed partial class VirtualPlcProgramExecutor
         // unsigned header does not widen differently.
         if (header == 0x8080)
         {
-            operand = ValueOperand.FromConstant(unchecked((int)raw32));
+            operand = ValueOperand.FromConstant(raw32);
             consumed = 4;
             return true;
         }
 
         if (header == 0x8280)
         {
-            operand = ValueOperand.FromConstant(unchecked((int)raw32));
+            operand = ValueOperand.FromConstant(raw32);
             consumed = 4;
             return true;
         }
@@ -381,21 +381,21 @@ internal sealed partial class VirtualPlcProgramExecutor
         // bits are kept uninterpreted.
         if (header is 0x8080 or 0x8280)
         {
-            operand = ValueOperand.FromConstant(unchecked((int)raw32));
+            operand = ValueOperand.FromConstant(raw32);
             consumed = 4;
             return true;
         }
 
         if (header == 0x8290)
         {
-            operand = ValueOperand.FromRawFloatConstant(unchecked((int)raw32));
+            operand = ValueOperand.FromRawFloatConstant(raw32);
             consumed = 4;
             return true;
         }
 
         // Indexed float constants are tried before register operands so a pointer-family header is
         // not read as a plain register.
-        if (TryDecodeIndexedFloatConstantOperand(unchecked((int)raw32), header, out operand))
+        if (TryDecodeIndexedFloatConstantOperand(raw32, header, out operand))
         {
             consumed = 4;
             return true;

@@ -476,10 +476,9 @@ internal sealed partial class VirtualPlcProgramExecutor
             return;
         }
 
-        var actualCount = (int)count;
         // All output bits are checked and cleared before any comparison, so an out-of-range bit
         // block fails before values are read.
-        for (var index = 0; index < actualCount; index++)
+        for (var index = 0; index < count; index++)
         {
             var output = index == 0 ? instruction.Bit : OffsetBitOperand(instruction.Bit, index);
             if (!output.IsValid)
@@ -494,7 +493,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         var stride = instruction.IsDouble ? 2 : 1;
         var constantLeft = instruction.Left.Area == ValueArea.Constant;
         var allMatch = true;
-        for (var index = 0; index < actualCount; index++)
+        for (var index = 0; index < count; index++)
         {
             var offset = index * stride;
             bool matches;
@@ -586,7 +585,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         };
         // The magnitude is worked in uint so that int.MinValue, whose negation overflows int,
         // still yields its true digits.
-        var magnitude = (uint)(value < 0 ? unchecked((uint)-value) : unchecked((uint)value));
+        var magnitude = value < 0 ? unchecked((uint)-value) : unchecked((uint)value);
         var integralDigits = 0;
         var decimalState = 0;
         // Slot 0 holds the sign, so this loop fills count - 1 slots in total: digits, the point,
