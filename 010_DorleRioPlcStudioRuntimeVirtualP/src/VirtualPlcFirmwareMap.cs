@@ -27,19 +27,19 @@ internal static class VirtualPlcFirmwareMap
     {
         if (dNumber is >= 0 and <= 7999)
         {
-            wordIndex = M0BitBase + dNumber;
+            wordIndex = VirtualPlcConstants.DNormalBaseIndex + dNumber;
             return true;
         }
 
         if (dNumber is >= 8000 and <= 8255)
         {
-            wordIndex = TBitBase + 256 + (dNumber - 8000);
+            wordIndex = VirtualPlcConstants.D8000BaseIndex + (dNumber - 8000);
             return true;
         }
 
         if (dNumber is >= 8256 and <= 8511)
         {
-            wordIndex = 10048 + (dNumber - 8256);
+            wordIndex = VirtualPlcConstants.D8256BaseIndex + (dNumber - 8256);
             return true;
         }
 
@@ -84,9 +84,8 @@ internal static class VirtualPlcFirmwareMap
 
         if (address is >= 1536 and <= 7679)
         {
-            // The M number is rebuilt as TBitBase plus the offset, which only works while TBitBase
-            // equals 1536. Address 1536 becomes M1536 at bit 10240.
-            return MakeBitReference(VirtualPlcBitArea.M, TBitBase + (address - TBitBase), M1536BitBase + (address - TBitBase), out reference);
+            // Address 1536 becomes M1536 at bit 10240.
+            return MakeBitReference(VirtualPlcBitArea.M, address, M1536BitBase + (address - 1536), out reference);
         }
 
         if (address is >= 7680 and <= 8191)
@@ -105,7 +104,7 @@ internal static class VirtualPlcFirmwareMap
         {
             // Address 9216 maps to S1024, stored at bit 5120. Unlike S0 to S1023 on the line
             // above, these S bits are not stored at their own number.
-            return MakeBitReference(VirtualPlcBitArea.S, XBitBase + (address - 9216), address - 4096, out reference);
+            return MakeBitReference(VirtualPlcBitArea.S, 1024 + (address - 9216), address - 4096, out reference);
         }
 
         if (address is >= 12288 and <= 12799)
@@ -146,9 +145,8 @@ internal static class VirtualPlcFirmwareMap
         }
         else if (address is >= 4096 and <= 4607)
         {
-            // M0BitBase is used here only as the number 2048. Address 4096 becomes byte offset
-            // 2048.
-            byteOffset = address - M0BitBase;
+            // Address 4096 becomes byte offset 2048.
+            byteOffset = address - 2048;
         }
         else if (address is >= 4608 and <= 5119)
         {
@@ -222,7 +220,7 @@ internal static class VirtualPlcFirmwareMap
         {
             byteOffset = address - 320;
         }
-        else if (address is >= YBitBase and <= 1311)
+        else if (address is >= 1280 and <= 1311)
         {
             byteOffset = address - 736;
         }
@@ -319,8 +317,8 @@ internal static class VirtualPlcFirmwareMap
         }
         else if (address is >= 4608 and <= 4799)
         {
-            // CBitBase is used here as the number 3584. Address 4608 becomes bit 1024.
-            bitAddress = address - CBitBase;
+            // Address 4608 becomes bit 1024.
+            bitAddress = address - 3584;
         }
         else if (address is >= 5120 and <= 6119)
         {
@@ -328,8 +326,8 @@ internal static class VirtualPlcFirmwareMap
         }
         else if (address is >= 10240 and <= 10495)
         {
-            // M0BitBase is used here as the number 2048. Address 10240 becomes bit 8192.
-            bitAddress = address - M0BitBase;
+            // Address 10240 becomes bit 8192.
+            bitAddress = address - 2048;
         }
         else if (address is >= 4096 and <= 4351)
         {
@@ -388,7 +386,7 @@ internal static class VirtualPlcFirmwareMap
         bitAddress = number switch
         {
             >= 0 and <= 1535 => M0BitBase + number,
-            >= 1536 and <= 7679 => M1536BitBase + (number - TBitBase),
+            >= 1536 and <= 7679 => M1536BitBase + (number - 1536),
             >= 8000 and <= 8511 => M8000BitBase + (number - 8000),
             _ => -1,
         };
@@ -399,15 +397,15 @@ internal static class VirtualPlcFirmwareMap
     {
         if (number is >= 0 and <= 255)
         {
-            wordIndex = XBitBase + number;
+            wordIndex = 1024 + number;
             return true;
         }
 
         if (number is >= 256 and <= 511)
         {
-            // Timers 256 to 511 continue at word 10304, which is 1536 + 8768, instead of following
-            // on from timer 255 at 1279.
-            wordIndex = TBitBase + 8768 + (number - 256);
+            // Timers 256 to 511 continue at word 10304 instead of following on from timer 255 at
+            // 1279.
+            wordIndex = 10304 + (number - 256);
             return true;
         }
 
@@ -443,15 +441,15 @@ internal static class VirtualPlcFirmwareMap
     {
         if (address <= 7999)
         {
-            wordIndex = M0BitBase + address;
+            wordIndex = VirtualPlcConstants.DNormalBaseIndex + address;
         }
         else if (address is >= 8000 and <= 8255)
         {
-            wordIndex = TBitBase + 256 + (address - 8000);
+            wordIndex = VirtualPlcConstants.D8000BaseIndex + (address - 8000);
         }
         else if (address is >= 8256 and <= 8511)
         {
-            wordIndex = 10048 + (address - 8256);
+            wordIndex = VirtualPlcConstants.D8256BaseIndex + (address - 8256);
         }
         else if (address is >= 41280 and <= 41535)
         {
