@@ -214,7 +214,7 @@ public sealed class VirtualPlcEngine : IDisposable
             Memory.SetM(8161, false);
             Memory.SetRawByte(480, 10);
             // Every output 0..191 is forced off on STOP, pulse outputs included.
-            for (int i = 0; i < 192; i++)
+            for (int i = 0; i < VirtualPlcMemory.YCount; i++)
             {
                 Memory.SetOutput(i, false);
             }
@@ -969,7 +969,7 @@ public sealed class VirtualPlcEngine : IDisposable
             }
             else
             {
-                for (int output = 0; output < 192; output++)
+                for (int output = 0; output < VirtualPlcMemory.YCount; output++)
                 {
                     Memory.SetOutput(output, false);
                 }
@@ -1011,18 +1011,18 @@ public sealed class VirtualPlcEngine : IDisposable
         ushort[] values = new ushort[8];
         ushort[] modes = new ushort[8];
         // The mode word holds two bits per channel, the same layout ApplyAnalog decodes.
-        ushort modeWord = image.PlcWords[1852];
+        ushort modeWord = image.PlcWords[VirtualPlcConstants.AdcModeRegisterIndex];
         for (int i = 0; i < values.Length; i++)
         {
-            values[i] = image.PlcWords[1822 + i];
+            values[i] = image.PlcWords[VirtualPlcConstants.D8030Index + i];
             modes[i] = (ushort)((modeWord >> (i * 2)) & 3);
         }
 
         return new VirtualPlcAnalogSnapshot(
             values,
             modes,
-            image.PlcWords[1842],
-            [image.PlcWords[1904], image.PlcWords[1905]]);
+            image.PlcWords[VirtualPlcConstants.D8050Index],
+            [image.PlcWords[VirtualPlcConstants.D8112Index], image.PlcWords[VirtualPlcConstants.D8113Index]]);
     }
 
     private VirtualPlcCounterSnapshot[] GetCounterSnapshots()
@@ -1043,7 +1043,7 @@ public sealed class VirtualPlcEngine : IDisposable
             Memory.SetDRegister(8050, 1);
         }
 
-        ushort modeWord = Memory.GetRawWord(1852);
+        ushort modeWord = Memory.GetRawWord(VirtualPlcConstants.AdcModeRegisterIndex);
         ushort[] raw;
         lock (_sync)
         {
@@ -1054,7 +1054,7 @@ public sealed class VirtualPlcEngine : IDisposable
             // Channel i uses bits 2i and 2i+1. For example, channel 3 uses bits 6..7.
             int mode = (modeWord >> (i * 2)) & 3;
             ushort value = ConvertAnalogValue(raw[i], mode);
-            Memory.SetRawWord(1822 + i, value);
+            Memory.SetRawWord(VirtualPlcConstants.D8030Index + i, value);
         }
     }
 

@@ -241,7 +241,7 @@ internal static class VirtualPlcFirmwareMap
             byteOffset = address + 32;
         }
 
-        return byteOffset >= 0 && byteOffset < 87680;
+        return byteOffset >= 0 && byteOffset < VirtualPlcConstants.TotalBytes;
     }
 
     /// <summary>
@@ -501,7 +501,7 @@ internal static class VirtualPlcFirmwareMap
             return false;
         }
 
-        return wordIndex >= 0 && wordIndex < 11072;
+        return wordIndex >= 0 && wordIndex < VirtualPlcConstants.PlcBaseWords;
     }
 
     /// <summary>

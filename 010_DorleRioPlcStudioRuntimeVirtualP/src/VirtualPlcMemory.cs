@@ -37,7 +37,7 @@ public sealed class VirtualPlcMemory
 
     private readonly bool[] _m = new bool[MCount];
 
-    private readonly ushort[] _plcWords = new ushort[43840];
+    private readonly ushort[] _plcWords = new ushort[DCount];
 
     private readonly ushort[] _t = new ushort[TCount];
 
@@ -296,7 +296,7 @@ public sealed class VirtualPlcMemory
         {
             // 87680 bytes is the 43840 words at two bytes each. An even offset is the low byte and
             // an odd offset is the high byte; for example, offset 5 is the high byte of word 2.
-            if (byteOffset < 0 || byteOffset >= 87680)
+            if (byteOffset < 0 || byteOffset >= VirtualPlcConstants.TotalBytes)
             {
                 return 0;
             }
@@ -384,7 +384,7 @@ public sealed class VirtualPlcMemory
     {
         lock (_sync)
         {
-            if (byteOffset < 0 || byteOffset >= 87680)
+            if (byteOffset < 0 || byteOffset >= VirtualPlcConstants.TotalBytes)
             {
                 return;
             }
@@ -515,7 +515,7 @@ public sealed class VirtualPlcMemory
 
             // R writes go through the word array at 11072 + index, which refreshes the _r cache
             // via SyncWordCachesLocked.
-            if (SetPlcWordLocked(11072 + index, value))
+            if (SetPlcWordLocked(VirtualPlcConstants.PlcBaseWords + index, value))
             {
                 MarkChangedLocked();
             }
@@ -601,7 +601,7 @@ public sealed class VirtualPlcMemory
 
             var changed = mapped.Area == VirtualPlcWordArea.R
                 ? SetPlcWordLocked(
-                    11072 + mapped.Index,
+                    VirtualPlcConstants.PlcBaseWords + mapped.Index,
                     value)
                 : SetPlcWordLocked(mapped.Index, value);
             if (changed)
@@ -680,7 +680,7 @@ public sealed class VirtualPlcMemory
         }
 
         var wordIndex = bitAddress >> 4;
-        if (wordIndex < 0 || wordIndex >= 11072)
+        if (wordIndex < 0 || wordIndex >= VirtualPlcConstants.PlcBaseWords)
         {
             return false;
         }
@@ -702,7 +702,7 @@ public sealed class VirtualPlcMemory
         }
 
         var wordIndex = bitAddress >> 4;
-        if (wordIndex < 0 || wordIndex >= 11072)
+        if (wordIndex < 0 || wordIndex >= VirtualPlcConstants.PlcBaseWords)
         {
             return false;
         }
@@ -743,9 +743,9 @@ public sealed class VirtualPlcMemory
     /// </summary>
     private void SyncWordCachesLocked(int wordIndex, ushort value)
     {
-        if (wordIndex >= 11072)
+        if (wordIndex >= VirtualPlcConstants.PlcBaseWords)
         {
-            var rIndex = wordIndex - 11072;
+            var rIndex = wordIndex - VirtualPlcConstants.PlcBaseWords;
             if (rIndex >= 0 && rIndex < _r.Length)
             {
                 _r[rIndex] = value;

@@ -498,7 +498,7 @@ internal sealed partial class VirtualPlcProgramExecutor
             return;
         }
 
-        int raw = memory.GetRawWord(1822 + channel);
+        int raw = memory.GetRawWord(VirtualPlcConstants.D8030Index + channel);
         raw = Math.Clamp(raw, configuration.InputLow, configuration.InputHigh);
 
         float inputSpan = configuration.InputHigh - configuration.InputLow;

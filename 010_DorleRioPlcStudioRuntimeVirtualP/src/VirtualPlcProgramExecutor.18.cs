@@ -339,10 +339,10 @@ internal sealed partial class VirtualPlcProgramExecutor
     {
         return operand.Area switch
         {
-            ValueArea.PlcWord => operand.Index >= 0 && operand.Index < 43840,
-            ValueArea.Timer => operand.Index >= 0 && operand.Index < 512,
-            ValueArea.Counter => operand.Index >= 0 && operand.Index < 512,
-            ValueArea.R => operand.Index >= 0 && operand.Index < 32768,
+            ValueArea.PlcWord => operand.Index >= 0 && operand.Index < VirtualPlcMemory.DCount,
+            ValueArea.Timer => operand.Index >= 0 && operand.Index < VirtualPlcMemory.TCount,
+            ValueArea.Counter => operand.Index >= 0 && operand.Index < VirtualPlcMemory.CCount,
+            ValueArea.R => operand.Index >= 0 && operand.Index < VirtualPlcMemory.RCount,
             _ => false,
         };
     }

@@ -959,7 +959,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
 
     private bool AppendRWordByIndex(List<byte> response, int index)
     {
-        if (index < 0 || index >= 32768)
+        if (index < 0 || index >= VirtualPlcMemory.RCount)
         {
             return false;
         }
@@ -1324,7 +1324,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
             {
                 // R results outside 0..32767 read as zero and do not fail the whole refresh.
                 int rIndex = commAddress + vzOffset;
-                WriteMonitorReadWord(groupCount, rIndex >= 0 && rIndex < 32768 ? _memory.GetR(rIndex) : (ushort)0);
+                WriteMonitorReadWord(groupCount, rIndex >= 0 && rIndex < VirtualPlcMemory.RCount ? _memory.GetR(rIndex) : (ushort)0);
             }
             else if (VirtualPlcFirmwareMap.TryMapProgrammingByte((ushort)(commAddress + vzOffset * 2), out int byteAddress))
             {
@@ -1741,7 +1741,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
         // overflow.
         return address >= 0 &&
                length >= 0 &&
-               address <= 87680 - length;
+               address <= VirtualPlcConstants.TotalBytes - length;
     }
 
     private static bool IsRByteRangeValid(int byteAddress, int byteLength)
@@ -1751,7 +1751,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
                (byteLength & 1) == 0 &&
                byteAddress >= 0 &&
                byteLength > 0 &&
-               byteAddress / 2 <= 32768 - byteLength / 2;
+               byteAddress / 2 <= VirtualPlcMemory.RCount - byteLength / 2;
     }
 
     private static bool IsMonitorWriteAddress(ushort address)
