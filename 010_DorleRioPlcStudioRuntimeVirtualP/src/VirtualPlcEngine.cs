@@ -596,7 +596,7 @@ public sealed class VirtualPlcEngine : IDisposable
 
     public void StartPulseAxis(int axis, int target, int frequency, int direction)
     {
-        if (axis < 0 || axis >= 6)
+        if (axis < 0 || axis >= VirtualPlcPulseAxisBank.AxisCount)
         {
             return;
         }
@@ -609,7 +609,7 @@ public sealed class VirtualPlcEngine : IDisposable
 
     public void StopPulseAxis(int axis)
     {
-        if (axis < 0 || axis >= 6)
+        if (axis < 0 || axis >= VirtualPlcPulseAxisBank.AxisCount)
         {
             return;
         }
@@ -892,7 +892,7 @@ public sealed class VirtualPlcEngine : IDisposable
             {
                 // Positions are re-read from their D register pairs before advancing, so values
                 // written there by the program or the host become the axis position.
-                for (int axis = 0; axis < 6; axis++)
+                for (int axis = 0; axis < VirtualPlcPulseAxisBank.AxisCount; axis++)
                 {
                     _pulseAxes.SetCurrentPosition(
                         axis,
@@ -1112,7 +1112,7 @@ public sealed class VirtualPlcEngine : IDisposable
 
     private void StopPulseRuntime()
     {
-        for (int axis = 0; axis < 6; axis++)
+        for (int axis = 0; axis < VirtualPlcPulseAxisBank.AxisCount; axis++)
         {
             _pulseAxes.StopAxis(axis);
             // Outputs 0..5 are the pulse outputs and are forced off with their axes.
