@@ -118,7 +118,7 @@ internal sealed partial class CpuHost : IDisposable
             case "snapshot": return new VirtualPlcReply(true, "已刷新") { State = Capture() };
             case "input":
                 // X inputs are limited to 0–191, matching the 192 inputs reported by snapshots.
-                if (request.Input is < 0 or >= 192) throw new ArgumentException("X 输入超出范围。");
+                if (request.Input is < 0 or >= VirtualPlcMemory.XCount) throw new ArgumentException("X 输入超出范围。");
                 lock (engine.SyncRoot) engine.Memory.SetInput(request.Input, request.Value);
                 break;
             case "run":
@@ -154,7 +154,7 @@ internal sealed partial class CpuHost : IDisposable
             lock (engine.SyncRoot)
             {
                 var memory = engine.Memory;
-                var by = engine.ProgramImage;
+                var image = engine.ProgramImage;
                 // M8061–M8068 are fault flags. Each flag that is set is reported together with the
                 // D register of the same number.
                 var fault = Enumerable.Range(8061, 8).Where(memory.GetM)
@@ -164,23 +164,23 @@ internal sealed partial class CpuHost : IDisposable
                     InstanceId = instance,
                     FixedProgrammingEndpoint = fixedProgrammingState,
                     Running = engine.IsRunning,
-                    Inputs = Enumerable.Range(0, 192).Select(memory.GetInput).ToArray(),
-                    Outputs = Enumerable.Range(0, 192).Select(memory.GetOutput).ToArray(),
+                    Inputs = Enumerable.Range(0, VirtualPlcMemory.XCount).Select(memory.GetInput).ToArray(),
+                    Outputs = Enumerable.Range(0, VirtualPlcMemory.YCount).Select(memory.GetOutput).ToArray(),
                     ScanCount = engine.CaptureSnapshot().ScanCount,
                     ExecutionMilliseconds = engine.LastExecutionMilliseconds,
                     ScanMilliseconds = memory.GetDRegister(8010),
                     MinimumScanMilliseconds = memory.GetDRegister(8011),
                     MaximumScanMilliseconds = memory.GetDRegister(8012),
                     Clock = $"{memory.GetDRegister(8018):D4}-{memory.GetDRegister(8017):D2}-{memory.GetDRegister(8016):D2} {memory.GetDRegister(8015):D2}:{memory.GetDRegister(8014):D2}:{memory.GetDRegister(8013):D2}",
-                    ProgramBytes = by?.Analysis.LogicByteLength ?? 0,
-                    ProgramHash = by == null ? "" : Convert.ToHexString(SHA256.HashData(by.Bytes.AsSpan(by.Analysis.LogicStartOffset, by.Analysis.LogicByteLength))),
+                    ProgramBytes = image?.Analysis.LogicByteLength ?? 0,
+                    ProgramHash = image == null ? "" : Convert.ToHexString(SHA256.HashData(image.Bytes.AsSpan(image.Analysis.LogicStartOffset, image.Analysis.LogicByteLength))),
                     Fault = string.Join("；", fault.Prepend(engine.LastFault ?? "").Where(s => s.Length > 0))
                 };
             }
-            var serialSnapshots = engine.GetChannelSnapshots();
+            var channelSnapshots = engine.GetChannelSnapshots();
             var networkSnapshots = ethernet.Capture();
             var serialState = serial.Capture();
-            snapshot = snapshot with { Channels = serialSnapshots.Select(c =>
+            snapshot = snapshot with { Channels = channelSnapshots.Select(c =>
             {
                 var isSerial = c.Kind == VirtualPlcChannelKind.Serial;
                 // Every channel reported by the engine must have an entry in configurations.
