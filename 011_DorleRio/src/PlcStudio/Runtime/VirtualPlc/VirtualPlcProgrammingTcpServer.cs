@@ -1292,10 +1292,10 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
             ushort addrConfig = ReadMonitorWriteWord(configWordIndex++);
             // A word item that refers to an index register takes one more config word for the base
             // address.
-            ReadVZReference(addrConfig, out int vzOffset, out bool vzNoExtra, out bool vzIs32, out bool isR);
+            ReadVZReference(addrConfig, out int vzOffset, out bool vzSkip, out bool vzIs32, out bool isR);
 
             ushort commAddress = addrConfig;
-            if (vzNoExtra && configWordIndex < _monitorWriteBuffer.Length / 2)
+            if (vzSkip && configWordIndex < _monitorWriteBuffer.Length / 2)
             {
                 // A monitored word whose direct address maps into word indexes 1536..1646 is
                 // returned as a pair, so the next word is written too and the item counter moves
@@ -1303,7 +1303,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
                 commAddress = ReadMonitorWriteWord(configWordIndex++);
             }
 
-            if (vzNoExtra && !isR)
+            if (vzSkip && !isR)
             {
                 bitGroups++;
             }
@@ -1315,7 +1315,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
             int groupCount = wordItems + bitGroups + bitItems;
             // An index-register item clears the slot before its own result. The engineering
             // software reads that slot as a placeholder.
-            if (vzNoExtra && !isR && groupCount > 0)
+            if (vzSkip && !isR && groupCount > 0)
             {
                 WriteMonitorReadWord(groupCount - 1, 0);
             }
@@ -1348,9 +1348,9 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
         for (int i = 0; i < reqCount && configWordIndex < _monitorWriteBuffer.Length / 2; i++)
         {
             ushort bitConfig = ReadMonitorWriteWord(configWordIndex++);
-            ReadVZReference(bitConfig, out int vzOffset, out bool vzNoExtra, out bool _, out bool _);
+            ReadVZReference(bitConfig, out int vzOffset, out bool vzSkip, out bool _, out bool _);
             ushort commAddress = bitConfig;
-            if (vzNoExtra && configWordIndex < _monitorWriteBuffer.Length / 2)
+            if (vzSkip && configWordIndex < _monitorWriteBuffer.Length / 2)
             {
                 commAddress = ReadMonitorWriteWord(configWordIndex++);
             }
