@@ -625,12 +625,12 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
         {
             return Nak("F43数据不足");
         }
-        if (oldOffset < 0 || oldOffset + oldLength > 65536 || oldOffset + newLength > 65536)
+        if (oldOffset < 0 || oldOffset + oldLength > VirtualPlcFirmwareMap.FirmwareProgramSize || oldOffset + newLength > VirtualPlcFirmwareMap.FirmwareProgramSize)
         {
             return Nak("F43写入越界");
         }
 
-        byte[] program = _engine.ReadProgramBlock(0, 65536);
+        byte[] program = _engine.ReadProgramBlock(0, VirtualPlcFirmwareMap.FirmwareProgramSize);
         int endOffset = FindProgramDataOffset(0x805C, 0x000F);
         // A change in length needs the END marker to know where the program ends. Without it the
         // edit is acknowledged but the program is left untouched.
@@ -653,7 +653,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
             int oldTailStart = oldOffset + oldLength;
             int newTailStart = oldOffset + newLength;
             int tailLength = Math.Max(0, oldProgramLength - oldTailStart);
-            if (newTailStart + tailLength > 65536)
+            if (newTailStart + tailLength > VirtualPlcFirmwareMap.FirmwareProgramSize)
             {
                 return Nak("F43移动越界");
             }
@@ -668,7 +668,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
 
         Buffer.BlockCopy(data, 7, program, oldOffset, newLength);
         // The committed image is clamped to the 64 KiB program area.
-        byte[] committed = new byte[Math.Clamp(Math.Max(oldOffset + newLength, oldProgramLength + newLength - oldLength), 0, 65536)];
+        byte[] committed = new byte[Math.Clamp(Math.Max(oldOffset + newLength, oldProgramLength + newLength - oldLength), 0, VirtualPlcFirmwareMap.FirmwareProgramSize)];
         Buffer.BlockCopy(program, 0, committed, 0, committed.Length);
         _engine.LoadProgram(committed, "编程口运行中写入");
         return Ack($"F43 运行中写入 0x{addr16:X4} old={oldLength} new={newLength}");
@@ -1414,7 +1414,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
     private byte[] ReadProgram(ushort addr16, int length)
     {
         int offset = VirtualPlcFirmwareMap.ProgramAddress16ToOffset(addr16);
-        if (length < 0 || offset < 0 || offset + length > 65536)
+        if (length < 0 || offset < 0 || offset + length > VirtualPlcFirmwareMap.FirmwareProgramSize)
         {
             return Nak("读程序越界");
         }
@@ -1430,19 +1430,19 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
             Log?.Invoke("编程口收到写程序，但尚未显式解锁，按固件兼容路径继续接收。");
         }
 
-        int offset = VirtualPlcFirmwareMap.ProgramAddress16ToOffset(ecode, addr16, 65536);
+        int offset = VirtualPlcFirmwareMap.ProgramAddress16ToOffset(ecode, addr16, VirtualPlcFirmwareMap.FirmwareProgramSize);
         if (length < 0 || offset < 0 || payload.Length < payloadOffset + length)
         {
             return Nak("写程序越界");
         }
         // Writes that map past the 64 KiB area are acknowledged and dropped, and partial writes
         // are cut at the end of the area.
-        if (offset >= 65536)
+        if (offset >= VirtualPlcFirmwareMap.FirmwareProgramSize)
         {
             return Ack($"E{ecode:X2} 写程序地址超出固件程序区 0x{addr16:X4}");
         }
 
-        int writeLength = Math.Min(length, 65536 - offset);
+        int writeLength = Math.Min(length, VirtualPlcFirmwareMap.FirmwareProgramSize - offset);
         if (writeLength > 0)
         {
             _engine.WriteProgramBlock(offset, payload.AsSpan(payloadOffset, writeLength));
@@ -1478,7 +1478,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
 
         byte low = (byte)(targetValue & 0xFF);
         byte high = (byte)(targetValue >> 8);
-        byte[] program = _engine.ReadProgramBlock(0, 65536);
+        byte[] program = _engine.ReadProgramBlock(0, VirtualPlcFirmwareMap.FirmwareProgramSize);
         // The search runs only over even offsets from the start, comparing little-endian words, up
         // to the last full word at 65534.
         for (int i = start; i <= 65534; i += 2)
