@@ -23,61 +23,61 @@ internal sealed partial class VirtualPlcProgramExecutor
         switch (data)
         {
             case 237:
-                if (!TryDecodeFloatValue4(words, pos + 1, out ValueOperand destinationReal, out int realWords) ||
-                    !TryDecodeFloatValue4(words, pos + 1 + realWords, out ValueOperand sourceReal, out int sourceWords) ||
-                    !TryDecodePaddedBit4(words, pos + 1 + realWords + sourceWords, out BitOperand realConductionEnable))
+                if (!TryDecodeFloatValue4(words, pos + 1, out ValueOperand compareLeft, out int compareLeftWords) ||
+                    !TryDecodeFloatValue4(words, pos + 1 + compareLeftWords, out ValueOperand compareRight, out int compareRightWords) ||
+                    !TryDecodePaddedBit4(words, pos + 1 + compareLeftWords + compareRightWords, out BitOperand compareOutput))
                 {
                     return false;
                 }
 
                 // pos * 2 is the byte offset of the opcode, since each word is two bytes. Word 10
                 // becomes offset 20.
-                instruction = new Instruction(RuntimeOp.FloatCompareOut, pos * 2, realConductionEnable, 0, -1, -1, CompareKind.Unsupported, destinationReal, sourceReal, false, default, default, default, default, -1, -1, 1, 1);
+                instruction = new Instruction(RuntimeOp.FloatCompareOut, pos * 2, compareOutput, 0, -1, -1, CompareKind.Unsupported, compareLeft, compareRight, false, default, default, default, default, -1, -1, 1, 1);
                 // TryDecodePaddedBit4 reports no width, so the enable bit is counted as a fixed 4
                 // words. With two 4-word values this gives 1 + 4 + 4 + 4 = 13.
-                consumed = 1 + realWords + sourceWords + 4;
+                consumed = 1 + compareLeftWords + compareRightWords + 4;
                 return true;
 
             case 239:
-                if (!TryDecodeFloatValue4(words, pos + 1, out ValueOperand destinationInt, out int intWords) ||
-                    !TryDecodeFloatValue4(words, pos + 1 + intWords, out ValueOperand sourceInt, out int sourceIntWords) ||
-                    !TryDecodeFloatValue4(words, pos + 1 + intWords + sourceIntWords, out ValueOperand sourceIntOperand, out int sourceIntOperandWords) ||
-                    !TryDecodePaddedBit4(words, pos + 1 + intWords + sourceIntWords + sourceIntOperandWords, out BitOperand realToIntEnable))
+                if (!TryDecodeFloatValue4(words, pos + 1, out ValueOperand zoneInput, out int zoneInputWords) ||
+                    !TryDecodeFloatValue4(words, pos + 1 + zoneInputWords, out ValueOperand zoneLow, out int zoneLowWords) ||
+                    !TryDecodeFloatValue4(words, pos + 1 + zoneInputWords + zoneLowWords, out ValueOperand zoneHigh, out int zoneHighWords) ||
+                    !TryDecodePaddedBit4(words, pos + 1 + zoneInputWords + zoneLowWords + zoneHighWords, out BitOperand zoneOutput))
                 {
                     return false;
                 }
 
-                instruction = new Instruction(RuntimeOp.FloatZoneCompare, pos * 2, realToIntEnable, 0, -1, -1, CompareKind.Unsupported, destinationInt, sourceInt, false, sourceIntOperand, default, default, default, -1, -1, 1, 1);
+                instruction = new Instruction(RuntimeOp.FloatZoneCompare, pos * 2, zoneOutput, 0, -1, -1, CompareKind.Unsupported, zoneInput, zoneLow, false, zoneHigh, default, default, default, -1, -1, 1, 1);
                 // The same fixed 4 words count the trailing enable bit. With three 4-word values
                 // this gives 1 + 4 + 4 + 4 + 4 = 17.
-                consumed = 1 + intWords + sourceIntWords + sourceIntOperandWords + 4;
+                consumed = 1 + zoneInputWords + zoneLowWords + zoneHighWords + 4;
                 return true;
 
             case 241:
-                if (!TryDecodeFloatValue4(words, pos + 1, out ValueOperand destinationFloat, out int floatWords) ||
-                    !TryDecodeFloatAddress4(words, pos + 1 + floatWords, out ValueOperand sourceAddress, out int sourceWords2))
+                if (!TryDecodeFloatValue4(words, pos + 1, out ValueOperand moveSource, out int moveSourceWords) ||
+                    !TryDecodeFloatAddress4(words, pos + 1 + moveSourceWords, out ValueOperand moveDestination, out int moveDestinationWords))
                 {
                     return false;
                 }
 
-                instruction = new Instruction(RuntimeOp.FloatMove, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, destinationFloat, sourceAddress, false, default, default, default, default, -1, -1, 1, 1);
-                consumed = 1 + floatWords + sourceWords2;
+                instruction = new Instruction(RuntimeOp.FloatMove, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, moveSource, moveDestination, false, default, default, default, default, -1, -1, 1, 1);
+                consumed = 1 + moveSourceWords + moveDestinationWords;
                 return true;
 
             case 249:
                 // Later operands are read at fixed offsets pos+5 and pos+9, so every operand must
                 // be exactly 4 words. Any other width would misalign the reads.
-                if (!TryDecodeFloatValue4(words, pos + 1, out ValueOperand swapReal, out int swapWords) ||
-                    swapWords != 4 ||
-                    !TryDecodeAddress4(words, pos + 5, out ValueOperand swapDest, out int swapDstWords) ||
-                    swapDstWords != 4 ||
-                    !TryDecodeAddress4(words, pos + 9, out ValueOperand swapPage, out int swapPageWords) ||
-                    swapPageWords != 4)
+                if (!TryDecodeFloatValue4(words, pos + 1, out ValueOperand floatValue, out int floatValueWords) ||
+                    floatValueWords != 4 ||
+                    !TryDecodeAddress4(words, pos + 5, out ValueOperand textFormat, out int textFormatWords) ||
+                    textFormatWords != 4 ||
+                    !TryDecodeAddress4(words, pos + 9, out ValueOperand textDestination, out int textDestinationWords) ||
+                    textDestinationWords != 4)
                 {
                     return false;
                 }
 
-                instruction = new Instruction(RuntimeOp.FloatToString, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, swapReal, swapDest, false, swapPage, default, default, default);
+                instruction = new Instruction(RuntimeOp.FloatToString, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, floatValue, textFormat, false, textDestination, default, default, default);
                 // This fixed 13 is 1 + 4 + 4 + 4, and only holds because of the width checks
                 // above.
                 consumed = 13;
@@ -86,15 +86,15 @@ internal sealed partial class VirtualPlcProgramExecutor
             case 251:
                 // The second operand is read at the fixed offset pos+5, so both widths must be
                 // exactly 4, giving 1 + 4 + 4 = 9.
-                if (!TryDecodeAddress4(words, pos + 1, out ValueOperand wordsAddress, out int wordsAddressWords) ||
-                    wordsAddressWords != 4 ||
-                    !TryDecodeFloatAddress4(words, pos + 5, out ValueOperand wordsDest, out int wordsDestWords) ||
-                    wordsDestWords != 4)
+                if (!TryDecodeAddress4(words, pos + 1, out ValueOperand textSource, out int textSourceWords) ||
+                    textSourceWords != 4 ||
+                    !TryDecodeFloatAddress4(words, pos + 5, out ValueOperand floatDestination, out int floatDestinationWords) ||
+                    floatDestinationWords != 4)
                 {
                     return false;
                 }
 
-                instruction = new Instruction(RuntimeOp.StringToFloat, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, wordsAddress, wordsDest, false);
+                instruction = new Instruction(RuntimeOp.StringToFloat, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, textSource, floatDestination, false);
                 consumed = 9;
                 return true;
 
@@ -124,28 +124,28 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return true;
 
             case 253:
-                if (!TryDecodeFloatValue4(words, pos + 1, out ValueOperand destinationWord, out int wordWords) ||
-                    wordWords != 4 ||
-                    !TryDecodeAddress4(words, pos + 5, out ValueOperand sourceWord, out int sourceWordWords) ||
-                    sourceWordWords != 4)
+                if (!TryDecodeFloatValue4(words, pos + 1, out ValueOperand floatSource, out int floatSourceWords) ||
+                    floatSourceWords != 4 ||
+                    !TryDecodeAddress4(words, pos + 5, out ValueOperand scientificDestination, out int scientificDestinationWords) ||
+                    scientificDestinationWords != 4)
                 {
                     return false;
                 }
 
-                instruction = new Instruction(RuntimeOp.FloatToScientific, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, destinationWord, sourceWord, false);
+                instruction = new Instruction(RuntimeOp.FloatToScientific, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, floatSource, scientificDestination, false);
                 consumed = 9;
                 return true;
 
             case 255:
-                if (!TryDecodeValue4(words, pos + 1, out ValueOperand wordAddress, out int wordAddrWords) ||
-                    wordAddrWords != 4 ||
-                    !TryDecodeFloatAddress4(words, pos + 5, out ValueOperand wordValue, out int wordValueWords) ||
-                    wordValueWords != 4)
+                if (!TryDecodeValue4(words, pos + 1, out ValueOperand scientificSource, out int scientificSourceWords) ||
+                    scientificSourceWords != 4 ||
+                    !TryDecodeFloatAddress4(words, pos + 5, out ValueOperand floatResult, out int floatResultWords) ||
+                    floatResultWords != 4)
                 {
                     return false;
                 }
 
-                instruction = new Instruction(RuntimeOp.ScientificToFloat, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, wordAddress, wordValue, false);
+                instruction = new Instruction(RuntimeOp.ScientificToFloat, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, scientificSource, floatResult, false);
                 consumed = 9;
                 return true;
 
