@@ -39,7 +39,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         // result of -1 means no request, and the current ModeGroup is kept.
         int requestedGroup = controls[0] ? 0 : controls[1] ? 1 : controls[2] || controls[3] || controls[4] ? 2 : -1;
         // Among controls 2 to 4 the lowest one that is on wins. It selects the sub-mode inside
-        // group 2 that decides the transfer and E contacts below.
+        // group 2 that decides the transfer-start and transfer-inhibit flags below.
         int mutuallyExclusiveGroup = controls[2] ? 0 : controls[3] ? 1 : controls[4] ? 2 : -1;
         // Runtime state is keyed by the instruction's byte offset, so each instance of this
         // instruction keeps its own mode and edge memory.
@@ -132,7 +132,7 @@ internal sealed partial class VirtualPlcProgramExecutor
             runtime.TransferHold = false;
         }
 
-        bool contactE = requestedGroup switch
+        bool transferInhibit = requestedGroup switch
         {
             0 => true,
             1 => runtime.TransferHold,
@@ -161,7 +161,7 @@ internal sealed partial class VirtualPlcProgramExecutor
             contactTransfer = true;
         }
 
-        memory.SetM(8040, contactE);
+        memory.SetM(8040, transferInhibit);
         memory.SetM(8041, contactTransfer);
         // M8047 is set on every enabled execution. The monitor is refreshed last so it sees the
         // states written above.
@@ -800,8 +800,8 @@ internal sealed partial class VirtualPlcProgramExecutor
             }
 
             // Incremental form: the change is added to the previous output.
-            float output6 = proportionalGain * (integratorUpdate - previousChange + unscaledIntegration + integralChange);
-            proposedOutput = previousOutput + output6;
+            float outputChange = proportionalGain * (integratorUpdate - previousChange + unscaledIntegration + integralChange);
+            proposedOutput = previousOutput + outputChange;
         }
 
         if (limitByStoredBounds)
