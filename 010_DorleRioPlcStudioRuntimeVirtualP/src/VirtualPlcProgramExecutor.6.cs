@@ -19,43 +19,43 @@ internal sealed partial class VirtualPlcProgramExecutor
         switch (key)
         {
             case 0x002a:
-                if (!TryDecodeValue2(words, pos + 1, out ValueOperand blockValue) ||
-                    !TryDecodeValue2(words, pos + 3, out ValueOperand nValue) ||
-                    !TryDecodeValue2(words, pos + 5, out ValueOperand destValue) ||
-                    !TryDecodeAddress2(words, pos + 7, out ValueOperand valueAddr) ||
-                    !TryDecodeValue2(words, pos + 9, out ValueOperand lengthValue))
+                if (!TryDecodeValue2(words, pos + 1, out ValueOperand smovSource) ||
+                    !TryDecodeValue2(words, pos + 3, out ValueOperand smovSourceDigit) ||
+                    !TryDecodeValue2(words, pos + 5, out ValueOperand smovDigitCount) ||
+                    !TryDecodeAddress2(words, pos + 7, out ValueOperand smovDestination) ||
+                    !TryDecodeValue2(words, pos + 9, out ValueOperand smovDestinationDigit))
                 {
                     return false;
                 }
                 // The offset is recorded as pos * 2, a byte offset, because every word is two
                 // bytes. Example: the word at pos 10 is stored as offset 20.
-                instruction = new Instruction(RuntimeOp.Smov, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, blockValue, nValue, false, destValue, default, valueAddr, lengthValue, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Smov, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, smovSource, smovSourceDigit, false, smovDigitCount, default, smovDestination, smovDestinationDigit, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 // One opword plus five fixed two-word operands gives 1 + 5 * 2 = 11.
                 consumed = 11;
                 return true;
             case 0x002c:
-                if (!TryDecodeValue2(words, pos + 1, out ValueOperand setValue) ||
-                    !TryDecodeAddress2(words, pos + 3, out ValueOperand setDest))
+                if (!TryDecodeValue2(words, pos + 1, out ValueOperand cmlSource) ||
+                    !TryDecodeAddress2(words, pos + 3, out ValueOperand cmlDest))
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.Cml, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, setValue, setDest, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Cml, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, cmlSource, cmlDest, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 consumed = 5;
                 return true;
             case 0x002d:
                 // The compact operand widths vary, so each operand's start is the previous start
                 // plus what it consumed. The destination cannot be decoded until the value's width
                 // is known.
-                if (!TryDecodeValue4(words, pos + 1, out ValueOperand fillValue, out int fillConsumed) ||
-                    !TryDecodeAddress4(words, pos + 1 + fillConsumed, out ValueOperand fillDest, out int compactDestConsumed))
+                if (!TryDecodeValue4(words, pos + 1, out ValueOperand cmlCompactSource, out int cmlSourceConsumed) ||
+                    !TryDecodeAddress4(words, pos + 1 + cmlSourceConsumed, out ValueOperand cmlCompactDest, out int cmlDestConsumed))
                 {
                     return false;
                 }
                 // The same Cml op as the fixed form, with the flag set to true to mark the
                 // compact-operand encoding.
-                instruction = new Instruction(RuntimeOp.Cml, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, fillValue, fillDest, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Cml, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, cmlCompactSource, cmlCompactDest, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 // Example: a two-word value and a three-word destination give 1 + 2 + 3 = 6.
-                consumed = 1 + fillConsumed + compactDestConsumed;
+                consumed = 1 + cmlSourceConsumed + cmlDestConsumed;
                 return true;
             case 0x002e:
                 // The source is decoded as an address rather than a value, because the copy reads
@@ -70,28 +70,28 @@ internal sealed partial class VirtualPlcProgramExecutor
                 consumed = 7;
                 return true;
             case 0x0030:
-                if (!TryDecodeValue2(words, pos + 1, out ValueOperand swapValue) ||
-                    !TryDecodeAddress2(words, pos + 3, out ValueOperand swapDest) ||
-                    !TryDecodeValue2(words, pos + 5, out ValueOperand swapLength))
+                if (!TryDecodeValue2(words, pos + 1, out ValueOperand fillValue) ||
+                    !TryDecodeAddress2(words, pos + 3, out ValueOperand fillDest) ||
+                    !TryDecodeValue2(words, pos + 5, out ValueOperand fillLength))
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.FillMove, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, swapValue, swapDest, false, swapLength, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.FillMove, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, fillValue, fillDest, false, fillLength, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 consumed = 7;
                 return true;
             case 0x0031:
                 // The three compact operands are chained, so each start offset sums every width
                 // before it. Changing the order of these calls shifts every later operand.
-                if (!TryDecodeValue4(words, pos + 1, out ValueOperand swapCompactValue, out int swapConsumed) ||
-                    !TryDecodeAddress4(words, pos + 1 + swapConsumed, out ValueOperand swapCompactDest, out int swapDestConsumed) ||
-                    !TryDecodeValue4(words, pos + 1 + swapConsumed + swapDestConsumed, out ValueOperand swapCompactLength, out int swapLengthConsumed))
+                if (!TryDecodeValue4(words, pos + 1, out ValueOperand fillCompactValue, out int fillValueConsumed) ||
+                    !TryDecodeAddress4(words, pos + 1 + fillValueConsumed, out ValueOperand fillCompactDest, out int fillDestConsumed) ||
+                    !TryDecodeValue4(words, pos + 1 + fillValueConsumed + fillDestConsumed, out ValueOperand fillCompactLength, out int fillLengthConsumed))
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.FillMove, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, swapCompactValue, swapCompactDest, true, swapCompactLength, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.FillMove, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, fillCompactValue, fillCompactDest, true, fillCompactLength, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 // The total must match the sum of the chained widths, or the next instruction is
                 // decoded from the middle of this one.
-                consumed = 1 + swapConsumed + swapDestConsumed + swapLengthConsumed;
+                consumed = 1 + fillValueConsumed + fillDestConsumed + fillLengthConsumed;
                 return true;
             case 0x0032:
                 // Both sides are addresses, because an exchange writes to each of them.
@@ -113,40 +113,40 @@ internal sealed partial class VirtualPlcProgramExecutor
                 consumed = 1 + compactLeftConsumed + compactRightConsumed;
                 return true;
             case 0x0034:
-                if (!TryDecodeValue2(words, pos + 1, out ValueOperand fillWordsValue) ||
-                    !TryDecodeAddress2(words, pos + 3, out ValueOperand fillWordsDest))
+                if (!TryDecodeValue2(words, pos + 1, out ValueOperand bcdSource) ||
+                    !TryDecodeAddress2(words, pos + 3, out ValueOperand bcdDest))
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.Bcd, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, fillWordsValue, fillWordsDest, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Bcd, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, bcdSource, bcdDest, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 consumed = 5;
                 return true;
             case 0x0035:
-                if (!TryDecodeValue4(words, pos + 1, out ValueOperand fillWordsCompactValue, out int fillWordsCompactConsumed) ||
-                    !TryDecodeAddress4(words, pos + 1 + fillWordsCompactConsumed, out ValueOperand fillWordsCompactDest, out int fillWordsDestConsumed))
+                if (!TryDecodeValue4(words, pos + 1, out ValueOperand bcdCompactSource, out int bcdSourceConsumed) ||
+                    !TryDecodeAddress4(words, pos + 1 + bcdSourceConsumed, out ValueOperand bcdCompactDest, out int bcdDestConsumed))
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.Bcd, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, fillWordsCompactValue, fillWordsCompactDest, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
-                consumed = 1 + fillWordsCompactConsumed + fillWordsDestConsumed;
+                instruction = new Instruction(RuntimeOp.Bcd, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, bcdCompactSource, bcdCompactDest, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                consumed = 1 + bcdSourceConsumed + bcdDestConsumed;
                 return true;
             case 0x0036:
-                if (!TryDecodeValue2(words, pos + 1, out ValueOperand indexValue) ||
-                    !TryDecodeAddress2(words, pos + 3, out ValueOperand indexDest))
+                if (!TryDecodeValue2(words, pos + 1, out ValueOperand binSource) ||
+                    !TryDecodeAddress2(words, pos + 3, out ValueOperand binDest))
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.Bin, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, indexValue, indexDest, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Bin, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, binSource, binDest, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 consumed = 5;
                 return true;
             case 0x0037:
-                if (!TryDecodeValue4(words, pos + 1, out ValueOperand indexCompactValue, out int indexConsumed) ||
-                    !TryDecodeAddress4(words, pos + 1 + indexConsumed, out ValueOperand indexCompactDest, out int indexDestConsumed))
+                if (!TryDecodeValue4(words, pos + 1, out ValueOperand binCompactSource, out int binSourceConsumed) ||
+                    !TryDecodeAddress4(words, pos + 1 + binSourceConsumed, out ValueOperand binCompactDest, out int binDestConsumed))
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.Bin, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, indexCompactValue, indexCompactDest, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
-                consumed = 1 + indexConsumed + indexDestConsumed;
+                instruction = new Instruction(RuntimeOp.Bin, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, binCompactSource, binCompactDest, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                consumed = 1 + binSourceConsumed + binDestConsumed;
                 return true;
             // These three keys share one operand layout and differ only in the op that
             // DecodeWordLogicOp picks from the key.
@@ -185,39 +185,39 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return true;
             case 0x004a:
                 // NEG (FNC 29) works in place on one address, so there is no separate source operand.
-                if (!TryDecodeAddress2(words, pos + 1, out ValueOperand invAddress))
-                {
-                    return false;
-                }
-                instruction = new Instruction(RuntimeOp.Neg, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, invAddress, default, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
-                // One opword plus a single two-word address gives 3.
-                consumed = 3;
-                return true;
-            case 0x004b:
-                if (!TryDecodeAddress4(words, pos + 1, out ValueOperand invCompactAddress, out int invCompactConsumed))
-                {
-                    return false;
-                }
-                instruction = new Instruction(RuntimeOp.Neg, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, invCompactAddress, default, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
-                consumed = 1 + invCompactConsumed;
-                return true;
-            // SWAP (FNC 147) lives outside the 0x00xx range used by the other keys here, but it still
-            // follows the same pattern where the odd key is the compact form.
-            case 0x0136:
                 if (!TryDecodeAddress2(words, pos + 1, out ValueOperand negAddress))
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.Swap, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, negAddress, default, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Neg, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, negAddress, default, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                // One opword plus a single two-word address gives 3.
                 consumed = 3;
                 return true;
-            case 0x0137:
+            case 0x004b:
                 if (!TryDecodeAddress4(words, pos + 1, out ValueOperand negCompactAddress, out int negCompactConsumed))
                 {
                     return false;
                 }
-                instruction = new Instruction(RuntimeOp.Swap, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, negCompactAddress, default, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                instruction = new Instruction(RuntimeOp.Neg, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, negCompactAddress, default, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
                 consumed = 1 + negCompactConsumed;
+                return true;
+            // SWAP (FNC 147) lives outside the 0x00xx range used by the other keys here, but it still
+            // follows the same pattern where the odd key is the compact form.
+            case 0x0136:
+                if (!TryDecodeAddress2(words, pos + 1, out ValueOperand swapAddress))
+                {
+                    return false;
+                }
+                instruction = new Instruction(RuntimeOp.Swap, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, swapAddress, default, false, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                consumed = 3;
+                return true;
+            case 0x0137:
+                if (!TryDecodeAddress4(words, pos + 1, out ValueOperand swapCompactAddress, out int swapCompactConsumed))
+                {
+                    return false;
+                }
+                instruction = new Instruction(RuntimeOp.Swap, pos * 2, default, 0, -1, -1, CompareKind.Unsupported, swapCompactAddress, default, true, default, default, default, default, -1, -1, 1, 1, BitIndexKind.None, 0, BitIndexKind.None, 0, false, null, null, default, default);
+                consumed = 1 + swapCompactConsumed;
                 return true;
             // Any key not listed is left for another decoder. Returning false here keeps consumed
             // at 1 and instruction at its default.
