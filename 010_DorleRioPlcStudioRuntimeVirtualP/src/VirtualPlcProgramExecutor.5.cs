@@ -30,7 +30,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         {
             case 8:
             case 9:
-                if (!TryDecodeOperandExtension(words, pos + 1, out var setResetOperand, out var setResetConsumed))
+                if (!TryDecodeOperandExtension(words, pos + 1, out var pulseOperand, out var pulseConsumed))
                 {
                     return false;
                 }
@@ -40,10 +40,10 @@ internal sealed partial class VirtualPlcProgramExecutor
                 instruction = new Instruction(
                     opcode == 8 ? RuntimeOp.Pls : RuntimeOp.Plf,
                     pos * 2,
-                    setResetOperand);
+                    pulseOperand);
                 // The operand extension reports its own length, so the total is the header plus
                 // that variable count.
-                consumed = 1 + setResetConsumed;
+                consumed = 1 + pulseConsumed;
                 return true;
             case 12:
                 if (!TryDecodeResetTimerCounterOperand(words, pos + 1, out var resetOperand, out var resetConsumed))
@@ -59,7 +59,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return true;
             // RST of a word device is the header plus a two-word address, three words in all.
             case 13:
-                if (!TryDecodeAddress2(words, pos + 1, out var ptrAddress))
+                if (!TryDecodeAddress2(words, pos + 1, out var resetAddress))
                 {
                     return false;
                 }
@@ -74,7 +74,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                     -1,
                     -1,
                     CompareKind.Unsupported,
-                    ptrAddress,
+                    resetAddress,
                     default);
                 // Fixed at three words because the address decoder returns no count of its own.
                 consumed = 3;
@@ -120,13 +120,13 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return true;
             // 0x94 is 148, which the header fold can reach only through the low-12-bit path.
             case 0x94:
-                if (!TryDecodeOperandExtension(words, pos + 1, out var midRisingEdgeOperand, out var midRisingEdgeConsumed))
+                if (!TryDecodeOperandExtension(words, pos + 1, out var altOperand, out var altConsumed))
                 {
                     return false;
                 }
 
-                instruction = new Instruction(RuntimeOp.Alt, pos * 2, midRisingEdgeOperand);
-                consumed = 1 + midRisingEdgeConsumed;
+                instruction = new Instruction(RuntimeOp.Alt, pos * 2, altOperand);
+                consumed = 1 + altConsumed;
                 return true;
             default:
                 return false;
@@ -212,9 +212,9 @@ internal sealed partial class VirtualPlcProgramExecutor
             case 36:
                 // Both values are fixed at two words, so the output operand always starts at pos +
                 // 5.
-                if (!TryDecodeValue2(words, pos + 1, out var withValue1) ||
-                    !TryDecodeValue2(words, pos + 3, out var withValue2) ||
-                    !TryDecodeOperandExtension(words, pos + 5, out var withOperand, out var withOperandConsumed))
+                if (!TryDecodeValue2(words, pos + 1, out var compareValue1) ||
+                    !TryDecodeValue2(words, pos + 3, out var compareValue2) ||
+                    !TryDecodeOperandExtension(words, pos + 5, out var compareOutput, out var compareOutputConsumed))
                 {
                     return false;
                 }
@@ -222,16 +222,16 @@ internal sealed partial class VirtualPlcProgramExecutor
                 instruction = new Instruction(
                     RuntimeOp.CompareOut,
                     pos * 2,
-                    withOperand,
+                    compareOutput,
                     0,
                     -1,
                     -1,
                     CompareKind.Unsupported,
-                    withValue1,
-                    withValue2);
+                    compareValue1,
+                    compareValue2);
                 // The total is the header plus two 2-word values plus the operand's own length: 5
                 // + n.
-                consumed = 5 + withOperandConsumed;
+                consumed = 5 + compareOutputConsumed;
                 return true;
             case 37:
                 if (!TryDecodeValue4(words, pos + 1, out var longValue1, out var longValue1Consumed) ||
@@ -348,7 +348,7 @@ internal sealed partial class VirtualPlcProgramExecutor
                 return true;
             case 41:
                 if (!TryDecodeValue4(words, pos + 1, out var value32, out var value32Consumed) ||
-                    !TryDecodeAddress4(words, pos + 1 + value32Consumed, out var currentAddress, out var currentAddressConsumed))
+                    !TryDecodeAddress4(words, pos + 1 + value32Consumed, out var address32, out var address32Consumed))
                 {
                     return false;
                 }
@@ -362,11 +362,11 @@ internal sealed partial class VirtualPlcProgramExecutor
                     -1,
                     CompareKind.Unsupported,
                     value32,
-                    currentAddress,
+                    address32,
                     true);
                 // Both the value and the address report their own lengths, so nothing here is
                 // fixed.
-                consumed = 1 + value32Consumed + currentAddressConsumed;
+                consumed = 1 + value32Consumed + address32Consumed;
                 return true;
             default:
                 return false;
