@@ -208,7 +208,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 
         // The left operand is the time window in milliseconds, at least 1, so the modulo below
         // never divides by zero.
-        var targetCount = instruction.IsDouble ? Math.Max(1, ReadInt32(memory, instruction.Left)) : Math.Max(1, (int)(short)ReadInt16(memory, instruction.Left));
+        var windowMs = instruction.IsDouble ? Math.Max(1, ReadInt32(memory, instruction.Left)) : Math.Max(1, (int)(short)ReadInt16(memory, instruction.Left));
         // Operand layout from Right: the last full count, then the running count, then the
         // remaining time, each one word or one doubleword wide.
         var countOperand = OffsetOperand(instruction.Right, instruction.IsDouble ? 2 : 1);
@@ -221,7 +221,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         {
             resources.UpdateDensityState(slot, instruction.OffsetBytes, new VirtualPlcHighSpeedDensityState(true, currentInput, 0, 0));
             WriteSpdValue(memory, countOperand, 0, instruction.IsDouble);
-            WriteSpdValue(memory, remainingOperand, targetCount, instruction.IsDouble);
+            WriteSpdValue(memory, remainingOperand, windowMs, instruction.IsDouble);
             return;
         }
 
@@ -236,19 +236,19 @@ internal sealed partial class VirtualPlcProgramExecutor
         count += resources.ConsumePendingEdges(slot);
         var elapsed = state.ElapsedMs + Math.Max(0, elapsedMs);
         var measurementComplete = false;
-        if (elapsed >= targetCount)
+        if (elapsed >= windowMs)
         {
             WriteSpdValue(memory, countOperand, count, instruction.IsDouble);
             WriteSpdValue(memory, instruction.Right, count, instruction.IsDouble);
             count = 0;
             // Surplus time carries into the next window, e.g. window 100 with 130 elapsed starts
             // the next one at 30 with 70 remaining.
-            elapsed %= targetCount;
+            elapsed %= windowMs;
             measurementComplete = true;
         }
 
         // Remaining is never shown as 0, even just as a window closes.
-        var remaining = Math.Max(1, targetCount - (int)Math.Floor(elapsed));
+        var remaining = Math.Max(1, windowMs - (int)Math.Floor(elapsed));
         if (!measurementComplete)
         {
             WriteSpdValue(memory, countOperand, count, instruction.IsDouble);
@@ -282,8 +282,8 @@ internal sealed partial class VirtualPlcProgramExecutor
         => -1 - Math.Clamp(timerIndex, 0, int.MaxValue - 1);
 
     /// <summary>
-    /// T200..T245 count in 10 ms, T246..T249 and T256..T511 in 1 ms, and all others use
-    /// TeachingTimerBaseMs, T250..T255 included.
+    /// T200..T245 count in 10 ms, T246..T249 and T256..T511 in 1 ms, and all others in 100 ms,
+    /// T250..T255 included.
     /// </summary>
     private static int GetTimerBaseMilliseconds(int timerIndex)
     {
@@ -291,7 +291,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         {
             >= 200 and <= 245 => 10,
             >= 246 and <= 249 or >= 256 and <= 511 => 1,
-            _ => TeachingTimerBaseMs,
+            _ => 100,
         };
     }
 
