@@ -21,8 +21,8 @@ internal sealed partial class VirtualPlcProgramExecutor
 
         // Only the low 12 bits select the variant: 0x0080 is the word form, 0x0081 the double
         // form.
-        int handlerData = words[pos] & 0x0FFF;
-        if (handlerData is not 0x0080 and not 0x0081)
+        int opcode = words[pos] & 0x0FFF;
+        if (opcode is not 0x0080 and not 0x0081)
         {
             return false;
         }
@@ -32,7 +32,7 @@ internal sealed partial class VirtualPlcProgramExecutor
             return false;
         }
 
-        if (handlerData == 0x0080)
+        if (opcode == 0x0080)
         {
             // Word form layout: source bit, a 2-word sample value, then a 2-word target address,
             // so it totals 1 + extension + 4 words.

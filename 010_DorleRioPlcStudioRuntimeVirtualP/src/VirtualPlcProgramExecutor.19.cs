@@ -761,13 +761,13 @@ internal sealed partial class VirtualPlcProgramExecutor
         BitOperand direction)
     {
         _dszrStates.Remove(ownerKey);
-        var task = pulseAxes.GetInstructionState(axis, ownerKey);
-        if (task.OwnedByCaller)
+        var axisState = pulseAxes.GetInstructionState(axis, ownerKey);
+        if (axisState.OwnedByCaller)
         {
             pulseAxes.AbortInstruction(axis, ownerKey);
         }
         memory.SetM(statusBase, false);
-        memory.SetM(statusBase + 8, task.OwnedByCaller);
+        memory.SetM(statusBase + 8, axisState.OwnedByCaller);
         // Outputs are cleared even when this instruction was not the owner, but the abort bit is
         // set only for an owner.
         WriteBit(memory, output, false);
@@ -946,13 +946,13 @@ internal sealed partial class VirtualPlcProgramExecutor
         BitOperand direction)
     {
         _dvitStates.Remove(ownerKey);
-        var task = pulseAxes.GetInstructionState(axis, ownerKey);
-        if (task.OwnedByCaller)
+        var axisState = pulseAxes.GetInstructionState(axis, ownerKey);
+        if (axisState.OwnedByCaller)
         {
             pulseAxes.AbortInstruction(axis, ownerKey);
         }
         memory.SetM(statusBase, false);
-        memory.SetM(statusBase + 8, task.OwnedByCaller);
+        memory.SetM(statusBase + 8, axisState.OwnedByCaller);
         WriteBit(memory, output, false);
         WriteBit(memory, direction, false);
     }
