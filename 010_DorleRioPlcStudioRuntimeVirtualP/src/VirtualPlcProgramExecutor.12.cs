@@ -684,9 +684,9 @@ internal sealed partial class VirtualPlcProgramExecutor
         {
             int sourceIndex = start - 1 - item;
             int destinationIndex = destinationStart - 1 - item;
-            int sourceReplacement = SmovDecimalPowers[sourceIndex];
+            int sourcePower = SmovDecimalPowers[sourceIndex];
             int destinationPower = SmovDecimalPowers[destinationIndex];
-            int digit = (source / sourceReplacement) % 10;
+            int digit = (source / sourcePower) % 10;
             int replacement = destinationPower * 10;
             int destination = ReadInt16(memory, instruction.Fourth);
             // Keeps the digits above and below the target position and swaps in one digit.
