@@ -339,10 +339,10 @@ internal sealed partial class VirtualPlcProgramExecutor
     {
         return operand.Area switch
         {
-            ValueArea.PlcWord => operand.Index >= 0 && operand.Index < 43840,
-            ValueArea.Timer => operand.Index >= 0 && operand.Index < 512,
-            ValueArea.Counter => operand.Index >= 0 && operand.Index < 512,
-            ValueArea.R => operand.Index >= 0 && operand.Index < 32768,
+            ValueArea.PlcWord => operand.Index >= 0 && operand.Index < VirtualPlcMemory.DCount,
+            ValueArea.Timer => operand.Index >= 0 && operand.Index < VirtualPlcMemory.TCount,
+            ValueArea.Counter => operand.Index >= 0 && operand.Index < VirtualPlcMemory.CCount,
+            ValueArea.R => operand.Index >= 0 && operand.Index < VirtualPlcMemory.RCount,
             _ => false,
         };
     }
@@ -781,7 +781,8 @@ internal sealed partial class VirtualPlcProgramExecutor
             }
         }
 
-        if (Math.Abs(exponent) > MaxStringBytes)
+        // The exponent is written with at most two digits.
+        if (Math.Abs(exponent) > 99)
         {
             return null;
         }

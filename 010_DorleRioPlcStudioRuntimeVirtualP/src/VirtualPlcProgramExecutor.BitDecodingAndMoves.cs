@@ -341,12 +341,12 @@ internal sealed partial class VirtualPlcProgramExecutor
     /// </summary>
     private static bool IsPaddingWord(ushort word) => word is 0x8000 or 0;
 
-    // #35 - Only an instruction boundary count is safe to skip. A fixed
+    // Only an instruction boundary count is safe to skip. A fixed
     // unknown length could desynchronise every following instruction.
     private static int EstimateUnsupportedInstructionWords(ushort[] words, int pos)
     {
-        // The scan is capped at MaxCallStackDepth words and at the end of the program.
-        int end = Math.Min(words.Length, pos + MaxCallStackDepth);
+        // The scan is capped at 20 words and at the end of the program.
+        int end = Math.Min(words.Length, pos + 20);
         for (int scan = pos + 1; scan < end; scan++)
         {
             if (LooksLikeInstructionBoundary(words[scan]))
@@ -432,7 +432,7 @@ internal sealed partial class VirtualPlcProgramExecutor
             or 0x21B or 0x22A or 0x22B or 0x238;
     }
 
-    // #40 - Edge operands use byte_offset * 8 plus a conversion kind. Keep
+    // Edge operands use byte_offset * 8 plus a conversion kind. Keep
     // separate slots for VLDP and VLDF so shared operands cannot alias.
     private bool EvaluateEdge(int offsetBytes, EdgeStateKind kind, bool current, bool rising)
     {
@@ -630,7 +630,7 @@ internal sealed partial class VirtualPlcProgramExecutor
         }
     }
 
-    // #41 - GX SMOV is 1-based, nibble-addressed and non-wrapping. A count of
+    // GX SMOV is 1-based, nibble-addressed and non-wrapping. A count of
     // zero is a no-op; an invalid range asserts M8067 and writes nothing.
     private static void ExecuteSmov(VirtualPlcMemory memory, Instruction instruction)
     {
@@ -684,9 +684,9 @@ internal sealed partial class VirtualPlcProgramExecutor
         {
             int sourceIndex = start - 1 - item;
             int destinationIndex = destinationStart - 1 - item;
-            int sourceReplacement = SmovDecimalPowers[sourceIndex];
+            int sourcePower = SmovDecimalPowers[sourceIndex];
             int destinationPower = SmovDecimalPowers[destinationIndex];
-            int digit = (source / sourceReplacement) % 10;
+            int digit = (source / sourcePower) % 10;
             int replacement = destinationPower * 10;
             int destination = ReadInt16(memory, instruction.Fourth);
             // Keeps the digits above and below the target position and swaps in one digit.

@@ -627,12 +627,12 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
         {
             return Nak("F43数据不足");
         }
-        if (oldOffset < 0 || oldOffset + oldLength > 65536 || oldOffset + newLength > 65536)
+        if (oldOffset < 0 || oldOffset + oldLength > VirtualPlcFirmwareMap.FirmwareProgramSize || oldOffset + newLength > VirtualPlcFirmwareMap.FirmwareProgramSize)
         {
             return Nak("F43写入越界");
         }
 
-        byte[] program = _engine.ReadProgramBlock(0, 65536);
+        byte[] program = _engine.ReadProgramBlock(0, VirtualPlcFirmwareMap.FirmwareProgramSize);
         int endOffset = FindProgramDataOffset(0x805C, 0x000F);
         // A change in length needs the END marker to know where the program ends. Without it the
         // edit is acknowledged but the program is left untouched.
@@ -655,7 +655,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
             int oldTailStart = oldOffset + oldLength;
             int newTailStart = oldOffset + newLength;
             int tailLength = Math.Max(0, oldProgramLength - oldTailStart);
-            if (newTailStart + tailLength > 65536)
+            if (newTailStart + tailLength > VirtualPlcFirmwareMap.FirmwareProgramSize)
             {
                 return Nak("F43移动越界");
             }
@@ -670,7 +670,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
 
         Buffer.BlockCopy(data, 7, program, oldOffset, newLength);
         // The committed image is clamped to the 64 KiB program area.
-        byte[] committed = new byte[Math.Clamp(Math.Max(oldOffset + newLength, oldProgramLength + newLength - oldLength), 0, 65536)];
+        byte[] committed = new byte[Math.Clamp(Math.Max(oldOffset + newLength, oldProgramLength + newLength - oldLength), 0, VirtualPlcFirmwareMap.FirmwareProgramSize)];
         Buffer.BlockCopy(program, 0, committed, 0, committed.Length);
         _engine.LoadProgram(committed, "编程口运行中写入");
         return Ack($"F43 运行中写入 0x{addr16:X4} old={oldLength} new={newLength}");
@@ -961,7 +961,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
 
     private bool AppendRWordByIndex(List<byte> response, int index)
     {
-        if (index < 0 || index >= 32768)
+        if (index < 0 || index >= VirtualPlcMemory.RCount)
         {
             return false;
         }
@@ -1294,10 +1294,10 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
             ushort addrConfig = ReadMonitorWriteWord(configWordIndex++);
             // A word item that refers to an index register takes one more config word for the base
             // address.
-            ReadVZReference(addrConfig, out int vzOffset, out bool vzNoExtra, out bool vzIs32, out bool isR);
+            ReadVZReference(addrConfig, out int vzOffset, out bool vzSkip, out bool vzIs32, out bool isR);
 
             ushort commAddress = addrConfig;
-            if (vzNoExtra && configWordIndex < _monitorWriteBuffer.Length / 2)
+            if (vzSkip && configWordIndex < _monitorWriteBuffer.Length / 2)
             {
                 // A monitored word whose direct address maps into word indexes 1536..1646 is
                 // returned as a pair, so the next word is written too and the item counter moves
@@ -1305,7 +1305,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
                 commAddress = ReadMonitorWriteWord(configWordIndex++);
             }
 
-            if (vzNoExtra && !isR)
+            if (vzSkip && !isR)
             {
                 bitGroups++;
             }
@@ -1317,7 +1317,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
             int groupCount = wordItems + bitGroups + bitItems;
             // An index-register item clears the slot before its own result. The engineering
             // software reads that slot as a placeholder.
-            if (vzNoExtra && !isR && groupCount > 0)
+            if (vzSkip && !isR && groupCount > 0)
             {
                 WriteMonitorReadWord(groupCount - 1, 0);
             }
@@ -1326,7 +1326,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
             {
                 // R results outside 0..32767 read as zero and do not fail the whole refresh.
                 int rIndex = commAddress + vzOffset;
-                WriteMonitorReadWord(groupCount, rIndex >= 0 && rIndex < 32768 ? _memory.GetR(rIndex) : (ushort)0);
+                WriteMonitorReadWord(groupCount, rIndex >= 0 && rIndex < VirtualPlcMemory.RCount ? _memory.GetR(rIndex) : (ushort)0);
             }
             else if (VirtualPlcFirmwareMap.TryMapProgrammingByte((ushort)(commAddress + vzOffset * 2), out int byteAddress))
             {
@@ -1350,9 +1350,9 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
         for (int i = 0; i < reqCount && configWordIndex < _monitorWriteBuffer.Length / 2; i++)
         {
             ushort bitConfig = ReadMonitorWriteWord(configWordIndex++);
-            ReadVZReference(bitConfig, out int vzOffset, out bool vzNoExtra, out bool _, out bool _);
+            ReadVZReference(bitConfig, out int vzOffset, out bool vzSkip, out bool _, out bool _);
             ushort commAddress = bitConfig;
-            if (vzNoExtra && configWordIndex < _monitorWriteBuffer.Length / 2)
+            if (vzSkip && configWordIndex < _monitorWriteBuffer.Length / 2)
             {
                 commAddress = ReadMonitorWriteWord(configWordIndex++);
             }
@@ -1416,7 +1416,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
     private byte[] ReadProgram(ushort addr16, int length)
     {
         int offset = VirtualPlcFirmwareMap.ProgramAddress16ToOffset(addr16);
-        if (length < 0 || offset < 0 || offset + length > 65536)
+        if (length < 0 || offset < 0 || offset + length > VirtualPlcFirmwareMap.FirmwareProgramSize)
         {
             return Nak("读程序越界");
         }
@@ -1432,19 +1432,19 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
             Log?.Invoke("编程口收到写程序，但尚未显式解锁，按固件兼容路径继续接收。");
         }
 
-        int offset = VirtualPlcFirmwareMap.ProgramAddress16ToOffset(ecode, addr16, 65536);
+        int offset = VirtualPlcFirmwareMap.ProgramAddress16ToOffset(ecode, addr16, VirtualPlcFirmwareMap.FirmwareProgramSize);
         if (length < 0 || offset < 0 || payload.Length < payloadOffset + length)
         {
             return Nak("写程序越界");
         }
         // Writes that map past the 64 KiB area are acknowledged and dropped, and partial writes
         // are cut at the end of the area.
-        if (offset >= 65536)
+        if (offset >= VirtualPlcFirmwareMap.FirmwareProgramSize)
         {
             return Ack($"E{ecode:X2} 写程序地址超出固件程序区 0x{addr16:X4}");
         }
 
-        int writeLength = Math.Min(length, 65536 - offset);
+        int writeLength = Math.Min(length, VirtualPlcFirmwareMap.FirmwareProgramSize - offset);
         if (writeLength > 0)
         {
             _engine.WriteProgramBlock(offset, payload.AsSpan(payloadOffset, writeLength));
@@ -1480,7 +1480,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
 
         byte low = (byte)(targetValue & 0xFF);
         byte high = (byte)(targetValue >> 8);
-        byte[] program = _engine.ReadProgramBlock(0, 65536);
+        byte[] program = _engine.ReadProgramBlock(0, VirtualPlcFirmwareMap.FirmwareProgramSize);
         // The search runs only over even offsets from the start, comparing little-endian words, up
         // to the last full word at 65534.
         for (int i = start; i <= 65534; i += 2)
@@ -1743,7 +1743,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
         // overflow.
         return address >= 0 &&
                length >= 0 &&
-               address <= 87680 - length;
+               address <= VirtualPlcConstants.TotalBytes - length;
     }
 
     private static bool IsRByteRangeValid(int byteAddress, int byteLength)
@@ -1753,7 +1753,7 @@ public sealed class VirtualPlcProgrammingTcpServer : IDisposable
                (byteLength & 1) == 0 &&
                byteAddress >= 0 &&
                byteLength > 0 &&
-               byteAddress / 2 <= 32768 - byteLength / 2;
+               byteAddress / 2 <= VirtualPlcMemory.RCount - byteLength / 2;
     }
 
     private static bool IsMonitorWriteAddress(ushort address)
