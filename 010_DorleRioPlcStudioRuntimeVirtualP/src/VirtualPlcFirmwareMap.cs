@@ -417,7 +417,7 @@ internal static class VirtualPlcFirmwareMap
     {
         if (number is >= 0 and <= 199)
         {
-            wordIndex = YBitBase + number;
+            wordIndex = 1280 + number;
             return true;
         }
 
@@ -425,7 +425,7 @@ internal static class VirtualPlcFirmwareMap
         {
             // Counters 200 to 255 take two words each, starting at 1536. Counter 200 maps to 1536,
             // counter 201 to 1538, and counter 255 to 1646.
-            wordIndex = TBitBase + ((number - 200) * 2);
+            wordIndex = 1536 + ((number - 200) * 2);
             return true;
         }
 

@@ -517,9 +517,8 @@ namespace DorleRio.PlcStudio.Runtime.VirtualPlc
                     return;
                 }
 
-                // MaxStlMergeCount is used here as the nibble mask. Nibbles are taken from the
-                // highest first, four per word, so 0x1234 gives "1234".
-                var nibble = (ReadInt16(memory, source) >> ((3 - (i & 3)) * 4)) & MaxStlMergeCount;
+                // Nibbles are taken from the highest first, four per word, so 0x1234 gives "1234".
+                var nibble = (ReadInt16(memory, source) >> ((3 - (i & 3)) * 4)) & 0x0F;
                 output[i] = (byte)(nibble < 10 ? '0' + nibble : 'A' + nibble - 10);
             }
 
