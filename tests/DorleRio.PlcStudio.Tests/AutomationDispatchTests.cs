@@ -11,7 +11,7 @@ public sealed class AutomationDispatchTests
     [Fact]
     public void EveryToolDefinitionHasItsDispatcherCase()
     {
-        string relative = Path.Combine("008_DorleRioPlcStudioPresentation", "src", "ViewModels", "MainWindowViewModel.Automation.cs");
+        string relative = Path.Combine("DorleRio.PlcStudio.Presentation", "src", "ViewModels", "MainWindowViewModel.Automation.cs");
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
         while (directory is not null && !File.Exists(Path.Combine(directory.FullName, relative))) directory = directory.Parent;
         Assert.NotNull(directory);

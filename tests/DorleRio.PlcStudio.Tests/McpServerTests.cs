@@ -5,7 +5,7 @@ using DorleRio.PlcStudio.Automation;
 
 namespace DorleRio.PlcStudio.Tests;
 
-/// <summary>Starts the built MCP server (007) as a real process and talks JSON-RPC over its stdio.</summary>
+/// <summary>Starts the built MCP server as a real process and talks JSON-RPC over its stdio.</summary>
 public sealed class McpServerTests
 {
     private sealed class McpProcess : IAsyncDisposable
@@ -24,7 +24,7 @@ public sealed class McpServerTests
                 StandardOutputEncoding = System.Text.Encoding.UTF8
             };
             start.ArgumentList.Add("exec");
-            start.ArgumentList.Add(VirtualPlcHostProcess.BuiltDll("007_DorleRioPlcStudioMcp", "DorleRio.PlcStudio.Mcp.dll"));
+            start.ArgumentList.Add(VirtualPlcHostProcess.BuiltDll("DorleRio.PlcStudio.Mcp", "DorleRio.PlcStudio.Mcp.dll"));
             var server = new McpProcess(Process.Start(start)!);
             server.Initialize = await server.RequestAsync("initialize", new { protocolVersion = "2025-06-18", capabilities = new { }, clientInfo = new { name = "tests", version = "1" } });
             await server.SendAsync(new { jsonrpc = "2.0", method = "notifications/initialized" });

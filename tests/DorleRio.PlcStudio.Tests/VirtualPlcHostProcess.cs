@@ -148,7 +148,7 @@ internal sealed class VirtualPlcHostProcess : IAsyncDisposable
         if (ownedData is not null) try { Directory.Delete(ownedData, true); } catch (IOException) { }
     }
 
-    public static string HostDll() => BuiltDll("011_DorleRio", "DorleRio.VirtualPlc.Host.dll");
+    public static string HostDll() => BuiltDll("DorleRio.VirtualPlc.Host", "DorleRio.VirtualPlc.Host.dll");
 
     // The executables the test project references without their assembly (host, MCP server) are
     // built into <project folder>/bin/<configuration>/<framework>, with the tests' configuration.
