@@ -2,7 +2,7 @@ namespace DorleRio.PlcStudio.Runtime.VirtualPlc;
 
 internal sealed class VirtualPlcHighSpeedCounterBank
 {
-    private const int Counter32DataBase = 235;
+    private const int FirstHighSpeedCounter = 235;
 
     private readonly Resource[] _resources;
     private readonly object _sync = new();
@@ -323,12 +323,11 @@ internal sealed class VirtualPlcHighSpeedCounterBank
         for (var axis = 0; axis < snapshots.Length; axis++)
         {
             var snapshot = snapshots[axis];
-            // Counter words are consecutive from the base, e.g. axis 2 goes to address 237.
-            var address = Counter32DataBase + axis;
-            memory.SetCounter32(address, snapshot.Current);
-            // The reached flag is written only where the firmware map has a bit for that counter
-            // address.
-            if (VirtualPlcFirmwareMap.TryGetCounterBitAddress(address, out var bitAddress))
+            // Counters are consecutive from C235, e.g. axis 2 goes to C237.
+            var counter = FirstHighSpeedCounter + axis;
+            memory.SetCounter32(counter, snapshot.Current);
+            // The reached flag is written only where the firmware map has a bit for that counter.
+            if (VirtualPlcFirmwareMap.TryGetCounterBitAddress(counter, out var bitAddress))
             {
                 memory.SetFirmwareBit(bitAddress, snapshot.Reached);
             }
