@@ -41,7 +41,7 @@ public static class StInstructionCatalog
         var baseName = name.EndsWith('P') ? name[..^1] : name;
         var isPulseRealOutput = baseName is "DPLSV" or "PLSV";
         var isDrvRealLayout = baseName is "DDRVA" or "DDRVI" or "DRVA" or "DRVI";
-        var isOrigineReal = baseName is "DZRN" or "ZRN";
+        var isOriginReal = baseName is "DZRN" or "ZRN";
         var isArithmetic = baseName is
             "ADD" or "SUB" or "MUL" or "DIV" or "MOV" or
             "DADD" or "DSUB" or "DMUL" or "DDIV" or "DMOV";
@@ -66,7 +66,7 @@ public static class StInstructionCatalog
                 new StParameter("d2", "BOOL", true, true)
             });
         }
-        else if (isOrigineReal)
+        else if (isOriginReal)
         {
             parameters.AddRange(new[]
             {
