@@ -93,6 +93,10 @@ internal sealed class VirtualPlcHostProcess : IAsyncDisposable
         for (var offset = 0; offset < logic.Length; offset += 64)
             await Ack($"11{0x805C + offset:X4}{Math.Min(64, logic.Length - offset):X2}{Convert.ToHexString(logic.AsSpan(offset, Math.Min(64, logic.Length - offset)))}");
         await Ack("87");
+        // The host serves one programming client at a time, so the download ends once the host
+        // has closed this connection and the next client can come in.
+        tcp.Client.Shutdown(SocketShutdown.Send);
+        while (await port.ReadAsync(new byte[64]).AsTask().WaitAsync(TestTimeout) > 0) { }
     }
 
     /// <summary>An FX programming-protocol frame: STX, the text, ETX and the two-digit sum of text and ETX.</summary>
