@@ -106,9 +106,12 @@ public static partial class LabelResolver
             string suffix = bitMatch.Groups[4].Success ? "." + bitMatch.Groups[4].Value : "";
             foreach (string cell in AddressCells(label.Device, width))
             {
-                string? owner = explicitOwner.GetValueOrDefault(cell + suffix) ?? (suffix.Length > 0 ? explicitOwner.GetValueOrDefault(cell) : explicitOwner.FirstOrDefault(p => p.Key.StartsWith(cell + ".", StringComparison.OrdinalIgnoreCase)).Value);
+                // A bit label also marks its word under "cell.", so a whole-word label finds it
+                // without scanning every key.
+                string? owner = explicitOwner.GetValueOrDefault(cell + suffix) ?? explicitOwner.GetValueOrDefault(suffix.Length > 0 ? cell : cell + ".");
                 if (owner != null) throw new FormatException($"标签 {label.Name} 与 {owner} 的地址 {cell} 重叠。");
                 explicitOwner[cell + suffix] = label.Name;
+                if (suffix.Length > 0) explicitOwner.TryAdd(cell + ".", label.Name);
                 occupied.Add(cell);
             }
         }
