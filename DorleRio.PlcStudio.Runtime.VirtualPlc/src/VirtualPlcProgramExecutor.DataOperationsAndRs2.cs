@@ -182,10 +182,8 @@ namespace DorleRio.PlcStudio.Runtime.VirtualPlc
                     return;
                 }
 
-                // The 16-bit path adds the raw unsigned words, not sign-extended values, so 0xFFFF
-                // counts as 65535; e.g. two such words average to 65535, which is stored back as
-                // 0xFFFF.
-                wordSum += value;
+                // The 16-bit path adds signed words, like the 32-bit path; e.g. -1 and 1 average to 0.
+                wordSum += unchecked((short)value);
             }
 
             WriteInt16(memory, instruction.Right, unchecked((ushort)(short)(wordSum / count)));

@@ -807,15 +807,15 @@ internal sealed partial class VirtualPlcProgramExecutor
     }
 
     /// <summary>
-    /// Clears only the lowest-numbered active alarm from M900 to M999 per call.
+    /// Clears only the lowest-numbered active alarm from S900 to S999 per call.
     /// </summary>
     private static void ExecuteAlarmReset(VirtualPlcMemory memory)
     {
         for (var number = 900; number <= 999; number++)
         {
-            if (memory.GetM(number))
+            if (memory.GetFirmwareBit(VirtualPlcFirmwareMap.SBitAddress(number)))
             {
-                memory.SetM(number, false);
+                memory.SetFirmwareBit(VirtualPlcFirmwareMap.SBitAddress(number), false);
                 return;
             }
         }
@@ -834,7 +834,7 @@ internal sealed partial class VirtualPlcProgramExecutor
 
         for (var number = 900; number <= 999; number++)
         {
-            if (memory.GetM(number))
+            if (memory.GetFirmwareBit(VirtualPlcFirmwareMap.SBitAddress(number)))
             {
                 memory.SetM(8048, true);
                 memory.SetDRegister(8049, unchecked((ushort)number));

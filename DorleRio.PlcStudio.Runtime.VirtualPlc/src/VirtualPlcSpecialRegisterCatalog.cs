@@ -44,7 +44,7 @@ public static class VirtualPlcSpecialRegisterCatalog
         // This check must stay before the 8040..8048 range test. The two ranges do not overlap
         // today, but keeping D8049 first makes clear that its text is the specific one.
         if (number == 8049)
-            return $"D8049: ANS报警最小编号；M8049=ON时扫描M900..M999，记录首个ON编号，无报警时为HFFFF；当前值={value}(H{value:X4})。";
+            return $"D8049: ANS报警最小编号；M8049=ON时扫描S900..S999，记录首个ON编号，无报警时为HFFFF；当前值={value}(H{value:X4})。";
 
         if (number is >= 8040 and <= 8048)
             return $"D{number}: 状态S区初始搜索/保持相关寄存器；PLC_InitData()初始化为HFFFF；当前值={value}(H{value:X4})。";
@@ -277,7 +277,7 @@ public static class VirtualPlcSpecialRegisterCatalog
             8046 => $"M8046: STL状态监视有效；S0..S899至少一个ON时置位；当前={state}。",
             8047 => $"M8047: IST启用STL状态监视；ON时D8040..D8047列出最多8个活动S状态；当前={state}。",
             8048 => $"M8048: ANS报警监视有效标志；M8049开启报警编号扫描后置ON；当前={state}。",
-            8049 => $"M8049: ANS报警编号扫描允许；ON时D8049显示M900..M999中最小的活动报警编号；当前={state}。",
+            8049 => $"M8049: ANS报警编号扫描允许；ON时D8049显示S900..S999中最小的活动报警编号；当前={state}。",
             8063 => $"M8063: 串行通信错误汇总标志；RS2校验、帧、噪声或传输错误时ON，并由D8063给出错误码；当前={state}。",
             8065 => $"M8065: 语法/软元件地址类错误标志；当前={state}。",
             8066 => $"M8066: 回路/调用栈类错误标志；当前={state}。",

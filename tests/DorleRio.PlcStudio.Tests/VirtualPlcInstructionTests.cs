@@ -30,9 +30,9 @@ public class VirtualPlcInstructionTests
         "LD M8000", "MOV K5 D0", "MOV K6 D1", "SET M100", "ZRST D0 D1", "ZRST M100 M101", "DECO K3 M10 K3", "MOV K2 D2",
         "DECO D2 D3 K2", "SET M23", "ENCO M20 D4 K3", "SUM H00F3 D5", "BON H0010 M30 K4", "MOV K10 D40", "MOV K20 D41",
         "MOV K33 D42", "MEAN D40 D6 K3", "SQR K100 D7", "FLT K7 D8", "MOV K9 V1", "ZPUSH D60", "DMOV K100000 D50",
-        "DMOV K200000 D52", "DMEAN D50 D54 K2", "END" },
+        "DMOV K200000 D52", "DMEAN D50 D54 K2", "MOV K-1 D43", "MOV K1 D44", "MEAN D43 D12 K2", "END" },
         new[] { "D0=0", "D1=0", "M100=0", "M13=1", "M12=0", "D3=H0004", "D4=3", "D5=6", "M30=1", "D6=21", "D7=10", "D8:=E7",
-            "D60=1", "D64=9", "D54:=150000" })]
+            "D60=1", "D64=9", "D54:=150000", "D12=0" })]
     [InlineData("comparisons", new[] {
         "LD M8000", "CMP K5 K3 M40", "ZCP K10 K20 K15 M50", "LD= K5 K5", "OUT M60", "LD M8000", "AND> K5 K3", "OUT M61",
         "LDI M8000", "OR<> K5 K3", "OUT M62", "LD= K5 K6", "OUT M63", "END" },
@@ -49,6 +49,9 @@ public class VirtualPlcInstructionTests
     [InlineData("text and annunciator", new[] {
         "LD M8000", "MOV H1234 D0", "ASCI D0 D10 K4", "OUT M8049", "END" },
         new[] { "D10=H3231", "D11=H3433", "M8048=0" })]
+    [InlineData("alarm set and reset", new[] {
+        "LD M8000", "ANS T0 K0 S900", "ANS T1 K0 S901", "ANR", "OUT M8049", "END" },
+        new[] { "S900=0", "S901=1", "M900=0", "M8048=1", "D8049=901" })]
     public void EachFamilyRunsItsOwnSemantics(string family, string[] program, string[] expectations)
     {
         using var engine = Load(program);

@@ -42,9 +42,9 @@ public static partial class LadderMonitorRules
             mnemonic = cell.BlockTokens[0];
         }
         // Pulse variants are folded onto their base mnemonic by dropping a trailing P (MOVP →
-        // MOV). Comparison mnemonics whose own name ends in P are excluded, so CMP is never cut
-        // down to CM.
-        if (mnemonic.EndsWith('P') && mnemonic is not ("CMP" or "DCMP" or "ZCP" or "DZCP" or "DECMP" or "DEZCP"))
+        // MOV). Mnemonics whose own name ends in P are excluded, so CMP is never cut down to CM
+        // nor DEXP to DEX.
+        if (mnemonic.EndsWith('P') && mnemonic is not ("CMP" or "DCMP" or "ZCP" or "DZCP" or "DECMP" or "DEZCP" or "DEXP"))
         {
             mnemonic = mnemonic[..^1];
         }
@@ -111,7 +111,7 @@ public static partial class LadderMonitorRules
             }
             if (mnemonic is "DINT" or "INT")
             {
-                return index == 0 ? PlcValueFormat.Float : PlcValueFormat.SignedDoubleWord;  // INT/DINT 源为浮点，输出为 BIN。
+                return index == 0 ? PlcValueFormat.Float : mnemonic == "DINT" ? PlcValueFormat.SignedDoubleWord : PlcValueFormat.SignedWord;  // INT/DINT 源为浮点，输出为 BIN。
             }
             if (mnemonic is "FLT" or "DFLT")
             {
