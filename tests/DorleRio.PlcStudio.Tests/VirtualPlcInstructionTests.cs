@@ -50,8 +50,8 @@ public class VirtualPlcInstructionTests
         "LD M8000", "MOV H1234 D0", "ASCI D0 D10 K4", "OUT M8049", "END" },
         new[] { "D10=H3231", "D11=H3433", "M8048=0" })]
     [InlineData("alarm set and reset", new[] {
-        "LD M8000", "ANS T0 K0 S900", "ANS T1 K0 S901", "ANR", "OUT M8049", "END" },
-        new[] { "S900=0", "S901=1", "M900=0", "M8048=1", "D8049=901" })]
+        "LD M8000", "SET M900", "ANS T0 K0 S900", "ANS T1 K0 S901", "ANR", "OUT M8049", "END" },
+        new[] { "S900=0", "S901=1", "M900=1", "M8048=1", "D8049=901" })]
     public void EachFamilyRunsItsOwnSemantics(string family, string[] program, string[] expectations)
     {
         using var engine = Load(program);
